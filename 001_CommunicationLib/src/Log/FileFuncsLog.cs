@@ -1,0 +1,483 @@
+namespace CommunicationLib.Log
+{
+
+    using CommunicationLibNF.ByteSpreater;
+    using CommunicationLib.Model;
+
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Threading;
+    using System.Threading.Tasks;
+    using CommunicationLib.Parent;
+    using CommunicationLib.TCP;
+    /// <summary>
+    /// Operations on the file-transfer log kept in the shared Archive lists, keyed by transfer code
+    /// and client config.
+    /// </summary>
+    public interface IFileFuncsLog
+    {
+        ILogModel<OrderDataModel> IncomingFile(IdataModelCore data, ITCPClientModel client);
+        bool requestFile(Guid code, ITCPClientModel client, int bufferSize = 1024, int repeate = 1, string force = "F");
+        IlogFileModel<OrderDataModel> sendingData(Guid code, IOrderDataModel<OrderDataModel> input, ITCPClientModel client);
+        ILogModel<OrderDataModel> CancelFileSending(Guid code, ITCPClientModel client, ErrorMessage errorMessage, bool sendRes);
+        ILogModel<OrderDataModel> CancelSendingFile(Guid code, ITCPClientModel client);
+        void HttpMetohdGettingFile(ITCPClientModel client);
+        void HttpMetohdSendingFile(ITCPClientModel client);
+    }
+    public class FileFuncsLog : Archive, IFileFuncsLog
+    {
+        Calculating calculating { get; set; }
+        /// <summary>
+        /// Registers an announced incoming file once; a repeated announcement for a known code only
+        /// refreshes its timestamp and never resets progress.
+        /// </summary>
+        public ILogModel<OrderDataModel> IncomingFile(IdataModelCore data, ITCPClientModel client)
+        {
+            IlogFileModel<OrderDataModel> log = findArchiveFileCONFIG(data.Code, client.config);
+            if (log == null)
+            {
+                log = new LogFileModel();
+                log.ConnectionCode = client.ConnectionCode;
+                log.FileInfo = dataModel<OrderDataModel>.ConvertToIdataModel(data).dataReader;
+                IOrderModelReturn temp = log.FileInfo.getModel();
+
+                // Progress fields start at zero with a 1024 byte buffer and unlocked, not-done
+                // flags, so the receiver begins from an empty file until a save path is chosen.
+                log.FileInfo.setData(OrderType.Offset, "0");
+
+                log.FileInfo.setData(OrderType.Percent, "0");
+                log.FileInfo.setData(OrderType.SaveFolder, "");
+                log.FileInfo.setData(OrderType.SaveName, "");
+                log.FileInfo.setData(OrderType.BufferSize, "1024");
+                log.FileInfo.setData(OrderType.BufferSizeOK, "1024");
+                log.FileInfo.setData(OrderType.TransferSpeed, "");
+                log.FileInfo.setData(OrderType.Lock, "F");
+                log.FileInfo.setData(OrderType.OK, false.ToString());
+                log.FileInfo.setData(OrderType.Done, false.ToString());
+                // A non-empty EncryptedData value marks the file as encrypted; the lock suffix is
+                // appended to the stored format so the encrypted bytes are kept apart from a plain
+                // copy.
+                if (temp.Order[OrderType.EncryptedData] != "")
+                {
+                    string filename = temp.Order[OrderType.FileFormat] + StaticValues.lockformat;
+                    log.FileInfo.setData(OrderType.FileFormat, filename);
+                }
+                log.Data = data;
+
+                log.config = client.config;
+                log.State = LogState.FilePrepairing;
+                Archive.Files.Add(log);
+                // Memory is set to 1 on the client when a new transfer is registered; sendingData
+                // sets the same value.
+                client.Memory = 1;
+            }
+            else
+            {
+                log.time = DateTime.Now;
+            }
+            return log;
+        }
+        /// <summary>
+        /// Asks the sender to start streaming from the current local file length, so a partial file
+        /// resumes rather than restarting. Returns false for an empty code or a canceled log.
+        /// </summary>
+        public bool requestFile(Guid code, ITCPClientModel client, int bufferSize = 1024, int repeate = 1, string force = "F")
+        {
+            if (code != Guid.Empty)
+            {
+                // A null log is not checked here; callers must register the code first through
+                // IncomingFile.
+                IlogFileModel<OrderDataModel> log = findArchiveFileCONFIG(code, client.config);
+                if (log.State != LogState.Canceled)
+                {
+                    log.time = DateTime.Now;
+                    log.State = LogState.RecievingFile;
+                    log.File = new List<IdataModelCore>();
+
+                    // The stream is opened only to measure the existing length and is closed at
+                    // once; the transfer itself reopens it in append mode.
+                    log.FileData = calculating.MakeStream(log, FileMode.OpenOrCreate, FileAccess.ReadWrite);
+                    long where = log.FileData.Length;
+                    log.FileData.Close();
+
+                    sendRequestFile(client, OrderType.SendFile, where, code, bufferSize, repeate, force);
+
+
+                    return true;
+                }
+            }
+
+            return false;
+        }
+        /// <summary>
+        /// Handles a peer's SendFile request: records its details, checks the source file can be
+        /// opened, marks the client as sending and confirms with sendOK.
+        /// </summary>
+        public IlogFileModel<OrderDataModel> sendingData(Guid code, IOrderDataModel<OrderDataModel> input, ITCPClientModel client)
+        {
+
+            IlogFileModel<OrderDataModel> archive = findArchiveFileCONFIG(code, client.config);
+            try
+            {
+
+                if (archive != null)
+                {
+                   if (archive.State != LogState.Canceled)
+                   {
+                       calculating.updateDetail(ref archive, input.getModel(), LogState.SendingFile);
+                       // Opening for read throws if the source file is missing, which lands in the
+                       // catch below and cancels the transfer with a notice to the peer.
+                       archive.FileData = calculating.MakeStream(archive, FileMode.Open, FileAccess.Read);
+
+                       archive.FileData.Close();
+                       client.HaveTransfer = TransferType.Sending;
+                       client.Memory = 1;
+                       client.TransferCode = code;
+
+                       sendOK(code,LogState.SendingFile,client);
+
+                   }
+
+                    // A canceled log is still returned unchanged, without confirming, so the
+                    // caller can raise its event.
+                    return archive;
+                }
+                else
+                {
+                    // An unknown code is answered with a cancel message so the peer does not wait
+                    // forever.
+                    ILogModel<OrderDataModel> GO2 = CancelFileSending(code, client, ErrorMessage.Error_while_writing_file, true);
+                    if (GO2 != null)
+                        return calculating.readILogFileModel(GO2);
+                }
+
+            }
+            catch
+            {
+                ILogModel<OrderDataModel> GO = CancelFileSending(code, client, ErrorMessage.Error_while_writing_file, true);
+                if (GO != null)
+                    return calculating.readILogFileModel(GO);
+            }
+            return null;
+        }
+        /// <summary>
+        /// Marks the log canceled and builds a CancelFile order carrying the error code; when the
+        /// code is unknown a bare CancelFile with the given code is built instead, so the peer
+        /// always gets a reply when sendRes is true.
+        /// </summary>
+        public ILogModel<OrderDataModel> CancelFileSending(Guid code, ITCPClientModel client, ErrorMessage errorMessage, bool sendRes = true)
+        {
+            ILogModel<OrderDataModel> Archive = CancelSendingFile(code, client);
+            IdataModelCore fd = null;
+            if (Archive != null)
+            {
+                OrderDataModel order = Archive.readData(false);
+                order.editType(OrderType.CancelFile);
+                order.setData(OrderType.ErrorMessage, ((int)errorMessage).ToString());
+                fd = order.ClassExporter.getDataModelByte(dataType.Log);
+                // The reply reuses the archived data code so the peer can match it to its own log.
+                fd.Code = Archive.Data.Code;
+            }
+            if (fd == null)
+            {
+                OrderDataModel order = new OrderDataModel(OrderType.CancelFile);
+                fd = order.ClassExporter.getDataModelByte(dataType.Log);
+                fd.Code = code;
+            }
+            Dictionary<OrderType, DateTime> dict = new Dictionary<OrderType, DateTime>();
+            dict[OrderType.Canceled] = DateTime.Now;
+            if(sendRes)
+                sendMessage(client, fd);
+            return Archive;
+        }
+        public ILogModel<OrderDataModel> CancelSendingFile(Guid code, ITCPClientModel client)
+        {
+            IlogFileModel<OrderDataModel> log = findArchiveFileCONFIG(code, client.config);
+            if (log == null)
+                return null;
+            else
+            {
+                log.State = LogState.Canceled;
+
+                return log;
+
+            }
+        }
+
+        /// <summary>
+        /// Receives the file body on this connection, appending to the local file until it reaches
+        /// the announced Size, then records Done or Canceled and disconnects the client.
+        /// </summary>
+        public void HttpMetohdGettingFile(ITCPClientModel client)
+        {
+            IlogFileModel<OrderDataModel> fileInfo = findArchiveFileCONFIG(client.TransferCode, client.config);
+            if (fileInfo != null)
+                if (fileInfo.State != LogState.Canceled)
+                {
+
+                    IOrderModelReturn temp = fileInfo.FileInfo.getModel();
+                    temp.OrderType = OrderType.RecievingFile;
+
+                    long size = long.Parse(temp.Order[OrderType.Size]);
+                    fileInfo.FileData = calculating.MakeStream(fileInfo, FileMode.Append, FileAccess.Write);
+                    Thread M;
+                    // Five zero bytes are sent before receiving begins; the receive loop does not
+                    // start until after this send.
+                    client.tcpClient.Client.Send(new byte[5]);
+                    ILog log = Log.Getlogclass();
+
+                    bool sig = false;
+                    int cc = 20;
+                    int ec = 0;  //error count
+                    client.Memory = 100;
+
+                    // If the file is already complete nothing is read and the method goes straight
+                    // to the Done path.
+                    if (fileInfo.FileData.Length < size)
+                        try
+                        {
+
+                            long lastpos = fileInfo.FileData.Position;
+                            long lastposComp = 0;
+                            Task recivinfTask = EncryptingByte.RecieveUnEcrly(maxbuf, size, client.tcpClient, fileInfo.FileData);
+
+
+                            // The loop polls every 100 ms while the receive task runs; cc starts
+                            // at 20, so the first progress report comes after 8 ticks and then
+                            // every 28 ticks, about 2.8 seconds.
+                            while (!recivinfTask.IsCompleted && client.isConnected)
+                            {
+                                client.lastBufferTransfer += (int)(fileInfo.FileData.Position - lastpos);
+                                lastpos = fileInfo.FileData.Position;
+                                if (cc % 9 == 0)
+                                {
+                                    // Transfer count is capped at 10000 every ninth tick, and
+                                    // cancellation closes the stream, which makes the receive task
+                                    // fail and end the loop.
+                                    if (client.lastBufferTransfer > 10000) client.lastBufferTransfer = 10000;
+                                    client.sendState = 0;
+                                    fileInfo.time = DateTime.Now;
+                                    if (client.cancellation.IsCancellationRequested)
+                                        fileInfo.FileData.Close();
+                                }
+                                cc++;
+
+                                if (cc > 27)
+                                {
+                                    // Stall detection: two report intervals in a row without the
+                                    // position moving, about 5.6 seconds, close the socket so the
+                                    // task ends.
+                                    if (lastpos == lastposComp)
+                                    {
+                                        ec++;
+                                    }
+                                    else
+                                        ec = 0;
+                                    if (ec >= 2)
+                                    {
+                                        try
+                                        {
+                                            client.tcpClient.Close();
+                                        }
+                                        catch
+                                        {
+
+                                        }
+                                    }
+                                    lastposComp = lastpos;
+
+                                    cc = 0;
+
+
+                                    temp.Order[OrderType.Offset] = fileInfo.FileData.Length.ToString();
+                                    calculating.updateDetail(ref fileInfo, temp, LogState.RecievingFile);
+                                    // Events fire on a new thread so a slow handler cannot hold up
+                                    // the polling loop.
+                                    M = new Thread(() => log.Event.FileLogEvent(client, fileInfo));
+                                    M.Start();
+                                }
+                                Thread.Sleep(100);
+                            }
+
+
+                        }
+                        catch
+                        { }
+
+                    if (fileInfo.FileData.Length >= size)
+                    {
+                        fileInfo.FileData.Flush();
+                        sig = true;
+
+                    }
+
+                    // The logged offset is set to the full size on both outcomes; only the state
+                    // tells Done from Canceled.
+                    temp.Order[OrderType.Offset] = size.ToString();
+                    if (sig)
+                    {
+                        calculating.updateDetail(ref fileInfo, temp, LogState.Done);
+                    }
+                    else
+                    {
+                        calculating.updateDetail(ref fileInfo, temp, LogState.Canceled);
+                    }
+                    Thread.Sleep(300);
+                    M = new Thread(() => log.Event.FileLogEvent(client, fileInfo));
+                    M.Start();
+
+
+                    fileInfo.FileData.Close();
+                    client.Memory = 200;
+                    TCPclientConnect.getClientClass().Disconnect(client);
+                }
+        }
+        /// <summary>
+        /// Sends the file body from the saved Offset over this connection, encrypted when
+        /// EncryptedData holds a key, with the same polling, stall and reporting scheme as the
+        /// receiving side.
+        /// </summary>
+        public void HttpMetohdSendingFile(ITCPClientModel client)
+        {
+
+            IlogFileModel<OrderDataModel> fileInfo = findArchiveFileCONFIG(client.TransferCode, client.config);
+            if (fileInfo != null)
+                if (fileInfo.State != LogState.Canceled)
+                {
+
+                    fileInfo.FileData = calculating.MakeStream(fileInfo, FileMode.Open, FileAccess.Read);
+                    ILog log = Log.Getlogclass();
+                    IOrderModelReturn temp = fileInfo.FileInfo.getModel();
+                    string Encrypted = temp.Order[OrderType.EncryptedData];
+                    int cc = 20;
+                    int ec = 0; //failed count
+                    bool sig = false;
+                    long lastPostion = long.Parse(temp.Order[OrderType.Offset]);
+                    // Seeking to the stored offset lets a resumed request skip bytes the receiver
+                    // already holds.
+                    fileInfo.FileData.Position = lastPostion;
+                    client.Memory = 100;
+
+                    if (fileInfo.FileData.Position < fileInfo.FileData.Length)
+                        try
+                    {
+
+                        Task sendingInfo;
+                        long lastpos = fileInfo.FileData.Position;
+                        long lastposComp = 0;
+                        if (Encrypted == "")
+                            sendingInfo = EncryptingByte.WriteUnEcrly(maxbuf, client.tcpClient, fileInfo.FileData);
+                        else
+                            sendingInfo = EncryptingByte.WriteEcrly(maxbuf, Encrypted, client.tcpClient, fileInfo.FileData);
+                        while (!sendingInfo.IsCompleted && client.isConnected)
+                        {
+                            client.lastBufferTransfer += (int)(fileInfo.FileData.Position - lastpos);
+                            lastpos = fileInfo.FileData.Position;
+                            if (cc % 9 == 0)
+                            {
+                                if (client.lastBufferTransfer > 10000) client.lastBufferTransfer = 10000;
+                                client.sendState = 0;
+                                fileInfo.time = DateTime.Now;
+                                if (client.cancellation.IsCancellationRequested)
+                                    fileInfo.FileData.Close();
+                            }
+                            cc++;
+
+                            if (cc > 27)
+                            {
+                                if (lastpos == lastposComp)
+                                {
+                                    ec++;
+                                }
+                                else
+                                    ec = 0;
+                                if (ec >= 2)
+                                {
+                                    try
+                                    {
+                                        client.tcpClient.Close();
+                                    }
+                                    catch
+                                    {
+
+                                    }
+                                }
+                                lastposComp = lastpos;
+
+                                cc = 0;
+
+                                temp.Order[OrderType.Offset] = fileInfo.FileData.Position.ToString();
+                                calculating.updateDetail(ref fileInfo, temp, LogState.SendingFile);
+
+                                Thread M = new Thread(() => log.Event.FileLogEvent(client, fileInfo));
+                                M.Start();
+                            }
+                            Thread.Sleep(100);
+                        }
+                        }
+                        catch
+                        {
+
+                        }
+
+
+                    if (fileInfo.FileData.Position >= fileInfo.FileData.Length)
+                    {
+                        sig = true;
+
+                    }
+
+                    // The offset written back is the starting position, not the final one.
+                    temp.Order[OrderType.Offset] = lastPostion.ToString();
+
+
+                    if (sig) calculating.updateDetail(ref fileInfo, temp, LogState.Done);
+                    else
+                    {
+                        calculating.updateDetail(ref fileInfo, temp, LogState.Canceled);
+                        // On failure the socket is closed so the receiver's loop also ends and
+                        // records cancellation.
+                        client.tcpClient.Close();
+                    }
+
+
+                    Thread MM = new Thread(() => log.Event.FileLogEvent(client, fileInfo));
+                    MM.Start();
+                    fileInfo.FileData.Close();
+                    client.Memory = 200;
+                   TCPclientConnect.getClientClass().Disconnect(client);
+                }
+        }
+        private byte[] getByteFromString(string data)
+        {
+            return System.Text.Encoding.UTF8.GetBytes(data);
+        }
+        private string getStringFromByte(byte[] data)
+        {
+            return System.Text.Encoding.UTF8.GetString(data);
+        }
+        /// <summary>
+        /// Copies the first len bytes and decodes them as UTF-8; returns null when len exceeds the
+        /// buffer or is negative.
+        /// </summary>
+        private string ReadRecievedData(byte[] data, int len)
+        {
+            try
+            {
+                byte[] temp = new byte[len];
+                System.Array.Copy(data, temp, len);
+                return getStringFromByte(temp);
+            }
+            catch
+            {
+                return null;
+            }
+        }
+        public FileFuncsLog()
+            : base()
+        {
+            calculating = new Calculating();
+        }
+    }
+}

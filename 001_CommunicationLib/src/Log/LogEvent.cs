@@ -1,0 +1,39 @@
+using System;
+using CommunicationLib.Model;
+using CommunicationLib.Parent;
+
+namespace CommunicationLib.Log
+{
+    public interface ILogEvent
+    {
+        void OrderLogEvent(ITCPClientModel client, ILogModel<OrderDataModel> model);
+        void FileLogEvent(ITCPClientModel client, IlogFileModel<OrderDataModel> model);
+        bool IsEventNull();
+        event Action<object, ILogModel<OrderDataModel>> LogUpdate;
+        event Action<object, IlogFileModel<OrderDataModel>> LogFileUpdate;
+    }
+    public class LogEvent : ILogEvent
+    {
+        public event Action<object, ILogModel<OrderDataModel>> LogUpdate;
+        public event Action<object, IlogFileModel<OrderDataModel>> LogFileUpdate;
+        /// <summary>
+        /// True when neither event has a subscriber.
+        /// </summary>
+        public bool IsEventNull()
+        {
+           if (LogUpdate == null && LogFileUpdate == null)
+                return true;
+            return false;
+        }
+        public void OrderLogEvent(ITCPClientModel client, ILogModel<OrderDataModel> model)
+        {
+
+            LogUpdate?.Invoke(client, model);
+        }
+
+        public void FileLogEvent(ITCPClientModel client, IlogFileModel<OrderDataModel> model)
+        {
+            LogFileUpdate?.Invoke(client, model);
+        }
+    }
+}

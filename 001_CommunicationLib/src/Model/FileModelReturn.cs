@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+
+namespace CommunicationLib.Model
+{
+    public class FileModelReturn : OrderModelReturn
+    {
+        public int num { get; set; }
+        public byte[] File { get; set; }
+        public FileModelReturn(OrderType type, Dictionary<OrderType, string> orders, byte[] _File)
+            : base(type, orders)
+        {
+            File = _File;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace CommunicationLib.Model
+{
+    public static class StaticValues
+    {
+        public static readonly string lockformat = ".fnhlck";
+    }
+}

@@ -1,0 +1,351 @@
+using CommunicationLib.ModelsSecurity;
+using DBModels;
+using Dapper;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using CDisplayName = System.ComponentModel.DisplayNameAttribute;
+namespace LanriRa.Models.DB
+{
+    public class Person : LanriRa.Models.DBFunc.CRUDdb<Person>
+    {
+        public Person()
+        {
+            set_OBJ(this);
+        }
+        public int ID { get; set; }
+        public int serverID { get; set; }
+        [CDisplayName("Name of User's Account")] public string UserName { get; set; }
+        [CDisplayName("User's Code in a Connction")] public Guid ConnectionCode { get; set; }
+        [CDisplayName("User's Sex")] public Sex Sex { get; set; }
+        [CDisplayName("User's Number")] public string Number { get; set; }
+        [CDisplayName("Time of User's SigningUp")] public DateTime SignUp { get; set; }
+        [CDisplayName("Time of User's LastOnline")] public DateTime LastOnline { get; set; }
+        [CDisplayName("State of Online")] public UserState userState { get; set; }
+        [CDisplayName("Is User is LogedIn")] public bool isLogedIn { get; set; }
+        [CDisplayName("User's Password")] public string Password { get; set; }
+        public bool isServer { get; set; }
+        [CDisplayName("Block List")] public string BlockList { get; set; } = "";
+
+        // Example --> "2,3,2"
+        public List<Person> removeBlocked(List<Person> persons, int UserId)
+        {
+            if (persons!=null)
+                if (persons.Count > 0)
+                { 
+                    var current = new Person().Read(UserId);
+                    for (int i = 0; i < persons.Count; i++)
+                    {
+                       
+                        if(isBlockBetween(persons[i], current))
+                        {
+                            persons.RemoveAt(i);
+                            i--;
+                        }
+                    }
+                }
+            return persons;
+        }
+        public bool isBlockBetween(Person p1,Person p2)
+        {
+            if(isBlockUserContain(p1,p2.ID.ToString()))
+            {
+                return true;
+            }
+            else if(isBlockUserContain(p2, p1.ID.ToString()))
+            {
+                return true;
+            }
+            return false;
+        }
+        public bool isBlockUserContain(Person person, string userId)
+        {
+            string[] sp = person.getBlockArray();
+            return Array.IndexOf(sp, userId) != -1;
+        }
+        public bool isBlockUserContain(string userId)
+        {
+            string[] bllst = getBlockArray();
+            return Array.IndexOf(bllst, userId) != -1;
+        }
+        private List<string> getBlockList()
+        {
+            if (string.IsNullOrEmpty(BlockList))
+                return new List<string>();
+            else
+                return BlockList.Split(',').ToList();
+        }
+        private string[] getBlockArray()
+        {
+            if (string.IsNullOrEmpty(BlockList))
+                return new string[] { };
+            else
+                return BlockList.Split(',');
+        }
+        public async Task<List<Person>> getBlockPersonList()
+        {
+            var personList = new List<Person>();
+            if (string.IsNullOrEmpty(BlockList))
+                return personList;
+            return await Task.Run(() =>
+            {
+                var meses = getBlockList();
+                foreach (var meid in meses)
+                {
+                    var person = Read(int.Parse(meid));
+                    if (person != null)
+                        personList.Add(person);
+                }
+                return personList;
+            });
+        }
+        public async Task<Person> removeAUserBlock(int userId)
+        {
+            if (string.IsNullOrEmpty(BlockList))
+                return null;
+            var list = getBlockList();
+            var res= list.Remove(userId.ToString());
+            if(res)
+            {
+                BlockList = string.Join(",",list);
+               return await Edit();
+            }
+            return null;
+        }
+        public async Task<Person> setAUserBlock(int userId)
+        {
+            
+            if (!isBlockUserContain(userId.ToString()))
+            {
+                var list = getBlockList();
+                list.Add(userId.ToString());
+                BlockList = string.Join(",", list);
+                return await Edit();
+            }
+            return null;
+        }
+        public async Task<Person> addRecievedPerson(Person p)
+        {
+            try
+            {
+                var sdb = readByserverid(p.ID);
+                if (sdb == null)
+                {
+                    p.Password = "";
+                    p.Number = "";
+                    p.LastOnline = DateTime.MinValue;
+                    p.SignUp = DateTime.MinValue;
+                    p.isServer = false;
+                    p.isLogedIn = true;
+                    p.ConnectionCode = Guid.Empty;
+                    p.serverID = p.ID;
+                    p.ID = 0;
+                    bool res = await p.Add(true);
+                    p = p.readByserverid(p.serverID);
+
+                    if (res)
+                        return p;
+                }
+                else
+                {
+                    sdb.Sex = p.Sex;
+                    sdb.UserName = p.UserName;
+                    return await sdb.Edit();
+                }
+            }
+            catch
+            {
+
+            }
+            return null;
+        }
+        public override Person Read(int id)
+        {
+            return getDB().Query<Person>("select * from Person where ID=@id", new { id = id }).FirstOrDefault<Person>();
+        }
+        public override List<Person> ReadList(int skip, int take)
+        {
+            return getDB().Query<Person>("select * from Person where isServer = True ORDER BY [SignUp] desc LIMIT @take OFFSET @skip", new { take = take, skip = skip }).ToList<Person>();
+        }
+        public Person readByserverid(int id)
+        {
+            try
+            {
+                var p=  getDB().Query<Person>("select * from Person where serverID=@id", new { id = id }).FirstOrDefault<Person>();
+                return p;
+            }catch
+            {
+
+            }
+            return null;
+        }
+        public async Task<bool> deleteSameContantByServerID(int id)
+        {
+            try
+            {
+                var person = getDB().Query<Person>("select * from Person where serverID=@id", new { id = id }).Skip(1).ToList();             
+                return await DeleteRenge(person);
+
+            }catch
+            {
+
+            }
+            return false;
+        }
+        public async Task<Person> ReadByCode(Guid Code)
+        {
+            return await Task.Run(() =>
+            {
+                var p = getDB().Query<Person>("select * from Person where ConnectionCode=@Code", new
+                {
+                    Code = Code
+                }).FirstOrDefault<Person>();
+                return p;
+            });
+        }
+        public async Task<List<Person>> ReadUnknowen()
+        {
+            return await Task.Run(() =>
+            {
+                var p = getDB().Query<Person>($"select * from Person where Sex={(int)Sex.Unknowen}").ToList<Person>();
+                return p;
+            });
+        }
+        public Person ReadForSend(int uid)
+        {
+            Person p = Read(uid);
+            p.Password = "";
+            p.Number = "";
+            p.LastOnline = DateTime.MinValue;
+            p.SignUp = DateTime.MinValue;
+            p.isServer = false;
+            p.isLogedIn = false;
+            p.ConnectionCode = Guid.Empty;
+            return p;
+
+        }
+        public async Task<bool> updateLastSeenPerson(Guid code)
+        {
+            var p = await new Person().ReadByCode(code);
+            if (p != null)
+            {
+                p.LastOnline = DateTime.UtcNow;
+                var res = await p.Edit();
+                if (res != null)
+                    return true;
+            }
+            return false;
+
+        }
+        public bool duplicateUser()
+        {
+            var oj = get_OBJ();
+            var k = getDB().Query<Person>("select * from Person where UserName = @UserName and isServer = @isServer", oj).Count();
+            if (k == 0)
+                return false;
+            else
+                return true;
+        }
+        public Person exitsUser()
+        {
+            var oj = get_OBJ();
+            oj.Password = PassHash.EncryptString(oj.Password);
+            var k = getDB().Query<Person>("select * from Person where UserName = @UserName and Password = @Password and isServer = @isServer", oj).FirstOrDefault();
+            if (k != null)
+            {
+                k.Number = PassHash.DecryptString(k.Number);
+                return k;
+            }
+            else
+                return null;
+        }
+        public async Task<bool> SaveNewPerson()
+        {
+
+            try
+            {
+                SignUp = DateTime.UtcNow;
+                BlockList = "";
+                LastOnline = DateTime.UtcNow;
+                Password = PassHash.EncryptString(Password);
+                Number = PassHash.EncryptString(Number);
+                var res = await Add(true);
+                serverID = ID;
+                return res;
+
+            }
+            catch
+            {
+
+            }
+            return false;
+        }
+        public async Task<Person> Login(bool login = true)
+        {
+            try
+            {
+                if (!isLogedIn)
+                {
+                    ConnectionCode = CommunicationLib.Log.GUIDMaker.make();
+                    isLogedIn = login;
+                    Number = PassHash.EncryptString(Number);
+                    return await Edit();
+                }
+
+            }
+            catch
+            {
+
+            }
+            return null;
+        }
+        public List<Person> ReadAllUsers(string name,int userid)
+        {
+            name = "%"+name.ToLower()+"%";
+            var p = getDB().Query<Person>("select * from Person where UserName like @name order by SignUp desc", new
+            {
+                name = name,
+                
+            });
+            return p.Where(m => m.isServer == isServer && m.ID != userid).ToList();
+        }
+        public List<Person> ReadAllUsersApp()
+        {
+            var p = get_OBJ();
+            return getDB().Query<Person>("select * from Person where isServer = @isServer", p).ToList();
+        }
+        public async Task<bool> DelAllPersonsAndMessages()
+        {
+            await new RecievedMessage().DeleteAllTable();
+            var users = getDB().Query<Person>(@"select * from Person where isServer = @way", new { way = false }).ToList();
+            await DeleteRenge(users);
+            return true;
+        }
+        public async Task<bool> DeleteByUserId(int uid)
+        {
+            return await Task.Run(() =>
+            {
+                try
+                {
+                    getDB().Execute(@"delete from Person where ID = @uid", new { uid = uid });
+                    return true;
+                }
+                catch { }
+                return false;
+            });
+        }
+        public async Task<Person> MakeFake(int serverid)
+        {
+            await Task.Delay(1000);
+            var person = readByserverid(serverid);
+            if (person != null) return person;
+            var NewPerson = new DB.Person();
+            NewPerson.ID = serverid;
+            NewPerson.UserName = $"Unknowen[{serverid}]";
+            NewPerson.Sex = Sex.Unknowen;
+            return await NewPerson.addRecievedPerson(NewPerson);
+
+        }
+    }
+}

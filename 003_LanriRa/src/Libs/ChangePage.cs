@@ -1,0 +1,47 @@
+using System;
+using static Xamarin.Forms.Application;
+using System.Threading.Tasks;
+namespace LanriRa.Libs
+{
+    /// <summary>
+    /// T must have a public parameterless constructor because the page is created with new T().
+    /// </summary>
+    public static class ChangePage<T> where T : Xamarin.Forms.Page , new()
+    {
+        /// <summary>
+        /// async void: callers cannot await the switch, and an exception here is not caught by
+        /// them.
+        /// </summary>
+        public static async void ChangePageTo(bool wait = false, int _wait = 2000,string title = "",string BarBackColor = "#888",string BarTextColor = "#222")
+        {
+            if (wait)
+                await Task.Delay(_wait);
+            // A fixed 100 ms pause always runs, even when wait is false, so the switch is never
+            // immediate.
+            await Task.Delay(100);
+            var newPage = new T { Title = title};
+
+            // Setting MainPage must happen on the UI thread, since after the awaits this code may
+            // be on another one.
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+            {
+                Current.MainPage = newPage;
+            });
+        }
+
+        public static async void ChangePageNavTo(bool wait = false, int _wait = 2000, string title = "",string BarBackColor = "#111", string BarTextColor = "#222")
+        {
+            if (wait)
+                await Task.Delay(_wait);
+            var newPage = new T();
+            // The bar text color is taken from the BarBackColor argument, and BarTextColor and
+            // title are not used.
+            var nav = new Xamarin.Forms.NavigationPage(newPage) { BarTextColor = Xamarin.Forms.Color.FromHex(BarBackColor) };
+            Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+            {
+                Current.MainPage = nav;
+            });
+        }
+    }
+    //تغییر صفحه
+}

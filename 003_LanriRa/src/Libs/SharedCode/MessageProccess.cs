@@ -1,0 +1,1705 @@
+using CommunicationLib.Log;
+using CommunicationLib.Model;
+using CommunicationLib.Parent;
+using CommunicationLib.TCP;
+using LanriRa.Libs.CallLog;
+using LanriRa.Models.DB;
+using LanriRa.Models.DBFunc;
+using LanriRa.Models.DBViewModel;
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Xamarin.Forms;
+
+namespace LanriRa.Libs.SharedCode
+{
+    public class MessageProccess
+    {
+
+        public static ClientConnect clientConnect { get; set; } = ClientConnect.getClass();
+        public static object ServerClientLock = new object();
+        public static event Action<IOrderModelReturn> FrontUpdate;
+		public static void ClearFrontUpdate() {
+			FrontUpdate = null;
+		}
+
+		public static void ServerMes(IdataModelCore data, ITCPClientModel client)
+        {
+            Task.Run(() =>
+            {
+                try
+                {
+                    IOrderModelReturn o = data.ConvertToIdataModel().dataReader.getModel();
+
+                    switch (o.OrderType)
+                    {
+                        case OrderType.connect:
+                            ConnectServer(o, client);
+                            break;
+                        case OrderType.signUp:
+                            SignUpServer(o, client);
+                            break;
+                        case OrderType.signIn:
+                            SignInServer(o, client);
+                            break;
+                        case OrderType.signOut:
+                            SignOutServer(o, client);
+                            break;
+                        case OrderType.Alluser:
+                            AllUserserver(o, client);
+                            break;
+                        case OrderType.sendMessage:
+                            Messageserver(data,  o, client, ConnectionType.server);
+                            break;
+                        case OrderType.haveNew:
+                           haveNewServer(o, client);
+                            break;
+                        case OrderType.MessageSeen:
+                            MessageSeenServer(data);
+                            break;
+                        case OrderType.User:
+                            UserInfoserver(o, client);
+                            break;
+                        case OrderType.LastSeen:
+                            LastSeenServer(o, client);
+                            break;
+                        case OrderType.RequestFile:
+                            sendFileServer(o, client, data.Code);
+                            break;
+                        case OrderType.CallRequest:
+                            SendCallServer(o, client, data.Code);
+                            break;
+                        case OrderType.CallRinging:
+                            SendDeliveryCallServer(o, data.Code, OrderType.CallRinging, OrderType.ByU, client);
+                            break;
+                        case OrderType.CallBusy:
+                            SendDeliveryCallServer(o, data.Code, OrderType.CallBusy, OrderType.ByU, client);
+                            break;
+                        case OrderType.CallDecline:
+                            SendDeliveryCallServer(o, data.Code, OrderType.CallDecline, OrderType.ToU, client);
+                            break;
+                        case OrderType.CallStarted:
+                            SendDeliveryCallServer(o, data.Code, OrderType.CallStarted, OrderType.ToU, client);
+                            break;
+                        case OrderType.UserState:
+                            SendMessageBetweenClients(o, data.Code, OrderType.UserState, OrderType.ToU, client);
+                            break;
+                        case OrderType.userSex:
+                            SendMessageBetweenClients(o, data.Code, OrderType.userSex, OrderType.ToU, client);
+                            break;
+                        case OrderType.PassworSend:
+                            PasswordCheckServer(o, client);
+                            break;
+                        case OrderType.editProfile:
+                            EditProfileServer(o, client);
+                            break;
+                        case OrderType.blockAUser:
+                            BlockUserServer(o, client);
+                            break;
+                        case OrderType.BlockList:
+                            BlockUserListServer(o, client);
+                            break;
+
+
+                    }
+
+                }
+                catch { }
+
+
+            });
+
+
+
+
+
+        }
+
+        public static void ClientMes(IdataModelCore data, ITCPClientModel client)
+        {
+            Task.Run(() =>
+            {
+                try
+                {
+                    IOrderModelReturn o = data.ConvertToIdataModel().dataReader.getModel();
+
+                    switch (o.OrderType)
+                    {
+                        case OrderType.connect:
+                            ConnectClient(o, client);
+                            break;
+
+                        case OrderType.signOut:
+                            SignOutClient(o, client);
+                            break;
+                        case OrderType.Alluser:
+                            AllUserClient(o, client);
+                            break;
+                        case OrderType.sendMessage:
+                            NewMessageClient(o, client, data.Code);
+                            break;
+                        case OrderType.MessageDelivery:
+                            MessageDelveryAnswerClient(o);
+                            break;
+                        case OrderType.User:
+                            UserInfoClient(o, client);
+                            break;
+                        case OrderType.LastSeen:
+                            LastSeenClient(o, client);
+                            break;
+                        case OrderType.RequestFile:
+                            RequestFileClient(o, client);
+                            break;
+                        case OrderType.CallRequest:
+                            RecievedCallClient(o, client,data.Code);
+                            break;
+                        case OrderType.CallRinging:
+                            DeliveryCallClient(o, data.Code, AnswerType.Ringing, client);
+                            break;
+                        case OrderType.CallDecline:
+                            DeliveryCallClient(o, data.Code, AnswerType.Declined, client);
+                            break;
+                        case OrderType.CallBusy:
+                            DeliveryCallClient(o, data.Code, AnswerType.Busy, client);
+                            break;
+                        case OrderType.CallStarted:
+                            DeliveryCallClient(o, data.Code, AnswerType.Ongoing, client);
+                            break;
+                       
+                        case OrderType.UserState:
+                            UserSituationClient(o, client);
+                            break;
+                        case OrderType.userSex:
+                            UserSituationClient(o, client);
+                            break;
+                        case OrderType.PassworSend:
+                            PasswordCheckClient(o);
+                            break;
+                        case OrderType.blockAUser:
+                            BlockAUserClient(o);
+                            break;
+                        case OrderType.BlockList:
+                            BlockListClient(o);
+                            break;
+
+                    }
+
+                }
+                catch { }
+
+
+            });
+
+
+
+
+
+        }
+
+        public static async void FileLogNoties(IlogFileModel<OrderDataModel> flog, ITCPClientModel Client)
+        {
+            await Task.Run(async () =>
+            {
+                if (flog.FileInfo != null)
+                {
+                    IOrderModelReturn order = flog.FileInfo.getModel();
+
+
+
+
+                    RecievedMessage Rmess = new RecievedMessage().ReadCode(flog.Data.Code);
+                    if (Rmess != null)
+                    {
+						LanriRa.Models.DBViewModel.SendRecieveMessage.isDownloading = false;
+
+						OrderDataModel outer = new OrderDataModel(order.OrderType);
+                        outer.setData(OrderType.MessageId, Rmess.ID.ToString());
+                        FileDetail DtailOfFile = JasonModels<FileDetail>.toModel(Rmess.Message);
+                        ClientConnect c = MessageProccess.clientConnect;
+                        if (DtailOfFile.Requestedstate != LogState.Error)
+                        {
+                            DtailOfFile.Requestedstate = LogState.File;
+                            DtailOfFile.state = flog.State;
+                            if (order.Order.ContainsKey(OrderType.percent))
+                            {
+                                int avp = -1;
+                                int.TryParse(order.Order[OrderType.percent], out avp);
+                                if (avp != -1)
+                                    DtailOfFile.Percent = avp;
+                            }
+
+							if (order.Order.ContainsKey(OrderType.speed))
+							{
+                                DtailOfFile.Speed = order.Order[OrderType.speed];
+							}
+
+							if (DtailOfFile.state == LogState.FileDone)
+                            {
+								DtailOfFile.Requestedstate = LogState.Downloaded;
+								if (Rmess.deliveryType < DeliveryType.Sending)
+								{
+									outer.editType(OrderType.FileDownloaded);
+									DtailOfFile.Percent = 100;
+									if (Rmess.deliveryType == DeliveryType.Downloading)
+									{
+										LanriRa.Models.DBViewModel.SendRecieveMessage.isDownloading = false;
+										if (Rmess.sendType == SendType.IN)
+										    Rmess.deliveryType = DeliveryType.Displayed;
+										else
+											Rmess.deliveryType = DtailOfFile.LastDeli;
+									}
+									else
+									{
+										Rmess.deliveryType = DeliveryType.Sending;
+										Models.DBViewModel.SendRecieveMessage.sendMessageWithCode(c, Rmess.ID, c.lastPage.userID);
+
+									}
+								}
+                                if (!CallFunctions.GetClass().OnCall && !Log.Getlogclass().HaveFileTransfering())
+                                    MessagingCenter.Send<string>("", "CancelProgressService");
+
+                                Rmess.Message = DtailOfFile.toJasonI(DtailOfFile);
+                                await Rmess.Edit();
+
+							    StateApp.updateGallery?.Invoke(DtailOfFile.LoaclName);
+                                SendRecieveMessage.sendUnsendFiles(c.lastPage,false);
+							}
+                            else
+                            {
+                                MessagingCenter.Send<string, bool>(string.Format("{0}: {1}%", DtailOfFile.state, DtailOfFile.Percent), "Service", true);
+                                DtailOfFile.state = (LogState)order.OrderType;
+                                Rmess.Message = DtailOfFile.toJasonI(DtailOfFile);
+                                await Rmess.Edit();
+                                outer.editType(OrderType.FileProgress);
+                            }
+
+                            if (flog.State != LogState.wait)
+                                MessageProccess.frontUpdate(outer.getModel());
+
+                        }
+                        else
+                        {
+                            Log.Getlogclass().CancelFileSending(flog.Data.Code, Client, ErrorMessage.connection);
+                            if(Rmess.deliveryType == DeliveryType.Downloading)
+                                LanriRa.Models.DBViewModel.SendRecieveMessage.isDownloading = false;
+                            if (!Log.Getlogclass().HaveFileTransfering())
+                                MessagingCenter.Send<string>("", "CancelProgressService"); 
+                            RunFuncOnDelay.run(() => SendRecieveMessage.sendUnsendFiles(c.lastPage, false),false,1000);
+						}
+
+					}
+
+				}
+            });
+        }
+
+        private static async void MessageSeenServer(IdataModelCore data)
+        {
+            Guid code = data.Code;
+            Message Rmess = await new Message().ReadCode(code);
+            if (Rmess != null)
+            {
+                Rmess.Changes = NewChanges.Edit;
+                Rmess.isDeliverd = DeliveryType.Displayed;
+                await Rmess.Edit();
+                await Task.Delay(100);
+                SetupDelievery(Rmess, DeliveryType.Displayed);
+
+            }
+        }
+
+        public static async void MessageDelieveryServer(ILogModel<OrderDataModel> log, ITCPClientModel Client)
+        {
+            if (log.State == LogState.Done)
+            {
+                Guid code = log.Data.Code;
+                Message Rmess = await new Message().ReadCode(code);
+                if (Rmess != null)
+                {
+                    if (Rmess.Changes == NewChanges.Make)
+                    {
+                        Rmess.isDeliverd = DeliveryType.Sended;
+                        Rmess.Changes = NewChanges.Edit;
+                        await Rmess.Edit();
+                        await Task.Delay(100);
+                    }
+                    else
+                    if (Rmess.Changes == NewChanges.Edit)
+                    {
+                        if (Rmess.isDeliverd == DeliveryType.Sending)
+                            Rmess.isDeliverd = DeliveryType.Delivered;
+
+
+
+                        Rmess.Changes = NewChanges.None;
+                        if (Rmess.isDeliverd == DeliveryType.Displayed)
+                            await Rmess.Delete();
+                        else
+                            await Rmess.Edit();
+                    }
+
+                    if (Rmess.Changes != NewChanges.None)
+                        SetupDelievery(Rmess, DeliveryType.Delivered);
+                }
+            }
+            else if (log.State == LogState.File)
+            {
+                IOrderModelReturn order = log.readData().getModel();
+
+             string path =    SavePath.getPathTosave(log.Data.Code.ToString(), order.Order[OrderType.FileName], order.Order[OrderType.LogType]);
+
+                Log.Getlogclass().SaveFile(path, log.Data.Code, Client);
+            }
+        }
+        private static async void SetupDelievery(Message Rmess, DeliveryType deliveryType)
+        {
+            Rmess.isDeliverd = deliveryType;
+            await Rmess.Edit();
+            Person Person = new Person().Read(Rmess.fk_person_sender_id);
+            ITCPClientModel Connection = TCPclientConnect.getClientClass().getClient(Person.ConnectionCode).Where(m => m.config.ConnectionType == ConnectionType.server).FirstOrDefault();
+            if (Connection != null)
+                if (Connection.isConnected)
+                {
+                    Dictionary<OrderType, string> dic = new Dictionary<OrderType, string>();
+                    dic.Add(OrderType.MessageId,Rmess.ID.ToString());
+                    dic.Add(OrderType.RecieveTime, Rmess.RecieveTime.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss.ff"));
+                    dic.Add(OrderType.MessageType,((int)deliveryType).ToString());
+
+                    sendDone(OrderType.MessageDelivery, Connection, Rmess.ID, dic);
+
+                }
+        }
+
+        public static async void MessageDelieveryClient(ITCPClientModel client,ILogModel<OrderDataModel> log)
+        {
+            Guid code = log.Data.Code;
+            if (log.State == LogState.Done)
+            {
+
+
+                RecievedMessage Rmess = new RecievedMessage().ReadCode(code);
+                if (Rmess != null)
+                {
+
+                    if (log.Data.isCall)
+                    {
+                        IOrderModelReturn order = log.readData(true).getModel();
+                        CallFunctions.GetClass().SetDeliveryCall(AnswerType.Calling,order);
+                    }
+                    else
+                    {
+                        if (Rmess.sendType == SendType.OUT)
+                        {
+                            if (Rmess.deliveryType == DeliveryType.Sending)
+                            {
+                                Rmess.deliveryType = DeliveryType.Sended;
+                                IOrderModelReturn order = log.readData(true).getModel();
+                                Rmess.RecieveTime = DateTime.ParseExact(order.Order[OrderType.RecieveTime], "yyyy-MM-dd HH:mm:ss.ff", CultureInfo.InvariantCulture);
+                                await Rmess.Edit();
+
+                                Dictionary<OrderType, string> data = new Dictionary<OrderType, string>();
+                                data.Add(OrderType.goodOrBad, "T");
+                                data.Add(OrderType.MessageId, code.ToString());
+                                IOrderModelReturn frontOrder = new OrderModelReturn(OrderType.Seen, data);
+                                frontUpdate(frontOrder);
+
+                            }
+                        }
+                        else if (Rmess.sendType == SendType.IN)
+                        {
+                            if (Rmess.deliveryType == DeliveryType.Recieved)
+                            {
+                                Rmess.deliveryType = DeliveryType.Displayed;
+                                await Rmess.Edit();
+                            }
+
+                        }
+                    }
+                }
+            }
+            else if (log.State == LogState.File)
+            {
+				ILog logC = Log.Getlogclass();
+                IOrderModelReturn order = log.readData().getModel();
+                RecievedMessage Rmess = new RecievedMessage().ReadCode(code);
+                FileDetail fd =  new FileDetail().toModelI(Rmess.Message);
+                fd.state = LogState.File;
+                fd.lockS = order.Order[OrderType.LogType] == StaticValues.lockformat ? lockStatus.Lock : lockStatus.None;
+                Rmess.Message = fd.toJasonI(fd);
+
+                await Rmess.Edit();
+                Dictionary<OrderType, string> data = new Dictionary<OrderType, string>();
+                data.Add(OrderType.goodOrBad, "T");
+                data.Add(OrderType.MessageId, code.ToString());
+                IOrderModelReturn frontOrder = new OrderModelReturn(OrderType.FileProgress, data);
+
+             
+                logC.SaveFile(fd.LoaclName,log.Data.Code, client);
+
+
+            }
+
+        }
+
+        private static async void MessageDelveryAnswerClient(IOrderModelReturn order)
+        {
+            Guid code = GUIDMaker.parse(order.Order[OrderType.MessageId]);
+            DeliveryType deliveryType = GetRealMessage<DeliveryType>(order.Order[OrderType.MessageType]);
+
+            await Task.Delay(150);
+            RecievedMessage Rmess = new RecievedMessage().ReadCode(code);
+            if (Rmess != null)
+            {
+                 if (Rmess.deliveryType < deliveryType)
+                {
+                    Rmess.deliveryType = deliveryType;
+                    if (order.Order.ContainsKey(OrderType.RecieveTime))
+                        Rmess.RecieveTime = DateTime.ParseExact(order.Order[OrderType.RecieveTime], "yyyy-MM-dd HH:mm:ss.ff", CultureInfo.InvariantCulture);
+                    await Rmess.Edit();
+                    Dictionary<OrderType, string> data = new Dictionary<OrderType, string>();
+                    data.Add(OrderType.goodOrBad, "T");
+                    data.Add(OrderType.MessageId, code.ToString());
+                    IOrderModelReturn frontOrder = new OrderModelReturn(OrderType.Seen, data);
+                    MessageProccess.frontUpdate(frontOrder);
+                }
+            }
+        }
+
+
+        private static async void ConnectServer(IOrderModelReturn data, ITCPClientModel client)
+        {
+            if (data.Order.ContainsKey(OrderType.userId))
+            {
+                int userid = -1;
+                int.TryParse(data.Order[OrderType.userId], out userid);
+                if (userid != -1)
+                {
+
+                    Person user = await isAuthorized(client.ConnectionCode, OrderType.connect, client, userid);
+                    if (user != null)
+                        sendDone(OrderType.connect, client);
+                }
+                else
+                    sendError(OrderType.connect, ErrorMessage.Unauthorized, client);
+            }
+            else
+                sendDone(OrderType.connect, client);
+
+        }
+
+        private static async void EditProfileServer(IOrderModelReturn data, ITCPClientModel client)
+        {
+			string personString = data.Order[OrderType.User];
+			Person person = JasonModels<Person>.toModel(personString);
+
+			person.UserName = person.UserName.ToLower();
+
+			person.isServer = true;
+
+			Person exits = new Person()
+			{
+				UserName = person.UserName,
+				isServer = true,
+				Password = data.Order[OrderType.PassworSend]
+			};
+
+
+			exits = exits.exitsUser();
+			if (exits == null)
+			{
+				sendError(OrderType.signUp, ErrorMessage.notFound, client);
+				return;
+			}
+            else
+            {
+				exits.Number = DBModels.PassHash.EncryptString(person.Number, "<encryption-key>");
+				exits.Sex = person.Sex;
+				exits.Password = DBModels.PassHash.EncryptString(person.Password, "<encryption-key>"); 
+
+				Person E = await exits.Edit();
+
+				if(E != null)
+				{
+
+					string PersonDB = person.toJasonI(exits);
+					Dictionary<OrderType, string> otherData = new Dictionary<OrderType, string>();
+					otherData.Add(OrderType.User, PersonDB);
+					sendDone(OrderType.signUp, client, default(Guid), otherData);
+				}
+				else 
+				{
+					sendError(OrderType.signUp, ErrorMessage.serverProblem, client);
+
+				}
+
+			}
+
+		}
+
+		private static async void SignUpServer(IOrderModelReturn data, ITCPClientModel client)
+        {
+            string personString = data.Order[OrderType.User];
+            Person person = JasonModels<Person>.toModel(personString);
+
+            person.UserName = person.UserName.ToLower();
+
+            person.isServer = true;
+            bool exits = person.duplicateUser();
+            if (exits == true)
+            {
+                sendError(OrderType.signUp, ErrorMessage.duplicate, client);
+                return;
+            }
+            else
+            {
+                person.isServer = true;
+                bool res = await person.SaveNewPerson();
+                if (res == false)
+                {
+                    sendError(OrderType.signUp, ErrorMessage.serverProblem, client);
+                    return;
+                }
+                else
+                {
+                    string PersonDB = person.toJasonI(person);
+                    Dictionary<OrderType, string> otherData = new Dictionary<OrderType, string>();
+                    otherData.Add(OrderType.User, PersonDB);
+                    sendDone(OrderType.signUp, client, default(Guid), otherData);
+
+                }
+            }
+        }
+
+        private static async void SignInServer(IOrderModelReturn data, ITCPClientModel client)
+        {
+            string personString = data.Order[OrderType.User];
+            Person person = JasonModels<Person>.toModel(personString);
+
+            person.UserName = person.UserName.ToLower();
+            person.isServer = true;
+
+            Person exits = person.exitsUser();
+            if (exits == null)
+            {
+                sendError(OrderType.signIn, ErrorMessage.Unauthorized, client);
+                return;
+            }
+            if (person.Number != exits.Number)
+                if (person.Number != null)
+                {
+                    sendError(OrderType.signIn, ErrorMessage.Unauthorized, client);
+                    return;
+                }
+            if (exits.isLogedIn && person.Number != exits.Number)
+            {
+                sendError(OrderType.signIn, ErrorMessage.notthislong, client);
+                return;
+            }
+            if (exits.isLogedIn)
+            {
+                exits.isLogedIn = false;
+
+            }
+            {
+
+                Person r = await exits.Login(true);
+                if (r == null)
+                {
+                    sendError(OrderType.signIn, ErrorMessage.loginFailed, client);
+                    return;
+                }
+                else
+                {
+
+
+                    Dictionary<OrderType, string> otherData = new Dictionary<OrderType, string>();
+                    otherData.Add(OrderType.Token, r.ConnectionCode.ToString());
+                    otherData.Add(OrderType.userId, r.ID.ToString());
+
+                    sendDone(OrderType.signIn, client, default(Guid), otherData);
+                }
+            }
+
+
+
+        }
+
+        private static async void SignOutServer(IOrderModelReturn data, ITCPClientModel client)
+        {
+
+            int personId = int.Parse(data.Order[OrderType.userId]);
+            Person person = new Person();
+            person.isServer = true;
+
+            person = person.Read(personId);
+            if (person != null && person.ConnectionCode != client.ConnectionCode)
+                person = null;
+            if (person != null)
+            {
+
+                if (person.isLogedIn == true)
+                {
+
+                    person.isLogedIn = false;
+
+                    person.ConnectionCode = GUIDMaker.make();
+                    await person.Edit();
+
+                }
+
+                sendDone(OrderType.signOut, client);
+
+            }
+            else
+            {
+                sendError(OrderType.signOut, ErrorMessage.Unauthorized, client);
+            }
+
+        }
+
+
+        private static async void AllUserserver(IOrderModelReturn data, ITCPClientModel client)
+        {
+            if (data.Order.ContainsKey(OrderType.userId))
+                if (data.Order.ContainsKey(OrderType.keyword))
+                    if (data.Order[OrderType.keyword].Length > 3)
+                    {
+                        int uid = -1;
+                        int.TryParse(data.Order[OrderType.userId], out uid);
+                        if (uid != -1)
+                        {
+                            Person person = await isAuthorized(client.ConnectionCode, OrderType.Alluser, client, uid);
+                            if (person != null)
+                            {
+
+
+
+                                person.isServer = true;
+                            List<PerosnShort> persons = new PerosnShort().readLikeUsers(data.Order[OrderType.keyword], person.ID);
+                            string personString = JasonModels<List<PerosnShort>>.toJason(persons);
+                                Dictionary<OrderType, string> otherData = new Dictionary<OrderType, string>();
+                                otherData.Add(OrderType.User, personString);
+
+                                sendDone(OrderType.Alluser, client, default(Guid), otherData);
+                                return;
+                            }
+
+                        }
+                    }
+                    else
+                        sendError(OrderType.Alluser, ErrorMessage.Unauthorized, client);
+
+        }
+        private static async void UserInfoserver(IOrderModelReturn data, ITCPClientModel client)
+        {
+
+            if (data.Order.ContainsKey(OrderType.otherId))
+            {
+                int id = int.Parse(data.Order[OrderType.otherId]);
+                Person person = await isAuthorized(client.ConnectionCode, OrderType.User, client, id);
+                if (person != null)
+                {
+                    int uid = int.Parse(data.Order[OrderType.userId]);
+                    person.isServer = true;
+                    Person user = person.ReadForSend(uid);
+
+                    PerosnShort shp = new PerosnShort()
+                    {
+                        ID = user.ID,
+                        sex = user.Sex,
+                        UserName = user.UserName
+                    };
+                    string personString = JasonModels<PerosnShort>.toJason(shp);
+                    Dictionary<OrderType, string> otherData = new Dictionary<OrderType, string>();
+                    otherData.Add(OrderType.User, personString);
+                    sendDone(OrderType.User, client, default(Guid), otherData);
+                }
+            }
+
+
+        }
+
+
+        private static async void Messageserver(IdataModelCore data, IOrderModelReturn order, ITCPClientModel client, ConnectionType connectionType)
+        {
+
+            if (data.Data != null)
+                if (data.Data.Length > 0)
+                {
+                    int uid = -1;
+
+                    int sid = -1;
+                    string Suserid = order.Order[OrderType.userFrom];
+                    int.TryParse(Suserid, out sid);
+
+                    string userid = order.Order[OrderType.userTo];
+                    int.TryParse(userid, out uid);
+                    if (sid != -1)
+                        if (uid != -1)
+                        {
+                            Person person = await isAuthorized(client.ConnectionCode, OrderType.User, client, sid);
+                            if (person != null)
+                            {
+
+
+                                person.isServer = true;
+
+
+                                if (uid == 1)
+                                {
+                                    if (order.Order.ContainsKey(OrderType.textMessage))
+                                        if (order.Order[OrderType.textMessage].ToLower() == "show files")
+                                        {
+                                            SendServersFile(client);
+                                            return;
+                                        }
+                                    return;
+                                }
+
+
+                                Person p = new Person().Read(uid);
+                                Person sp = new Person().Read(sid);
+
+                                if (p != null)
+                                    if (sp != null)
+                                        if (!p.isBlockBetween(p, sp))
+                                            if (p.isServer)
+                                                if (sp.isServer)
+                                                    sendMessagetoUser(data, p,sp.ID, connectionType);
+
+                            }
+
+
+                        }
+                }
+        }
+
+
+        private static async void sendFileServer(IOrderModelReturn data, ITCPClientModel client, Guid Code)
+        {
+            int userid = -1;
+            int.TryParse(data.Order[OrderType.userId], out userid);
+            client.currentError = string.Format("new File Req: {0}:{1}-{2}", client.config.ip, client.config.port, Code);
+
+            if (userid != -1)
+            {
+                Person person = await isAuthorized(client.ConnectionCode, OrderType.RequestFile, client, userid);
+                if (person != null)
+                {
+                    ITCPclient sender = TCPclientConnect.getClientClass();
+
+
+
+
+
+                    string fn = data.Order[OrderType.FileName];
+                    string path = SavePath.getServerPath(fn);
+                    if (File.Exists(path))
+                    {
+
+                        FileInfo fni = new FileInfo(path);
+                        Log.Getlogclass().preparingFile(client, FileType.str, path, "", fni.Length, Code, "", "");
+                        return;
+                    }
+
+                    sendError(OrderType.RequestFile, ErrorMessage.invalidFile, client,Code.ToString());
+                    return;
+                }
+            }
+
+            sendError(OrderType.RequestFile, ErrorMessage.notAllowed, client, Code.ToString());
+        }
+
+        public static async void haveNewServer(IOrderModelReturn data, ITCPClientModel client)
+        {
+            int userid = -1;
+            int.TryParse(data.Order[OrderType.userId], out userid);
+            if (userid != -1)
+            {
+                Person person = await isAuthorized(client.ConnectionCode, OrderType.haveNew, client, userid);
+                if (person != null)
+                {
+                    person.isServer = true;
+                    await Task.Run(async () =>
+                    {
+                        var messeges = await new Message().ReadWithTo(person.ID);
+
+
+                        await Task.Delay(150);
+                        foreach (var m in messeges)
+                        {
+                            await Task.Delay(150);
+                            if (m.Changes == NewChanges.Make)
+                            {
+                                IdataModelCore coremes = DataModelImporterCore<IdataModelCore>.setWithByte(m.DataCore, m.DataCore.Length, true);
+                                SendMessagePerson(coremes, person, ConnectionType.server);
+                            }
+                            else
+                            if (m.Changes == NewChanges.Edit)
+                            {
+
+                                Dictionary<OrderType, string> dic = new();
+                                dic.Add(OrderType.MessageId, m.ID.ToString());
+                                dic.Add(OrderType.MessageType, ((int)m.isDeliverd).ToString());
+
+                                sendDone(OrderType.MessageDelivery, client, m.ID, dic);
+                            }
+                        }
+
+
+                    }
+                    );
+
+
+                }
+            }
+
+        }
+        public static async void LastSeenServer(IOrderModelReturn data, ITCPClientModel client)
+        {
+            int userid = -1;
+            int.TryParse(data.Order[OrderType.otherId], out userid);
+            if (userid != -1)
+                if (data.Order.ContainsKey(OrderType.userId))
+                {
+                    Person person = await isAuthorized(client.ConnectionCode, OrderType.haveNew, client, userid);
+                    if (person != null)
+                    {
+                        person.isServer = true;
+                        await Task.Run(async () =>
+                        {
+                            int LastSeenUser = -1;
+                            int.TryParse(data.Order[OrderType.userId], out LastSeenUser);
+                            if (LastSeenUser != -1)
+                            {
+                                Person lsperson = person.Read(LastSeenUser);
+                                if (lsperson != null)
+                                    if (!lsperson.isBlockBetween(lsperson, person))
+                                    {
+                                        int Uclient = 0;
+                                        if(lsperson.ID != 1)
+                                            Uclient = TCPclientConnect.getClientClass().getClient(lsperson.ConnectionCode).Where(m => m.isConnected).Count();
+                                        else
+                                            Uclient = 1;
+                                        Dictionary<OrderType, string> res = new () {
+                                            { OrderType.userId, LastSeenUser.ToString() },
+                                            { OrderType.sex, ((int)lsperson.Sex).ToString() },
+                                            { OrderType.Time, lsperson.LastOnline.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss.ff") }
+                                        };
+                                        if (Uclient == 0)
+                                        {
+                                            res.Add(OrderType.UserState, ((int)UserState.notOnline).ToString());
+                                        }
+                                        else
+                                        {
+                                            res.Add(OrderType.UserState, ((int)UserState.Online).ToString());
+                                        }
+                                        await Task.Delay(100);
+                                        sendDone(OrderType.LastSeen, client, default(Guid), res);
+
+										await Task.Delay(400);
+										data.Order[OrderType.userId] = data.Order[OrderType.otherId];
+                                        haveNewServer(data, client);
+									}
+
+
+
+                            }
+                        }
+                        );
+                    }
+                }
+
+        }
+
+        public static async void SendServersFile(ITCPClientModel client)
+        {
+            await Task.Run(async () =>
+            {
+
+
+                string[] files = Directory.GetFiles(SavePath.Serverpath);
+                ITCPclient clientC = TCPclientConnect.getClientClass();
+                if (files.Length > 0)
+                {
+                    foreach (var f in files)
+                    {
+                        FileInfo finfo = new FileInfo(f);
+                        IOrderDataModel<OrderDataModel> order = new OrderDataModel(OrderType.sendMessage);
+                        order.setData(OrderType.textMessage, finfo.Name);
+                        order.setData(OrderType.mediaType, MediaType.file.ToString());
+                        order.setData(OrderType.ConnectionType, ConnectionType.client.ToString());
+                        order.setData(OrderType.Time, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.ff"));
+                        order.setData(OrderType.userFrom, "1");
+
+                        order.setData(OrderType.fileSize, finfo.Length.ToString());
+
+                        IdataModelCore data = order.ClassExporter.getDataModelByte(dataType.str);
+
+                        await Task.Delay(350);
+                        if (client.isConnected == false)
+                        {
+                            break;
+                        }
+                        clientC.sendMessage(client, data);
+
+                    }
+
+                }
+                else
+                {
+                await Task.Delay(550);
+                    sendError(OrderType.RequestFile, ErrorMessage.noFiles, client);
+
+
+                }
+
+            }
+            );
+
+        }
+
+
+
+		private static void SendDeliveryCallServer(IOrderModelReturn data, Guid code, OrderType CallType, OrderType SendTo, ITCPClientModel client)
+		{
+
+            if(data.OrderType.ToString().Contains("Call"))
+            {
+                SendMessageBetweenClients(data, code, CallType, SendTo, client);
+            }
+           
+		}
+
+		private static void PasswordCheckServer(IOrderModelReturn data, ITCPClientModel client)
+		{
+
+			int uid = -1;
+            int.TryParse(data.Order[OrderType.userId], out uid);
+
+
+            if(uid != -1)
+            {
+                var p = new Person().Read(uid);
+                if(p != null)
+                {
+                    if (p.ID != 1)
+                    {
+                        p.isServer = true;
+                        p.Password = data.Order[OrderType.Password];
+                        var Serverperson = p.exitsUser();
+                        if (Serverperson != null)
+                        {
+                            Dictionary<OrderType, string> x = new() { { OrderType.sex, ((int)Serverperson.Sex).ToString() }, { OrderType.Number, Serverperson.Number } };
+                            sendDone(OrderType.PassworSend, client, Guid.Empty, x);
+
+                            return;
+                        }
+                    }
+                }
+            }
+
+
+
+			sendError(OrderType.PassworSend, ErrorMessage.wrongPassword, client);
+		}
+
+		private static void SendMessageBetweenClients(IOrderModelReturn data, Guid code, OrderType CallType,OrderType SendTo, ITCPClientModel client)
+		{
+
+			int uid = -1;
+            int.TryParse(data.Order[SendTo], out uid);
+			if (uid != -1)
+			{
+                var p = new Person().Read(uid);
+                if(p != null)
+                {
+                    if (p.ID != 1)
+                    {
+						var n = TCPclientConnect.getClientClass().getConnectClient( p.ConnectionCode, ConnectionType.server);
+                        if(n != null)
+                        {
+                            var ot = SendTo == OrderType.ByU ? OrderType.ToU : OrderType.ByU;
+                            if(CallType == OrderType.CallStarted)
+                            {
+                                CallRouting.getClass().SetRoutDic(client, n);
+                            }else
+                            if(CallType == OrderType.CallDecline)
+                            {
+								CallRouting.getClass().RemoveRoutDic(client, n);
+							}
+							Dictionary<OrderType, string> d = new () { { OrderType.ByU, uid.ToString() }, { OrderType.ToU, data.Order[ot] } };
+                            sendDone(CallType, n, code, d);
+                        }
+                    }
+
+                }
+
+			}
+
+ 
+
+        }
+
+        private static async void SendCallServer(IOrderModelReturn data, ITCPClientModel client ,Guid code)
+        {
+			int userid = -1;
+			int.TryParse(data.Order[OrderType.ByU], out userid);
+
+			if (userid != -1)
+            {
+                if(data.Order.ContainsKey(OrderType.ToU))
+                {
+					Person person = await isAuthorized(client.ConnectionCode, OrderType.CallRequest, client, userid);
+					if (person != null)
+					{
+						person.isServer = true;
+						await Task.Run(() =>
+						{
+							int uid = -1;
+							int.TryParse(data.Order[OrderType.ToU], out uid);
+							if (uid != -1)
+							{
+								var p = person.Read(uid);
+								if (p != null)
+								{
+									if (p.ID != 1)
+									{
+										if(!person.isBlockBetween(p, person))
+										{
+                                            var n = TCPclientConnect.getClientClass().getConnectClient(p.ConnectionCode, ConnectionType.server);
+                                            if (n != null)
+                                            {
+                                                Dictionary<OrderType, string> d = new Dictionary<OrderType, string>() { { OrderType.ByU, userid.ToString() }, { OrderType.ToU, uid.ToString() } };
+                                                sendDone(OrderType.CallRequest, n, code, d, true);
+                                            }
+
+                                        }
+									}
+
+								}
+
+							}
+
+						});
+
+					}
+				}
+				
+
+
+
+			}
+        }
+
+
+        private static async void BlockUserServer(IOrderModelReturn data, ITCPClientModel client)
+        {
+
+			if (data.Order.ContainsKey(OrderType.userId))
+			{
+
+				int userid = -1;
+				int touser = -1;
+				int.TryParse(data.Order[OrderType.userId], out userid);
+				int.TryParse(data.Order[OrderType.userTo], out touser);
+				if (userid != -1 && touser != -1)
+					{
+						Person user = await isAuthorized(client.ConnectionCode, OrderType.connect, client, userid);
+						if (user != null)
+						{
+                            bool isBlocking = data.Order[OrderType.blockState] == "T";
+                            Person res;
+                            if(isBlocking)
+                                res = await new Person().Read(userid).setAUserBlock(touser);
+							else
+								res = await new Person().Read(userid).removeAUserBlock(touser);
+
+							if (res == null)
+                                sendError(OrderType.blockAUser, ErrorMessage.serverProblem, client);
+											else
+                            {
+                                var dic = new Dictionary<OrderType, string> { { OrderType.userTo, touser.ToString() }, { OrderType.blockState, data.Order[OrderType.blockState] } };
+                                sendDone(OrderType.blockAUser, client, Guid.NewGuid(), dic);
+                            }
+
+
+
+						}
+
+					}
+				else
+					sendError(OrderType.connect, ErrorMessage.Unauthorized, client);
+			}
+			else
+				sendDone(OrderType.connect, client);
+
+		}
+
+
+		private static async void BlockUserListServer(IOrderModelReturn data, ITCPClientModel client)
+		{
+
+			if (data.Order.ContainsKey(OrderType.userId))
+			{
+
+				int userid = -1;
+				int.TryParse(data.Order[OrderType.userId], out userid);
+				if (userid != -1)
+				{
+					Person user = await isAuthorized(client.ConnectionCode, OrderType.connect, client, userid);
+					if (user != null)
+					{						
+							string blockedUser = "";
+							List<Person> persons = await new Person().Read(userid).getBlockPersonList();
+							if (persons.Count > 0)
+							{
+								List<PerosnShort> Pshort = new PerosnShort().PersonToShort(persons);
+								blockedUser = JasonModels<List<PerosnShort>>.toJason(Pshort);
+							}
+
+
+						var dic = new Dictionary<OrderType, string> { { OrderType.BlockList,blockedUser } };
+						 sendDone(OrderType.BlockList, client, Guid.NewGuid(), dic);
+
+					}
+
+				}
+				else
+					sendError(OrderType.connect, ErrorMessage.Unauthorized, client);
+			}
+			else
+				sendDone(OrderType.connect, client);
+
+		}
+		private static async void ConnectClient(IOrderModelReturn data, ITCPClientModel client)
+        {
+            clientConnect.ConnectionResault(data);
+            if (data.Order[OrderType.goodOrBad] == "F")
+            {
+              if(data.Order[OrderType.errortype] == 3.ToString())
+                {
+                    await new Person().DelAllPersonsAndMessages();
+                    await new LastPage().DeleteAllTable();
+                }
+
+                frontUpdate(data);
+            }
+
+        }
+        private static async void SignOutClient(IOrderModelReturn data, ITCPClientModel client)
+        {
+            if (data.Order[OrderType.goodOrBad] == "F")
+            {
+                frontUpdate(data);
+            }
+            else
+            {
+              await new Person().DelAllPersonsAndMessages();
+                    await new LastPage().DeleteAllTable();
+
+
+
+                frontUpdate(data);
+
+
+
+            }
+
+        }
+
+        private static void AllUserClient(IOrderModelReturn data, ITCPClientModel client)
+        {
+            frontUpdate(data);
+        }
+       
+        private static async void NewMessageClient(IOrderModelReturn data, ITCPClientModel client, Guid code)
+        {
+
+            LastPage lpage = clientConnect.lastPage;
+            FileDetail fd = null;
+            int serverid = int.Parse(data.Order[OrderType.userFrom]);
+
+            int getUser = -1;
+            try
+            {
+                if (serverid == lpage.userID)
+                    return;
+            }
+            catch { }
+            try
+            {
+                int toID = int.Parse(data.Order[OrderType.userTo]);
+                if (toID != lpage.userID)
+                    return;
+            }
+            catch { }
+            {
+                Person person = new Person().readByserverid(serverid);
+                if (person == null)
+                {
+                    person = await MakeFakeUser(serverid);
+                    getUser = serverid;
+                }
+                
+                MediaType mtype = GetRealMessage<MediaType>(data.Order[OrderType.mediaType]);
+                if (mtype.ToString().Contains("File"))
+                {
+                    string name = data.Order[OrderType.textMessage];
+                    string replay = data.Order.ContainsKey(OrderType.replayCode) ? data.Order[OrderType.replayCode] : null;
+                    long size = long.Parse(data.Order[OrderType.fileSize]);
+                    fd = new FileDetail()
+                    {
+                        LoaclName = SavePath.getPath(name),
+                        Size = size,
+                        Reply = replay
+                    };
+                    string fformat = Path.GetExtension(name);
+					if (mtype == MediaType.audio || mtype == MediaType.voice)
+					{
+                        fd.LoaclName = SavePath.getVoicePath(name);
+						fd.lockS = lockStatus.None;
+                        fd.ShowName = data.Order[OrderType.ShowFile];
+					}
+					else
+					{
+						fd.lockS = fformat != StaticValues.lockformat ? lockStatus.None : lockStatus.Lock;
+						fd.ShowName = SavePath.getCorrectName(name, size);
+					}
+                    if (SavePath.isFileExits(fd.LoaclName, fd.Size))
+                        fd.Requestedstate = LogState.Downloaded;
+                    else
+                        fd.Requestedstate = LogState.None;
+
+
+                    data.Order[OrderType.textMessage] = fd.toJasonI(fd);
+
+                }
+
+
+
+
+                RecievedMessage newMesseage = new RecievedMessage()
+                {
+                    Message = data.Order[OrderType.textMessage],
+                    RecieveTime = DateTime.ParseExact(data.Order[OrderType.Time], "yyyy-MM-dd HH:mm:ss.ff", CultureInfo.InvariantCulture),
+                    fk_userReciever_rm_id = person.ID,
+                    ID = code,
+                    deliveryType = DeliveryType.Recieved,
+                    MessageType = GetRealMessage<ConnectionType>(data.Order[OrderType.ConnectionType]),
+                    mediaType = mtype,
+                    sendType = SendType.IN
+
+
+
+
+                };
+                bool res = await newMesseage.Add();
+                if (res == false)
+                {
+                    await newMesseage.Edit();
+                    data.OrderType = OrderType.Seen;
+                }
+
+
+                if (fd != null)
+                    if(lpage.AutoDownload)
+                        if(lpage.MaxSize >= fd.Size)
+                           if (fd.Requestedstate != LogState.Downloaded)
+                        {
+
+                            newMesseage = await SendRecieveMessage.ResumeFile(code, false, lpage, newMesseage);
+                        }
+
+
+                if (res)
+                {
+                    data.Order.Add(OrderType.MessageId, code.ToString());
+                    res = await frontUpdate(data);
+                    if (res == false)
+                    {
+                        StateApp.newMessage = true;
+
+                        MessagingCenter.Send(newMesseage, "NewMessageNotify", person);
+
+                    }
+                }
+
+
+
+
+
+            }
+        }
+
+        private static async void UserInfoClient(IOrderModelReturn data, ITCPClientModel client)
+        {
+
+            if (data.Order.ContainsKey(OrderType.User))
+            {
+                Person p = JasonModels<Person>.toModel(data.Order[OrderType.User]);
+
+                p.isServer = false;
+
+                Task<bool> delRes = p.deleteSameContantByServerID(p.ID);
+
+                Person LastPerson = p.readByserverid(p.ID);
+                
+                LastPerson.Sex = p.Sex;
+                LastPerson.UserName = p.UserName;
+                Person person = await LastPerson.Edit();
+                if (person != null)
+                {
+                    data.Order[OrderType.userId] = person.ID.ToString();
+                    await Task.Delay(900);
+                    frontUpdate(data);
+                }
+            }
+        }
+
+        private static async void LastSeenClient(IOrderModelReturn data, ITCPClientModel client)
+        {
+            if (data.Order.ContainsKey(OrderType.goodOrBad))
+                if (data.Order[OrderType.goodOrBad] == "T")
+                    if (data.Order.ContainsKey(OrderType.UserState))
+                        if (data.Order.ContainsKey(OrderType.userId))
+                        {
+                                int LastSeenUser = -1;
+                                int.TryParse(data.Order[OrderType.userId], out LastSeenUser);
+                                if (LastSeenUser != -1)
+                            {
+                            UserState State = GetRealMessage<UserState>(data.Order[OrderType.UserState]);
+
+                            Person person = new Person().readByserverid(LastSeenUser);
+                            if (person != null)
+                            {
+                                person.userState = State;
+                                person.Sex = GetRealMessage<Sex>(data.Order[OrderType.sex]);
+                                person.LastOnline = DateTime.ParseExact(data.Order[OrderType.Time], "yyyy-MM-dd HH:mm:ss.ff", CultureInfo.InvariantCulture);
+                                    await person.Edit();
+                                    if (SendRecieveMessage.UsertoChat != null)
+                                        if (SendRecieveMessage.UsertoChat.serverID == LastSeenUser)
+                                        {
+                                            SendRecieveMessage.UsertoChat.userState = State;
+                                            SendRecieveMessage.UsertoChat.LastOnline = person.LastOnline;
+                                            SendRecieveMessage.UsertoChat.Sex = person.Sex;
+                                            frontUpdate(data);
+                                        }
+                            }
+                        }
+                    }
+        }
+
+		private static async void RequestFileClient(IOrderModelReturn data, ITCPClientModel client)
+		{
+
+            SendRecieveMessage.isDownloading = false;
+            if (data.Order[OrderType.goodOrBad] == "F")
+            {
+                if (data.Order.ContainsKey(OrderType.MessageId))
+                {
+                    Guid code = GUIDMaker.parse(data.Order[OrderType.MessageId]);
+                    RecievedMessage message = new RecievedMessage().ReadCode(code);
+                    FileDetail fd = JasonModels<FileDetail>.toModel(message.Message);
+                    if (SavePath.isFileExits(fd.LoaclName, fd.Size))
+                    {
+                        fd.Requestedstate = LogState.Downloaded;
+
+
+					}
+                    else
+                    {
+                        fd.Requestedstate = LogState.None;
+                    }
+                    if(message.sendType == SendType.IN)
+						message.deliveryType = DeliveryType.Displayed;
+                    else
+						message.deliveryType = fd.LastDeli;
+
+					message.Message = JasonModels<FileDetail>.toJason(fd);
+
+                    await message.Edit();
+                    data.OrderType = OrderType.GetFileDetail;
+
+
+                }
+            }
+            frontUpdate(data);
+		}
+
+
+
+
+		private static void DeliveryCallClient(IOrderModelReturn data, Guid code, AnswerType DeliveryType, ITCPClientModel client)
+		{
+			CallFunctions CallService = CallFunctions.GetClass();
+			if (CallService.OnCall)
+			{
+				if (code == CallService.CallingCode)
+				{
+					int user;
+					bool res = int.TryParse(data.Order[OrderType.ToU], out user);
+					if (res)
+					{
+						if (user == CallService.CalledUserId)
+						{
+							CallService.SetDeliveryCall(DeliveryType,null);
+							return;
+						}
+
+					}
+				}
+			}
+            sendDone(OrderType.CallDecline, client,code,data.Order,true);
+
+		}
+
+		private static void UserSituationClient(IOrderModelReturn data, ITCPClientModel client)
+		{
+			int user;
+			bool res = int.TryParse(data.Order[OrderType.ToU], out user);
+			if (res)
+			{
+				if (SendRecieveMessage.UsertoChat != null)
+					if (SendRecieveMessage.UsertoChat.serverID == user)
+					{
+                        frontUpdate(data);
+					}
+			}
+		}
+
+		private static void PasswordCheckClient(IOrderModelReturn data)
+		{
+            frontUpdate(data);
+		}
+
+		private static void BlockAUserClient(IOrderModelReturn data)
+		{
+			frontUpdate(data);
+		}
+
+
+		private static void BlockListClient(IOrderModelReturn data)
+		{
+			frontUpdate(data);
+		}
+
+		private static async void RecievedCallClient(IOrderModelReturn data, ITCPClientModel client,Guid code)
+        {
+            try
+            {
+            CallFunctions CallService = CallFunctions.GetClass();
+            if (CallService.OnCall && CallService.CallingCode == code)
+            {
+                sendDone(OrderType.CallRinging, client, code, data.Order,true);
+				return;
+            }
+
+            if (!CallService.OnCall)
+            {
+                int user;
+                bool res = int.TryParse(data.Order[OrderType.ToU], out user);
+                int userFrom;
+                bool resR = int.TryParse(data.Order[OrderType.ByU], out userFrom);
+                if (res && resR)
+                {
+                    if(user == clientConnect.lastPage.userID)
+                    {
+                            Person person = new Person().readByserverid(userFrom);
+                            if (person == null)
+                                person = await MakeFakeUser(userFrom);
+                            if (person != null)
+                            {
+                                res = await CallService.IncommingCall(data, code, person.ID, person.UserName);
+                                if (res)
+                                {
+                                    sendDone(OrderType.CallRinging, client, code, data.Order, true);
+                                            data.OrderType = OrderType.IncommingCall;
+                                            res = await frontUpdate(data);
+                                            return;
+                                }
+                            }
+                        }
+
+                   
+                }
+            }
+
+            }
+            catch { }
+            try
+            {
+                sendDone(OrderType.CallBusy, client, code, data.Order, true);
+            }
+            catch { }
+		}
+
+		public static async void sendMessagetoUser(IdataModelCore data, Person person, int Sperson, ConnectionType connectionType)
+        {
+            if (person.ID == 1)
+                return;
+            OrderDataModel Ndcore = data.ConvertToIdataModel().dataReader;
+            Ndcore.setData(OrderType.Time, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.ff"));
+            IdataModelCore ND = Ndcore.ClassExporter.getDataModelByte(data.type);
+            ND.Code = data.Code;
+            data = ND;
+           
+
+
+
+            Message mes = new Message()
+            {
+                dataType = data.type,
+                fk_person_reciever_id = person.ID,
+                fk_person_sender_id = Sperson,
+                isDeliverd = DeliveryType.Sending,
+                RecieveTime = DateTime.UtcNow,
+                Changes = NewChanges.Make,
+                ID = data.Code,
+                DataCore = data.ClassExporter.getByte(true)
+            };
+
+            await mes.Add();
+
+            SendMessagePerson(data, person, connectionType);
+         
+
+
+        }
+        public static void SendMessagePerson( IdataModelCore  data, Person person, ConnectionType connectionType)
+        {
+            ITCPclient SC = TCPclientConnect.getClientClass();
+            ITCPClientModel client = SC.getClient(person.ConnectionCode).SingleOrDefault(m => m.config.ConnectionType == connectionType);
+            if (client != null)
+            {
+                if (client.isConnected)
+                {
+                    data.ForceLog = true;
+                    SC.sendMessage(client, data);
+                }
+            }
+        }
+
+        private static async Task<Person> isAuthorized(Guid code, OrderType orderType, ITCPClientModel client, int userid = -1)
+        {
+            Person person;
+            if(userid == -1)
+            person = await new Person().ReadByCode(code);
+            else
+            {
+                person = new Person().Read(userid);
+                if (person != null)
+                    if (person.ConnectionCode != code)
+                        person = null;
+
+            }
+
+            if (person == null)
+                if (userid == -1)
+                    sendError(orderType, ErrorMessage.Unauthorized, client);
+
+                else
+                    sendError(OrderType.connect, ErrorMessage.Unauthorized, client);
+
+            return person;
+        }
+
+        private static void sendError(OrderType orderType, ErrorMessage errorMessage, ITCPClientModel client, string Code = null)
+        {
+            IOrderDataModel<OrderDataModel> error = new OrderDataModel(orderType);
+            error.setData(OrderType.goodOrBad, "F");
+            error.setData(OrderType.errortype, ((int)errorMessage).ToString());
+            if(Code != null)
+                error.setData(OrderType.MessageId, Code);
+            IdataModelCore dataM = error.ClassExporter.getDataModelByte(dataType.str);
+
+            _ = TCPclientConnect.getClientClass().sendMessage(client, dataM);
+
+        }
+        private static void sendDone(OrderType orderType, ITCPClientModel client, Guid Code = default(Guid), Dictionary<OrderType, string> otherData = null, bool isCall = false)
+        {
+            IOrderDataModel<OrderDataModel> Done = new OrderDataModel(orderType);
+
+            Done.setData(OrderType.goodOrBad, "T");
+
+            if (otherData != null)
+                foreach (KeyValuePair<OrderType, string> keyValue in otherData)
+                    Done.setData(keyValue.Key, keyValue.Value);
+
+            IdataModelCore dataM = Done.ClassExporter.getDataModelByte(dataType.str);
+            dataM.isCall = isCall;
+            if (Code != Guid.Empty)
+            {
+                dataM.Code = Code;
+                dataM.ForceLog = true;
+            }
+            _ = TCPclientConnect.getClientClass().sendMessage(client, dataM);
+        }
+
+
+
+        private static Task<bool> frontUpdate(IOrderModelReturn data)
+        {
+			lock (ServerClientLock)
+			{
+                try
+                {
+					if (StateApp.OnSleep)
+					{
+						StateApp.newMessage = false;
+						
+
+						return Task.Run(() => { return false; });
+					}
+				}
+				catch  {
+					
+					return Task.Run(() => { return false; });
+				}
+
+				
+				
+
+				return Task.Run(() =>
+				{
+
+					try
+					{
+						if (Application.Current.MainPage != null)
+						{
+							FrontUpdate?.Invoke(data);
+							return true;
+						}
+
+					}
+					catch { }
+					return false;
+				});
+            }
+        }
+
+        public static T GetRealMessage<T>(string data) where T : Enum
+        {
+            return (T)Enum.Parse(typeof(T), data);
+        }
+
+        private static async Task<Person> MakeFakeUser(int serverid)
+        {
+            Person person = await new Person().MakeFake(serverid);
+            if (person != null)
+            {
+				OrderDataModel order = new OrderDataModel(OrderType.User);
+				order.setData(OrderType.otherId, clientConnect.lastPage.userID.ToString());
+				order.setData(OrderType.userId, serverid.ToString());
+				clientConnect.SendOrder(order);
+			}
+
+			return person;
+
+        }
+
+    }
+}

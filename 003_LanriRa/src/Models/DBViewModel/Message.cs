@@ -1,0 +1,78 @@
+using LanriRa.Models.DB;
+using LanriRa.Models.DBFunc;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace LanriRa.Models.DBViewModel {
+    public class CallModel : JasonModels<CallModel> {
+        public AnswerType answerType { get; set; }
+        public DateTime StartTime { get; set; }
+        public DateTime EndTime { get; set; }
+    }
+    public class FileDetail : JasonModels<FileDetail> {
+        public string LoaclName { get; set; }
+        public string ShowName { get; set; }
+        public int Percent { get; set; }
+        public long Size { get; set; }
+        public string ServName { get; set; } = "";
+        public string Speed { get; set; } = "0 B/s";
+        public DeliveryType LastDeli { get; set; }
+        public CommunicationLib.Model.LogState state { get; set; } = CommunicationLib.Model.LogState.Start;
+        /// <summary>
+        /// Requestedstate starts at Not, while state starts at Start.
+        /// </summary>
+        public CommunicationLib.Model.LogState Requestedstate { get; set; } = CommunicationLib.Model.LogState.Not;
+        public lockStatus lockS { get; set; }
+        public FileQuality Fquality { get; set; }
+        public bool seen { get; set; }
+        public string Reply { get; set; }
+    }
+    public class PerosnShort : JasonModels<PerosnShort> {
+        public int ID { get; set; }
+        [System.ComponentModel.DisplayName("Name of User's Account")]
+        public string UserName { get; set; }
+        [System.ComponentModel.DisplayName("User's Sex")]
+        public Sex sex { get; set; }
+        public List<PerosnShort> readLikeUsers(string name, int userid) {
+            Person temp = new Person();
+            // isServer is set before ReadAllUsers so the read runs in server mode.
+            temp.isServer = true;
+            var us = temp.ReadAllUsers(name, userid);
+            if (us.Count > 0) {
+                // Blocked users are removed only after the name search, and the filter is skipped
+                // when the search finds nobody.
+                us = temp.removeBlocked(us, userid);
+                List<PerosnShort> ur = PersonToShort(us);
+                return ur;
+            }
+            else {
+                return new List<PerosnShort>();
+            }
+        }
+        public List<PerosnShort> PersonToShort(List<Person> x) {
+            // The list is sorted by UserName, so callers get names in alphabetical order, not ID
+            // order.
+            var temp = x.Select(users => new PerosnShort { UserName = users.UserName, ID = users.ID, sex = users.Sex }).OrderBy(m => m.UserName).ToList();
+            return temp;
+        }
+    }
+    public class ReplyModel : JasonModels<ReplyModel> {
+        public Guid Code { get; set; }
+        public string RepMessage { get; set; }
+        public string MainMessage { get; set; }
+        public ReplyModel MakeOne(string Reply, string Mes, Guid code) {
+            ReplyModel temp = new ReplyModel();
+            temp.MainMessage = Mes;
+            temp.Code = code;
+            // Only Environment.NewLine is replaced, so a lone "\n" or "\r" that differs from it
+            // stays in the preview; this throws if Reply is null.
+            temp.RepMessage = Reply.Replace(Environment.NewLine, " ");
+            // Cuts to 45 characters and appends "...", so a 50-character reply becomes 45
+            // characters plus "..." (48 in all); 45 or fewer stay whole.
+            if (temp.RepMessage.Length > 45)
+                temp.RepMessage = temp.RepMessage.Substring(0, 45) + "...";
+            return temp;
+        }
+    }
+}
