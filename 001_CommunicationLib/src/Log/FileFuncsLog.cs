@@ -11,20 +11,6 @@ namespace CommunicationLib.Log
     using System.Threading.Tasks;
     using CommunicationLib.Parent;
     using CommunicationLib.TCP;
-    /// <summary>
-    /// Operations on the file-transfer log kept in the shared Archive lists, keyed by transfer code
-    /// and client config.
-    /// </summary>
-    public interface IFileFuncsLog
-    {
-        ILogModel<OrderDataModel> IncomingFile(IdataModelCore data, ITCPClientModel client);
-        bool requestFile(Guid code, ITCPClientModel client, int bufferSize = 1024, int repeate = 1, string force = "F");
-        IlogFileModel<OrderDataModel> sendingData(Guid code, IOrderDataModel<OrderDataModel> input, ITCPClientModel client);
-        ILogModel<OrderDataModel> CancelFileSending(Guid code, ITCPClientModel client, ErrorMessage errorMessage, bool sendRes);
-        ILogModel<OrderDataModel> CancelSendingFile(Guid code, ITCPClientModel client);
-        void HttpMetohdGettingFile(ITCPClientModel client);
-        void HttpMetohdSendingFile(ITCPClientModel client);
-    }
     public class FileFuncsLog : Archive, IFileFuncsLog
     {
         Calculating calculating { get; set; }

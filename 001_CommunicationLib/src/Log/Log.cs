@@ -7,17 +7,6 @@ using CommunicationLib.TCP;
 
 namespace CommunicationLib.Log
 {
-    public interface ILog
-    {
-        IFileFuncsLog fileFuncsLog { get; }
-        ILogEvent Event { get; }
-        void setDBArchive(Archive.DBArchive _dBArchive);
-        void deliveryOrder(IdataModelCore input, ITCPClientModel client);
-        void preparingFile(ITCPClientModel client, FileType _fileType, string path, string Information, long fileSize, Guid code, string encrypted = "", string FakeName = "");
-        ILogModel<OrderDataModel> SaveFile(string path, Guid code, ITCPClientModel client);
-        ILogModel<OrderDataModel> CancelFileSending(Guid code, ITCPClientModel client, ErrorMessage errorMessage);
-
-    }
     /// <summary>
     /// Process-wide singleton; the private constructor replaces the shared Archive lists, so
     /// creating it clears all recorded orders and files.

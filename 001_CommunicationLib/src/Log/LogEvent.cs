@@ -4,14 +4,6 @@ using CommunicationLib.Parent;
 
 namespace CommunicationLib.Log
 {
-    public interface ILogEvent
-    {
-        void OrderLogEvent(ITCPClientModel client, ILogModel<OrderDataModel> model);
-        void FileLogEvent(ITCPClientModel client, IlogFileModel<OrderDataModel> model);
-        bool IsEventNull();
-        event Action<object, ILogModel<OrderDataModel>> LogUpdate;
-        event Action<object, IlogFileModel<OrderDataModel>> LogFileUpdate;
-    }
     public class LogEvent : ILogEvent
     {
         public event Action<object, ILogModel<OrderDataModel>> LogUpdate;

@@ -8,6 +8,9 @@ namespace CommunicationLib.Model
     public enum ConnectionType
     {
         Text = 0,
-        Byte = 1
+        Byte = 1,
+        File = 2,
+        Database = 3,
+        tcp = 4
     }
 }

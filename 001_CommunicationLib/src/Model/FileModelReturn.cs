@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace CommunicationLib.Model
 {
-    public class FileModelReturn : OrderModelReturn
+    public class FileModelReturn : OrderModelReturn, Parent.IFileModelReturn
     {
         public int num { get; set; }
         public byte[] File { get; set; }

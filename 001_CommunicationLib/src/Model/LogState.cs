@@ -32,6 +32,12 @@ namespace CommunicationLib.Model
         /// <summary>
         /// This has the same value (122) as OrderType.EncryptedData.
         /// </summary>
-        Unlocking = OrderType.Unlocking
+        Unlocking = OrderType.Unlocking,
+        Downloaded = -21,
+        Accept = -22,
+        Resume = -23,
+        Sending = -24,
+        Start = -25,
+        Error = -26
     }
 }

@@ -51,7 +51,7 @@ namespace CommunicationLib.Model
         /// <summary>
         /// The client can destroy and return the value of the entire client and the listener it contains to a specific variable. This variable can help reconnect the client.
         /// </summary>
-        public object Memory { get; set; } = null;
+        public int Memory { get; set; } = 0;
         /// <summary>
         /// The main object of the client that is constructed by Clinet Class is Tcp. This object is original
         /// .Net of the client class

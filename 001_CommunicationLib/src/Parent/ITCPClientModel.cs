@@ -17,7 +17,7 @@ namespace CommunicationLib.Parent
         /// on the stream.
         /// </summary>
         object SendingLock { get; set; }
-        object Memory { get; set; }
+        int Memory { get; set; }
         TCPConnectionType ConnectionType { get; set; }
         /// <summary>
         /// lastBufferTransfer holds the last buffer size used in a transfer.

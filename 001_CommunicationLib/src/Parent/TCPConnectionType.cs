@@ -8,6 +8,7 @@ namespace CommunicationLib.Parent
         None = -1,
         Unknowen = 0,
         Download = 1,
-        Send = 2
+        Send = 2,
+        all = 0
     }
 }

@@ -13,11 +13,11 @@ namespace LanriRa.Libs
         {
             try
             {
-                var model = new CommunicationLib.Model.OrderDataModel(OrderType.BlockAdds);
+                var model = new CommunicationLib.Model.OrderDataModel(OrderType.BlockAUser);
                 // The target user's id travels in the GroupType field, not a field of its own, so
                 // the server side must read it from there.
-                model.setData(OrderType.myServerId, myServerId.ToString());
-                model.setData(OrderType.GroupType, UserServerID.ToString());
+                model.setData(OrderType.userId, myServerId.ToString());
+                model.setData(OrderType.userTo, UserServerID.ToString());
                 // The same BlockAdds order serves both block and unblock; only this "T"/"F" flag
                 // tells them apart.
                 model.setData(OrderType.blockState, "T");
@@ -29,9 +29,9 @@ namespace LanriRa.Libs
         {
             try
             {
-                var model = new CommunicationLib.Model.OrderDataModel(OrderType.BlockAdds);
-                model.setData(OrderType.myServerId, myServerId.ToString());
-                model.setData(OrderType.GroupType, UserServerID.ToString());
+                var model = new CommunicationLib.Model.OrderDataModel(OrderType.BlockAUser);
+                model.setData(OrderType.userId, myServerId.ToString());
+                model.setData(OrderType.userTo, UserServerID.ToString());
                 model.setData(OrderType.blockState, "F");
                 return clientConnect.SendOrder(model);
             }
@@ -45,8 +45,8 @@ namespace LanriRa.Libs
         {
             try
             {
-                var model = new CommunicationLib.Model.OrderDataModel(OrderType.blockList);
-                model.setData(OrderType.myServerId, myServerId.ToString());
+                var model = new CommunicationLib.Model.OrderDataModel(OrderType.BlockList);
+                model.setData(OrderType.userId, myServerId.ToString());
                 return clientConnect.SendOrder(model);
             }
             catch { return false; }

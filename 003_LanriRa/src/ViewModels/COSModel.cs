@@ -1,5 +1,4 @@
 using Xamarin.Forms;
-using CommunicationLibNF.DBTables;
 
 namespace LanriRa.ViewModels{
 /// <summary>

@@ -71,7 +71,7 @@ namespace LanriRa.ViewModels {
                 // The bottom margin is negative (-5), so neighbouring bubbles overlap slightly.
                 // Because of the rotation, the bottom appears on the top edge on screen.
                 frame.SetValue(View.MarginProperty, new Thickness(15d, 10d, 15d, -5d));
-                frame.SetValue(Layout.PaddingProperty, new Thickness(5d));
+                frame.SetValue(Xamarin.Forms.Layout.PaddingProperty, new Thickness(5d));
                 frame.SetBinding(VisualElement.BackgroundColorProperty, new Binding("MessageColor"));
                 frame.SetValue(Frame.HasShadowProperty, true);
                 frame.SetValue(Grid.RowProperty, 0);

@@ -74,7 +74,7 @@ namespace LanriRa.ViewModels
                 ConnectionReminder.remeind += ConnectRemeinder;
                 ConnectionReminder.setRemeinder(6500, true);
                 if (IP != "" && Port != 0)
-                    clientConnect.Connect(IP, Port, ClientConnected, ConnectionType.CnnectOrExit,false);
+                    clientConnect.Connect(IP, Port, ClientConnected, ConnectionType.Text,false);
             }
             else
                 ChangePage<SignInViewModel>.ChangePageTo(false, 2000, "", "#888", "#222");

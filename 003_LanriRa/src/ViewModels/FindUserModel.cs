@@ -146,9 +146,9 @@ namespace LanriRa.ViewModels
 										// timeout re-enables it.
 										setProperty(false);
 										setMessage("Fetching data...");
-										IOrderDataModel<OrderDataModel> order = new OrderDataModel(OrderType.GETIMAGEPROFILE);
-										order.setData(OrderType.USERID, this.lastPage.userID.ToString());
-										order.setData(OrderType.USERNAME, this.Username);
+										IOrderDataModel<OrderDataModel> order = new OrderDataModel(OrderType.Allusers);
+										order.setData(OrderType.userId, this.lastPage.userID.ToString());
+										order.setData(OrderType.keyword, this.Username);
 										bool b = clientConnect.SendOrder(order);
 										if (!b)
 												showErr();
@@ -251,17 +251,17 @@ namespace LanriRa.ViewModels
 
 						// A failed state "F" reply cancels the reminder and re-enables input,
 						// leaving the current list as it is.
-						if (order.Order[OrderType.STATE] == "F")
+						if (order.Order[OrderType.goodOrBad] == "F")
 						{
 								this.UserResault(null);
 						}
 
 
-						if (order.OrderType == OrderType.GETIMAGEPROFILE)
+						if (order.OrderType == OrderType.Allusers)
 						{
 								try
 								{
-										List<LanriRa.Models.DB.Person> us = JasonModels<List<LanriRa.Models.DB.Person>>.toModel(order.Order[OrderType.RESAULT]);
+										List<LanriRa.Models.DB.Person> us = JasonModels<List<LanriRa.Models.DB.Person>>.toModel(order.Order[OrderType.User]);
 										this.UserResault(us);
 								}
 								catch

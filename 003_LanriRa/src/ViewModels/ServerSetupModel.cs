@@ -8,12 +8,10 @@ using CommunicationLib.Model;
 using CommunicationLib.Parent;
 using CommunicationLib.TCP;
 using CommunicationLibNF.IPs;
-using LanriRa.ClassConnection;
 using LanriRa.Libs;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
 using LanriRa.Models.DBFunc;
-using LanriRa.Views;
 using Xamarin.Forms;
 
 namespace LanriRa.ViewModels {
@@ -116,7 +114,7 @@ namespace LanriRa.ViewModels {
 			// The result handler is subscribed before listening begins, so the outcome cannot
 			// arrive before anyone handles it.
 			SetupAnswer();
-			var connectionconfig = ConfigTCP.setConfig(IPselected.ToString(), Port, eventType.Server, ConnectionType.ServerSide);
+			var connectionconfig = ConfigTCP.setConfig(IPselected.ToString(), Port, eventType.Listener, ConnectionType.Text);
 			ConnectionSetup.getClass().ListenFunction(connectionconfig, true);
 		}
 

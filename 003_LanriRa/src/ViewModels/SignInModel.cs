@@ -85,7 +85,7 @@ namespace LanriRa.ViewModels
             SetupAnswer();
 
             ITCPclient client = TCPclientConnect.getClientClass();
-            ITCPClientModel Mainclient = client.getClients().FirstOrDefault(m => m.config.ConnectionType == ConnectionType.Main);
+            ITCPClientModel Mainclient = client.getClients().FirstOrDefault(m => m.config.ConnectionType == ConnectionType.Text);
             // With no connected main client nothing is sent. The reminder still re-enables the
             // form, and the handler stays subscribed until a message arrives.
             if (Mainclient != null)
@@ -99,9 +99,9 @@ namespace LanriRa.ViewModels
                         ConnectionCode = client.ConnectionCode
                     };
                     string jason = person.toJasonI(person);
-                    OrderDataModel order = new OrderDataModel(OrderType.Client_Answer);
-                    order.setData(OrderType.Requset_SingIn_Client, jason);
-                    IdataModelCore bytes = order.ClassExporter.getDataModelByte(dataType.Answer);
+                    OrderDataModel order = new OrderDataModel(OrderType.SignIn);
+                    order.setData(OrderType.User, jason);
+                    IdataModelCore bytes = order.ClassExporter.getDataModelByte(dataType.Order);
 
                     client.sendMessage(Mainclient, bytes);
                 }
@@ -123,17 +123,17 @@ namespace LanriRa.ViewModels
 
                 #region mesage recive
                 if (data != null)
-                    if (data.type == dataType.Answer)
+                    if (data.type == dataType.Order)
                     {
                         IOrderModelReturn order = data.ConvertToIdataModel().dataReader.getModel();
-                        if (order.OrderType == OrderType.Client_Answer)
+                        if (order.OrderType == OrderType.SignIn)
                         {
-                            if (order.Order[OrderType.Status_Answer] == "F")
+                            if (order.Order[OrderType.goodOrBad] == "F")
                             {
-                                ErrorMessage er = (ErrorMessage)int.Parse(order.Order[OrderType.Error_Request]);
+                                ErrorMessage er = (ErrorMessage)int.Parse(order.Order[OrderType.Error]);
                                 // An incomplete sign-in opens the phone number entry and leaves
                                 // the form disabled until Cancel or a new sign-in.
-                                if (er == ErrorMessage.Incomplete)
+                                if (er == ErrorMessage.User_is_already_in)
                                 {
                                     GetNumber = true;
                                     OnPropertyChanged("GetNumber");
@@ -165,8 +165,8 @@ namespace LanriRa.ViewModels
 
                                 new_last_page.Page = "client";
                                 new_last_page.UserName = userName;
-                                new_last_page.ConnectCode = GUIDMaker.parse(order.Order[OrderType.Connection_Code_Request]);
-                                new_last_page.userID = int.Parse(order.Order[OrderType.tblperson_ID_Request]);
+                                new_last_page.ConnectCode = GUIDMaker.parse(order.Order[OrderType.Token]);
+                                new_last_page.userID = int.Parse(order.Order[OrderType.userId]);
                                 // Delete then add, so the table keeps only this session's row.
                                 await new_last_page.DeleteAllTable();
                                 await new_last_page.Add();

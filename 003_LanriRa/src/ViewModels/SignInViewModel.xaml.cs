@@ -3,7 +3,6 @@ using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using LanriRa.Libs;
-using LanriRa.Libs.CommApi;
 namespace LanriRa.ViewModels
 {
     [XamlCompilation(XamlCompilationOptions.Compile)]

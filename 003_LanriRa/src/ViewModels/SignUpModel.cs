@@ -49,7 +49,7 @@ namespace LanriRa.ViewModels
             // a Sex name.
             if (Rorder !=null)
             {
-                Sex s = (Sex)Enum.Parse(typeof(Sex), this.Rorder.Order[OrderType.Person_Sex]);
+                Sex s = (Sex)Enum.Parse(typeof(Sex), Rorder.Order[OrderType.Person_Sex]);
                 if (s == Sex.Female)
                 {
                     this.gesch = "Female";
@@ -62,12 +62,12 @@ namespace LanriRa.ViewModels
                 }
 
 
-                UserName = this.Rorder.Order[OrderType.Person_UserName];
-                Number = this.Rorder.Order[OrderType.SingIn_tPhone];
+                UserName = Rorder.Order[OrderType.Person_UserName];
+                Number = Rorder.Order[OrderType.SingIn_tPhone];
                 // Both password fields take the same stored value, so the match check in Enable
                 // passes without retyping.
-                Password = this.Rorder.Order[OrderType.FriendState];
-                REPassword = this.Rorder.Order[OrderType.FriendState];
+                Password = Rorder.Order[OrderType.FriendState];
+                REPassword = Rorder.Order[OrderType.FriendState];
                 this.PageTitle = "UserID: " +UserName;
                 isSignUp = false;
                 signText = "Done";
@@ -248,7 +248,7 @@ namespace LanriRa.ViewModels
             // The reply handler is attached before sending, so a fast answer is not missed.
             setUpAnswer();
             var client = TCPclientConnect.getClientClass();
-            var server = client.getClients().FirstOrDefault(m => m.config.ConnectionType == ConnectionType.Server);
+            var server = client.getClients().FirstOrDefault(m => m.config.ConnectionType == ConnectionType.Text);
 
             if (server != null)
                 if (server.isConnected)
@@ -257,21 +257,21 @@ namespace LanriRa.ViewModels
                     Sex s = sex ? Sex.Female : Sex.Male;
                     var person = new Person() { Number = number, Password = password, Sex = s, UserName = userName ,ConnectionCode=client.ConnectionCode};
 
-                    var order = new OrderDataModel(OrderType.SignIn);
+                    var order = new OrderDataModel(OrderType.SignUp);
 
                     if (Rorder!=null)
                     {
                         // Editing sends ReDoAuth with the server ID and the stored password.
                         // int.Parse throws if the ID is not numeric.
-                        order.editType(OrderType.ReDoAuth);
+                        order.editType(OrderType.EditProfile);
                         person.serverID = int.Parse(Rorder.Order[OrderType.ServerID]);
-                        order.setData(OrderType.SingIn_Password, Rorder.Order[OrderType.FriendState]);
+                        order.setData(OrderType.PassworSend, Rorder.Order[OrderType.FriendState]);
                     }
 
                     string jsonData = ((JasonModels<Person>)person).toJasonI(person);
-                    order.setData(OrderType.jasonData, jsonData);
+                    order.setData(OrderType.User, jsonData);
 
-                    var data = order.ClassExporter.getDataModelByte(dataType.OrderModel); 
+                    var data = order.ClassExporter.getDataModelByte(dataType.Order); 
 
                     client.sendMessage(server, data);
 
@@ -301,18 +301,18 @@ namespace LanriRa.ViewModels
             NewMessageResault = async (sender, data) =>
             {
                 if (data != null)
-                    if (data.type == dataType.OrderModel)
+                    if (data.type == dataType.Order)
                     {
                         var korder = dataModel<OrderDataModel>.ConvertToIdataModel(data);
 
                         var order = korder.dataReader.getModel();
 
-                        if (order.OrderType == OrderType.SignIn)
+                        if (order.OrderType == OrderType.SignUp)
                         {
                             // "F" marks failure. The error code maps to ErrorMessage, and its name
                             // is shown with underscores as spaces, e.g. "A_B" becomes "Error: A
                             // B!".
-                            if (order.Order[OrderType.status] == "F")
+                            if (order.Order[OrderType.goodOrBad] == "F")
                             {
                                 ErrorMessage Errors = (ErrorMessage)int.Parse(order.Order[OrderType.Error]);
                                 this.serMessage("Error: " + Errors.ToString().Replace("_", " ") + "!", 100);

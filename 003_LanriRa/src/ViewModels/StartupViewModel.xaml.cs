@@ -9,7 +9,6 @@ using CommunicationLib.TCP;
 using LanriRa.Models.DB;
 using System.Collections.Generic;
 using CommunicationLib.Parent;
-using LanriRa.Libs.Error;
 using LanriRa.Libs.SharedCode;
 using CommunicationLib.Model;
 using LanriRa.ViewModels;
@@ -70,7 +69,7 @@ namespace LanriRa.ViewModels
             if (lstnrs.Count == 0)
             {
                 //NewServer
-                var conf = ConfigTCP.setConfig(lastPage.IPServer, lastPage.PortServer, CommunicationLib.Model.eventType.DataArrived, CommunicationLib.Model.ConnectionType.client);
+                var conf = ConfigTCP.setConfig(lastPage.IPServer, lastPage.PortServer, CommunicationLib.Model.eventType.Listener, CommunicationLib.Model.ConnectionType.Text);
                 server.setNewListener(conf);
                 ChangePage<ServerSetupViewModel>.ChangePageTo();
             }
@@ -105,7 +104,7 @@ namespace LanriRa.ViewModels
 
         private void ConnectToServer(LastPage lp, ClientConnect cls)
         {
-            var d = new Action(() => cls.Connect(lp.IPServer, lp.PortServer, null, ConnectionType.client, true));
+            var d = new Action(() => cls.Connect(lp.IPServer, lp.PortServer, null, ConnectionType.Text, true));
             // The connect call is deferred by 610 ms, so the next page is already opened before
             // the connection starts.
             RunFuncOnDelay.run(d, false, 610);

@@ -3,8 +3,6 @@ using Android.Content;
 using Android.OS;
 using Android.Runtime;
 using Android.Widget;
-using CommunicationLibNF.Parent;
-using LanriRa.Libs.ChatConnection;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
 using LanriRa.Models.DBFunc;
@@ -194,7 +192,7 @@ namespace LanriRa.Libs.CompressMedia
             this.stopFFmpeg().Wait();
             this.messModel = meesage;
             this.fileDetai = JasonModels<FileDetail>.toModel(messModel.Message);
-            fileDetai.state = CommunicationLib.Model.LogState.Converting;
+            fileDetai.state = CommunicationLib.Model.LogState.Compressing;
 
             var path = getPath();
 

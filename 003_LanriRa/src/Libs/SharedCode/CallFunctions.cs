@@ -70,15 +70,15 @@ namespace LanriRa.Libs.SharedCode
             CallDetail = new CallModel() { answerType = AnswerType.IncomingCalling, StartTime = DateTime.Now };
             CurrentCallMessage = new RecievedMessage()
             {
-                deliveryType = DeliveryType.ended,
+                deliveryType = DeliveryType.IncommingCall,
                 fk_userReciever_rm_id = LocalUserid,
                 Message = JasonModels<CallModel>.toJason(CallDetail),
                 ID = code,
                 MessageType = ConnectionType.tcp,
                 RecieveTime = DateTime.UtcNow,
-                sendType = SendType.recieved,
+                sendType = SendType.Recieved,
                 Seen = true,
-                mediaType = MediaType.Call,
+                mediaType = MediaType.AudioCall,
             };
             // The call is stored before any state changes; if saving fails, no call state is set.
             bool res=await CurrentCallMessage.Add(false);
@@ -93,9 +93,9 @@ namespace LanriRa.Libs.SharedCode
                     CalledLocalUserId = LocalUserid;
                     // Parse failures land in the catch below, which clears the call ids again
                     // while the saved message stays.
-                    CalledUserId = int.Parse(data.Order[OrderType.CallonG]);
+                    CalledUserId = int.Parse(data.Order[OrderType.ByU]);
 
-                    CallerUserId = int.Parse(data.Order[OrderType.GroupType]);
+                    CallerUserId = int.Parse(data.Order[OrderType.ToU]);
                     setDeviceStateOnINcall();
                     // With the 4000 ms repeating timer, six retries give roughly 24 seconds before
                     // CheckEndCall ends an unanswered call.
@@ -153,7 +153,7 @@ namespace LanriRa.Libs.SharedCode
         {
             // Speaker and mute are reset only for incoming calls, whose message is created with
             // delivery state ended.
-            if (CurrentCallMessage.deliveryType == DeliveryType.ended)
+            if (CurrentCallMessage.deliveryType == DeliveryType.IncommingCall)
             {
                 StateApp.SpeakerMode = false;
                 StateApp.Mute = false;
@@ -189,15 +189,15 @@ namespace LanriRa.Libs.SharedCode
                 CallDetail = new CallModel() { answerType=AnswerType.Waiting, StartTime = DateTime.Now };
                 CurrentCallMessage = new RecievedMessage()
                 {
-                    deliveryType = DeliveryType.sending,
+                    deliveryType = DeliveryType.OutgoingCall,
                     fk_userReciever_rm_id = LocalUserid,
                     Message = JasonModels<CallModel>.toJason(CallDetail),
                     ID = code,
                     MessageType = ConnectionType.tcp,
                     RecieveTime = DateTime.UtcNow,
-                    sendType =SendType.send,
+                    sendType =SendType.Sended,
                     Seen = true,
-                    mediaType= MediaType.Call,
+                    mediaType= MediaType.AudioCall,
                 };
                // The order is only sent later by SendCall, after the message is saved.
                bool res= await CurrentCallMessage.Add(false);
@@ -232,10 +232,10 @@ namespace LanriRa.Libs.SharedCode
                 if (OnCall)
                 {
                     CallSended = true;
-                    var order = new CommunicationLib.Model.OrderDataModel(OrderType.MakeCall);
-                    order.setData(OrderType.CallonG, CallerUserId.ToString());
-                    order.setData(OrderType.GroupType, CalledUserId.ToString());
-                    var data = order.ClassExporter.getDataModelByte(dataType.log);
+                    var order = new CommunicationLib.Model.OrderDataModel(OrderType.CallRequest);
+                    order.setData(OrderType.ByU, CallerUserId.ToString());
+                    order.setData(OrderType.ToU, CalledUserId.ToString());
+                    var data = order.ClassExporter.getDataModelByte(dataType.Order);
                     data.Code = CurrentCallMessage.ID;
                     data.ForceLog = true;
                     data.isCall = true;
@@ -270,7 +270,7 @@ namespace LanriRa.Libs.SharedCode
             var lastP = ClientConnect.getClass().lastPage;
             // The UDP stream reuses the local port of the TCP connection.
             int port =((System.Net.IPEndPoint) tcpclient.tcpClient.Client.LocalEndPoint).Port;
-            ConnectionSetup.getClass().SetupUDP(lastP.IPServer, lastP.PortServer, eventType.recieved, port, 10, 1300);
+            ConnectionSetup.getClass().SetupUDP(lastP.IPServer, lastP.PortServer, eventType.Client, port, 10, 1300);
             MessagingCenter.Send<string>("Start", "Calling");
         }
         /// <summary>
@@ -285,10 +285,10 @@ namespace LanriRa.Libs.SharedCode
             }, true, 800);
             setDeviceStateOnBeginCall();
             SaveNewData(AnswerType.Ongoing);
-            var order = new OrderDataModel(OrderType.AnsweredCall);
-            order.setData(OrderType.CallonG, CallerUserId.ToString());
-            order.setData(OrderType.GroupType, CalledUserId.ToString());
-            var data = order.ClassExporter.getDataModelByte(dataType.log);
+            var order = new OrderDataModel(OrderType.BeginCall);
+            order.setData(OrderType.ByU, CallerUserId.ToString());
+            order.setData(OrderType.ToU, CalledUserId.ToString());
+            var data = order.ClassExporter.getDataModelByte(dataType.Order);
             data.Code = CurrentCallMessage.ID;
             data.ForceLog = true;
             data.isCall = true;
@@ -299,7 +299,7 @@ namespace LanriRa.Libs.SharedCode
             await Task.Delay(500);
             var tcpclient = clientConnect.getConnection();
             int port = ((System.Net.IPEndPoint)tcpclient.tcpClient.Client.LocalEndPoint).Port;
-            ConnectionSetup.getClass().SetupUDP(lastP.IPServer, lastP.PortServer, eventType.recieved, port, 10, 1300);
+            ConnectionSetup.getClass().SetupUDP(lastP.IPServer, lastP.PortServer, eventType.Client, port, 10, 1300);
             MessagingCenter.Send<string>("Start", "Calling");
         }
         /// <summary>
@@ -330,9 +330,9 @@ namespace LanriRa.Libs.SharedCode
                     if (sendEnd && CallDetail.answerType >= AnswerType.Ongoing)
                     {
                         var order = new OrderDataModel(OrderType.EndCall);
-                        order.setData(OrderType.GroupType, Userid.ToString());
-                        order.setData(OrderType.CallonG, SuserId.ToString());
-                        var data = order.ClassExporter.getDataModelByte(dataType.log);
+                        order.setData(OrderType.ToU, Userid.ToString());
+                        order.setData(OrderType.ByU, SuserId.ToString());
+                        var data = order.ClassExporter.getDataModelByte(dataType.Order);
                         data.Code = CurrentCallMessage.ID;
                         data.ForceLog = true;
                         clientConnect.SendOrder(data);
@@ -359,17 +359,17 @@ namespace LanriRa.Libs.SharedCode
                     if (Ongoing)
                     {
                         CallDetail.answerType = AnswerType.Ongoing;
-                        ot = OrderType.MakeCall;
+                        ot = OrderType.CallRequest;
                     }
                     CallDetail.EndTime = DateTime.Now;
                     // A call never answered is marked notDelivered; a caller then reports it to
                     // the peer as a missed call update.
                     if (ot == OrderType.UpdateChatinBackRecieve)
-                        CurrentCallMessage.deliveryType = DeliveryType.notDelivered;
+                        CurrentCallMessage.deliveryType = DeliveryType.MissedCall;
                     CurrentCallMessage.Message = CallDetail.toJasonI(CallDetail);
                    await CurrentCallMessage.Edit();
-                    if (CurrentCallMessage.sendType == SendType.send && ot == OrderType.UpdateChatinBackRecieve)
-                        SendRecieveMessage.SendMessageOrder(clientConnect, ot.ToString(), Userid, SuserId, CurrentCallMessage.ID, ConnectionType.tcp);
+                    if (CurrentCallMessage.sendType == SendType.Sended && ot == OrderType.UpdateChatinBackRecieve)
+                        SendRecieveMessage.SendMessageOrder(clientConnect, ot.ToString(), Userid, SuserId, CurrentCallMessage.ID, ConnectionType.tcp, MediaType.Text);
                     EndCallEvent?.Invoke();
                 }
                 // End listeners are dropped after each call, so screens must subscribe again for
@@ -424,7 +424,7 @@ namespace LanriRa.Libs.SharedCode
             {
                 // The server time must match this exact pattern, for example "2020-01-31
                 // 14:05:09.25"; otherwise ParseExact throws.
-                CurrentCallMessage.RecieveTime = DateTime.ParseExact(orderModel.Order[OrderType.DateinShort], "yyyy-MM-dd HH:mm:ss.ff", System.Globalization.CultureInfo.InvariantCulture);
+                CurrentCallMessage.RecieveTime = DateTime.ParseExact(orderModel.Order[OrderType.RecieveTime], "yyyy-MM-dd HH:mm:ss.ff", System.Globalization.CultureInfo.InvariantCulture);
             }
             await CurrentCallMessage.Edit();
         }

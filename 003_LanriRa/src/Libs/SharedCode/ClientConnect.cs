@@ -184,7 +184,7 @@ namespace LanriRa.Libs.SharedCode
                     await Task.Delay(350);
                     IOrderDataModel<OrderDataModel> order = new OrderDataModel(OrderType.Order);
                     if (userid != -1)
-                        order.setData(OrderType.TwoUserId, userid.ToString());
+                        order.setData(OrderType.userId, userid.ToString());
                     SendOrder(order);
                     remeinder.remeind += ResaltRemeinder;
                     // The server has 4050 ms to answer the order; ConnectionResault cancels this
@@ -233,16 +233,16 @@ namespace LanriRa.Libs.SharedCode
         }
         private bool isConnected()
         {
-            var d = TCPclientConnect.getClientClass().getConnectionWithType(TCPConnectionType.Client).FirstOrDefault();
+            var d = TCPclientConnect.getClientClass().getConnectionWithType(TCPConnectionType.Unknowen).FirstOrDefault();
             if (d == null)
                 return false;
             else return d.isConnected;
         }
         public void sendPassword(string pass)
         {
-            var d = new OrderDataModel(OrderType.sendPasswordComparer);
-            d.setData(OrderType.TwoUserId, lastPage.userID.ToString());
-            d.setData(OrderType.PasswordInput, pass);
+            var d = new OrderDataModel(OrderType.PassworSend);
+            d.setData(OrderType.userId, lastPage.userID.ToString());
+            d.setData(OrderType.Password, pass);
             SendOrder(d);
         }
         private async void Connected(ITCPclient client)
@@ -311,7 +311,7 @@ namespace LanriRa.Libs.SharedCode
         }
         public ITCPClientModel getConnection()
         {
-            var d = TCPclientConnect.getClientClass().getClients().FirstOrDefault(m => m.config.ConnectionType == ConnectionType.Client);
+            var d = TCPclientConnect.getClientClass().getClients().FirstOrDefault(m => m.config.ConnectionType == ConnectionType.Text);
             return d;
         }
         /// <summary>
@@ -322,7 +322,7 @@ namespace LanriRa.Libs.SharedCode
         {
             if (order.OrderType == OrderType.Order)
             {
-                if (order.Order[OrderType.CompareComplete] == "T")
+                if (order.Order[OrderType.goodOrBad] == "T")
                 {
                     remeinder.Cancellation();
                     ThreadRelease(0);
@@ -353,7 +353,7 @@ namespace LanriRa.Libs.SharedCode
                 }
                 else
                 {
-                    if (order.Order[OrderType.AsDisconnect] == 3.ToString())
+                    if (order.Order[OrderType.Error] == 3.ToString())
                     {
                         Disconnect(true, true, true);
                     }
@@ -383,7 +383,7 @@ namespace LanriRa.Libs.SharedCode
                 return;
             await Task.Run(async () =>
             {
-                int connectionCount = TCPclientConnect.getClientClass().getClients().Where(m => m.config.ConnectionType == ConnectionType.Client).Count();
+                int connectionCount = TCPclientConnect.getClientClass().getClients().Where(m => m.config.ConnectionType == ConnectionType.Text).Count();
                 if (connectionCount>1)
                 {
                     Restart();

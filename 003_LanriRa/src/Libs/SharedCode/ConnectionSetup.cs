@@ -1,5 +1,4 @@
 using CommunicationLib.Log;
-using CommunicationLib.Log.Archive;
 using CommunicationLib.LogChecker;
 using CommunicationLib.Model;
 using CommunicationLib.Parent;
@@ -147,7 +146,7 @@ namespace LanriRa.Libs.SharedCode
                ITCPClientModel myclient  = ((ITCPClientModel)sender);
                 if (isListener)
                 {
-                    if (e.State != LogState.Cancel)
+                    if (e.State != LogState.Canceled)
                     {
                         MessageProccess.MessageDelieveryServer(e, myclient);
                     }
@@ -187,7 +186,7 @@ namespace LanriRa.Libs.SharedCode
                  data = (IdataModelCore)sender;
                 MessageProccess.ClientMes(data, e.client);
             }
-            if (e.client.config.ConnectionType == ConnectionType.Client)
+            if (e.client.config.ConnectionType == ConnectionType.Text)
             {
                 ConnectionResaults.getClass().NewMes(e, data);
             }
@@ -200,7 +199,7 @@ namespace LanriRa.Libs.SharedCode
                 data = (IdataModelCore)sender;
                 MessageProccess.ServerMes(data, e.client);
             }           
-           if (e.client.config.ConnectionType == ConnectionType.Client)
+           if (e.client.config.ConnectionType == ConnectionType.Text)
                 new Person().updateLastSeenPerson(e.client.ConnectionCode);
 
                 ConnectionResaults.getClass().NewMes(e, data);

@@ -36,25 +36,25 @@ namespace LanriRa.Libs.SharedCode
 
                     switch (o.OrderType)
                     {
-                        case OrderType.connect:
+                        case OrderType.Order:
                             ConnectServer(o, client);
                             break;
-                        case OrderType.signUp:
+                        case OrderType.SignUp:
                             SignUpServer(o, client);
                             break;
-                        case OrderType.signIn:
+                        case OrderType.SignIn:
                             SignInServer(o, client);
                             break;
-                        case OrderType.signOut:
+                        case OrderType.SignOut:
                             SignOutServer(o, client);
                             break;
-                        case OrderType.Alluser:
+                        case OrderType.Allusers:
                             AllUserserver(o, client);
                             break;
-                        case OrderType.sendMessage:
-                            Messageserver(data,  o, client, ConnectionType.server);
+                        case OrderType.Message:
+                            Messageserver(data,  o, client, ConnectionType.Text);
                             break;
-                        case OrderType.haveNew:
+                        case OrderType.HaveNew:
                            haveNewServer(o, client);
                             break;
                         case OrderType.MessageSeen:
@@ -72,17 +72,17 @@ namespace LanriRa.Libs.SharedCode
                         case OrderType.CallRequest:
                             SendCallServer(o, client, data.Code);
                             break;
-                        case OrderType.CallRinging:
-                            SendDeliveryCallServer(o, data.Code, OrderType.CallRinging, OrderType.ByU, client);
+                        case OrderType.RingingCall:
+                            SendDeliveryCallServer(o, data.Code, OrderType.RingingCall, OrderType.ByU, client);
                             break;
-                        case OrderType.CallBusy:
-                            SendDeliveryCallServer(o, data.Code, OrderType.CallBusy, OrderType.ByU, client);
+                        case OrderType.BusyCall:
+                            SendDeliveryCallServer(o, data.Code, OrderType.BusyCall, OrderType.ByU, client);
                             break;
                         case OrderType.CallDecline:
                             SendDeliveryCallServer(o, data.Code, OrderType.CallDecline, OrderType.ToU, client);
                             break;
-                        case OrderType.CallStarted:
-                            SendDeliveryCallServer(o, data.Code, OrderType.CallStarted, OrderType.ToU, client);
+                        case OrderType.BeginCall:
+                            SendDeliveryCallServer(o, data.Code, OrderType.BeginCall, OrderType.ToU, client);
                             break;
                         case OrderType.UserState:
                             SendMessageBetweenClients(o, data.Code, OrderType.UserState, OrderType.ToU, client);
@@ -93,10 +93,10 @@ namespace LanriRa.Libs.SharedCode
                         case OrderType.PassworSend:
                             PasswordCheckServer(o, client);
                             break;
-                        case OrderType.editProfile:
+                        case OrderType.EditProfile:
                             EditProfileServer(o, client);
                             break;
-                        case OrderType.blockAUser:
+                        case OrderType.BlockAUser:
                             BlockUserServer(o, client);
                             break;
                         case OrderType.BlockList:
@@ -128,17 +128,17 @@ namespace LanriRa.Libs.SharedCode
 
                     switch (o.OrderType)
                     {
-                        case OrderType.connect:
+                        case OrderType.Order:
                             ConnectClient(o, client);
                             break;
 
-                        case OrderType.signOut:
+                        case OrderType.SignOut:
                             SignOutClient(o, client);
                             break;
-                        case OrderType.Alluser:
+                        case OrderType.Allusers:
                             AllUserClient(o, client);
                             break;
-                        case OrderType.sendMessage:
+                        case OrderType.Message:
                             NewMessageClient(o, client, data.Code);
                             break;
                         case OrderType.MessageDelivery:
@@ -156,16 +156,16 @@ namespace LanriRa.Libs.SharedCode
                         case OrderType.CallRequest:
                             RecievedCallClient(o, client,data.Code);
                             break;
-                        case OrderType.CallRinging:
+                        case OrderType.RingingCall:
                             DeliveryCallClient(o, data.Code, AnswerType.Ringing, client);
                             break;
                         case OrderType.CallDecline:
                             DeliveryCallClient(o, data.Code, AnswerType.Declined, client);
                             break;
-                        case OrderType.CallBusy:
+                        case OrderType.BusyCall:
                             DeliveryCallClient(o, data.Code, AnswerType.Busy, client);
                             break;
-                        case OrderType.CallStarted:
+                        case OrderType.BeginCall:
                             DeliveryCallClient(o, data.Code, AnswerType.Ongoing, client);
                             break;
                        
@@ -178,7 +178,7 @@ namespace LanriRa.Libs.SharedCode
                         case OrderType.PassworSend:
                             PasswordCheckClient(o);
                             break;
-                        case OrderType.blockAUser:
+                        case OrderType.BlockAUser:
                             BlockAUserClient(o);
                             break;
                         case OrderType.BlockList:
@@ -221,39 +221,39 @@ namespace LanriRa.Libs.SharedCode
                         ClientConnect c = MessageProccess.clientConnect;
                         if (DtailOfFile.Requestedstate != LogState.Error)
                         {
-                            DtailOfFile.Requestedstate = LogState.File;
+                            DtailOfFile.Requestedstate = LogState.FilePrepairing;
                             DtailOfFile.state = flog.State;
-                            if (order.Order.ContainsKey(OrderType.percent))
+                            if (order.Order.ContainsKey(OrderType.Percent))
                             {
                                 int avp = -1;
-                                int.TryParse(order.Order[OrderType.percent], out avp);
+                                int.TryParse(order.Order[OrderType.Percent], out avp);
                                 if (avp != -1)
                                     DtailOfFile.Percent = avp;
                             }
 
-							if (order.Order.ContainsKey(OrderType.speed))
+							if (order.Order.ContainsKey(OrderType.TransferSpeed))
 							{
-                                DtailOfFile.Speed = order.Order[OrderType.speed];
+                                DtailOfFile.Speed = order.Order[OrderType.TransferSpeed];
 							}
 
-							if (DtailOfFile.state == LogState.FileDone)
+							if (DtailOfFile.state == LogState.Done)
                             {
 								DtailOfFile.Requestedstate = LogState.Downloaded;
-								if (Rmess.deliveryType < DeliveryType.Sending)
+								if (Rmess.deliveryType < DeliveryType.NotRecieved)
 								{
 									outer.editType(OrderType.FileDownloaded);
 									DtailOfFile.Percent = 100;
 									if (Rmess.deliveryType == DeliveryType.Downloading)
 									{
 										LanriRa.Models.DBViewModel.SendRecieveMessage.isDownloading = false;
-										if (Rmess.sendType == SendType.IN)
-										    Rmess.deliveryType = DeliveryType.Displayed;
+										if (Rmess.sendType == SendType.Recieved)
+										    Rmess.deliveryType = DeliveryType.Seen;
 										else
 											Rmess.deliveryType = DtailOfFile.LastDeli;
 									}
 									else
 									{
-										Rmess.deliveryType = DeliveryType.Sending;
+										Rmess.deliveryType = DeliveryType.NotRecieved;
 										Models.DBViewModel.SendRecieveMessage.sendMessageWithCode(c, Rmess.ID, c.lastPage.userID);
 
 									}
@@ -276,13 +276,13 @@ namespace LanriRa.Libs.SharedCode
                                 outer.editType(OrderType.FileProgress);
                             }
 
-                            if (flog.State != LogState.wait)
+                            if (flog.State != LogState.WaitingForAnAnswer)
                                 MessageProccess.frontUpdate(outer.getModel());
 
                         }
                         else
                         {
-                            Log.Getlogclass().CancelFileSending(flog.Data.Code, Client, ErrorMessage.connection);
+                            Log.Getlogclass().CancelFileSending(flog.Data.Code, Client, ErrorMessage.No_connection);
                             if(Rmess.deliveryType == DeliveryType.Downloading)
                                 LanriRa.Models.DBViewModel.SendRecieveMessage.isDownloading = false;
                             if (!Log.Getlogclass().HaveFileTransfering())
@@ -302,11 +302,11 @@ namespace LanriRa.Libs.SharedCode
             Message Rmess = await new Message().ReadCode(code);
             if (Rmess != null)
             {
-                Rmess.Changes = NewChanges.Edit;
-                Rmess.isDeliverd = DeliveryType.Displayed;
+                Rmess.Changes = NewChanges.Delievery;
+                Rmess.isDeliverd = DeliveryType.Seen;
                 await Rmess.Edit();
                 await Task.Delay(100);
-                SetupDelievery(Rmess, DeliveryType.Displayed);
+                SetupDelievery(Rmess, DeliveryType.Seen);
 
             }
         }
@@ -319,37 +319,37 @@ namespace LanriRa.Libs.SharedCode
                 Message Rmess = await new Message().ReadCode(code);
                 if (Rmess != null)
                 {
-                    if (Rmess.Changes == NewChanges.Make)
+                    if (Rmess.Changes == NewChanges.Message)
                     {
-                        Rmess.isDeliverd = DeliveryType.Sended;
-                        Rmess.Changes = NewChanges.Edit;
+                        Rmess.isDeliverd = DeliveryType.Sent;
+                        Rmess.Changes = NewChanges.Delievery;
                         await Rmess.Edit();
                         await Task.Delay(100);
                     }
                     else
-                    if (Rmess.Changes == NewChanges.Edit)
+                    if (Rmess.Changes == NewChanges.Delievery)
                     {
-                        if (Rmess.isDeliverd == DeliveryType.Sending)
-                            Rmess.isDeliverd = DeliveryType.Delivered;
+                        if (Rmess.isDeliverd == DeliveryType.NotRecieved)
+                            Rmess.isDeliverd = DeliveryType.Deliverd;
 
 
 
                         Rmess.Changes = NewChanges.None;
-                        if (Rmess.isDeliverd == DeliveryType.Displayed)
+                        if (Rmess.isDeliverd == DeliveryType.Seen)
                             await Rmess.Delete();
                         else
                             await Rmess.Edit();
                     }
 
                     if (Rmess.Changes != NewChanges.None)
-                        SetupDelievery(Rmess, DeliveryType.Delivered);
+                        SetupDelievery(Rmess, DeliveryType.Deliverd);
                 }
             }
-            else if (log.State == LogState.File)
+            else if (log.State == LogState.FilePrepairing)
             {
                 IOrderModelReturn order = log.readData().getModel();
 
-             string path =    SavePath.getPathTosave(log.Data.Code.ToString(), order.Order[OrderType.FileName], order.Order[OrderType.LogType]);
+             string path =    SavePath.getPathTosave(log.Data.Code.ToString(), order.Order[OrderType.FileName], order.Order[OrderType.FileFormat]);
 
                 Log.Getlogclass().SaveFile(path, log.Data.Code, Client);
             }
@@ -359,7 +359,7 @@ namespace LanriRa.Libs.SharedCode
             Rmess.isDeliverd = deliveryType;
             await Rmess.Edit();
             Person Person = new Person().Read(Rmess.fk_person_sender_id);
-            ITCPClientModel Connection = TCPclientConnect.getClientClass().getClient(Person.ConnectionCode).Where(m => m.config.ConnectionType == ConnectionType.server).FirstOrDefault();
+            ITCPClientModel Connection = TCPclientConnect.getClientClass().getClient(Person.ConnectionCode).Where(m => m.config.ConnectionType == ConnectionType.Text).FirstOrDefault();
             if (Connection != null)
                 if (Connection.isConnected)
                 {
@@ -391,11 +391,11 @@ namespace LanriRa.Libs.SharedCode
                     }
                     else
                     {
-                        if (Rmess.sendType == SendType.OUT)
+                        if (Rmess.sendType == SendType.Sended)
                         {
-                            if (Rmess.deliveryType == DeliveryType.Sending)
+                            if (Rmess.deliveryType == DeliveryType.NotRecieved)
                             {
-                                Rmess.deliveryType = DeliveryType.Sended;
+                                Rmess.deliveryType = DeliveryType.Sent;
                                 IOrderModelReturn order = log.readData(true).getModel();
                                 Rmess.RecieveTime = DateTime.ParseExact(order.Order[OrderType.RecieveTime], "yyyy-MM-dd HH:mm:ss.ff", CultureInfo.InvariantCulture);
                                 await Rmess.Edit();
@@ -408,11 +408,11 @@ namespace LanriRa.Libs.SharedCode
 
                             }
                         }
-                        else if (Rmess.sendType == SendType.IN)
+                        else if (Rmess.sendType == SendType.Recieved)
                         {
                             if (Rmess.deliveryType == DeliveryType.Recieved)
                             {
-                                Rmess.deliveryType = DeliveryType.Displayed;
+                                Rmess.deliveryType = DeliveryType.Seen;
                                 await Rmess.Edit();
                             }
 
@@ -420,14 +420,14 @@ namespace LanriRa.Libs.SharedCode
                     }
                 }
             }
-            else if (log.State == LogState.File)
+            else if (log.State == LogState.FilePrepairing)
             {
 				ILog logC = Log.Getlogclass();
                 IOrderModelReturn order = log.readData().getModel();
                 RecievedMessage Rmess = new RecievedMessage().ReadCode(code);
                 FileDetail fd =  new FileDetail().toModelI(Rmess.Message);
-                fd.state = LogState.File;
-                fd.lockS = order.Order[OrderType.LogType] == StaticValues.lockformat ? lockStatus.Lock : lockStatus.None;
+                fd.state = LogState.FilePrepairing;
+                fd.lockS = order.Order[OrderType.FileFormat] == StaticValues.lockformat ? lockStatus.Locked : lockStatus.None;
                 Rmess.Message = fd.toJasonI(fd);
 
                 await Rmess.Edit();
@@ -478,15 +478,15 @@ namespace LanriRa.Libs.SharedCode
                 if (userid != -1)
                 {
 
-                    Person user = await isAuthorized(client.ConnectionCode, OrderType.connect, client, userid);
+                    Person user = await isAuthorized(client.ConnectionCode, OrderType.Order, client, userid);
                     if (user != null)
-                        sendDone(OrderType.connect, client);
+                        sendDone(OrderType.Order, client);
                 }
                 else
-                    sendError(OrderType.connect, ErrorMessage.Unauthorized, client);
+                    sendError(OrderType.Order, ErrorMessage.Unauthorized, client);
             }
             else
-                sendDone(OrderType.connect, client);
+                sendDone(OrderType.Order, client);
 
         }
 
@@ -510,14 +510,14 @@ namespace LanriRa.Libs.SharedCode
 			exits = exits.exitsUser();
 			if (exits == null)
 			{
-				sendError(OrderType.signUp, ErrorMessage.notFound, client);
+				sendError(OrderType.SignUp, ErrorMessage.Password_is_incorrect, client);
 				return;
 			}
             else
             {
-				exits.Number = DBModels.PassHash.EncryptString(person.Number, "<encryption-key>");
+				exits.Number = DBModels.PassHash.EncryptString(person.Number);
 				exits.Sex = person.Sex;
-				exits.Password = DBModels.PassHash.EncryptString(person.Password, "<encryption-key>"); 
+				exits.Password = DBModels.PassHash.EncryptString(person.Password); 
 
 				Person E = await exits.Edit();
 
@@ -527,11 +527,11 @@ namespace LanriRa.Libs.SharedCode
 					string PersonDB = person.toJasonI(exits);
 					Dictionary<OrderType, string> otherData = new Dictionary<OrderType, string>();
 					otherData.Add(OrderType.User, PersonDB);
-					sendDone(OrderType.signUp, client, default(Guid), otherData);
+					sendDone(OrderType.SignUp, client, default(Guid), otherData);
 				}
 				else 
 				{
-					sendError(OrderType.signUp, ErrorMessage.serverProblem, client);
+					sendError(OrderType.SignUp, ErrorMessage.Error_while_adding_User, client);
 
 				}
 
@@ -550,7 +550,7 @@ namespace LanriRa.Libs.SharedCode
             bool exits = person.duplicateUser();
             if (exits == true)
             {
-                sendError(OrderType.signUp, ErrorMessage.duplicate, client);
+                sendError(OrderType.SignUp, ErrorMessage.Douplicate_User_Founded, client);
                 return;
             }
             else
@@ -559,7 +559,7 @@ namespace LanriRa.Libs.SharedCode
                 bool res = await person.SaveNewPerson();
                 if (res == false)
                 {
-                    sendError(OrderType.signUp, ErrorMessage.serverProblem, client);
+                    sendError(OrderType.SignUp, ErrorMessage.Error_while_adding_User, client);
                     return;
                 }
                 else
@@ -567,7 +567,7 @@ namespace LanriRa.Libs.SharedCode
                     string PersonDB = person.toJasonI(person);
                     Dictionary<OrderType, string> otherData = new Dictionary<OrderType, string>();
                     otherData.Add(OrderType.User, PersonDB);
-                    sendDone(OrderType.signUp, client, default(Guid), otherData);
+                    sendDone(OrderType.SignUp, client, default(Guid), otherData);
 
                 }
             }
@@ -584,18 +584,18 @@ namespace LanriRa.Libs.SharedCode
             Person exits = person.exitsUser();
             if (exits == null)
             {
-                sendError(OrderType.signIn, ErrorMessage.Unauthorized, client);
+                sendError(OrderType.SignIn, ErrorMessage.Unauthorized, client);
                 return;
             }
             if (person.Number != exits.Number)
                 if (person.Number != null)
                 {
-                    sendError(OrderType.signIn, ErrorMessage.Unauthorized, client);
+                    sendError(OrderType.SignIn, ErrorMessage.Unauthorized, client);
                     return;
                 }
             if (exits.isLogedIn && person.Number != exits.Number)
             {
-                sendError(OrderType.signIn, ErrorMessage.notthislong, client);
+                sendError(OrderType.SignIn, ErrorMessage.User_is_already_in, client);
                 return;
             }
             if (exits.isLogedIn)
@@ -608,7 +608,7 @@ namespace LanriRa.Libs.SharedCode
                 Person r = await exits.Login(true);
                 if (r == null)
                 {
-                    sendError(OrderType.signIn, ErrorMessage.loginFailed, client);
+                    sendError(OrderType.SignIn, ErrorMessage.Error_while_LogingIn, client);
                     return;
                 }
                 else
@@ -619,7 +619,7 @@ namespace LanriRa.Libs.SharedCode
                     otherData.Add(OrderType.Token, r.ConnectionCode.ToString());
                     otherData.Add(OrderType.userId, r.ID.ToString());
 
-                    sendDone(OrderType.signIn, client, default(Guid), otherData);
+                    sendDone(OrderType.SignIn, client, default(Guid), otherData);
                 }
             }
 
@@ -650,12 +650,12 @@ namespace LanriRa.Libs.SharedCode
 
                 }
 
-                sendDone(OrderType.signOut, client);
+                sendDone(OrderType.SignOut, client);
 
             }
             else
             {
-                sendError(OrderType.signOut, ErrorMessage.Unauthorized, client);
+                sendError(OrderType.SignOut, ErrorMessage.Unauthorized, client);
             }
 
         }
@@ -671,7 +671,7 @@ namespace LanriRa.Libs.SharedCode
                         int.TryParse(data.Order[OrderType.userId], out uid);
                         if (uid != -1)
                         {
-                            Person person = await isAuthorized(client.ConnectionCode, OrderType.Alluser, client, uid);
+                            Person person = await isAuthorized(client.ConnectionCode, OrderType.Allusers, client, uid);
                             if (person != null)
                             {
 
@@ -683,14 +683,14 @@ namespace LanriRa.Libs.SharedCode
                                 Dictionary<OrderType, string> otherData = new Dictionary<OrderType, string>();
                                 otherData.Add(OrderType.User, personString);
 
-                                sendDone(OrderType.Alluser, client, default(Guid), otherData);
+                                sendDone(OrderType.Allusers, client, default(Guid), otherData);
                                 return;
                             }
 
                         }
                     }
                     else
-                        sendError(OrderType.Alluser, ErrorMessage.Unauthorized, client);
+                        sendError(OrderType.Allusers, ErrorMessage.Unauthorized, client);
 
         }
         private static async void UserInfoserver(IOrderModelReturn data, ITCPClientModel client)
@@ -801,16 +801,16 @@ namespace LanriRa.Libs.SharedCode
                     {
 
                         FileInfo fni = new FileInfo(path);
-                        Log.Getlogclass().preparingFile(client, FileType.str, path, "", fni.Length, Code, "", "");
+                        Log.Getlogclass().preparingFile(client, FileType.File, path, "", fni.Length, Code, "", "");
                         return;
                     }
 
-                    sendError(OrderType.RequestFile, ErrorMessage.invalidFile, client,Code.ToString());
+                    sendError(OrderType.RequestFile, ErrorMessage.File_not_found, client,Code.ToString());
                     return;
                 }
             }
 
-            sendError(OrderType.RequestFile, ErrorMessage.notAllowed, client, Code.ToString());
+            sendError(OrderType.RequestFile, ErrorMessage.Unauthorized, client, Code.ToString());
         }
 
         public static async void haveNewServer(IOrderModelReturn data, ITCPClientModel client)
@@ -819,7 +819,7 @@ namespace LanriRa.Libs.SharedCode
             int.TryParse(data.Order[OrderType.userId], out userid);
             if (userid != -1)
             {
-                Person person = await isAuthorized(client.ConnectionCode, OrderType.haveNew, client, userid);
+                Person person = await isAuthorized(client.ConnectionCode, OrderType.HaveNew, client, userid);
                 if (person != null)
                 {
                     person.isServer = true;
@@ -832,13 +832,13 @@ namespace LanriRa.Libs.SharedCode
                         foreach (var m in messeges)
                         {
                             await Task.Delay(150);
-                            if (m.Changes == NewChanges.Make)
+                            if (m.Changes == NewChanges.Message)
                             {
                                 IdataModelCore coremes = DataModelImporterCore<IdataModelCore>.setWithByte(m.DataCore, m.DataCore.Length, true);
-                                SendMessagePerson(coremes, person, ConnectionType.server);
+                                SendMessagePerson(coremes, person, ConnectionType.Text);
                             }
                             else
-                            if (m.Changes == NewChanges.Edit)
+                            if (m.Changes == NewChanges.Delievery)
                             {
 
                                 Dictionary<OrderType, string> dic = new();
@@ -865,7 +865,7 @@ namespace LanriRa.Libs.SharedCode
             if (userid != -1)
                 if (data.Order.ContainsKey(OrderType.userId))
                 {
-                    Person person = await isAuthorized(client.ConnectionCode, OrderType.haveNew, client, userid);
+                    Person person = await isAuthorized(client.ConnectionCode, OrderType.HaveNew, client, userid);
                     if (person != null)
                     {
                         person.isServer = true;
@@ -886,12 +886,12 @@ namespace LanriRa.Libs.SharedCode
                                             Uclient = 1;
                                         Dictionary<OrderType, string> res = new () {
                                             { OrderType.userId, LastSeenUser.ToString() },
-                                            { OrderType.sex, ((int)lsperson.Sex).ToString() },
+                                            { OrderType.Sex, ((int)lsperson.Sex).ToString() },
                                             { OrderType.Time, lsperson.LastOnline.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss.ff") }
                                         };
                                         if (Uclient == 0)
                                         {
-                                            res.Add(OrderType.UserState, ((int)UserState.notOnline).ToString());
+                                            res.Add(OrderType.UserState, ((int)UserState.Offline).ToString());
                                         }
                                         else
                                         {
@@ -928,16 +928,16 @@ namespace LanriRa.Libs.SharedCode
                     foreach (var f in files)
                     {
                         FileInfo finfo = new FileInfo(f);
-                        IOrderDataModel<OrderDataModel> order = new OrderDataModel(OrderType.sendMessage);
+                        IOrderDataModel<OrderDataModel> order = new OrderDataModel(OrderType.Message);
                         order.setData(OrderType.textMessage, finfo.Name);
-                        order.setData(OrderType.mediaType, MediaType.file.ToString());
-                        order.setData(OrderType.ConnectionType, ConnectionType.client.ToString());
+                        order.setData(OrderType.mediaType, MediaType.File.ToString());
+                        order.setData(OrderType.ConnectionType, ConnectionType.File.ToString());
                         order.setData(OrderType.Time, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.ff"));
                         order.setData(OrderType.userFrom, "1");
 
                         order.setData(OrderType.fileSize, finfo.Length.ToString());
 
-                        IdataModelCore data = order.ClassExporter.getDataModelByte(dataType.str);
+                        IdataModelCore data = order.ClassExporter.getDataModelByte(dataType.Order);
 
                         await Task.Delay(350);
                         if (client.isConnected == false)
@@ -952,7 +952,7 @@ namespace LanriRa.Libs.SharedCode
                 else
                 {
                 await Task.Delay(550);
-                    sendError(OrderType.RequestFile, ErrorMessage.noFiles, client);
+                    sendError(OrderType.RequestFile, ErrorMessage.No_file_exits, client);
 
 
                 }
@@ -993,7 +993,7 @@ namespace LanriRa.Libs.SharedCode
                         var Serverperson = p.exitsUser();
                         if (Serverperson != null)
                         {
-                            Dictionary<OrderType, string> x = new() { { OrderType.sex, ((int)Serverperson.Sex).ToString() }, { OrderType.Number, Serverperson.Number } };
+                            Dictionary<OrderType, string> x = new() { { OrderType.Sex, ((int)Serverperson.Sex).ToString() }, { OrderType.Number, Serverperson.Number } };
                             sendDone(OrderType.PassworSend, client, Guid.Empty, x);
 
                             return;
@@ -1004,7 +1004,7 @@ namespace LanriRa.Libs.SharedCode
 
 
 
-			sendError(OrderType.PassworSend, ErrorMessage.wrongPassword, client);
+			sendError(OrderType.PassworSend, ErrorMessage.Password_is_incorrect, client);
 		}
 
 		private static void SendMessageBetweenClients(IOrderModelReturn data, Guid code, OrderType CallType,OrderType SendTo, ITCPClientModel client)
@@ -1019,11 +1019,11 @@ namespace LanriRa.Libs.SharedCode
                 {
                     if (p.ID != 1)
                     {
-						var n = TCPclientConnect.getClientClass().getConnectClient( p.ConnectionCode, ConnectionType.server);
+						var n = TCPclientConnect.getClientClass().getConnectClient( p.ConnectionCode, ConnectionType.Text);
                         if(n != null)
                         {
                             var ot = SendTo == OrderType.ByU ? OrderType.ToU : OrderType.ByU;
-                            if(CallType == OrderType.CallStarted)
+                            if(CallType == OrderType.BeginCall)
                             {
                                 CallRouting.getClass().SetRoutDic(client, n);
                             }else
@@ -1070,7 +1070,7 @@ namespace LanriRa.Libs.SharedCode
 									{
 										if(!person.isBlockBetween(p, person))
 										{
-                                            var n = TCPclientConnect.getClientClass().getConnectClient(p.ConnectionCode, ConnectionType.server);
+                                            var n = TCPclientConnect.getClientClass().getConnectClient(p.ConnectionCode, ConnectionType.Text);
                                             if (n != null)
                                             {
                                                 Dictionary<OrderType, string> d = new Dictionary<OrderType, string>() { { OrderType.ByU, userid.ToString() }, { OrderType.ToU, uid.ToString() } };
@@ -1108,7 +1108,7 @@ namespace LanriRa.Libs.SharedCode
 				int.TryParse(data.Order[OrderType.userTo], out touser);
 				if (userid != -1 && touser != -1)
 					{
-						Person user = await isAuthorized(client.ConnectionCode, OrderType.connect, client, userid);
+						Person user = await isAuthorized(client.ConnectionCode, OrderType.Order, client, userid);
 						if (user != null)
 						{
                             bool isBlocking = data.Order[OrderType.blockState] == "T";
@@ -1119,11 +1119,11 @@ namespace LanriRa.Libs.SharedCode
 								res = await new Person().Read(userid).removeAUserBlock(touser);
 
 							if (res == null)
-                                sendError(OrderType.blockAUser, ErrorMessage.serverProblem, client);
+                                sendError(OrderType.BlockAUser, ErrorMessage.Error_while_adding_User, client);
 											else
                             {
                                 var dic = new Dictionary<OrderType, string> { { OrderType.userTo, touser.ToString() }, { OrderType.blockState, data.Order[OrderType.blockState] } };
-                                sendDone(OrderType.blockAUser, client, Guid.NewGuid(), dic);
+                                sendDone(OrderType.BlockAUser, client, Guid.NewGuid(), dic);
                             }
 
 
@@ -1132,10 +1132,10 @@ namespace LanriRa.Libs.SharedCode
 
 					}
 				else
-					sendError(OrderType.connect, ErrorMessage.Unauthorized, client);
+					sendError(OrderType.Order, ErrorMessage.Unauthorized, client);
 			}
 			else
-				sendDone(OrderType.connect, client);
+				sendDone(OrderType.Order, client);
 
 		}
 
@@ -1150,7 +1150,7 @@ namespace LanriRa.Libs.SharedCode
 				int.TryParse(data.Order[OrderType.userId], out userid);
 				if (userid != -1)
 				{
-					Person user = await isAuthorized(client.ConnectionCode, OrderType.connect, client, userid);
+					Person user = await isAuthorized(client.ConnectionCode, OrderType.Order, client, userid);
 					if (user != null)
 					{						
 							string blockedUser = "";
@@ -1169,10 +1169,10 @@ namespace LanriRa.Libs.SharedCode
 
 				}
 				else
-					sendError(OrderType.connect, ErrorMessage.Unauthorized, client);
+					sendError(OrderType.Order, ErrorMessage.Unauthorized, client);
 			}
 			else
-				sendDone(OrderType.connect, client);
+				sendDone(OrderType.Order, client);
 
 		}
 		private static async void ConnectClient(IOrderModelReturn data, ITCPClientModel client)
@@ -1180,7 +1180,7 @@ namespace LanriRa.Libs.SharedCode
             clientConnect.ConnectionResault(data);
             if (data.Order[OrderType.goodOrBad] == "F")
             {
-              if(data.Order[OrderType.errortype] == 3.ToString())
+              if(data.Order[OrderType.Error] == 3.ToString())
                 {
                     await new Person().DelAllPersonsAndMessages();
                     await new LastPage().DeleteAllTable();
@@ -1258,7 +1258,7 @@ namespace LanriRa.Libs.SharedCode
                         Reply = replay
                     };
                     string fformat = Path.GetExtension(name);
-					if (mtype == MediaType.audio || mtype == MediaType.voice)
+					if (mtype == MediaType.AudioFile || mtype == MediaType.VoiceFile)
 					{
                         fd.LoaclName = SavePath.getVoicePath(name);
 						fd.lockS = lockStatus.None;
@@ -1266,7 +1266,7 @@ namespace LanriRa.Libs.SharedCode
 					}
 					else
 					{
-						fd.lockS = fformat != StaticValues.lockformat ? lockStatus.None : lockStatus.Lock;
+						fd.lockS = fformat != StaticValues.lockformat ? lockStatus.None : lockStatus.Locked;
 						fd.ShowName = SavePath.getCorrectName(name, size);
 					}
                     if (SavePath.isFileExits(fd.LoaclName, fd.Size))
@@ -1291,7 +1291,7 @@ namespace LanriRa.Libs.SharedCode
                     deliveryType = DeliveryType.Recieved,
                     MessageType = GetRealMessage<ConnectionType>(data.Order[OrderType.ConnectionType]),
                     mediaType = mtype,
-                    sendType = SendType.IN
+                    sendType = SendType.Recieved
 
 
 
@@ -1377,7 +1377,7 @@ namespace LanriRa.Libs.SharedCode
                             if (person != null)
                             {
                                 person.userState = State;
-                                person.Sex = GetRealMessage<Sex>(data.Order[OrderType.sex]);
+                                person.Sex = GetRealMessage<Sex>(data.Order[OrderType.Sex]);
                                 person.LastOnline = DateTime.ParseExact(data.Order[OrderType.Time], "yyyy-MM-dd HH:mm:ss.ff", CultureInfo.InvariantCulture);
                                     await person.Edit();
                                     if (SendRecieveMessage.UsertoChat != null)
@@ -1414,8 +1414,8 @@ namespace LanriRa.Libs.SharedCode
                     {
                         fd.Requestedstate = LogState.None;
                     }
-                    if(message.sendType == SendType.IN)
-						message.deliveryType = DeliveryType.Displayed;
+                    if(message.sendType == SendType.Recieved)
+						message.deliveryType = DeliveryType.Seen;
                     else
 						message.deliveryType = fd.LastDeli;
 
@@ -1494,7 +1494,7 @@ namespace LanriRa.Libs.SharedCode
             CallFunctions CallService = CallFunctions.GetClass();
             if (CallService.OnCall && CallService.CallingCode == code)
             {
-                sendDone(OrderType.CallRinging, client, code, data.Order,true);
+                sendDone(OrderType.RingingCall, client, code, data.Order,true);
 				return;
             }
 
@@ -1516,7 +1516,7 @@ namespace LanriRa.Libs.SharedCode
                                 res = await CallService.IncommingCall(data, code, person.ID, person.UserName);
                                 if (res)
                                 {
-                                    sendDone(OrderType.CallRinging, client, code, data.Order, true);
+                                    sendDone(OrderType.RingingCall, client, code, data.Order, true);
                                             data.OrderType = OrderType.IncommingCall;
                                             res = await frontUpdate(data);
                                             return;
@@ -1532,7 +1532,7 @@ namespace LanriRa.Libs.SharedCode
             catch { }
             try
             {
-                sendDone(OrderType.CallBusy, client, code, data.Order, true);
+                sendDone(OrderType.BusyCall, client, code, data.Order, true);
             }
             catch { }
 		}
@@ -1555,9 +1555,9 @@ namespace LanriRa.Libs.SharedCode
                 dataType = data.type,
                 fk_person_reciever_id = person.ID,
                 fk_person_sender_id = Sperson,
-                isDeliverd = DeliveryType.Sending,
+                isDeliverd = DeliveryType.NotRecieved,
                 RecieveTime = DateTime.UtcNow,
-                Changes = NewChanges.Make,
+                Changes = NewChanges.Message,
                 ID = data.Code,
                 DataCore = data.ClassExporter.getByte(true)
             };
@@ -1602,7 +1602,7 @@ namespace LanriRa.Libs.SharedCode
                     sendError(orderType, ErrorMessage.Unauthorized, client);
 
                 else
-                    sendError(OrderType.connect, ErrorMessage.Unauthorized, client);
+                    sendError(OrderType.Order, ErrorMessage.Unauthorized, client);
 
             return person;
         }
@@ -1611,10 +1611,10 @@ namespace LanriRa.Libs.SharedCode
         {
             IOrderDataModel<OrderDataModel> error = new OrderDataModel(orderType);
             error.setData(OrderType.goodOrBad, "F");
-            error.setData(OrderType.errortype, ((int)errorMessage).ToString());
+            error.setData(OrderType.Error, ((int)errorMessage).ToString());
             if(Code != null)
                 error.setData(OrderType.MessageId, Code);
-            IdataModelCore dataM = error.ClassExporter.getDataModelByte(dataType.str);
+            IdataModelCore dataM = error.ClassExporter.getDataModelByte(dataType.Order);
 
             _ = TCPclientConnect.getClientClass().sendMessage(client, dataM);
 
@@ -1629,7 +1629,7 @@ namespace LanriRa.Libs.SharedCode
                 foreach (KeyValuePair<OrderType, string> keyValue in otherData)
                     Done.setData(keyValue.Key, keyValue.Value);
 
-            IdataModelCore dataM = Done.ClassExporter.getDataModelByte(dataType.str);
+            IdataModelCore dataM = Done.ClassExporter.getDataModelByte(dataType.Order);
             dataM.isCall = isCall;
             if (Code != Guid.Empty)
             {

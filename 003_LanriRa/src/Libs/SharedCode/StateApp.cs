@@ -1,6 +1,6 @@
 using CommunicationLib.Log;
 using CommunicationLib.Model;
-using CommunicationLib.Tcp;
+using CommunicationLib.TCP;
 using LanriRa.Models.DB;
 using LanriRa.Models.DBFunc;
 using LanriRa.Models.DBViewModel;
@@ -10,7 +10,6 @@ using System.Linq;
 using System.Threading;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using static CommunicationLib.Log.FileSave;
 
 namespace LanriRa.Libs.SharedCode
 {
@@ -331,13 +330,13 @@ namespace LanriRa.Libs.SharedCode
         public static async void OpenFile(RecievedMessage mes, FileDetail fd, string path, MessageAppModel messageAppModel = null)
         {
             fd.seen = true;
-            fd.Requestedstate = LogState.Requested;
+            fd.Requestedstate = LogState.Downloaded;
             mes.Message = JasonModels<FileDetail>.toJason(fd);
             await mes.Edit();
             // The open chat is refreshed only when it belongs to the message's receiver.
             if (SendRecieveMessage.UsertoChat.ID == mes.fk_userReciever_rm_id)
                 SendRecieveMessage.UpdateResault?.Invoke(mes.ID.ToString(), true);
-            if (mes.mediaType == MediaType.Voice || mes.mediaType == MediaType.cInfo)
+            if (mes.mediaType == MediaType.VoiceFile || mes.mediaType == MediaType.cInfo)
             {
                 try
                 {

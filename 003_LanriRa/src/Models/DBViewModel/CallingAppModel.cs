@@ -35,7 +35,7 @@ namespace LanriRa.Models.DBViewModel
             {
                 // True only while the call is Ongoing, and Answering is its negation. Unlike
                 // TopMessage and time, this does not check callModel for null first.
-                if (callModel.answerType == CommunicationLib.Model.AnswerType.Ongoing)
+                if (callModel.answerType == AnswerType.Ongoing)
                     return true;
                 else
                     return false;
@@ -55,9 +55,9 @@ namespace LanriRa.Models.DBViewModel
                     return "Ending the call";
                 else if (callModel == null)
                     return "";
-                else if (callModel.answerType == CommunicationLib.Model.AnswerType.Busy)
+                else if (callModel.answerType == AnswerType.Busy)
                     return "User is busy!";
-                else if (ConnectionSetup.getClass().answerType == CommunicationLib.Model.AnswerType.Waiting)
+                else if (ConnectionSetup.getClass().answerType == AnswerType.Waiting)
                     return "Connecting...";
                 else
                     return callModel.answerType.ToString();
@@ -83,7 +83,7 @@ namespace LanriRa.Models.DBViewModel
             get
             {
                 if (callModel == null) return "";
-                if (callModel.answerType != CommunicationLib.Model.AnswerType.Ongoing) return "";
+                if (callModel.answerType != AnswerType.Ongoing) return "";
                 // The TimeSpan "hh" format shows only the hours component, so days are dropped.
                 // For example, 1 day 2 h 3 min 4 s shows as "02:03:04".
                 return (DateTime.Now.Subtract(callModel.StartTime)).ToString(@"hh\:mm\:ss");
@@ -110,7 +110,7 @@ namespace LanriRa.Models.DBViewModel
                 var callModel = new CallingAppModel();
                 callModel.person = new Person().Read(callModel.recievedMessage.fk_userReciever_rm_id);
                 callModel.source = PersonAppModel.getImageSource(callModel.person);
-                if (callModel.callModel.answerType == CommunicationLib.Model.AnswerType.IncomingCalling)
+                if (callModel.callModel.answerType == AnswerType.IncomingCalling)
                 {
                     // This is set only for IncomingCalling, which then makes Calling false.
                     callModel.Incomeing = true;

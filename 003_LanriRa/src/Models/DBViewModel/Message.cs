@@ -22,7 +22,7 @@ namespace LanriRa.Models.DBViewModel {
         /// <summary>
         /// Requestedstate starts at Not, while state starts at Start.
         /// </summary>
-        public CommunicationLib.Model.LogState Requestedstate { get; set; } = CommunicationLib.Model.LogState.Not;
+        public CommunicationLib.Model.LogState Requestedstate { get; set; } = CommunicationLib.Model.LogState.None;
         public lockStatus lockS { get; set; }
         public FileQuality Fquality { get; set; }
         public bool seen { get; set; }

@@ -16,7 +16,7 @@ namespace LanriRa.Models.DBViewModel
     public class MessageAppModel : INotifyPropertyChanged
     {
         public int userid { get; set; }
-        public CommunicationLib.Model.dataType MessageType { get; set; }
+        public CommunicationLib.Model.ConnectionType MessageType { get; set; }
         public MediaType mediaType { get; set; }
         public SendType sendType { get; set; }
         DeliveryType _deliveryType { get; set; }
@@ -109,16 +109,16 @@ namespace LanriRa.Models.DBViewModel
                 // for file transfers. Cases that break out of the switch show "".
                 switch (deliveryType)
                 {
-                    case DeliveryType.Sending:
+                    case DeliveryType.NotRecieved:
                         return Other;
                     case DeliveryType.Recieved:
                         return Other;
-                    case DeliveryType.Sended:
+                    case DeliveryType.Sent:
                         return "waiting";
                     case DeliveryType.Seen:
                         // "Seen" appears only on the sender's own bubbles. A received message in
                         // the Seen state shows "new".
-                        if (sendType == SendType.Sent)
+                        if (sendType == SendType.Sended)
                             return deliveryType.ToString();
                         return "new";
                     case DeliveryType.Failed:
@@ -126,7 +126,7 @@ namespace LanriRa.Models.DBViewModel
                     case DeliveryType.Canceled:
                         return deliveryType.ToString();
                     case DeliveryType.WaitForConnection:
-                        if (sendType == SendType.Sent)
+                        if (sendType == SendType.Sended)
                             return deliveryType.ToString();
                         break;
                     case DeliveryType.Conflict:
@@ -155,7 +155,7 @@ namespace LanriRa.Models.DBViewModel
                             return Color.FromHex("#b6b6b6");
                         else
                             return Color.FromHex("#d0d0d0");
-                    case SendType.Sent:
+                    case SendType.Sended:
                         return Color.FromHex("#92d6b4");
                     default:
                         return Color.LightSeaGreen;
@@ -173,7 +173,7 @@ namespace LanriRa.Models.DBViewModel
                 {
                     case SendType.Recieved:
                         return LayoutOptions.StartAndExpand;
-                    case SendType.Sent:
+                    case SendType.Sended:
                         return LayoutOptions.EndAndExpand;
                     case SendType.ForwardR:
                         return LayoutOptions.StartAndExpand;
@@ -192,7 +192,7 @@ namespace LanriRa.Models.DBViewModel
                 {
                     case SendType.Recieved:
                         return 0;
-                    case SendType.Sent:
+                    case SendType.Sended:
                         return 1;
                     case SendType.ForwardR:
                         return 0;
@@ -266,11 +266,11 @@ namespace LanriRa.Models.DBViewModel
                     text = file.ShowName;
                     if (file.seen)
                         fileColor = Color.FromHex("#8b6789");
-                    if (file.Requestedstate == CommunicationLib.Model.LogState.sended)
+                    if (file.Requestedstate == CommunicationLib.Model.LogState.Downloaded)
                         FileState = "Open File";
-                    else if (file.Requestedstate == CommunicationLib.Model.LogState.Transfering)
+                    else if (file.Requestedstate == CommunicationLib.Model.LogState.FilePrepairing)
                         FileState = "Transferring...";
-                    else if (file.Requestedstate == CommunicationLib.Model.LogState.Sending_Wait)
+                    else if (file.Requestedstate == CommunicationLib.Model.LogState.Accept)
                         FileState = "Sending...";
                     else
                         FileState = "Download File";
@@ -283,9 +283,9 @@ namespace LanriRa.Models.DBViewModel
                         code = m.Code;
                         TopMessage = "Reply";
                     }
-                    else if (res.mediaType == MediaType.Music || res.mediaType == MediaType.Voice)
+                    else if (res.mediaType == MediaType.AudioFile || res.mediaType == MediaType.VoiceFile)
                     {
-                        if (file.Requestedstate == CommunicationLib.Model.LogState.sended)
+                        if (file.Requestedstate == CommunicationLib.Model.LogState.Downloaded)
                             FileState = "Play";
                     }
                 }
@@ -296,16 +296,16 @@ namespace LanriRa.Models.DBViewModel
                     // The duration is EndTime minus StartTime, e.g. "OutgoingCall-00:03:12".
                     if (res.sendType != SendType.Recieved)
                     {
-                        if (c.answerType == CommunicationLib.Model.AnswerType.Busy)
+                        if (c.answerType == AnswerType.Busy)
                             text = "Unsuccess OutgoingCall: User was Oncall";
-                        else if (c.answerType == CommunicationLib.Model.AnswerType.Ongoing)
+                        else if (c.answerType == AnswerType.Ongoing)
                             text = $"OutgoingCall-{(c.EndTime.Subtract(c.StartTime)).ToString(@"hh\:mm\:ss")}";
                         else
                             text = "Unsuccess OutgoingCall";
                     }
                     else
                     {
-                        if (c.answerType == CommunicationLib.Model.AnswerType.Ongoing)
+                        if (c.answerType == AnswerType.Ongoing)
                             text = $"IncomingCall-{(c.EndTime.Subtract(c.StartTime)).ToString(@"hh\:mm\:ss")}";
                         else
                             text = "IncomingCall";

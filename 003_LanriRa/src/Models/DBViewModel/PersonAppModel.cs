@@ -44,7 +44,7 @@ namespace LanriRa.Models.DBViewModel
                 // Both RecievedMessage and person must be set. The preview starts with "me: " or
                 // the contact's name, and text is cut to 12 characters.
                 string text = RecievedMessage.Message;
-                string me = RecievedMessage.sendType == SendType.Sent ? "me: " : person.UserName + ": ";
+                string me = RecievedMessage.sendType == SendType.Sended ? "me: " : person.UserName + ": ";
                 int maxlen = 12;
                 if (RecievedMessage.mediaType == MediaType.Reply)
                 {
@@ -63,7 +63,7 @@ namespace LanriRa.Models.DBViewModel
                 {
                     // The delivery state is appended only to your own messages, e.g. "me: hello
                     // (Seen)".
-                    var deliverytxt = RecievedMessage.sendType == SendType.Sent ? $"({RecievedMessage.deliveryType})" : "";
+                    var deliverytxt = RecievedMessage.sendType == SendType.Sended ? $"({RecievedMessage.deliveryType})" : "";
                     return me + setStringLength(text, maxlen) + " " + deliverytxt;
                 }
             }
@@ -153,7 +153,7 @@ namespace LanriRa.Models.DBViewModel
                 case Sex.Neutral:
                     img = "Neutral.png";
                     break;
-                case Sex.Unknown:
+                case Sex.Unknowen:
                     img = "Unknowen.png";
                     break;
             }

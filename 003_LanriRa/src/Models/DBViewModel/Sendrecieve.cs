@@ -45,13 +45,13 @@ namespace LanriRa.Models.DBViewModel
                 var code = GUIDMaker.make();
                 RecievedMessage rm = new RecievedMessage
                 {
-                    deliveryType = DeliveryType.unKnow,
+                    deliveryType = DeliveryType.NotRecieved,
                     fk_userReciever_rm_id = LocalUserid,
                     Message = message,
                     ID = code,
                     MessageType = messageType,
                     RecieveTime = DateTime.UtcNow,
-                    sendType = SendType.sender,
+                    sendType = SendType.Sended,
                     Seen = true,
                     mediaType = mType
                 };
@@ -82,8 +82,8 @@ namespace LanriRa.Models.DBViewModel
         {
             try
             {
-                int userid = int.Parse(order.Order[OrderType.SenderID]);
-                MediaType mtype = MessageProccess.GetRealMessage<MediaType>(order.Order[OrderType.deviceMemory]);
+                int userid = int.Parse(order.Order[OrderType.userFrom]);
+                MediaType mtype = MessageProccess.GetRealMessage<MediaType>(order.Order[OrderType.mediaType]);
                 // The sender's time must match this exact format, for example "2024-01-05
                 // 13:04:09.37". Any other form throws, and the method returns null.
                 DateTime sendtime = DateTime.ParseExact(order.Order[OrderType.SendTime], "yyyy-MM-dd HH:mm:ss.ff", CultureInfo.InvariantCulture);
@@ -99,13 +99,13 @@ namespace LanriRa.Models.DBViewModel
 
                 RecievedMessage rm = new RecievedMessage
                 {
-                    deliveryType = DeliveryType.Court,
+                    deliveryType = DeliveryType.Recieved,
                     fk_userReciever_rm_id = userid,
                     Message = order.Order[OrderType.FileName],
                     ID = code,
                     MessageType = ConnectionType.Database,
                     RecieveTime = sendtime,
-                    sendType = SendType.reciever,
+                    sendType = SendType.Recieved,
                     mediaType = mtype
                 };
                 bool res = await rm.Add();
@@ -132,14 +132,14 @@ namespace LanriRa.Models.DBViewModel
 
             // For outgoing files the current delivery state is kept in LastDeli. Incoming files
             // record Court.
-            if (Rmes.sendType == SendType.sender) fd.LastDeli = Rmes.deliveryType;
-            else fd.LastDeli = DeliveryType.Court;
+            if (Rmes.sendType == SendType.Sended) fd.LastDeli = Rmes.deliveryType;
+            else fd.LastDeli = DeliveryType.Recieved;
 
             fd.Percent = 0;
             fd.state = unlocking ? LogState.Unlocking : LogState.Sending;
             fd.Requestedstate = LogState.Resume;
             Rmes.Message = fd.toJasonI(fd);
-            Rmes.deliveryType = unlocking ? DeliveryType.UnLocking : DeliveryType.unAccept;
+            Rmes.deliveryType = unlocking ? DeliveryType.Unlocking : DeliveryType.DownloadNone;
             await Rmes.Edit();
 
             if (!unlocking)
@@ -186,13 +186,13 @@ namespace LanriRa.Models.DBViewModel
                 await Task.Delay(100);
                 foreach (RecievedMessage x in Messeges)
                 {
-                    if (x.sendType == SendType.sender)
+                    if (x.sendType == SendType.Sended)
                     {
                         var reciever = person.Read(x.fk_userReciever_rm_id);
                         if (reciever != null)
                             SendMessageOrder(clientConnect, x.Message, reciever.serverID, Suserid, x.ID, x.MessageType, x.mediaType);
                     }
-                    else if (x.sendType == SendType.reciever)
+                    else if (x.sendType == SendType.Recieved)
                     {
                         SendDelieveryOrder(clientConnect, x.ID);
                     }
@@ -209,8 +209,8 @@ namespace LanriRa.Models.DBViewModel
         {
             await Task.Run(() =>
             {
-                var order = new OrderDataModel(OrderType.NewMessages);
-                order.setData(OrderType.ServerToken, Suserid.ToString());
+                var order = new OrderDataModel(OrderType.HaveNew);
+                order.setData(OrderType.userId, Suserid.ToString());
                 clientConnect.SendOrder(order);
             });
         }
@@ -234,9 +234,9 @@ namespace LanriRa.Models.DBViewModel
                     unknowen.ForEach(async p => // to make request unknowen user
                     {
                         await Task.Delay(100);
-                        IOrderDataModel<OrderDataModel> order = new OrderDataModel(OrderType.ReqeustForUserInf);
-                        order.setData(OrderType.ReturnStatment, Suserid.ToString());
-                        order.setData(OrderType.ServerToken, p.serverID.ToString());
+                        IOrderDataModel<OrderDataModel> order = new OrderDataModel(OrderType.User);
+                        order.setData(OrderType.otherId, Suserid.ToString());
+                        order.setData(OrderType.userId, p.serverID.ToString());
                         clientConnect.SendOrder(order);
                     });
                 }
@@ -253,7 +253,7 @@ namespace LanriRa.Models.DBViewModel
                 await Task.Run(async () => {
                     // Seen notices go only for received messages whose delivery state is Send. The
                     // loop stops if the connection drops partway through.
-                    var unSenns = recievedMessages.Where(m => m.sendType == SendType.reciever && m.deliveryType == DeliveryType.Send).ToList();
+                    var unSenns = recievedMessages.Where(m => m.sendType == SendType.Recieved && m.deliveryType == DeliveryType.Recieved).ToList();
                     await Task.Delay(100);
 
                     foreach (RecievedMessage seens in unSenns)
@@ -263,8 +263,8 @@ namespace LanriRa.Models.DBViewModel
                             break;
                         }
                         await Task.Delay(80);
-                        IOrderDataModel<OrderDataModel> order = new OrderDataModel(OrderType.SennMessage);
-                        IdataModelCore data = order.ClassExporter.getDataModelByte(dataType.message);
+                        IOrderDataModel<OrderDataModel> order = new OrderDataModel(OrderType.MessageSeen);
+                        IdataModelCore data = order.ClassExporter.getDataModelByte(dataType.Order);
                         data.Code = seens.ID;
                         data.ForceLog = true;
                         clientConnect.SendOrder(data);
@@ -285,9 +285,9 @@ namespace LanriRa.Models.DBViewModel
                 {
                     if (UsertoChat != null)
                     {
-                        var order = new OrderDataModel(OrderType.userState);
-                        order.setData(OrderType.ReturnStatment, Suserid.ToString());
-                        order.setData(OrderType.ServerToken, UsertoChat.serverID.ToString());
+                        var order = new OrderDataModel(OrderType.LastSeen);
+                        order.setData(OrderType.otherId, Suserid.ToString());
+                        order.setData(OrderType.userId, UsertoChat.serverID.ToString());
                         await Task.Delay(150);
                         clientConnect.SendOrder(order);
                     }
@@ -321,21 +321,21 @@ namespace LanriRa.Models.DBViewModel
                         message = Path.GetFileName(fd.LoaclName);
                     }
 
-                    order.setData(OrderType.FileSize, fd.Size.ToString());
+                    order.setData(OrderType.fileSize, fd.Size.ToString());
                     if (!string.IsNullOrEmpty(fd.Reply))
-                        order.setData(OrderType.RepMessage, fd.Reply);
+                        order.setData(OrderType.replayCode, fd.Reply);
                     // Only voice and music orders carry a display length in FileTimeShow.
-                    if (mtype == MediaType.Voice || mtype == MediaType.Music)
-                        order.setData(OrderType.FileTimeShow, fd.ShowName);
+                    if (mtype == MediaType.VoiceFile || mtype == MediaType.AudioFile)
+                        order.setData(OrderType.ShowFile, fd.ShowName);
 
                 }
-                order.setData(OrderType.FileName, message);
-                order.setData(OrderType.deviceMemory, ((int)mtype).ToString());
-                order.setData(OrderType.connectionType, ((int)messageType).ToString());
+                order.setData(OrderType.textMessage, message);
+                order.setData(OrderType.mediaType, ((int)mtype).ToString());
+                order.setData(OrderType.ConnectionType, ((int)messageType).ToString());
 
-                order.setData(OrderType.RecieverID, userid.ToString());
-                order.setData(OrderType.SenderID, Suderid.ToString());
-                var codemodel = order.ClassExporter.getDataModelByte(dataType.message);
+                order.setData(OrderType.userTo, userid.ToString());
+                order.setData(OrderType.userFrom, Suderid.ToString());
+                var codemodel = order.ClassExporter.getDataModelByte(dataType.Order);
                 codemodel.Code = code;
                 codemodel.ForceLog = true;
 
@@ -347,8 +347,8 @@ namespace LanriRa.Models.DBViewModel
         {
             if (clientConnect.IsConnected)
             {
-                var order = new OrderDataModel(OrderType.SennMessage);
-                var codemodel = order.ClassExporter.getDataModelByte(dataType.message);
+                var order = new OrderDataModel(OrderType.MessageSeen);
+                var codemodel = order.ClassExporter.getDataModelByte(dataType.Order);
                 codemodel.Code = code;
                 codemodel.ForceLog = true;
                 clientConnect.SendOrder(codemodel);
@@ -380,7 +380,7 @@ namespace LanriRa.Models.DBViewModel
                     seen = true,
                     Size = finfo.Length,
                     state = LogState.Sending,
-                    lockS = lastPage.secWort == ""? lockStatus.None  : lockStatus.Locked,
+                    lockS = lastPage.secWort == ""? lockStatus.None  : lockStatus.UnLocked,
                     Reply = rep
                 };
                 
@@ -409,12 +409,12 @@ namespace LanriRa.Models.DBViewModel
                 RecievedMessage recievedMessage = new RecievedMessage
                 {
                     mediaType = MediaType.File,
-                    deliveryType = DeliveryType.unSend,
+                    deliveryType = DeliveryType.None,
                     fk_userReciever_rm_id = userid,
                     Message = jmodel,
                     MessageType = ConnectionType.File,
                     RecieveTime = DateTime.UtcNow,
-                    sendType = SendType.sender,
+                    sendType = SendType.Sended,
                     Seen = true,
                     ID = codeG
 
@@ -425,7 +425,7 @@ namespace LanriRa.Models.DBViewModel
                 if (StateApp.lastVoice != null)
                 {
                     recievedMessage.PriorityTransferring = DateTime.Now.ToUniversalTime().AddYears(1);
-                    recievedMessage.mediaType = MediaType.Voice;
+                    recievedMessage.mediaType = MediaType.VoiceFile;
                     StateApp.lastVoice = null;
                     resetSending();
                 }
@@ -486,9 +486,9 @@ namespace LanriRa.Models.DBViewModel
         static void resetSending()
         {
             ITCPclient connection = TCPclientConnect.getClientClass();
-            if (connection.countConnectionWithType(TCPConnectionType.Upload) != 0)
+            if (connection.countConnectionWithType(TCPConnectionType.Send) != 0)
             {
-                connection.DisconnectAll(ConnectionType.File, TCPConnectionType.Upload);
+                connection.DisconnectAll(ConnectionType.File, TCPConnectionType.Send);
 
             }
         }
@@ -499,24 +499,24 @@ namespace LanriRa.Models.DBViewModel
         /// </summary>
         static TCPConnectionType canTransfering() // {-1 = no priority,0=more than 2,1=download,2 =upload}
         {
-            var priorty = TCPConnectionType.No;
+            var priorty = TCPConnectionType.None;
             var connection = TCPclientConnect.getClientClass();
             if (!isSendingLocal)
             {
 
-                if (connection.countConnectionWithType(TCPConnectionType.Upload) == 0)
-                    priorty = TCPConnectionType.Upload;
-                else if (!isClientFunctional(connection, TCPConnectionType.Upload))
-                    priorty = TCPConnectionType.Upload;
+                if (connection.countConnectionWithType(TCPConnectionType.Send) == 0)
+                    priorty = TCPConnectionType.Send;
+                else if (!isClientFunctional(connection, TCPConnectionType.Send))
+                    priorty = TCPConnectionType.Send;
             }
             if (!isDownloadingLocal)
             {
                 // If upload was already chosen, a free download turns the result into all, so both
                 // directions start in one pass.
                 if (connection.countConnectionWithType(TCPConnectionType.Download) == 0)
-                    priorty = priorty == TCPConnectionType.Upload ? TCPConnectionType.all :TCPConnectionType.Download;
+                    priorty = priorty == TCPConnectionType.Send ? TCPConnectionType.all :TCPConnectionType.Download;
                 else if (!isClientFunctional(connection, TCPConnectionType.Download))
-                    priorty = priorty == TCPConnectionType.Upload ? TCPConnectionType.all : TCPConnectionType.Download;
+                    priorty = priorty == TCPConnectionType.Send ? TCPConnectionType.all : TCPConnectionType.Download;
             }
             return priorty;
         }
@@ -533,10 +533,10 @@ namespace LanriRa.Models.DBViewModel
                 isFileSending = true;
                 var pri = canTransfering();
                 ILog log = Log.Getlogclass();
-                if (pri != TCPConnectionType.No)
+                if (pri != TCPConnectionType.None)
                 {
                     RecievedMessage ufile = null;
-                    if (pri == TCPConnectionType.Upload || pri == TCPConnectionType.all)
+                    if (pri == TCPConnectionType.Send || pri == TCPConnectionType.all)
                     {
                         if (!isSendingLocal)
                         {
@@ -611,7 +611,7 @@ namespace LanriRa.Models.DBViewModel
 
             if (!last)
             {
-                var configTCP = ConfigTCP.setConfig(lp.IPServer, lp.PortServer, eventType.connectToServerWithDevice, ConnectionType.File); ;
+                var configTCP = ConfigTCP.setConfig(lp.IPServer, lp.PortServer, eventType.Client, ConnectionType.File); ;
                 var client = TCPclientConnect.getClientClass();
                 ITCPClientModel newClient = client.setClientwithConfig(configTCP);
                 newClient.ConnectionType = connectionType;
@@ -661,13 +661,13 @@ namespace LanriRa.Models.DBViewModel
                     }
                 }
             }
-            var client = await makeConnection(TCPConnectionType.Upload, lp);
+            var client = await makeConnection(TCPConnectionType.Send, lp);
             if (client != null)
             {
                 // The security word is sent only for locked files.
                 string secWort = fd.lockS == lockStatus.None ? "" : lp.secWort;
                 sendRequestFile(() => {
-                    log.preparingFile(client, FileType.ready, fd.LoaclName, "", fd.Size, ufile.ID, secWort, fd.ServName);
+                    log.preparingFile(client, FileType.File, fd.LoaclName, "", fd.Size, ufile.ID, secWort, fd.ServName);
                 }, () => isSendingLocal = false,
                 client);
             }
@@ -698,10 +698,10 @@ namespace LanriRa.Models.DBViewModel
                     string name = fd.ServName;
                     if (name == "")
                         name = Path.GetFileName(fd.LoaclName);
-                    OrderDataModel order = new OrderDataModel(OrderType.downRequest);
-                    order.setData(OrderType.FilePath, name);
-                    order.setData(OrderType.ServerToken, lp.userID.ToString());
-                    IdataModelCore idcore = order.ClassExporter.getDataModelByte(dataType.message);
+                    OrderDataModel order = new OrderDataModel(OrderType.RequestFile);
+                    order.setData(OrderType.FileName, name);
+                    order.setData(OrderType.userId, lp.userID.ToString());
+                    IdataModelCore idcore = order.ClassExporter.getDataModelByte(dataType.Order);
                     idcore.Code = ufile.ID;
                     sendRequestFile(() =>
                     {

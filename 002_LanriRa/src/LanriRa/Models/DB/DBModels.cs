@@ -16,7 +16,14 @@ namespace LanriRa.Models.DB
         OutgoingCall = 6,
         MissedCall = 7,
         NotSend = 8,
-        Unlocking = 9
+        Unlocking = 9,
+        Downloading = -3,
+        Failed = 10,
+        Canceled = 11,
+        WaitForConnection = 12,
+        Conflict = 13,
+        ReadyForSend = 14,
+        ReadyForDownload = 15
     }
     public enum MediaType
     {
@@ -32,7 +39,10 @@ namespace LanriRa.Models.DB
         /// Shares the value 7 with VideoCall, so the two cannot be told apart once stored or
         /// compared.
         /// </summary>
-        Reply = 7
+        Reply = 7,
+        AudioFile = 8,
+        cInfo = 9,
+        Normal = 10
     }
 
     public enum NewChanges
@@ -50,7 +60,9 @@ namespace LanriRa.Models.DB
         Recieved = 0,
         Sended = 1,
         ReplyRecieved = 2,
-        ReplySended = 3
+        ReplySended = 3,
+        ForwardR = 4,
+        ForwardS = 5
     }
     public enum Sex
     {
@@ -68,6 +80,7 @@ namespace LanriRa.Models.DB
         Offline = 1,
         Online = 2,
         isTyping = 3,
-        RecordingVoice = 4
+        RecordingVoice = 4,
+        WaitForApprove = 5
     }
 }

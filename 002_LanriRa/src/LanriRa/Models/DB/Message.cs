@@ -41,8 +41,8 @@ namespace LanriRa.Models.DB
         {
             var meses = new List<Message>();
             var db = getDB();
-            meses.AddRange((await db.QueryAsync<Message>($"select * from Message where fk_person_reciever_id = @userid and Changes = {(int)NewChanges.send}", new { userid = userid })).ToList());
-            meses.AddRange((await db.QueryAsync<Message>($"select * from Message where fk_person_sender_id = @userid and Changes = {(int)NewChanges.recieve}", new { userid = userid })).ToList());
+            meses.AddRange((await db.QueryAsync<Message>($"select * from Message where fk_person_reciever_id = @userid and Changes = {(int)NewChanges.Message}", new { userid = userid })).ToList());
+            meses.AddRange((await db.QueryAsync<Message>($"select * from Message where fk_person_sender_id = @userid and Changes = {(int)NewChanges.Delievery}", new { userid = userid })).ToList());
             return meses;
         }
     }

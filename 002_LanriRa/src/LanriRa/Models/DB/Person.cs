@@ -1,4 +1,3 @@
-using CommunicationLib.ModelsSecurity;
 using DBModels;
 using Dapper;
 using System;

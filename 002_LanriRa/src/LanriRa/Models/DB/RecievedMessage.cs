@@ -134,7 +134,7 @@ namespace LanriRa.Models.DB
         }
         public List<RecievedMessage> ReadUnsendMessages()
         {
-            var res = getDB().Query<RecievedMessage>($"select * from RecievedMessage where deliveryType = {(int)DeliveryType.Unsend}").ToList();
+            var res = getDB().Query<RecievedMessage>($"select * from RecievedMessage where deliveryType = {(int)DeliveryType.NotRecieved}").ToList();
             return res;
         }
         public RecievedMessage ReadUnsendFiles()

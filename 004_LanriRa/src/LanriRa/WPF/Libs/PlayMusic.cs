@@ -19,7 +19,7 @@ namespace LanriRa.WPF.Libs
                 // During a call, alerts play only while the call is in the CallStart state.
                 if (CallFunctions.GetClass().OnCall)
                     if (CallFunctions.GetClass().CallDetail.answerType
-                        != Models.DBViewModel.AnswerType.CallStart)
+                        != Models.DBViewModel.AnswerType.Ongoing)
                         return;
                 // Only one alert plays at a time, so a new one replaces the current one.
                 stop();

@@ -1,0 +1,192 @@
+using CommunicationLib.Log;
+using CommunicationLib.Model;
+using CommunicationLib.Parent;
+using CommunicationLib.TCP;
+using CommunicationLib.UDP;
+using CommunicationLibNF.UDP;
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LanriRa.Tests
+{
+    /// <summary>
+    /// The library's own rules over 127.0.0.1: one listener and one client in this process.
+    /// </summary>
+    public class LibraryTests : IDisposable
+    {
+        readonly ITCPclient tcp = TCPclientConnect.getClientClass();
+        readonly BlockingCollection<IdataModelCore> serverGot = new BlockingCollection<IdataModelCore>();
+        readonly BlockingCollection<bool> serverDropped = new BlockingCollection<bool>();
+        ITCPListenerModel listener;
+        ITCPClientModel serverSide, client;
+
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        async Task connect()
+        {
+            int port = FreePort();
+            var accepted = new ManualResetEventSlim();
+            listener = TCPListener.getListenerClass().setNewListener(ConfigTCP.setConfig("127.0.0.1", port));
+            Assert.True(TCPListener.getListenerClass().startListen(listener, (s, e) =>
+            {
+                serverSide = tcp.setClientwithClient((TcpClient)s, (d, ev) =>
+                {
+                    if (d == null) serverDropped.Add(true); else serverGot.Add((IdataModelCore)d);
+                });
+                accepted.Set();
+            }));
+            client = tcp.setClientwithConfig(ConfigTCP.setConfig("127.0.0.1", port, eventType.Client, ConnectionType.File));
+            Assert.True(await tcp.Connect(client, (d, e) => { }));
+            Assert.True(accepted.Wait(5000));
+        }
+
+        static bool waitFor(Func<bool> cond, int ms = 10000)
+        {
+            var until = DateTime.Now.AddMilliseconds(ms);
+            while (!cond() && DateTime.Now < until) Thread.Sleep(20);
+            return cond();
+        }
+
+        public void Dispose()
+        {
+            tcp.Disconnect(client);
+            tcp.Disconnect(serverSide);
+            if (listener != null) TCPListener.getListenerClass().stopListen(listener);
+        }
+
+        [Fact]
+        public async Task An_order_arrives_with_its_keys_and_the_connection_info_marks_the_peer()
+        {
+            await connect();
+            var order = new OrderDataModel(OrderType.Message);
+            order.setData(OrderType.textMessage, "hello");
+            order.setData(OrderType.userTo, "7");
+            Assert.True(tcp.sendMessage(client, order.ClassExporter.getDataModelByte(dataType.Order)));
+
+            Assert.True(serverGot.TryTake(out var got, 5000));
+            IOrderModelReturn model = got.ConvertToIdataModel().dataReader.getModel();
+            Assert.Equal(OrderType.Message, model.OrderType);
+            Assert.Equal("hello", model.Order[OrderType.textMessage]);
+            Assert.Equal("7", model.Order[OrderType.userTo]);
+            // ConnectionInfo came first: the server side knows the peer's code, link type and port.
+            Assert.Equal(tcp.ConnectionCode, serverSide.ConnectionCode);
+            Assert.Equal(ConnectionType.File, serverSide.config.ConnectionType);
+            Assert.Equal(((IPEndPoint)client.tcpClient.Client.LocalEndPoint).Port, serverSide.Memory);
+        }
+
+        [Fact]
+        public async Task A_logged_message_is_acknowledged_once_and_its_log_completes()
+        {
+            await connect();
+            var done = new BlockingCollection<ILogModel<OrderDataModel>>();
+            Guid code = Guid.NewGuid();
+            Action<object, ILogModel<OrderDataModel>> onLog = (s, l) => { if (l.Data.Code == code && s == client) done.Add(l); };
+            Log.Getlogclass().Event.LogUpdate += onLog;
+            try
+            {
+                var data = new OrderDataModel(OrderType.Message).ClassExporter.getDataModelByte(dataType.Order);
+                data.Code = code;
+                data.ForceLog = true;
+                Assert.True(tcp.sendMessage(client, data));
+                Assert.True(done.TryTake(out var log, 5000));
+                Assert.Equal(LogState.Done, log.State);
+                DateTime.ParseExact(log.readData(true).getModel().Order[OrderType.RecieveTime], "yyyy-MM-dd HH:mm:ss.ff", null);
+                // A repeat is acknowledged again but reaches the application only once.
+                Assert.True(tcp.sendMessage(client, data));
+                Assert.True(done.TryTake(out _, 5000));
+                Assert.True(serverGot.TryTake(out _, 1000));
+                Assert.False(serverGot.TryTake(out _, 500));
+            }
+            finally { Log.Getlogclass().Event.LogUpdate -= onLog; }
+        }
+
+        [Fact]
+        public async Task Closing_one_side_raises_the_null_message_on_the_other()
+        {
+            await connect();
+            tcp.Disconnect(client);
+            Assert.True(serverDropped.TryTake(out _, 5000));
+            Assert.True(waitFor(() => !tcp.getClients().Contains(serverSide)));
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task An_announced_file_arrives_whole_and_resumes_from_a_partial_copy(bool partial)
+        {
+            await connect();
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            byte[] body = Enumerable.Range(0, 300000).Select(i => (byte)(i * 7 % 251)).ToArray();
+            File.WriteAllBytes(Path.Combine(dir, "source.bin"), body);
+            string target = Path.Combine(dir, "copy.bin");
+            if (partial) File.WriteAllBytes(target, body.Take(120000).ToArray());
+            Guid code = Guid.NewGuid();
+            var received = new ManualResetEventSlim();
+            Action<object, ILogModel<OrderDataModel>> onAnnounce = (s, l) =>
+            {
+                if (s == serverSide && l.State == LogState.FilePrepairing && l.Data.Code == code)
+                    Log.Getlogclass().SaveFile(target, code, serverSide);
+            };
+            Action<object, IlogFileModel<OrderDataModel>> onFile = (s, l) =>
+            {
+                if (s == serverSide && l.State == LogState.Done) received.Set();
+            };
+            ILog log = Log.Getlogclass();
+            log.Event.LogUpdate += onAnnounce;
+            log.Event.LogFileUpdate += onFile;
+            try
+            {
+                log.preparingFile(client, FileType.File, Path.Combine(dir, "source.bin"), "", body.Length, code);
+                Assert.True(received.Wait(30000));
+                Assert.Equal(body, File.ReadAllBytes(target));
+            }
+            finally
+            {
+                log.Event.LogUpdate -= onAnnounce;
+                log.Event.LogFileUpdate -= onFile;
+            }
+        }
+
+        [Fact]
+        public void A_datagram_goes_round_and_a_silent_socket_reports_empty_then_null()
+        {
+            var udp = UDPConnection.getClientClass();
+            int pa = FreePort(), pb = FreePort();
+            var a = udp.setClientwithConfig(ConfigUDP.setConfig("127.0.0.1", pb), pa);
+            var b = udp.setClientwithConfig(ConfigUDP.setConfig("127.0.0.1", pa), pb);
+            var atA = new BlockingCollection<byte[]>();
+            var atB = new BlockingCollection<byte[]>();
+            try
+            {
+                udp.Start(a, (d, e) => atA.Add((byte[])d ?? new byte[] { 255 }), 3, 300);
+                udp.Start(b, (d, e) => { if (d is byte[] x && x.Length > 0) udp.sendMessage(b, x.Reverse().ToArray(), e.From.EndPoint); }, 100, 0);
+                udp.sendMessage(a, new byte[] { 1, 2, 3 });
+                Assert.True(atA.TryTake(out var back, 3000));
+                Assert.Equal(new byte[] { 3, 2, 1 }, back);
+                Assert.True(atA.TryTake(out var empty, 3000));
+                Assert.Empty(empty);
+                Assert.True(atA.TryTake(out _, 3000));
+                Assert.True(atA.TryTake(out var last, 3000));
+                Assert.Equal(new byte[] { 255 }, last);
+                Assert.True(waitFor(() => !a.isRuning));
+            }
+            finally { udp.Stop(a); udp.Stop(b); }
+        }
+    }
+}
