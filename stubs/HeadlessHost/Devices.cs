@@ -1,0 +1,93 @@
+using LanriRa.Libs.SharedCode;
+using LanriRa.Models.DB;
+using LanriRa.Models.DBViewModel;
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Xamarin.Forms;
+
+// Plain stand-ins for the devices that the app asks for through MessagingCenter and StateApp:
+// the file picker, the microphone, the speaker, the call audio and the notifications. What a
+// person would answer comes from settings; a separate process reads them from its environment:
+//   LANRIRA_ALERT  "accept" (default) or "cancel": the answer to every alert
+//   LANRIRA_SHEET  button texts separated by ';': an action sheet takes the first of them that
+//                  it offers, else its cancel button
+//   LANRIRA_FILES  paths separated by ';': what the file picker hands back
+namespace XFHeadless
+{
+    public static class Devices
+    {
+        public static Func<string[]> PickedFiles = () => split("LANRIRA_FILES");
+        static readonly object Subscriber = new object();
+        static DateTime recordStart;
+        static CancellationTokenSource callAudio;
+
+        static string[] split(string name)
+        {
+            return (Environment.GetEnvironmentVariable(name) ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        public static void Init()
+        {
+            HeadlessForms.AlertAnswer = a => Environment.GetEnvironmentVariable("LANRIRA_ALERT") != "cancel";
+            HeadlessForms.SheetAnswer = a => split("LANRIRA_SHEET").FirstOrDefault(b => a.Buttons.Contains(b)) ?? a.Cancel;
+            var o = Subscriber;
+            // The file picker.
+            MessagingCenter.Subscribe<string>(o, "Browse", kind =>
+            {
+                string[] files = PickedFiles();
+                HeadlessForms.Report($"picker: {kind} -> {string.Join(";", files)}");
+                StateApp.FileResault?.Invoke(files);
+            });
+            // The speaker.
+            StateApp.PlayStopVoice = (path, stop, model) => HeadlessForms.Report($"speaker: voice {(path == "" ? "stop" : path)}");
+            MessagingCenter.Subscribe<string>(o, "Play", path => HeadlessForms.Report("speaker: play " + path));
+            MessagingCenter.Subscribe<string, bool>(o, "PlayCall", (sound, loop) => HeadlessForms.Report("speaker: call sound " + sound));
+            MessagingCenter.Subscribe<byte[]>(o, "addSound", data => HeadlessForms.Report($"speaker: call audio {data.Length} bytes"));
+            // The microphone: a short generated tone, written where the app says.
+            StateApp.RecFunc = (start, save) =>
+            {
+                if (start)
+                {
+                    recordStart = DateTime.Now;
+                    return true;
+                }
+                string path = save ? SavePath.getVoicePath() : "";
+                if (path != "")
+                {
+                    File.WriteAllBytes(path, Enumerable.Range(0, 8000).Select(i => (byte)(128 + 100 * Math.Sin(i * 0.1))).ToArray());
+                    StateApp.VoiceLen = (DateTime.Now - recordStart).ToString(@"mm\:ss");
+                    HeadlessForms.Report($"microphone: {path} {StateApp.VoiceLen}");
+                }
+                StateApp.lastVoice = save ? path : null;
+                return path != "";
+            };
+            // The call audio: short frames to the server while a call runs.
+            MessagingCenter.Subscribe<string>(o, "Calling", state =>
+            {
+                HeadlessForms.Report("call audio: " + state);
+                callAudio?.Cancel();
+                if (state != "Start") return;
+                callAudio = new CancellationTokenSource();
+                var token = callAudio.Token;
+                Task.Run(async () =>
+                {
+                    bool sendLocalPort = true;
+                    byte[] frame = Enumerable.Range(0, 320).Select(i => (byte)i).ToArray();
+                    while (!token.IsCancellationRequested && UDPServise.getClass().isRunning)
+                    {
+                        UDPServise.getClass().sendData(StateApp.Mute ? new byte[] { 124 } : frame, sendLocalPort);
+                        await Task.Delay(100);
+                    }
+                });
+            });
+            // The notifications.
+            MessagingCenter.Subscribe<string, bool>(o, "Service", (text, progress) => HeadlessForms.Report("notify: " + text));
+            MessagingCenter.Subscribe<string>(o, "CancelProgressService", s => HeadlessForms.Report("notify: progress ended"));
+            MessagingCenter.Subscribe<string>(o, "appJob", job => HeadlessForms.Report("job: " + job));
+            MessagingCenter.Subscribe<RecievedMessage, Person>(o, "NewMessageNotify", (m, p) => HeadlessForms.Report($"notify: new message from {p?.UserName}"));
+        }
+    }
+}
