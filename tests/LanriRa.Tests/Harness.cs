@@ -1,0 +1,126 @@
+using LanriRa.Libs.SharedCode;
+using LanriRa.Models.DB;
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Xamarin.Forms;
+using XFHeadless;
+
+namespace LanriRa.Tests
+{
+    /// <summary>
+    /// Two roles: a child stubs/HeadlessHost process per role that the test does not drive, and
+    /// the app in this process, through its real pages, for the role it drives.
+    /// </summary>
+    public static class Harness
+    {
+        public static string NewDataDir()
+        {
+            return Directory.CreateTempSubdirectory("lanrira").FullName;
+        }
+
+        /// <summary>
+        /// Writes the saved page of a data folder through the app's own model.
+        /// </summary>
+        public static void Seed(string dataDir, LastPage page)
+        {
+            string old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataDir);
+            try
+            {
+                page.DeleteAllTable().Wait();
+                page.Add(false).Wait();
+            }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old); }
+        }
+
+        /// <summary>
+        /// Starts the app in this process on a fresh data folder, as a head does.
+        /// </summary>
+        public static Application StartApp(string dataDir)
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataDir);
+            HeadlessForms.Init("Headless");
+            Devices.Init();
+            return HeadlessForms.StartApp(() => new App()).Result;
+        }
+
+        /// <summary>
+        /// Ends what the app in this process left running.
+        /// </summary>
+        public static void StopApp()
+        {
+            ClientConnect.getClass().Disconnect(true, true, true);
+            ConnectionSetup.getClass().UnsubCommand(false);
+            ConnectionResaults.getClass().Stop();
+        }
+
+        public static T WaitPage<T>(int ms = 15000) where T : Page
+        {
+            Assert(() => Application.Current?.MainPage is T, ms, "page " + typeof(T).Name + ", now " + Application.Current?.MainPage?.GetType().Name);
+            return (T)Application.Current.MainPage;
+        }
+
+        public static bool WaitFor(Func<bool> cond, int ms = 15000)
+        {
+            var until = DateTime.Now.AddMilliseconds(ms);
+            while (!cond() && DateTime.Now < until) Thread.Sleep(50);
+            return cond();
+        }
+
+        public static void Assert(Func<bool> cond, int ms, string what)
+        {
+            if (!WaitFor(cond, ms)) throw new Xunit.Sdk.XunitException("timed out waiting for " + what);
+        }
+
+        /// <summary>
+        /// Waits for a line that the app in this process showed (page, alert, notification).
+        /// </summary>
+        public static void WaitShown(string part, int ms = 15000)
+        {
+            Assert(() => HeadlessForms.Shown.Any(l => l.Contains(part)), ms, "'" + part + "'");
+        }
+    }
+
+    /// <summary>
+    /// stubs/HeadlessHost in a child process with its own data folder; killed on Dispose.
+    /// </summary>
+    public sealed class Host : IDisposable
+    {
+        readonly Process process;
+        public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
+        public readonly string DataDir;
+
+        public Host(LastPage page, params (string, string)[] settings)
+        {
+            DataDir = Harness.NewDataDir();
+            if (page != null) Harness.Seed(DataDir, page);
+            var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "HeadlessHost.dll"))
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false
+            };
+            info.Environment["XDG_CONFIG_HOME"] = DataDir;
+            foreach (var (key, value) in settings) info.Environment[key] = value;
+            process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) Lines.Enqueue(e.Data); };
+            process.ErrorDataReceived += (s, e) => { if (e.Data != null) Lines.Enqueue("stderr: " + e.Data); };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+        }
+
+        public void WaitLine(string part, int ms = 20000)
+        {
+            Harness.Assert(() => Lines.Any(l => l.Contains(part)), ms, "'" + part + "' in\n" + string.Join("\n", Lines));
+        }
+
+        public void Dispose()
+        {
+            try { process.Kill(true); process.WaitForExit(5000); } catch { }
+        }
+    }
+}
