@@ -17,6 +17,15 @@ namespace LanriRa.Tests
     /// </summary>
     public static class Harness
     {
+        public static LastPage ServerPage(int port)
+        {
+            return new LastPage { Page = "Server", IPServer = "127.0.0.1", PortServer = port };
+        }
+        public static LastPage ClientPage(string page, int port, int userID = 0, string name = null, Guid code = default)
+        {
+            return new LastPage { Page = page, IPServer = "127.0.0.1", PortServer = port, userID = userID, UserName = name, ConnectCode = code };
+        }
+
         public static string NewDataDir()
         {
             return Directory.CreateTempSubdirectory("lanrira").FullName;
@@ -27,13 +36,21 @@ namespace LanriRa.Tests
         /// </summary>
         public static void Seed(string dataDir, LastPage page)
         {
-            string old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataDir);
-            try
+            InData(dataDir, () =>
             {
                 page.DeleteAllTable().Wait();
                 page.Add(false).Wait();
-            }
+            });
+        }
+
+        /// <summary>
+        /// Runs the app's own models on another data folder.
+        /// </summary>
+        public static void InData(string dataDir, Action action)
+        {
+            string old = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataDir);
+            try { action(); }
             finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", old); }
         }
 
@@ -94,10 +111,13 @@ namespace LanriRa.Tests
         public readonly ConcurrentQueue<string> Lines = new ConcurrentQueue<string>();
         public readonly string DataDir;
 
-        public Host(LastPage page, params (string, string)[] settings)
+        public Host(LastPage page, params (string, string)[] settings) : this(page, null, settings) { }
+
+        public Host(LastPage page, Action seed, params (string, string)[] settings)
         {
             DataDir = Harness.NewDataDir();
             if (page != null) Harness.Seed(DataDir, page);
+            if (seed != null) Harness.InData(DataDir, seed);
             var info = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "HeadlessHost.dll"))
             {
                 RedirectStandardOutput = true,
