@@ -234,7 +234,12 @@ namespace LanriRa.ViewModels
                 {
                     // While a passcode is set, every file sent is locked with it.
                     string lockAction = lastPage.secWort == "" ? "Lock Files" : "Don't Lock Files";
-                    string action = await Application.Current.MainPage.DisplayActionSheet("Browse Files:", "Cancel", null, "Select Photos", "Select Files", lockAction);
+                    string action = "";
+                    // The camera is only offered on WPF.
+                    if (StateApp.platform == "WPF")
+                        action = await Application.Current.MainPage.DisplayActionSheet("Browse Files:", "Cancel", null, "Select Photos", "Take Photo", "Select Files", lockAction);
+                    else
+                        action = await Application.Current.MainPage.DisplayActionSheet("Browse Files:", "Cancel", null, "Select Photos", "Select Files", lockAction);
                     switch (action)
                     {
                         case "Select Files":
@@ -246,6 +251,10 @@ namespace LanriRa.ViewModels
                         case "Select Photos":
                             fileQuality = FileQuality.CompressedImage;
                             MessagingCenter.Send("Photos", "Browse");
+                            break;
+                        case "Take Photo":
+                            fileQuality = FileQuality.Orginal;
+                            MessagingCenter.Send("Camera", "Browse");
                             break;
                         case "Lock Files":
                             setDialog(true, Guid.Empty);
