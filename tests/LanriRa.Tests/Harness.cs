@@ -60,8 +60,8 @@ namespace LanriRa.Tests
         public static Application StartApp(string dataDir)
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataDir);
+            if (HeadlessForms.Ui == null) Devices.Init(); // its device subscriptions once per process
             HeadlessForms.Init("Headless");
-            Devices.Init();
             return HeadlessForms.StartApp(() => new App()).Result;
         }
 
@@ -73,6 +73,10 @@ namespace LanriRa.Tests
             ClientConnect.getClass().Disconnect(true, true, true);
             ConnectionSetup.getClass().UnsubCommand(false);
             ConnectionResaults.getClass().Stop();
+            if (Application.Current != null) MessagingCenter.Unsubscribe<string>(Application.Current, "ServiceFunc"); // one App's service per process
+            var logEvents = CommunicationLib.Log.Log.Getlogclass().Event; // the app's log handlers (ConnectionSetup.SubCommand)
+            foreach (var handler in logEvents.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)) handler.SetValue(logEvents, null);
+            CommunicationLib.LogChecker.LogChecker.getClass().Stop(); // its keep-alive would write into other tests' links
         }
 
         public static T WaitPage<T>(int ms = 15000) where T : Page

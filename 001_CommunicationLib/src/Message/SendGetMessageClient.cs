@@ -82,6 +82,9 @@ namespace CommunicationLib.Message
 
         private void dropped(ITCPClientModel client)
         {
+            // The link is gone: closed and out of the list before the null message tells of it.
+            client.tcpClient.Close();
+            CommunicationLib.TCP.TCPclientConnect.getClientClass().removeClient(client);
             try
             {
                 client.invoke_clientMessage(null, ClientEvent.setEvent(client.config, null, client, errorWriter));

@@ -111,9 +111,7 @@ namespace LanriRa.Libs.SharedCode
         }
         private void ListenerRes()
         { 
-            // Unsubscribes with the single-type signature but subscribes with two types, so the
-            // two calls use different keys.
-            MessagingCenter.Unsubscribe<ITCPListenerModel>(_connectionResaults, "ListenTCPres");
+            MessagingCenter.Unsubscribe<IListener<ITCPListenerModel>,bool>(_connectionResaults, "ListenTCPres");
                 MessagingCenter.Subscribe<IListener<ITCPListenerModel>,bool>(_connectionResaults, "ListenTCPres", (value,res) =>
             {
                 ListenerResault?.Invoke(value,res);
