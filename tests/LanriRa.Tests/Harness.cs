@@ -1,3 +1,4 @@
+using CommunicationLib.Log;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
 using System;
@@ -5,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Xamarin.Forms;
 using XFHeadless;
@@ -60,6 +62,7 @@ namespace LanriRa.Tests
         public static Application StartApp(string dataDir)
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataDir);
+            HeadlessForms.Shown.Clear();
             HeadlessForms.Init("Headless");
             Devices.Init();
             return HeadlessForms.StartApp(() => new App()).Result;
@@ -73,6 +76,11 @@ namespace LanriRa.Tests
             ClientConnect.getClass().Disconnect(true, true, true);
             ConnectionSetup.getClass().UnsubCommand(false);
             ConnectionResaults.getClass().Stop();
+            // The next test's App must be the only one that runs the service.
+            if (Application.Current != null) MessagingCenter.Unsubscribe<string>(Application.Current, "ServiceFunc");
+            // The app's log handlers (ConnectionSetup.SubCommand) would take other tests' logs for its own.
+            foreach (var name in new[] { "LogUpdate", "LogFileUpdate" })
+                typeof(LogEvent).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Log.Getlogclass().Event, null);
         }
 
         public static T WaitPage<T>(int ms = 15000) where T : Page

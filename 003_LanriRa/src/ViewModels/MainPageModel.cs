@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
+using CommunicationLib.Model;
 using CommunicationLib.Parent;
 using LanriRa.Libs;
 using LanriRa.Libs.SharedCode;
@@ -51,6 +52,22 @@ namespace LanriRa.ViewModels
             }
         }
 
+        /// <summary>
+        /// Signs the user out on the server; the reply comes back through FrontUpdate.
+        /// </summary>
+        public Command SignOut
+        {
+            get
+            {
+                return new Command(() =>
+                {
+                    IOrderDataModel<OrderDataModel> order = new OrderDataModel(OrderType.SignOut);
+                    order.setData(OrderType.userId, clientConnect.lastPage.userID.ToString());
+                    clientConnect.SendOrder(order);
+                });
+            }
+        }
+
         private void changePage<T>() where T : Page, new()
         {
             MessageProccess.FrontUpdate -= RecieveMessges;
@@ -63,6 +80,13 @@ namespace LanriRa.ViewModels
         /// </summary>
         private void RecieveMessges(IOrderModelReturn order)
         {
+            // Signed out: SignOutClient has cleared the local data; the link is closed as LogOut does.
+            if (order.OrderType == OrderType.SignOut && order.Order[OrderType.goodOrBad] == "T")
+            {
+                clientConnect.Disconnect(true, true, true);
+                changePage<ClientOrServerViewModel>();
+                return;
+            }
             peopleChat = new PersonAppModel().ReadAllUsersApp();
             OnPropertyChanged("peopleChat");
         }

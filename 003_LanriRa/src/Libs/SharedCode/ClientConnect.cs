@@ -383,6 +383,8 @@ namespace LanriRa.Libs.SharedCode
                 return;
             await Task.Run(async () =>
             {
+                // Read once: a sign-out may clear the field while this runs.
+                LastPage lastPage = this.lastPage;
                 int connectionCount = TCPclientConnect.getClientClass().getClients().Where(m => m.config.ConnectionType == ConnectionType.Text).Count();
                 if (connectionCount>1)
                 {

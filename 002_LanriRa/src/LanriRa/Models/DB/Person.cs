@@ -230,8 +230,9 @@ namespace LanriRa.Models.DB
             if (p != null)
             {
                 p.LastOnline = DateTime.UtcNow;
-                var res = await p.Edit();
-                if (res != null)
+                // Only LastOnline is written: a whole-row Edit would put back what a sign-out wrote meanwhile.
+                var res = await Task.Run(() => getDB().Execute("update Person set LastOnline = @LastOnline where ID = @ID", p));
+                if (res != 0)
                     return true;
             }
             return false;
