@@ -1,3 +1,4 @@
+using CommunicationLib.Log;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
 using System;
@@ -5,6 +6,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Xamarin.Forms;
 using XFHeadless;
@@ -61,6 +63,7 @@ namespace LanriRa.Tests
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", dataDir);
             if (HeadlessForms.Ui == null) Devices.Init(); // its device subscriptions once per process
+            HeadlessForms.Shown.Clear();
             HeadlessForms.Init("Headless");
             return HeadlessForms.StartApp(() => new App()).Result;
         }
