@@ -15,6 +15,7 @@ using Xamarin.Forms;
 //   LANRIRA_SHEET  button texts separated by ';': an action sheet takes the first of them that
 //                  it offers, else its cancel button
 //   LANRIRA_FILES  paths separated by ';': what the file picker hands back
+//   LANRIRA_PROMPT the text typed into every prompt (none: the prompt is cancelled)
 namespace XFHeadless
 {
     public static class Devices
@@ -33,6 +34,7 @@ namespace XFHeadless
         {
             HeadlessForms.AlertAnswer = a => Environment.GetEnvironmentVariable("LANRIRA_ALERT") != "cancel";
             HeadlessForms.SheetAnswer = a => split("LANRIRA_SHEET").FirstOrDefault(b => a.Buttons.Contains(b)) ?? a.Cancel;
+            HeadlessForms.PromptAnswer = a => Environment.GetEnvironmentVariable("LANRIRA_PROMPT");
             var o = Subscriber;
             // The file picker.
             MessagingCenter.Subscribe<string>(o, "Browse", kind =>

@@ -19,14 +19,15 @@ namespace LanriRa.Tests
             Harness.StopApp();
         }
 
-        static void Ui(Action a) => HeadlessForms.Ui.Invoke(a).Wait();
+        internal static void Ui(Action a) => HeadlessForms.Ui.Invoke(a).Wait();
 
         /// <summary>
-        /// Starts the app here, picks Client and runs Connect on the setup page.
+        /// Starts the app here (or not: the roles already show), picks Client and runs Connect on the
+        /// setup page.
         /// </summary>
-        static ClientSetupModel Connect(int port)
+        internal static ClientSetupModel Connect(int port, bool start = true)
         {
-            Harness.StartApp(Harness.NewDataDir());
+            if (start) Harness.StartApp(Harness.NewDataDir());
             var cos = Harness.WaitPage<ClientOrServerViewModel>();
             Ui(() => { Find.Click(Find.ButtonByText(cos, "Client")); });
             var model = (ClientSetupModel)Harness.WaitPage<ClientSetupViewModel>().BindingContext;
@@ -132,7 +133,7 @@ namespace LanriRa.Tests
         /// <summary>
         /// A server that holds the user cat1 (password secret, number 09120000000).
         /// </summary>
-        static Host ServerWithCat(int port, bool logedIn = false)
+        internal static Host ServerWithCat(int port, bool logedIn = false)
         {
             var server = new Host(Harness.ServerPage(port), () =>
             {
@@ -143,7 +144,7 @@ namespace LanriRa.Tests
             return server;
         }
 
-        static SignInModel SignIn(string password)
+        internal static SignInModel SignIn(string password)
         {
             var model = (SignInModel)Harness.WaitPage<SignInViewModel>().BindingContext;
             Harness.Assert(() => !model.Connection, 15000, "connected");

@@ -76,6 +76,7 @@ namespace LanriRa.Tests
             ClientConnect.getClass().Disconnect(true, true, true);
             ConnectionSetup.getClass().UnsubCommand(false);
             ConnectionResaults.getClass().Stop();
+            MessageProccess.ClearFrontUpdate(); // the handlers of this run's pages
             if (Application.Current != null) MessagingCenter.Unsubscribe<string>(Application.Current, "ServiceFunc"); // one App's service per process
             var logEvents = CommunicationLib.Log.Log.Getlogclass().Event; // the app's log handlers (ConnectionSetup.SubCommand)
             foreach (var handler in logEvents.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)) handler.SetValue(logEvents, null);

@@ -6,6 +6,7 @@ using CommunicationLib.Parent;
 using LanriRa.Libs;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
+using LanriRa.Models.DBFunc;
 using LanriRa.Models.DBViewModel;
 using Xamarin.Forms;
 
@@ -68,6 +69,54 @@ namespace LanriRa.ViewModels
             }
         }
 
+        string password;
+
+        /// <summary>
+        /// Asks the current password and has the server check it; the answer comes back through
+        /// FrontUpdate.
+        /// </summary>
+        public Command EditProfile
+        {
+            get
+            {
+                return new Command(async () =>
+                {
+                    password = await Application.Current.MainPage.DisplayPromptAsync("Edit Profile", "Current password:");
+                    if (password != null)
+                        clientConnect.sendPassword(password);
+                });
+            }
+        }
+
+        /// <summary>
+        /// Blocks or unblocks a chat's user (its server id); the answer comes back through FrontUpdate.
+        /// </summary>
+        public Command<int> Block
+        {
+            get
+            {
+                return new Command<int>(async (int serverid) =>
+                {
+                    string action = await Application.Current.MainPage.DisplayActionSheet("User:", "Cancel", null, "Block", "Unblock");
+                    if (action == "Block")
+                        BlockFunc.setUserBlock(clientConnect.lastPage.userID, serverid, clientConnect);
+                    else if (action == "Unblock")
+                        BlockFunc.setUserUnBlock(clientConnect.lastPage.userID, serverid, clientConnect);
+                });
+            }
+        }
+
+        public Command BlockList
+        {
+            get
+            {
+                return new Command(() =>
+                {
+                    BlockFunc.getBlockList(clientConnect.lastPage.userID, clientConnect);
+                });
+            }
+        }
+
         private void changePage<T>() where T : Page, new()
         {
             MessageProccess.FrontUpdate -= RecieveMessges;
@@ -87,8 +136,39 @@ namespace LanriRa.ViewModels
                 changePage<ClientOrServerViewModel>();
                 return;
             }
+            // The current password was right: the edit page opens with the user's data (SignUpModel.Rorder).
+            if (order.OrderType == OrderType.PassworSend && order.Order[OrderType.goodOrBad] == "T")
+            {
+                order.Order[OrderType.Person_Sex] = order.Order[OrderType.Sex];
+                order.Order[OrderType.Person_UserName] = clientConnect.lastPage.UserName;
+                order.Order[OrderType.SingIn_tPhone] = order.Order[OrderType.Number];
+                order.Order[OrderType.FriendState] = password;
+                order.Order[OrderType.ServerID] = clientConnect.lastPage.userID.ToString();
+                SignUpModel.Rorder = order;
+                changePage<SignUpViewModel>();
+                return;
+            }
+            if ((order.OrderType == OrderType.PassworSend || order.OrderType == OrderType.BlockAUser) && order.Order[OrderType.goodOrBad] == "F")
+            {
+                showAlert("Error!", ((ErrorMessage)int.Parse(order.Order[OrderType.Error])).ToString().Replace("_", " "));
+                return;
+            }
+            // A block or unblock done: the block list is asked again and shown.
+            if (order.OrderType == OrderType.BlockAUser)
+                BlockFunc.getBlockList(clientConnect.lastPage.userID, clientConnect);
+            if (order.OrderType == OrderType.BlockList)
+            {
+                string list = order.Order[OrderType.BlockList];
+                showAlert("Block List", list == "" ? "" : string.Join(", ", JasonModels<List<PerosnShort>>.toModel(list).Select(p => p.UserName)));
+                return;
+            }
             peopleChat = new PersonAppModel().ReadAllUsersApp();
             OnPropertyChanged("peopleChat");
+        }
+
+        private void showAlert(string title, string message)
+        {
+            Device.BeginInvokeOnMainThread(async () => { await Application.Current.MainPage.DisplayAlert(title, message, "OK"); });
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
