@@ -70,7 +70,9 @@ namespace CommunicationLib.Message
             if (client == null || !client.isConnected) return null;
             if (FakeName == "") FakeName = FileName;
             OrderDataModel order = new OrderDataModel(OrderType.FilePrepairing);
-            order.setData(OrderType.FileName, Path.GetFileNameWithoutExtension(FakeName));
+            // An encrypted file's shown name ends in the lock suffix, which the receiver's
+            // IncomingFile adds to the format again.
+            order.setData(OrderType.FileName, Path.GetFileNameWithoutExtension(encrypted == "" ? FakeName : FakeName.Replace(StaticValues.lockformat, "")));
             order.setData(OrderType.FileFormat, Path.GetExtension(FileName));
             order.setData(OrderType.Size, FileSize.ToString());
             order.setData(OrderType.EncryptedData, encrypted == "" ? "" : "T");

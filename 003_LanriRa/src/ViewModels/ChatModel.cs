@@ -1,6 +1,7 @@
 using CommunicationLib.Log;
 using CommunicationLib.Model;
 using CommunicationLib.Parent;
+using CommunicationLibNF.ByteSpreater;
 using LanriRa.Libs;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
@@ -9,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -351,8 +353,8 @@ namespace LanriRa.ViewModels
         public string passCode { get; set; }
 
         /// <summary>
-        /// OK with no passcode closes the dialog. For a received locked file (unlockCode) the file
-        /// is set to unlocking; otherwise the passcode becomes secWort, which locks the files sent
+        /// OK with no passcode closes the dialog. A received locked file (unlockCode) is unlocked
+        /// with it and opened; otherwise the passcode becomes secWort, which locks the files sent
         /// from now on.
         /// </summary>
         public Command passCodeOk
@@ -374,8 +376,23 @@ namespace LanriRa.ViewModels
                     if (unlockCode != Guid.Empty)
                     {
                         Guid code = unlockCode;
-                        await SendRecieveMessage.ResumeFile(code, true, lastPage);
-                        UpdateRow(code);
+                        var rm = new RecievedMessage().ReadCode(code);
+                        var fd = new FileDetail().toModelI(rm.Message);
+                        // Only the passcode locked at the file's end (isPassCodeRight) unlocks it, in
+                        // place; a wrong one leaves it locked.
+                        var unlocking = EncryptingByte.WriteUnEcrly(1 << 16, passCode, File.Open(fd.LoaclName, FileMode.Open, FileAccess.ReadWrite));
+                        if (unlocking == null)
+                            showErr("Wrong passcode!");
+                        else
+                        {
+                            await SendRecieveMessage.ResumeFile(code, true, lastPage, rm);
+                            await unlocking;
+                            // Unlocked as one's own locked files are: LoaclName keeps the suffix.
+                            File.Move(fd.LoaclName, SavePath.getUnLockPath(fd.LoaclName));
+                            fd.lockS = lockStatus.UnLocked;
+                            rm.deliveryType = DeliveryType.Seen;
+                            StateApp.OpenFile(rm, fd, SavePath.getUnLockPath(fd.LoaclName), Omessages.FirstOrDefault(m => m.MessageCode == code));
+                        }
                     }
                     else
                     {

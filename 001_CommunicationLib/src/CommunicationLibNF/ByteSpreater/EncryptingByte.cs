@@ -391,9 +391,7 @@ namespace CommunicationLibNF.ByteSpreater
                     }
                     catch { break; }
                 }
-                fs.Position = fs.Length - enc.Length;
-                byte[] tp = new byte[enc.Length];
-                fs.Write(tp, 0, tp.Length);
+                fs.SetLength(fs.Length - enc.Length);
 
                 fs.Close();
             });

@@ -271,6 +271,8 @@ namespace LanriRa.Libs.SharedCode
                             {
                                 MessagingCenter.Send<string, bool>(string.Format("{0}: {1}%", DtailOfFile.state, DtailOfFile.Percent), "Service", true);
                                 DtailOfFile.state = (LogState)order.OrderType;
+                                if (flog.State == LogState.Canceled && Rmess.deliveryType == DeliveryType.Downloading)
+                                    Rmess.deliveryType = DeliveryType.DownloadNone; // cut off: the queue resumes it from what arrived
                                 Rmess.Message = DtailOfFile.toJasonI(DtailOfFile);
                                 await Rmess.Edit();
                                 outer.editType(OrderType.FileProgress);
@@ -428,6 +430,7 @@ namespace LanriRa.Libs.SharedCode
                 FileDetail fd =  new FileDetail().toModelI(Rmess.Message);
                 fd.state = LogState.FilePrepairing;
                 fd.lockS = order.Order[OrderType.FileFormat] == StaticValues.lockformat ? lockStatus.Locked : lockStatus.None;
+                Rmess.deliveryType = DeliveryType.Downloading; // the download starts: FileLogNoties tells it from an upload
                 Rmess.Message = fd.toJasonI(fd);
 
                 await Rmess.Edit();
@@ -938,7 +941,7 @@ namespace LanriRa.Libs.SharedCode
                         order.setData(OrderType.fileSize, finfo.Length.ToString());
 
                         IdataModelCore data = order.ClassExporter.getDataModelByte(dataType.Order);
-
+                        data.Code = GUIDMaker.make(); // the client keeps each file message by its code
                         await Task.Delay(350);
                         if (client.isConnected == false)
                         {

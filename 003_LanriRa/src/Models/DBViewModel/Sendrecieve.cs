@@ -388,8 +388,6 @@ namespace LanriRa.Models.DBViewModel
                 {
                     fd.lockS = lockStatus.None;
                 }
-                // lockS is only ever None or Locked here, so this branch does not run for new
-                // files.
                 if (fd.lockS == lockStatus.UnLocked)
                     fd.LoaclName += StaticValues.lockformat;
 
@@ -644,6 +642,9 @@ namespace LanriRa.Models.DBViewModel
                     var fl = new FileInfo(res);
                     if (fl.Exists && fl.Length != 0)
                     {
+                        // The server keeps the file under the compressed file's format; the other
+                        // user asks for it by ServName.
+                        fd.ServName = fd.ServName.Replace(Path.GetExtension(fd.LoaclName), Path.GetExtension(res));
                         fd.LoaclName = res;
                         fd.Fquality = FileQuality.Orginal;
                         if (fd.lockS == lockStatus.UnLocked)
