@@ -17,6 +17,7 @@ namespace LanriRa
             StateApp.platform = Device.RuntimePlatform;
             SavePath.path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "LanriRa");
             MessagingCenter.Subscribe<string>(this, "ServiceFunc", ServiceFunc);
+            MessagingCenter.Subscribe<string>(this, "InComing", s => CallViewModel.Open());
             MainPage = new StartupViewModel();
         }
 

@@ -2,6 +2,7 @@ using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
 using LanriRa.Models.DBViewModel;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -15,6 +16,10 @@ using Xamarin.Forms;
 //   LANRIRA_SHEET  button texts separated by ';': an action sheet takes the first of them that
 //                  it offers, else its cancel button
 //   LANRIRA_FILES  paths separated by ';': what the file picker hands back
+//   LANRIRA_TAP    button texts separated by ';': a page shown with one of them visible has the
+//                  first such button tapped a second later
+//   LANRIRA_SLEEP  "1": the app runs in the background, as a head tells it (OnSleep) when its
+//                  window is hidden: after each page shown
 namespace XFHeadless
 {
     public static class Devices
@@ -29,10 +34,21 @@ namespace XFHeadless
             return (Environment.GetEnvironmentVariable(name) ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries);
         }
 
+        static IEnumerable<Element> all(Element e) => ((IElementController)e).LogicalChildren.SelectMany(all).Prepend(e);
+        static bool visible(Element e) => e == null || ((e as VisualElement)?.IsVisible ?? true) && visible(e.Parent);
+
         public static void Init()
         {
             HeadlessForms.AlertAnswer = a => Environment.GetEnvironmentVariable("LANRIRA_ALERT") != "cancel";
             HeadlessForms.SheetAnswer = a => split("LANRIRA_SHEET").FirstOrDefault(b => a.Buttons.Contains(b)) ?? a.Cancel;
+            HeadlessForms.PageShown = page => Task.Delay(1000).ContinueWith(_ => HeadlessForms.Ui.Post(() =>
+            {
+                if (Environment.GetEnvironmentVariable("LANRIRA_SLEEP") == "1") { Application.Current.SendSleep(); HeadlessForms.Report("app: asleep"); }
+                var button = all(page).OfType<Button>().FirstOrDefault(b => split("LANRIRA_TAP").Contains(b.Text) && visible(b));
+                if (button == null || Application.Current.MainPage != page) return;
+                HeadlessForms.Report("tap: " + button.Text);
+                ((IButtonController)button).SendClicked();
+            }));
             var o = Subscriber;
             // The file picker.
             MessagingCenter.Subscribe<string>(o, "Browse", kind =>

@@ -21,6 +21,7 @@ namespace XFHeadless
         public static Func<ActionSheetArguments, string> SheetAnswer = a => a.Cancel;    // pressed "cancel"
         public static Func<PromptArguments, string> PromptAnswer = a => null;
         public static readonly ConcurrentQueue<string> Shown = new ConcurrentQueue<string>();
+        public static Action<Page> PageShown;                                            // what a person does on a page
         static readonly object Subscriber = new object();
 
         public static void Init(string runtimePlatform = Device.WPF)
@@ -62,6 +63,7 @@ namespace XFHeadless
             if (page == null) return;
             Report("page: " + page.GetType().Name);
             page.IsPlatformEnabled = true;
+            PageShown?.Invoke(page);
             foreach (var child in ((IElementController)page).LogicalChildren)
                 if (child is Page p) Attach(p);
         }

@@ -76,7 +76,7 @@ namespace LanriRa.Tests
             ClientConnect.getClass().Disconnect(true, true, true);
             ConnectionSetup.getClass().UnsubCommand(false);
             ConnectionResaults.getClass().Stop();
-            if (Application.Current != null) MessagingCenter.Unsubscribe<string>(Application.Current, "ServiceFunc"); // one App's service per process
+            if (Application.Current != null) foreach (var m in new[] { "ServiceFunc", "InComing" }) MessagingCenter.Unsubscribe<string>(Application.Current, m); // one App's service per process
             var logEvents = CommunicationLib.Log.Log.Getlogclass().Event; // the app's log handlers (ConnectionSetup.SubCommand)
             foreach (var handler in logEvents.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)) handler.SetValue(logEvents, null);
             CommunicationLib.LogChecker.LogChecker.getClass().Stop(); // its keep-alive would write into other tests' links

@@ -86,17 +86,23 @@ namespace CommunicationLib.Log
             }
         }
         /// <summary>
-        /// Returns null for an order that has already arrived.
+        /// Returns null for an order that has already arrived: one of the same code and type. A
+        /// call's orders all carry the call's code, and those marked isCall may come again (the
+        /// call request is repeated until it rings), so they always pass.
         /// </summary>
         public IdataModelCore newOrder(IdataModelCore input, ITCPClientModel client)
         {
             lock (IncomingLog)
             {
-                if (IncomingLog.Any(m => m.Data.Code == input.Code))
+                if (!input.isCall && IncomingLog.Any(m => m.Data.Code == input.Code && typeOf(m.Data) == typeOf(input)))
                     return null;
                 IncomingLog.Add(new LogModel(input, LogState.OK, client));
             }
             return input;
+        }
+        static OrderType typeOf(IdataModelCore data)
+        {
+            return dataModel<OrderDataModel>.ConvertToIdataModel(data).dataReader.getModel().OrderType;
         }
         public ILogModel<OrderDataModel> sendArchive(Guid code, ITCPClientModel client)
         {

@@ -105,6 +105,7 @@ namespace LanriRa.ViewModels
                     {
                         callFunctions.SendCall(clientConnect);
                         showCall();
+                        CallViewModel.Open();
                     }
                     else
                         showErr("Call failed!");
@@ -329,10 +330,9 @@ namespace LanriRa.ViewModels
             {
                 return new Command(async () =>
                 {
-                    // PreparingFile shows VoiceLen as the length of the voice note.
-                    StateApp.VoiceLen = RecDuration;
                     setRec(false);
-                    // Saving sets StateApp.lastVoice to the recorded file.
+                    // Saving sets StateApp.lastVoice to the recorded file and StateApp.VoiceLen to
+                    // its length, which PreparingFile shows.
                     if (StateApp.RecVoice(false, true))
                     {
                         var rm = await SendRecieveMessage.PreparingFile(StateApp.lastVoice, User.person.ID, lastPage, FileQuality.Orginal, takeReply());

@@ -303,6 +303,21 @@ namespace LanriRa.Libs.SharedCode
             MessagingCenter.Send<string>("Start", "Calling");
         }
         /// <summary>
+        /// Runs on the callee side when the user declines: tells the caller, then ends here.
+        /// </summary>
+        public void DeclineCall(ClientConnect clientConnect)
+        {
+            var order = new OrderDataModel(OrderType.CallDecline);
+            order.setData(OrderType.ByU, CallerUserId.ToString());
+            order.setData(OrderType.ToU, CalledUserId.ToString());
+            var data = order.ClassExporter.getDataModelByte(dataType.Order);
+            data.Code = CurrentCallMessage.ID;
+            data.ForceLog = true;
+            data.isCall = true;
+            clientConnect.SendOrder(data);
+            EndCall(clientConnect, CallingCode, CalledUserId, CallerUserId, false);
+        }
+        /// <summary>
         /// The ids are cleared and the device reset even when any step fails, since these steps sit
         /// after the catch.
         /// </summary>

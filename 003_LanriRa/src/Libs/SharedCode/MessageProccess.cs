@@ -84,6 +84,9 @@ namespace LanriRa.Libs.SharedCode
                         case OrderType.BeginCall:
                             SendDeliveryCallServer(o, data.Code, OrderType.BeginCall, OrderType.ToU, client);
                             break;
+                        case OrderType.EndCall:
+                            SendDeliveryCallServer(o, data.Code, OrderType.EndCall, OrderType.ToU, client);
+                            break;
                         case OrderType.UserState:
                             SendMessageBetweenClients(o, data.Code, OrderType.UserState, OrderType.ToU, client);
                             break;
@@ -167,6 +170,10 @@ namespace LanriRa.Libs.SharedCode
                             break;
                         case OrderType.BeginCall:
                             DeliveryCallClient(o, data.Code, AnswerType.Ongoing, client);
+                            break;
+                        // The other side ended the call: it ends here as a declined one does.
+                        case OrderType.EndCall:
+                            DeliveryCallClient(o, data.Code, AnswerType.Declined, client);
                             break;
                        
                         case OrderType.UserState:
@@ -1453,7 +1460,10 @@ namespace LanriRa.Libs.SharedCode
 					}
 				}
 			}
-            sendDone(OrderType.CallDecline, client,code,data.Order,true);
+            // A report of a call that is not (or no longer) on here is declined, so its sender ends
+            // it too; a decline or an end is not answered, else two idle sides decline forever.
+            if (DeliveryType != AnswerType.Declined)
+                sendDone(OrderType.CallDecline, client,code,data.Order,true);
 
 		}
 

@@ -257,7 +257,7 @@ namespace LanriRa.Libs.SharedCode
         /// <summary>
         /// On Android the page resource "State" wins when present; "Sleep" also marks that a new
         /// message arrived. Without that key the background check decides, and any exception counts
-        /// as asleep.
+        /// as asleep. Elsewhere only that resource tells it.
         /// </summary>
         public static bool OnSleep {
             get
@@ -277,6 +277,9 @@ namespace LanriRa.Libs.SharedCode
                         return true;
                     }
                 }
+                // The other heads tell it through the App alone (OnSleep and OnResume).
+                else if (App.Current?.MainPage?.Resources.TryGetValue("State", out object appState) == true)
+                    return (string)appState == "Sleep";
                 return false;
             }
         }

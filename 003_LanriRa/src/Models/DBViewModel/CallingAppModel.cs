@@ -43,6 +43,23 @@ namespace LanriRa.Models.DBViewModel
         }
         public bool Incomeing { get; set; }
         public bool Calling { get { return !Incomeing; } }
+        /// <summary>
+        /// The end button: an outgoing call can be ended at once, an incoming one once accepted.
+        /// </summary>
+        public bool CanEnd { get { return Calling || Outgoing; } }
+        public Command Accept { get { return new Command(() => CallFunctions.GetClass().BeginCall(ClientConnect.getClass(), ClientConnect.getClass().lastPage)); } }
+        public Command Decline { get { return new Command(() => CallFunctions.GetClass().DeclineCall(ClientConnect.getClass())); } }
+        public Command End
+        {
+            get
+            {
+                return new Command(() =>
+                {
+                    var call = CallFunctions.GetClass();
+                    call.EndCall(ClientConnect.getClass(), call.CallingCode, call.CalledUserId, call.CallerUserId);
+                });
+            }
+        }
         public string UserName { get { return person.UserName; } }
         public string TopMessage
         {

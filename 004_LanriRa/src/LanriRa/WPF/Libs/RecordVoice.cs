@@ -14,6 +14,7 @@ namespace LanriRa.WPF.Libs
         private WaveInEvent mic;
         private LameMP3FileWriter mw;
         private MemoryStream memoryStream;
+        private DateTime recStart;
 
         /// <summary>
         /// start=true begins a new recording and discards any unfinished one; start=false stops it,
@@ -27,6 +28,7 @@ namespace LanriRa.WPF.Libs
                 {
                     if (memoryStream != null)
                         stopRec();
+                    recStart = DateTime.Now;
                     return startRec();
                 }
                 else
@@ -38,6 +40,8 @@ namespace LanriRa.WPF.Libs
                         path = SavePath.getVoicePath();
                         if (path != "")
                             System.IO.File.WriteAllBytes(path, memoryStream.ToArray());
+                        // The length that the voice note's bubble shows (PreparingFile).
+                        StateApp.VoiceLen = DateTime.Now.Subtract(recStart).ToString(@"mm\:ss");
                         // lastVoice is set to the path even when that path is empty.
                         StateApp.lastVoice = path;
                     }

@@ -1,0 +1,165 @@
+using LanriRa.Libs.SharedCode;
+using LanriRa.Models.DB;
+using LanriRa.ViewModels;
+using System;
+using System.Linq;
+using Xamarin.Forms;
+using Xunit;
+using XFHeadless;
+
+namespace LanriRa.Tests
+{
+    /// <summary>
+    /// Calls, voice notes and notifications between two signed-in clients through the server:
+    /// ann here on her chat with bob, bob in a child host (LANRIRA_TAP taps his call page).
+    /// </summary>
+    public class CallTests : IDisposable
+    {
+        public void Dispose()
+        {
+            Harness.StopApp();
+            bob?.Dispose();
+            server?.Dispose();
+        }
+
+        static void Ui(Action a) => HeadlessForms.Ui.Invoke(a).Wait();
+
+        Host server, bob;
+        LastPage bobPage;
+
+        /// <summary>
+        /// The server holds ann (2) and bob (3), both signed in; bob runs when online. Returns
+        /// ann's chat page with bob.
+        /// </summary>
+        ChatViewModel Chat(bool bobOnline, params (string, string)[] bobSettings)
+        {
+            int port = LibraryTests.FreePort();
+            Guid annCode = Guid.NewGuid(), bobCode = Guid.NewGuid();
+            server = new Host(Harness.ServerPage(port), () =>
+            {
+                new Person { UserName = "ann", ConnectionCode = annCode, isServer = true, isLogedIn = true }.Add(true).Wait();
+                new Person { UserName = "bob", ConnectionCode = bobCode, isServer = true, isLogedIn = true }.Add(true).Wait();
+            });
+            server.WaitLine("page: ServerViewModel");
+            bobPage = Harness.ClientPage("client", port, 3, "bob", bobCode);
+            if (bobOnline)
+            {
+                bob = new Host(bobPage, bobSettings);
+                bob.WaitLine("job: LanriRa: @bob");
+            }
+            string dir = Harness.NewDataDir();
+            Harness.Seed(dir, Harness.ClientPage("client", port, 2, "ann", annCode));
+            Harness.InData(dir, () => new Person { serverID = 3, UserName = "bob" }.Add(true).Wait());
+            return OpenChat(dir, 3, "@ann");
+        }
+
+        /// <summary>
+        /// Starts the app here on a signed-in client's data and opens its chat with a user.
+        /// </summary>
+        static ChatViewModel OpenChat(string dir, int serverID, string job)
+        {
+            Harness.StartApp(dir);
+            var main = Harness.WaitPage<MainPageViewModel>();
+            Harness.WaitShown("job: LanriRa: " + job);
+            Harness.Assert(() => new Person().readByserverid(serverID) != null, 15000, "the user");
+            Ui(() => ((MainPageModel)main.BindingContext).Chat.Execute(new Person().readByserverid(serverID).ID));
+            return Harness.WaitPage<ChatViewModel>();
+        }
+
+        static ChatModel Model(ChatViewModel chat) => (ChatModel)chat.BindingContext;
+
+        /// <summary>
+        /// Taps the call button of the chat and returns the call page.
+        /// </summary>
+        static CallViewModel Call(ChatViewModel chat)
+        {
+            Ui(() => Find.Click(Find.ButtonByText(chat, "📞")));
+            return Harness.WaitPage<CallViewModel>();
+        }
+
+        static bool Shows(Page page, Func<string, bool> text) => Find.All(page).OfType<Label>().Any(l => l.Text != null && text(l.Text));
+
+        static void Tap(Page page, string button) => Ui(() => Find.Click(Find.All(page).OfType<Button>().First(b => b.Text == button && b.IsVisible)));
+
+        /// <summary>
+        /// The newest row of the chat.
+        /// </summary>
+        static string Row(ChatViewModel chat) => Model(chat).Omessages.FirstOrDefault()?.Message;
+
+        [Fact]
+        public void A_call_rings_is_accepted_carries_audio_both_ways_and_ends_on_both_sides()
+        {
+            var chat = Chat(true, ("LANRIRA_TAP", "Accept"));
+            var call = Call(chat);
+            bob.WaitLine("page: CallViewModel");
+            Harness.WaitShown("speaker: call sound OnRinging.mp3");
+            bob.WaitLine("tap: Accept");
+            Harness.WaitShown("call audio: Start");
+            // The stand-in's 320-byte frames, each after its sender's local port (5 digits).
+            Harness.WaitShown("speaker: call audio 325 bytes");
+            bob.WaitLine("speaker: call audio 325 bytes");
+            Harness.Assert(() => Shows(call, t => t.StartsWith("00:00:") && t != "00:00:00"), 15000, "the time counting");
+            Tap(call, "End");
+            Harness.WaitPage<ChatViewModel>();
+            // By the end order: without it bob's audio would stop only after 10 silent reads of 1.3 s.
+            bob.WaitLine("call audio: Stop", 8000);
+            Harness.Assert(() => Row(chat)?.StartsWith("OutgoingCall-00:00:") == true, 15000, "the call row");
+        }
+
+        [Fact]
+        public void A_declined_call_ends_on_the_caller()
+        {
+            var chat = Chat(true, ("LANRIRA_TAP", "Decline"));
+            Call(chat);
+            bob.WaitLine("tap: Decline");
+            Harness.WaitPage<ChatViewModel>();
+            Harness.Assert(() => Row(chat) == "Unsuccess OutgoingCall", 15000, "the call row");
+        }
+
+        [Fact]
+        public void A_call_to_a_user_still_ringing_is_answered_busy()
+        {
+            var chat = Chat(true);
+            var ringing = Call(chat);
+            Harness.WaitShown("speaker: call sound OnRinging.mp3");
+            Tap(ringing, "End");
+            Harness.WaitPage<ChatViewModel>();
+            var call = Call(chat);
+            Harness.Assert(() => Shows(call, t => t == "User is busy!"), 15000, "busy");
+            Harness.WaitShown("speaker: call sound Busy.mp3");
+            Harness.WaitPage<ChatViewModel>();
+            Harness.Assert(() => Row(chat) == "Unsuccess OutgoingCall: User was Oncall", 15000, "the call row");
+        }
+
+        [Fact]
+        public void A_voice_note_reaches_a_user_who_was_offline_downloads_and_plays()
+        {
+            var chat = Chat(false);
+            Ui(() => Find.Click(Find.ButtonByText(chat, "🎤")));
+            Harness.Assert(() => Model(chat).isVoiceRec, 15000, "recording");
+            Ui(() => Find.Click(Find.ButtonByText(chat, "►")));
+            Harness.WaitShown("microphone:");
+            string length = StateApp.VoiceLen;
+            Harness.Assert(() => Model(chat).Omessages.FirstOrDefault()?.deliveryType == DeliveryType.Sent, 30000, "sent");
+            Harness.StopApp();
+            string dir = Harness.NewDataDir();
+            Harness.Seed(dir, bobPage);
+            chat = OpenChat(dir, 2, "@bob");
+            Harness.Assert(() => Find.ButtonByText(chat, "Download File") != null, 15000, "the voice note");
+            Assert.Equal(length, Row(chat));
+            Ui(() => Find.Click(Find.ButtonByText(chat, "Download File")));
+            Harness.Assert(() => Find.ButtonByText(chat, "Play") != null, 30000, "downloaded");
+            Ui(() => Find.Click(Find.ButtonByText(chat, "Play")));
+            Harness.WaitShown("speaker: voice ");
+        }
+
+        [Fact]
+        public void A_message_that_no_open_page_takes_is_notified()
+        {
+            var chat = Chat(true, ("LANRIRA_SLEEP", "1"));
+            bob.WaitLine("app: asleep");
+            Ui(() => { Model(chat).Message = "hi"; Model(chat).Send.Execute(null); });
+            bob.WaitLine("notify: new message from");
+        }
+    }
+}
