@@ -76,11 +76,14 @@ namespace LanriRa.Tests
             ClientConnect.getClass().Disconnect(true, true, true);
             ConnectionSetup.getClass().UnsubCommand(false);
             ConnectionResaults.getClass().Stop();
+            ConnectionResaults.getClass().isRunning = false; // the next start subscribes its own "Sub" action, as the role page lets it
             MessageProccess.ClearFrontUpdate(); // the handlers of this run's pages
             if (Application.Current != null) foreach (var m in new[] { "ServiceFunc", "InComing" }) MessagingCenter.Unsubscribe<string>(Application.Current, m); // one App's service per process
             var logEvents = CommunicationLib.Log.Log.Getlogclass().Event; // the app's log handlers (ConnectionSetup.SubCommand)
             foreach (var handler in logEvents.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)) handler.SetValue(logEvents, null);
             CommunicationLib.LogChecker.LogChecker.getClass().Stop(); // its keep-alive would write into other tests' links
+            Thread.Sleep(2000); // a reconnect already on its way (ClientConnect.Restart, Connected) starts within this
+            ClientConnect.getClass().Disconnect(true, true, true);
         }
 
         public static T WaitPage<T>(int ms = 15000) where T : Page
