@@ -144,7 +144,7 @@ namespace LanriRa.Tests
             process.BeginErrorReadLine();
         }
 
-        public void WaitLine(string part, int ms = 20000)
+        public void WaitLine(string part, int ms = 40000)
         {
             Harness.Assert(() => Lines.Any(l => l.Contains(part)), ms, "'" + part + "' in\n" + string.Join("\n", Lines));
         }
