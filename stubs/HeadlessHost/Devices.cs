@@ -19,6 +19,8 @@ using Xamarin.Forms;
 //   LANRIRA_PROMPT the text typed into every prompt (none: the prompt is cancelled)
 //   LANRIRA_TAP    button texts separated by ';': a page shown with one of them visible has the
 //                  first such button tapped a second later
+//   LANRIRA_TYPE   text typed into the first text box of a page shown, a second later, before
+//                  the tap
 //   LANRIRA_SLEEP  "1": the app runs in the background, as a head tells it (OnSleep) when its
 //                  window is hidden: after each page shown
 namespace XFHeadless
@@ -35,7 +37,8 @@ namespace XFHeadless
             return (Environment.GetEnvironmentVariable(name) ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries);
         }
 
-        static IEnumerable<Element> all(Element e) => ((IElementController)e).LogicalChildren.SelectMany(all).Prepend(e);
+        // A list's rows too, as a renderer would make them.
+        static IEnumerable<Element> all(Element e) => ((IElementController)e).LogicalChildren.Concat(e is ListView list ? list.TemplatedItems : Enumerable.Empty<Element>()).SelectMany(all).Prepend(e);
         static bool visible(Element e) => e == null || ((e as VisualElement)?.IsVisible ?? true) && visible(e.Parent);
 
         public static void Init()
@@ -46,6 +49,9 @@ namespace XFHeadless
             HeadlessForms.PageShown = page => Task.Delay(1000).ContinueWith(_ => HeadlessForms.Ui.Post(() =>
             {
                 if (Environment.GetEnvironmentVariable("LANRIRA_SLEEP") == "1") { Application.Current.SendSleep(); HeadlessForms.Report("app: asleep"); }
+                string typed = Environment.GetEnvironmentVariable("LANRIRA_TYPE");
+                var box = all(page).OfType<InputView>().FirstOrDefault(visible);
+                if (typed != null && box != null && Application.Current.MainPage == page) { HeadlessForms.Report("type: " + typed); box.Text = typed; }
                 var button = all(page).OfType<Button>().FirstOrDefault(b => split("LANRIRA_TAP").Contains(b.Text) && visible(b));
                 if (button == null || Application.Current.MainPage != page) return;
                 HeadlessForms.Report("tap: " + button.Text);

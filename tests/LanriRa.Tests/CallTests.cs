@@ -13,61 +13,8 @@ namespace LanriRa.Tests
     /// Calls, voice notes and notifications between two signed-in clients through the server:
     /// ann here on her chat with bob, bob in a child host (LANRIRA_TAP taps his call page).
     /// </summary>
-    public class CallTests : IDisposable
+    public class CallTests : TwoClients
     {
-        public void Dispose()
-        {
-            Harness.StopApp();
-            bob?.Dispose();
-            server?.Dispose();
-        }
-
-        static void Ui(Action a) => HeadlessForms.Ui.Invoke(a).Wait();
-
-        Host server, bob;
-        LastPage bobPage;
-
-        /// <summary>
-        /// The server holds ann (2) and bob (3), both signed in; bob runs when online. Returns
-        /// ann's chat page with bob.
-        /// </summary>
-        ChatViewModel Chat(bool bobOnline, params (string, string)[] bobSettings)
-        {
-            int port = LibraryTests.FreePort();
-            Guid annCode = Guid.NewGuid(), bobCode = Guid.NewGuid();
-            server = new Host(Harness.ServerPage(port), () =>
-            {
-                new Person { UserName = "ann", ConnectionCode = annCode, isServer = true, isLogedIn = true }.Add(true).Wait();
-                new Person { UserName = "bob", ConnectionCode = bobCode, isServer = true, isLogedIn = true }.Add(true).Wait();
-            });
-            server.WaitLine("page: ServerViewModel");
-            bobPage = Harness.ClientPage("client", port, 3, "bob", bobCode);
-            if (bobOnline)
-            {
-                bob = new Host(bobPage, bobSettings);
-                bob.WaitLine("job: LanriRa: @bob");
-            }
-            string dir = Harness.NewDataDir();
-            Harness.Seed(dir, Harness.ClientPage("client", port, 2, "ann", annCode));
-            Harness.InData(dir, () => new Person { serverID = 3, UserName = "bob" }.Add(true).Wait());
-            return OpenChat(dir, 3, "@ann");
-        }
-
-        /// <summary>
-        /// Starts the app here on a signed-in client's data and opens its chat with a user.
-        /// </summary>
-        static ChatViewModel OpenChat(string dir, int serverID, string job)
-        {
-            Harness.StartApp(dir);
-            var main = Harness.WaitPage<MainPageViewModel>();
-            Harness.WaitShown("job: LanriRa: " + job);
-            Harness.Assert(() => new Person().readByserverid(serverID) != null, 15000, "the user");
-            Ui(() => ((MainPageModel)main.BindingContext).Chat.Execute(new Person().readByserverid(serverID).ID));
-            return Harness.WaitPage<ChatViewModel>();
-        }
-
-        static ChatModel Model(ChatViewModel chat) => (ChatModel)chat.BindingContext;
-
         /// <summary>
         /// Taps the call button of the chat and returns the call page.
         /// </summary>
@@ -80,11 +27,6 @@ namespace LanriRa.Tests
         static bool Shows(Page page, Func<string, bool> text) => Find.All(page).OfType<Label>().Any(l => l.Text != null && text(l.Text));
 
         static void Tap(Page page, string button) => Ui(() => Find.Click(Find.All(page).OfType<Button>().First(b => b.Text == button && b.IsVisible)));
-
-        /// <summary>
-        /// The newest row of the chat.
-        /// </summary>
-        static string Row(ChatViewModel chat) => Model(chat).Omessages.FirstOrDefault()?.Message;
 
         [Fact]
         public void A_call_rings_is_accepted_carries_audio_both_ways_and_ends_on_both_sides()
@@ -144,7 +86,7 @@ namespace LanriRa.Tests
             Harness.StopApp();
             string dir = Harness.NewDataDir();
             Harness.Seed(dir, bobPage);
-            chat = OpenChat(dir, 2, "@bob");
+            chat = OpenChat(Start(dir, "@bob"), 2);
             Harness.Assert(() => Find.ButtonByText(chat, "Download File") != null, 15000, "the voice note");
             Assert.Equal(length, Row(chat));
             Ui(() => Find.Click(Find.ButtonByText(chat, "Download File")));

@@ -86,7 +86,7 @@ namespace CommunicationLib.Log
             }
         }
         /// <summary>
-        /// Returns null for an order that has already arrived: one of the same code and type. A
+        /// Returns null for an order that has already arrived: one of the same code and content. A
         /// call's orders all carry the call's code, and those marked isCall may come again (the
         /// call request is repeated until it rings), so they always pass.
         /// </summary>
@@ -94,15 +94,11 @@ namespace CommunicationLib.Log
         {
             lock (IncomingLog)
             {
-                if (!input.isCall && IncomingLog.Any(m => m.Data.Code == input.Code && typeOf(m.Data) == typeOf(input)))
+                if (!input.isCall && IncomingLog.Any(m => m.Data.Code == input.Code && m.Data.Data.SequenceEqual(input.Data)))
                     return null;
                 IncomingLog.Add(new LogModel(input, LogState.OK, client));
             }
             return input;
-        }
-        static OrderType typeOf(IdataModelCore data)
-        {
-            return dataModel<OrderDataModel>.ConvertToIdataModel(data).dataReader.getModel().OrderType;
         }
         public ILogModel<OrderDataModel> sendArchive(Guid code, ITCPClientModel client)
         {

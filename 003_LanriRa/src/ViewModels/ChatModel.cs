@@ -294,7 +294,7 @@ namespace LanriRa.ViewModels
 
         /// <summary>
         /// Called by the page on each text change: tells the other user that this one is typing,
-        /// at most once in 2 seconds. The server relays UserState to ToU.
+        /// at most once in 2 seconds. The server relays UserState to ToU with the state.
         /// </summary>
         public void Typing(string text)
         {
@@ -306,6 +306,7 @@ namespace LanriRa.ViewModels
             IOrderDataModel<OrderDataModel> order = new OrderDataModel(OrderType.UserState);
             order.setData(OrderType.ByU, lastPage.userID.ToString());
             order.setData(OrderType.ToU, User.person.serverID.ToString());
+            order.setData(OrderType.UserState, ((int)UserState.isTyping).ToString());
             clientConnect.SendOrder(order);
         }
         #endregion
@@ -911,7 +912,8 @@ namespace LanriRa.ViewModels
                     break;
                 // The typing relay from this user
                 case OrderType.UserState:
-                    ShowTyping();
+                    if (order.Order.ContainsKey(OrderType.UserState) && order.Order[OrderType.UserState] == ((int)UserState.isTyping).ToString())
+                        ShowTyping();
                     break;
                 case OrderType.IncommingCall:
                     showCall();

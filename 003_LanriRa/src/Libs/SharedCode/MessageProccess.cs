@@ -1042,6 +1042,8 @@ namespace LanriRa.Libs.SharedCode
 								CallRouting.getClass().RemoveRoutDic(client, n);
 							}
 							Dictionary<OrderType, string> d = new () { { OrderType.ByU, uid.ToString() }, { OrderType.ToU, data.Order[ot] } };
+							if (data.Order.ContainsKey(OrderType.UserState))
+								d.Add(OrderType.UserState, data.Order[OrderType.UserState]);
                             sendDone(CallType, n, code, d);
                         }
                     }

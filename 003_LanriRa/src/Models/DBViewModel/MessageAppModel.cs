@@ -115,6 +115,8 @@ namespace LanriRa.Models.DBViewModel
                         return Other;
                     case DeliveryType.Sent:
                         return "waiting";
+                    case DeliveryType.Deliverd:
+                        return deliveryType.ToString();
                     case DeliveryType.Seen:
                         // "Seen" appears only on the sender's own bubbles. A received message in
                         // the Seen state shows "new".

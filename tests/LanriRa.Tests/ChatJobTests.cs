@@ -1,0 +1,190 @@
+using CommunicationLib.Model;
+using Dapper;
+using LanriRa.Libs.SharedCode;
+using LanriRa.Models.DB;
+using LanriRa.Models.DBViewModel;
+using LanriRa.ViewModels;
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using Xunit;
+using XFHeadless;
+
+namespace LanriRa.Tests
+{
+    /// <summary>
+    /// The main page, the search and the chat between two signed-in clients: ann here, bob in a
+    /// child host (LANRIRA_TAP "Open" opens his chat with ann, LANRIRA_TYPE types in it).
+    /// </summary>
+    public class ChatJobTests : TwoClients
+    {
+        /// <summary>
+        /// What a child host's chats hold: each message with its delivery mark; empty while its
+        /// database is busy.
+        /// </summary>
+        static Dictionary<string, DeliveryType> Messages(Host host)
+        {
+            try
+            {
+                using var db = new SQLiteConnection("Data Source=" + Path.Combine(host.DataDir, "nhData.db"));
+                return db.Query<RecievedMessage>("select * from RecievedMessage").ToDictionary(m => m.Message, m => m.deliveryType);
+            }
+            catch (SQLiteException) { return new Dictionary<string, DeliveryType>(); }
+        }
+
+        static List<PersonAppModel> Chats(MainPageViewModel main) => ((MainPageModel)main.BindingContext).peopleChat;
+
+        static void Send(ChatViewModel chat, string text) => Ui(() => { Model(chat).Message = text; Model(chat).Send.Execute(null); });
+
+        [Fact]
+        public void The_main_page_lists_a_chat_when_its_message_arrives_and_opens_it_and_the_search()
+        {
+            Server();
+            var main = Start(annDir, "@ann");
+            Assert.Empty(Chats(main));
+            Bob("hello"); // written offline: sent when he connects
+            Harness.Assert(() => Chats(main).Any(c => c.LastMessage == "bob: hello "), 20000, "the chat");
+            var chat = OpenChat(main, 3);
+            Harness.Assert(() => Row(chat) == "hello", 15000, "the message");
+            Harness.Assert(() => Messages(bob).GetValueOrDefault("hello") == DeliveryType.Seen, 15000, "seen on bob's side");
+            Ui(() => Model(chat).Back.Execute(null));
+            main = Harness.WaitPage<MainPageViewModel>();
+            Ui(() => Find.Click(Find.ButtonByText(main, "Search User")));
+            Harness.WaitPage<FindUserViewModel>();
+        }
+
+        [Fact]
+        public void Find_users_needs_four_characters_leaves_out_who_blocked_the_user_and_starts_the_chat()
+        {
+            Server(true, new Person { UserName = "carl1", isServer = true }, new Person { UserName = "carla", isServer = true, BlockList = "2" });
+            var main = Start(annDir, "@ann");
+            Ui(() => Find.Click(Find.ButtonByText(main, "Search User")));
+            var find = (FindUserModel)Harness.WaitPage<FindUserViewModel>().BindingContext;
+            bool refused = false;
+            MessageProccess.FrontUpdate += o => refused |= o.OrderType == OrderType.Allusers && o.Order[OrderType.goodOrBad] == "F";
+            Ui(() => { find.Username = "car"; find.Search.Execute(null); });
+            Assert.Null(find.Message);
+            var order = new OrderDataModel(OrderType.Allusers); // the page sends none: the server's own rule
+            order.setData(OrderType.userId, "2");
+            order.setData(OrderType.keyword, "car");
+            ClientConnect.getClass().SendOrder(order);
+            Harness.Assert(() => refused, 15000, "the refusal");
+            Ui(() => { find.Username = "carl"; find.Search.Execute(null); });
+            Harness.Assert(() => find.peopleChat.Count > 0, 15000, "the users found");
+            Assert.Equal(new[] { "carl1" }, find.peopleChat.Select(p => p.person.UserName));
+            Ui(() => find.Chat.Execute(4));
+            var chat = Harness.WaitPage<ChatViewModel>();
+            Assert.Equal("carl1", Model(chat).User.person.UserName);
+            Assert.Equal("carl1", new Person().readByserverid(4).UserName);
+        }
+
+        [Fact]
+        public void A_message_reaches_bob_in_his_chat_and_its_mark_goes_sent_delivered_seen_in_order()
+        {
+            Server();
+            Bob("hello", ("LANRIRA_TAP", "Open"));
+            bob.WaitLine("page: ChatViewModel");
+            var chat = OpenChat(Start(annDir, "@ann"), 3);
+            Harness.Assert(() => Row(chat) == "hello", 20000, "bob's message");
+            var marks = new List<string>();
+            MessageAppModel hi = null;
+            Ui(() =>
+            {
+                Model(chat).Message = "hi";
+                Model(chat).Send.Execute(null);
+                // After the new row: each mark the bubble shows, in order.
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+                {
+                    hi = Model(chat).Omessages[0];
+                    hi.PropertyChanged += (s, e) => { if (marks.LastOrDefault() != hi.Delivery) marks.Add(hi.Delivery); };
+                });
+            });
+            Harness.Assert(() => marks.Contains("Seen"), 20000, "seen, now " + string.Join(",", marks));
+            Assert.Equal(new[] { "waiting", "Deliverd", "Seen" }, marks); // Sent, delivered, seen
+            Harness.Assert(() => Messages(bob).ContainsKey("hi"), 15000, "the message on bob's side");
+            Ui(() => Model(chat).Back.Execute(null));
+            var main = Harness.WaitPage<MainPageViewModel>();
+            Assert.Equal("me: hi (Seen)", Chats(main).Single().LastMessage);
+        }
+
+        [Fact]
+        public void A_message_to_a_user_who_is_offline_waits_on_the_server_and_arrives_when_he_connects()
+        {
+            var chat = Chat(false);
+            Send(chat, "hi");
+            Harness.Assert(() => Model(chat).Omessages.FirstOrDefault()?.deliveryType == DeliveryType.Sent, 15000, "sent");
+            Bob();
+            Harness.Assert(() => Messages(bob).ContainsKey("hi"), 20000, "the message on bob's side");
+            Harness.Assert(() => Model(chat).Omessages[0].deliveryType == DeliveryType.Deliverd, 15000, "delivered");
+        }
+
+        [Fact]
+        public void A_reply_quotes_the_message_on_both_sides_and_its_tap_scrolls_to_it()
+        {
+            Server();
+            Bob("hello");
+            var chat = OpenChat(Start(annDir, "@ann"), 3);
+            Harness.Assert(() => Row(chat) == "hello", 20000, "bob's message");
+            Guid hello = Model(chat).Omessages[0].MessageCode;
+            Ui(() => Model(chat).replyCom.Execute(hello));
+            Assert.Equal("hello", Model(chat).RepMes);
+            Send(chat, "yes");
+            Harness.Assert(() => Row(chat) == "yes", 15000, "the reply");
+            var reply = Model(chat).Omessages[0];
+            Assert.Equal("hello", reply.Reply);
+            Assert.False(Model(chat).ReplyMes);
+            Harness.Assert(() => Messages(bob).Keys.Any(m => m.Contains("yes")), 15000, "the reply on bob's side");
+            var onBob = ReplyModel.toModel(Messages(bob).Keys.Single(m => m.Contains("yes")));
+            Assert.Equal(("yes", "hello"), (onBob.MainMessage, onBob.RepMessage));
+            Guid scrolled = Guid.Empty;
+            var page = Model(chat).scrollTo;
+            Model(chat).scrollTo = code => { scrolled = code; page(code); };
+            Ui(() => Model(chat).RepClick.Execute(reply.RepCode));
+            Assert.Equal(hello, scrolled);
+        }
+
+        [Fact]
+        public void Typing_in_bobs_chat_shows_in_anns_chat_header()
+        {
+            Server();
+            var chat = OpenChat(Start(annDir, "@ann"), 3);
+            Bob("hello", ("LANRIRA_TAP", "Open"), ("LANRIRA_TYPE", "hey"));
+            bob.WaitLine("type: hey");
+            Harness.Assert(() => Model(chat).State == "typing...", 10000, "typing");
+            Harness.Assert(() => Model(chat).State != "typing...", 10000, "typing ended");
+        }
+
+        [Fact]
+        public void The_chat_header_shows_online_or_when_the_user_was_last_online()
+        {
+            var chat = Chat(true);
+            Harness.Assert(() => Model(chat).State == "Online", 15000, "online");
+            bob.Dispose();
+            Ui(() => Model(chat).Back.Execute(null));
+            chat = OpenChat(Harness.WaitPage<MainPageViewModel>(), 3);
+            string now = DateTime.Now.ToString("dd.MMM ");
+            Harness.Assert(() => Model(chat).State.StartsWith(now), 15000, "the last seen time, now " + Model(chat).State);
+        }
+
+        [Fact]
+        public void A_message_from_an_unknown_user_makes_a_contact_that_gets_its_name()
+        {
+            Server(false);
+            var main = Start(annDir, "@ann");
+            Bob("hello");
+            Harness.Assert(() => Chats(main).Any(c => c.person.UserName == "bob"), 20000, "the name");
+            Assert.Equal("bob", new Person().readByserverid(3).UserName);
+        }
+
+        [Fact]
+        public void A_placeholder_contact_is_named_on_connect()
+        {
+            Server(false);
+            Harness.InData(annDir, () => new Person().MakeFake(3).Wait());
+            Start(annDir, "@ann");
+            Harness.Assert(() => new Person().readByserverid(3).UserName == "bob", 15000, "the name");
+        }
+    }
+}
