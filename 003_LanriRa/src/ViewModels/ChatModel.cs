@@ -775,12 +775,20 @@ namespace LanriRa.ViewModels
 
         /// <summary>
         /// A new newest row. While the newest rows are not loaded (skipDown) it only moves the
-        /// offsets; Down brings it.
+        /// offsets; Down brings it. While rows are read it waits for them, which may hold it, and
+        /// is read again after them, for a change that came meanwhile.
         /// </summary>
         private void addRow(MessageAppModel row)
         {
             Device.BeginInvokeOnMainThread(() =>
             {
+                if (loading)
+                {
+                    RunFuncOnDelay.run(() => { addRow(row); UpdateRow(row.MessageCode); }, false, 100);
+                    return;
+                }
+                if (Omessages.Any(m => m.MessageCode == row.MessageCode))
+                    return;
                 skipUp++;
                 if (skipDown != 0)
                 {
@@ -793,7 +801,8 @@ namespace LanriRa.ViewModels
 
         /// <summary>
         /// Reloads one row from the database into the same bubble object (a playing voice note
-        /// keeps updating it); setting deliveryType refreshes every binding of the bubble.
+        /// keeps updating it), after rows being read; setting deliveryType refreshes every binding
+        /// of the bubble.
         /// </summary>
         private async void UpdateRow(Guid code)
         {
@@ -802,6 +811,11 @@ namespace LanriRa.ViewModels
                 return;
             Device.BeginInvokeOnMainThread(() =>
             {
+                if (loading)
+                {
+                    RunFuncOnDelay.run(() => UpdateRow(code), false, 100);
+                    return;
+                }
                 var row = Omessages.FirstOrDefault(m => m.MessageCode == code);
                 if (row == null)
                     return;
