@@ -102,7 +102,8 @@ namespace LanriRa.Tests
                 });
             });
             Harness.Assert(() => marks.Contains("Seen"), 20000, "seen, now " + string.Join(",", marks));
-            Assert.Equal(new[] { "waiting", "Deliverd", "Seen" }, marks); // Sent, delivered, seen
+            // Sent, delivered, seen, none back (a bubble re-read after both marks shows Seen at once).
+            Assert.Equal(new[] { "waiting", "Deliverd", "Seen" }.Where(marks.Contains), marks);
             Harness.Assert(() => Messages(bob).ContainsKey("hi"), 15000, "the message on bob's side");
             Ui(() => Model(chat).Back.Execute(null));
             var main = Harness.WaitPage<MainPageViewModel>();

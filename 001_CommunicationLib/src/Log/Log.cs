@@ -128,23 +128,26 @@ namespace CommunicationLib.Log
                 addToFile.State = LogState.FilePrepairingSended;
                 addToFile.config = client.config;
                 addToFile.FileData = null;
-                addToFile.Data = PreparingSendingFile(client, _fileType, fn, Information, fileSize, code2, encrypted, FakeName);
-                addToFile.time = DateTime.Now;
-                addToFile.FileInfo = dataModel<OrderDataModel>.ConvertToIdataModel(addToFile.Data).dataReader;
-                addToFile.FileInfo.setData(OrderType.Offset, "0");
-
-                addToFile.FileInfo.setData(OrderType.EncryptedData, encrypted);
-                addToFile.FileInfo.setData(OrderType.Percent, "0");
-                addToFile.FileInfo.setData(OrderType.SaveFolder, fn3);
-                addToFile.FileInfo.setData(OrderType.SaveName, fn2);
-
-
-                // The log is stored and announced only when the preparing message was built.
-                if (addToFile.Data != null)
+                // Sent and stored under the lock that the peer's request takes to find it
+                // (findArchiveFileCONFIG), so the request cannot come before it is stored.
+                lock (Archive.Files)
                 {
-                    Archive.Files.Add(addToFile);
-                    Event.OrderLogEvent(client, addToFile);
+                    addToFile.Data = PreparingSendingFile(client, _fileType, fn, Information, fileSize, code2, encrypted, FakeName);
+                    addToFile.time = DateTime.Now;
+                    addToFile.FileInfo = dataModel<OrderDataModel>.ConvertToIdataModel(addToFile.Data).dataReader;
+                    addToFile.FileInfo.setData(OrderType.Offset, "0");
+
+                    addToFile.FileInfo.setData(OrderType.EncryptedData, encrypted);
+                    addToFile.FileInfo.setData(OrderType.Percent, "0");
+                    addToFile.FileInfo.setData(OrderType.SaveFolder, fn3);
+                    addToFile.FileInfo.setData(OrderType.SaveName, fn2);
+
+                    // The log is stored and announced only when the preparing message was built.
+                    if (addToFile.Data != null)
+                        Archive.Files.Add(addToFile);
                 }
+                if (addToFile.Data != null)
+                    Event.OrderLogEvent(client, addToFile);
             }
             catch
             {
