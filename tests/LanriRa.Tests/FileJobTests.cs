@@ -123,7 +123,8 @@ namespace LanriRa.Tests
             string png = Path.Combine(Harness.NewDataDir(), "dot.png");
             File.WriteAllBytes(png, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
             Browse(chat, "Select Photos", png);
-            Harness.Assert(() => chat.Omessages.Any(m => m.FileState == "Open File" && m.deliveryType == DeliveryType.Sent), 30000, "the upload done");
+            // bob is online and takes it at once, so the bubble may pass Sent before it is seen
+            Harness.Assert(() => chat.Omessages.Any(m => m.FileState == "Open File" && m.deliveryType >= DeliveryType.Sent), 30000, "the upload done");
             Guid code = chat.Omessages.First().MessageCode;
             FileDetail got = null;
             Harness.Assert(() => { Harness.InData(other.DataDir, () => got = Detail(code)); return got?.Requestedstate == LogState.Downloaded; }, 30000, "the download at bob");

@@ -141,6 +141,7 @@ namespace LanriRa.Tests
             Assert.Equal("not an image", File.ReadAllText(Directory.GetFiles(SavePath.Serverpath, "note-*.txt").Single()));
 
             HeadlessForms.SheetAnswer = a => "Select Files";
+            Thread.Sleep(100); // a person is slower: the stamp that keeps two picks of one name apart counts hundredths of a second
             Click(page, "Add files");
             Shows(files, "4");
             Assert.Equal(File.ReadAllBytes(png), File.ReadAllBytes(Directory.GetFiles(SavePath.Serverpath, "dot-*.png").Single()));

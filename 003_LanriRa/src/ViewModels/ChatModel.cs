@@ -778,15 +778,17 @@ namespace LanriRa.ViewModels
         /// offsets; Down brings it. While rows are read it waits for them, which may hold it, and
         /// is read again after them, for a change that came meanwhile.
         /// </summary>
-        private void addRow(MessageAppModel row)
+        private void addRow(MessageAppModel row, bool waited = false)
         {
             Device.BeginInvokeOnMainThread(() =>
             {
                 if (loading)
                 {
-                    RunFuncOnDelay.run(() => { addRow(row); UpdateRow(row.MessageCode); }, false, 100);
+                    RunFuncOnDelay.run(() => addRow(row, true), false, 100);
                     return;
                 }
+                if (waited)
+                    UpdateRow(row.MessageCode);
                 if (Omessages.Any(m => m.MessageCode == row.MessageCode))
                     return;
                 skipUp++;
