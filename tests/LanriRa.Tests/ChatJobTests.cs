@@ -101,7 +101,7 @@ namespace LanriRa.Tests
                     hi.PropertyChanged += (s, e) => { if (marks.LastOrDefault() != hi.Delivery) marks.Add(hi.Delivery); };
                 });
             });
-            Harness.Assert(() => marks.Contains("Seen"), 20000, "seen, now " + string.Join(",", marks));
+            Harness.Assert(() => marks.Contains("Seen"), 20000, () => "seen, now " + string.Join(",", marks));
             // Sent, delivered, seen, none back (a bubble re-read after both marks shows Seen at once).
             Assert.Equal(new[] { "waiting", "Deliverd", "Seen" }.Where(marks.Contains), marks);
             Harness.Assert(() => Messages(bob).ContainsKey("hi"), 15000, "the message on bob's side");
@@ -166,7 +166,7 @@ namespace LanriRa.Tests
             Ui(() => Model(chat).Back.Execute(null));
             chat = OpenChat(Harness.WaitPage<MainPageViewModel>(), 3);
             string now = DateTime.Now.ToString("dd.MMM ");
-            Harness.Assert(() => Model(chat).State.StartsWith(now), 15000, "the last seen time, now " + Model(chat).State);
+            Harness.Assert(() => Model(chat).State.StartsWith(now), 15000, () => "the last seen time, now " + Model(chat).State);
         }
 
         [Fact]

@@ -97,7 +97,7 @@ namespace LanriRa.Tests
         static void Tap(string text, int count = 1)
         {
             Func<Button[]> buttons = () => Find.All(Application.Current.MainPage).OfType<Button>().Where(b => b.Text == text).ToArray();
-            Harness.Assert(() => HeadlessForms.Ui.Invoke(buttons).Result.Length == count, 30000, count + " bubbles with " + text);
+            Harness.Assert(() => HeadlessForms.Ui.Invoke(buttons).Result.Length == count, 30000, () => count + " bubbles with " + text);
             Ui(() => Array.ForEach(buttons(), Find.Click));
         }
 

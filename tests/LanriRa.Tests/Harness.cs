@@ -88,7 +88,7 @@ namespace LanriRa.Tests
 
         public static T WaitPage<T>(int ms = 15000) where T : Page
         {
-            Assert(() => Application.Current?.MainPage is T, ms, "page " + typeof(T).Name + ", now " + Application.Current?.MainPage?.GetType().Name);
+            Assert(() => Application.Current?.MainPage is T, ms, () => "page " + typeof(T).Name + ", now " + Application.Current?.MainPage?.GetType().Name);
             return (T)Application.Current.MainPage;
         }
 
@@ -99,9 +99,14 @@ namespace LanriRa.Tests
             return cond();
         }
 
-        public static void Assert(Func<bool> cond, int ms, string what)
+        public static void Assert(Func<bool> cond, int ms, string what) => Assert(cond, ms, () => what);
+
+        /// <summary>
+        /// The description is made after the wait, so that it tells the state at the end.
+        /// </summary>
+        public static void Assert(Func<bool> cond, int ms, Func<string> what)
         {
-            if (!WaitFor(cond, ms)) throw new Xunit.Sdk.XunitException("timed out waiting for " + what);
+            if (!WaitFor(cond, ms)) throw new Xunit.Sdk.XunitException("timed out waiting for " + what());
         }
 
         /// <summary>
@@ -146,7 +151,7 @@ namespace LanriRa.Tests
 
         public void WaitLine(string part, int ms = 40000)
         {
-            Harness.Assert(() => Lines.Any(l => l.Contains(part)), ms, "'" + part + "' in\n" + string.Join("\n", Lines));
+            Harness.Assert(() => Lines.Any(l => l.Contains(part)), ms, () => "'" + part + "' in\n" + string.Join("\n", Lines));
         }
 
         public void Dispose()

@@ -51,7 +51,7 @@ namespace LanriRa.Tests
             return labels[labels.FindIndex(l => l.Text == title) + 1];
         }
 
-        static void Shows(Label label, string text) => Harness.Assert(() => label.Text == text, 10000, "'" + text + "', now '" + label.Text + "'");
+        static void Shows(Label label, string text) => Harness.Assert(() => label.Text == text, 10000, () => "'" + text + "', now '" + label.Text + "'");
 
         static ServerSetupViewModel Open()
         {
@@ -84,7 +84,7 @@ namespace LanriRa.Tests
             var model = (ServerSetupModel)setup.BindingContext;
             Thread.Sleep(200); // the page enables its form again 50 ms after it opens; a person is slower
             Start(setup, ((IPEndPoint)taken.LocalEndpoint).Port);
-            Harness.Assert(() => model.message == "Error: Port is not free!" && !model.Enable, 10000, "the error, now " + model.message);
+            Harness.Assert(() => model.message == "Error: Port is not free!" && !model.Enable, 10000, () => "the error, now " + model.message);
             Harness.Assert(() => model.Enable, 10000, "the form usable again");
             taken.Stop();
             Assert.Empty(TCPListener.getListenerClass().getAllListener());

@@ -19,13 +19,13 @@ namespace LanriRa.Libs
             // A fixed 100 ms pause always runs, even when wait is false, so the switch is never
             // immediate.
             await Task.Delay(100);
-            var newPage = new T { Title = title};
 
-            // Setting MainPage must happen on the UI thread, since after the awaits this code may
-            // be on another one.
+            // Making the page and setting MainPage must happen on the UI thread, since after the
+            // awaits this code may be on another one (the page's background is joined to it on
+            // the UI thread while the page is made).
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
             {
-                Current.MainPage = newPage;
+                Current.MainPage = new T { Title = title};
             });
         }
 

@@ -240,7 +240,7 @@ namespace LanriRa.Models.DBViewModel
                         clientConnect.SendOrder(order);
                     });
                 }
-                var me = person.readByserverid(clientConnect.lastPage.userID);
+                var me = person.readByserverid(Suserid);
                 if (me != null)
                     await me.Delete();
             });
