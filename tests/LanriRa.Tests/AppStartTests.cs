@@ -22,7 +22,7 @@ namespace LanriRa.Tests
         [Fact]
         public void The_embedded_database_is_copied_out_on_first_use_and_read()
         {
-            string dir = Harness.NewDataDir();
+            string dir = Directory.CreateTempSubdirectory("lanrira").FullName;
             Harness.InData(dir, () =>
             {
                 Assert.Empty(new LastPage().ReadList(0, 1));

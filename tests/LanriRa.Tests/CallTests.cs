@@ -82,7 +82,7 @@ namespace LanriRa.Tests
             Ui(() => Find.Click(Find.ButtonByText(chat, "►")));
             Harness.WaitShown("microphone:");
             string length = StateApp.VoiceLen;
-            Harness.Assert(() => Model(chat).Omessages.FirstOrDefault()?.deliveryType == DeliveryType.Sent, 30000, "sent");
+            Harness.Assert(() => Harness.OnUi(() => Model(chat).Omessages.FirstOrDefault()?.deliveryType) == DeliveryType.Sent, 30000, "sent");
             Harness.StopApp();
             string dir = Harness.NewDataDir();
             Harness.Seed(dir, bobPage);

@@ -115,10 +115,10 @@ namespace LanriRa.Tests
         {
             var chat = Chat(false);
             Send(chat, "hi");
-            Harness.Assert(() => Model(chat).Omessages.FirstOrDefault()?.deliveryType == DeliveryType.Sent, 15000, "sent");
+            Harness.Assert(() => Harness.OnUi(() => Model(chat).Omessages.FirstOrDefault()?.deliveryType) == DeliveryType.Sent, 15000, "sent");
             Bob();
             Harness.Assert(() => Messages(bob).ContainsKey("hi"), 20000, "the message on bob's side");
-            Harness.Assert(() => Model(chat).Omessages[0].deliveryType == DeliveryType.Deliverd, 15000, "delivered");
+            Harness.Assert(() => Harness.OnUi(() => Model(chat).Omessages[0].deliveryType) == DeliveryType.Deliverd, 15000, "delivered");
         }
 
         [Fact]

@@ -109,7 +109,7 @@ namespace LanriRa.Tests
             var chat = Chat(2);
             before?.Invoke(chat);
             Browse(chat, "Select Files", file);
-            Harness.Assert(() => chat.Omessages.Any(m => m.FileState == "Open File" && m.deliveryType == DeliveryType.Sent), 30000, "the upload done");
+            Harness.Assert(() => Harness.OnUi(() => chat.Omessages.Any(m => m.FileState == "Open File" && m.deliveryType == DeliveryType.Sent)), 30000, "the upload done");
             Guid code = chat.Omessages.First().MessageCode;
             Harness.StopApp();
             return code;
@@ -124,7 +124,7 @@ namespace LanriRa.Tests
             File.WriteAllBytes(png, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg=="));
             Browse(chat, "Select Photos", png);
             // bob is online and takes it at once, so the bubble may pass Sent before it is seen
-            Harness.Assert(() => chat.Omessages.Any(m => m.FileState == "Open File" && m.deliveryType >= DeliveryType.Sent), 30000, "the upload done");
+            Harness.Assert(() => Harness.OnUi(() => chat.Omessages.Any(m => m.FileState == "Open File" && m.deliveryType >= DeliveryType.Sent)), 30000, "the upload done");
             Guid code = chat.Omessages.First().MessageCode;
             FileDetail got = null;
             Harness.Assert(() => { Harness.InData(other.DataDir, () => got = Detail(code)); return got?.Requestedstate == LogState.Downloaded; }, 30000, "the download at bob");
@@ -183,7 +183,7 @@ namespace LanriRa.Tests
             File.Copy(NewFile("b.bin", 100), Path.Combine(shared, "b-1.bin"));
             ShowFiles(chat);
             Tap("Download File", 2);
-            Harness.Assert(() => chat.Omessages.Count(m => m.FileState == "Open File") == 2, 30000, "both downloaded");
+            Harness.Assert(() => Harness.OnUi(() => chat.Omessages.Count(m => m.FileState == "Open File")) == 2, 30000, "both downloaded");
             foreach (var name in new[] { "a-1.bin", "b-1.bin" })
                 Assert.Equal(File.ReadAllBytes(Path.Combine(shared, name)), File.ReadAllBytes(Path.Combine(SavePath.path, name)));
         }
@@ -200,7 +200,7 @@ namespace LanriRa.Tests
             Harness.Assert(() => File.Exists(got) && new FileInfo(got).Length > 0, 30000, "the first part");
             TCPclientConnect.getClientClass().DisconnectAll(ConnectionType.File, TCPConnectionType.Download); // the link is lost
             Harness.WaitShown("notify: Canceled");
-            Harness.Assert(() => chat.Omessages.Any(m => m.FileState == "Open File"), 60000, "the download again, done");
+            Harness.Assert(() => Harness.OnUi(() => chat.Omessages.Any(m => m.FileState == "Open File")), 60000, "the download again, done");
             Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(got));
         }
     }

@@ -28,9 +28,16 @@ namespace LanriRa.Tests
             return new LastPage { Page = page, IPServer = "127.0.0.1", PortServer = port, userID = userID, UserName = name, ConnectCode = code };
         }
 
+        /// <summary>
+        /// A data folder that already holds the app's database, as the app copies it out on first
+        /// use: a late thread of an earlier run that opens the folder while it is seeded (the data
+        /// folder is process-wide) finds the file and does not write it again over the seed.
+        /// </summary>
         public static string NewDataDir()
         {
-            return Directory.CreateTempSubdirectory("lanrira").FullName;
+            string dir = Directory.CreateTempSubdirectory("lanrira").FullName;
+            File.WriteAllBytes(Path.Combine(dir, "nhData.db"), new LastPage().getByName("nhData.db").ToArray());
+            return dir;
         }
 
         /// <summary>
@@ -83,14 +90,20 @@ namespace LanriRa.Tests
             foreach (var handler in logEvents.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)) handler.SetValue(logEvents, null);
             CommunicationLib.LogChecker.LogChecker.getClass().Stop(); // its keep-alive would write into other tests' links
             Thread.Sleep(2000); // a reconnect already on its way (ClientConnect.Restart, Connected) starts within this
-            ClientConnect.getClass().Disconnect(true, true, true);
+            if (ClientConnect.getClass().isRunning) StopApp(); // one did (a sign-in's Restart, late on a slow machine): undone as a whole
+            else ClientConnect.getClass().Disconnect(true, true, true);
         }
 
         public static T WaitPage<T>(int ms = 15000) where T : Page
         {
-            Assert(() => Application.Current?.MainPage is T, ms, () => "page " + typeof(T).Name + ", now " + Application.Current?.MainPage?.GetType().Name);
+            Assert(() => Application.Current?.MainPage is T, ms, () => "page " + typeof(T).Name + ", now " + Application.Current?.MainPage?.GetType().Name + ", after\n" + string.Join("\n", HeadlessForms.Shown.TakeLast(8)) + "\nUI thread's last error: " + HeadlessForms.Ui.LastError);
             return (T)Application.Current.MainPage;
         }
+
+        /// <summary>
+        /// Reads on the UI thread what changes there (a chat's rows).
+        /// </summary>
+        public static T OnUi<T>(Func<T> read) => HeadlessForms.Ui.Invoke(read).Result;
 
         public static bool WaitFor(Func<bool> cond, int ms = 15000)
         {

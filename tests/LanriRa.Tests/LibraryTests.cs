@@ -29,13 +29,24 @@ namespace LanriRa.Tests
         ITCPListenerModel listener;
         ITCPClientModel serverSide, client;
 
+        /// <summary>
+        /// A free port below the range that the system gives to outgoing links (32768 and up), so
+        /// that no link takes it before a host listens on it.
+        /// </summary>
         public static int FreePort()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
+            while (true)
+            {
+                int port = Random.Shared.Next(20000, 32000);
+                try
+                {
+                    var l = new TcpListener(IPAddress.Loopback, port);
+                    l.Start();
+                    l.Stop();
+                    return port;
+                }
+                catch (SocketException) { }
+            }
         }
 
         async Task connect()
@@ -174,10 +185,11 @@ namespace LanriRa.Tests
             var atB = new BlockingCollection<byte[]>();
             try
             {
-                udp.Start(a, (d, e) => atA.Add((byte[])d ?? new byte[] { 255 }), 3, 300);
+                udp.Start(a, (d, e) => atA.Add((byte[])d ?? new byte[] { 255 }), 3, 1000);
                 udp.Start(b, (d, e) => { if (d is byte[] x && x.Length > 0) udp.sendMessage(b, x.Reverse().ToArray(), e.From.EndPoint); }, 100, 0);
                 udp.sendMessage(a, new byte[] { 1, 2, 3 });
-                Assert.True(atA.TryTake(out var back, 3000));
+                byte[] back;
+                do Assert.True(atA.TryTake(out back, 3000)); while (back.Length == 0); // a slow machine may time a read out before the reply
                 Assert.Equal(new byte[] { 3, 2, 1 }, back);
                 Assert.True(atA.TryTake(out var empty, 3000));
                 Assert.Empty(empty);

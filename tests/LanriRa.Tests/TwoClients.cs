@@ -105,6 +105,6 @@ namespace LanriRa.Tests
         /// <summary>
         /// The newest row of the chat.
         /// </summary>
-        protected static string Row(ChatViewModel chat) => Model(chat).Omessages.FirstOrDefault()?.Message;
+        protected static string Row(ChatViewModel chat) => Harness.OnUi(() => Model(chat).Omessages.FirstOrDefault()?.Message);
     }
 }
