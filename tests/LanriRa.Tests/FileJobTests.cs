@@ -1,4 +1,5 @@
 using CommunicationLib.Model;
+using Dapper;
 using CommunicationLib.Parent;
 using CommunicationLib.TCP;
 using LanriRa.Libs.SharedCode;
@@ -6,6 +7,7 @@ using LanriRa.Models.DB;
 using LanriRa.Models.DBViewModel;
 using LanriRa.ViewModels;
 using System;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using Xamarin.Forms;
@@ -93,6 +95,17 @@ namespace LanriRa.Tests
 
         static FileDetail Detail(Guid code) => new RecievedMessage().ReadCode(code) is RecievedMessage m ? new FileDetail().toModelI(m.Message) : null;
 
+        /// <summary>The file's row at a host, read from its database while the app here runs on its own folder; null while it is busy.</summary>
+        static FileDetail Detail(Host host, Guid code)
+        {
+            try
+            {
+                using var db = new SQLiteConnection("Data Source=" + Path.Combine(host.DataDir, "nhData.db"));
+                return db.Query<RecievedMessage>("select * from RecievedMessage where ID = @id", new { id = code.ToString() }).SingleOrDefault() is RecievedMessage m ? new FileDetail().toModelI(m.Message) : null;
+            }
+            catch (SQLiteException) { return null; }
+        }
+
         /// <summary>Taps the file buttons of the bubbles that show text, once count of them show.</summary>
         static void Tap(string text, int count = 1)
         {
@@ -127,7 +140,7 @@ namespace LanriRa.Tests
             Harness.Assert(() => Harness.OnUi(() => chat.Omessages.Any(m => m.FileState == "Open File" && m.deliveryType >= DeliveryType.Sent)), 30000, "the upload done");
             Guid code = chat.Omessages.First().MessageCode;
             FileDetail got = null;
-            Harness.Assert(() => { Harness.InData(other.DataDir, () => got = Detail(code)); return got?.Requestedstate == LogState.Downloaded; }, 30000, "the download at bob");
+            Harness.Assert(() => (got = Detail(other, code))?.Requestedstate == LogState.Downloaded, 30000, "the download at bob");
             string saved = Directory.GetFiles(Path.Combine(server.DataDir, "LanriRa"), "dot-*").Single();
             Assert.Equal(0xFF, File.ReadAllBytes(saved)[0]); // a JPEG now
             Assert.Equal(File.ReadAllBytes(saved), File.ReadAllBytes(got.LoaclName));
