@@ -1,7 +1,7 @@
 using CommunicationLib.Model;
-using Dapper;
 using CommunicationLib.Parent;
 using CommunicationLib.TCP;
+using Dapper;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
 using LanriRa.Models.DBViewModel;
@@ -110,7 +110,7 @@ namespace LanriRa.Tests
         static void Tap(string text, int count = 1)
         {
             Func<Button[]> buttons = () => Find.All(Application.Current.MainPage).OfType<Button>().Where(b => b.Text == text).ToArray();
-            Harness.Assert(() => HeadlessForms.Ui.Invoke(buttons).Result.Length == count, 30000, () => count + " bubbles with " + text);
+            Harness.Assert(() => Harness.OnUi(buttons).Length == count, 30000, () => count + " bubbles with " + text);
             Ui(() => Array.ForEach(buttons(), Find.Click));
         }
 
