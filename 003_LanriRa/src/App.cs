@@ -1,3 +1,4 @@
+using CommunicationLib.Model;
 using LanriRa.Libs.SharedCode;
 using LanriRa.ViewModels;
 using System;
@@ -49,6 +50,9 @@ namespace LanriRa
         protected override void OnResume()
         {
             MainPage.Resources["State"] = "Resume";
+            // A message came while the app was away: the page shown reads its data again.
+            if (StateApp.newMessage)
+                MessageProccess.frontUpdate(new OrderDataModel(OrderType.Message).getModel());
         }
     }
 }

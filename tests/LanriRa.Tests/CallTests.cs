@@ -1,3 +1,4 @@
+using CommunicationLib.Model;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
 using LanriRa.ViewModels;
@@ -49,13 +50,17 @@ namespace LanriRa.Tests
         }
 
         [Fact]
-        public void A_declined_call_ends_on_the_caller()
+        public void A_declined_call_ends_on_the_caller_and_stays_a_call_at_the_callee()
         {
             var chat = Chat(true, ("LANRIRA_TAP", "Decline"));
             Call(chat);
             bob.WaitLine("tap: Decline");
             Harness.WaitPage<ChatViewModel>();
             Harness.Assert(() => Row(chat) == "Unsuccess OutgoingCall", 15000, "the call row");
+            Send(chat, "hi"); // after the caller's missed call update
+            Harness.Assert(() => bob.Rows().Any(m => m.Message == "hi"), 15000, "the message after the call");
+            Assert.False(Harness.WaitFor(() => bob.Rows().Any(m => m.Message == OrderType.UpdateChatinBackRecieve.ToString()), 5000), "the update stored as a message");
+            Assert.Equal(MediaType.AudioCall, bob.Rows().Single(m => m.Message != "hi").mediaType);
         }
 
         [Fact]
@@ -100,7 +105,7 @@ namespace LanriRa.Tests
         {
             var chat = Chat(true, ("LANRIRA_SLEEP", "1"));
             bob.WaitLine("app: asleep");
-            Ui(() => { Model(chat).Message = "hi"; Model(chat).Send.Execute(null); });
+            Send(chat, "hi");
             bob.WaitLine("notify: new message from");
         }
     }

@@ -1,13 +1,10 @@
 using CommunicationLib.Model;
-using Dapper;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
 using LanriRa.Models.DBViewModel;
 using LanriRa.ViewModels;
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
-using System.IO;
 using System.Linq;
 using Xunit;
 using XFHeadless;
@@ -21,22 +18,11 @@ namespace LanriRa.Tests
     public class ChatJobTests : TwoClients
     {
         /// <summary>
-        /// What a child host's chats hold: each message with its delivery mark; empty while its
-        /// database is busy.
+        /// What a child host's chats hold: each message with its delivery mark.
         /// </summary>
-        static Dictionary<string, DeliveryType> Messages(Host host)
-        {
-            try
-            {
-                using var db = new SQLiteConnection("Data Source=" + Path.Combine(host.DataDir, "nhData.db"));
-                return db.Query<RecievedMessage>("select * from RecievedMessage").ToDictionary(m => m.Message, m => m.deliveryType);
-            }
-            catch (SQLiteException) { return new Dictionary<string, DeliveryType>(); }
-        }
+        static Dictionary<string, DeliveryType> Messages(Host host) => host.Rows().ToDictionary(m => m.Message, m => m.deliveryType);
 
         static List<PersonAppModel> Chats(MainPageViewModel main) => ((MainPageModel)main.BindingContext).peopleChat;
-
-        static void Send(ChatViewModel chat, string text) => Ui(() => { Model(chat).Message = text; Model(chat).Send.Execute(null); });
 
         [Fact]
         public void The_main_page_lists_a_chat_when_its_message_arrives_and_opens_it_and_the_search()
@@ -53,6 +39,18 @@ namespace LanriRa.Tests
             main = Harness.WaitPage<MainPageViewModel>();
             Ui(() => Find.Click(Find.ButtonByText(main, "Search User")));
             Harness.WaitPage<FindUserViewModel>();
+        }
+
+        [Fact]
+        public void The_main_page_that_comes_back_from_the_background_shows_the_message_that_came_meanwhile()
+        {
+            Server();
+            var main = Start(annDir, "@ann");
+            Ui(() => Xamarin.Forms.Application.Current.SendSleep());
+            Bob("hello");
+            Harness.WaitShown("notify: new message from");
+            Ui(() => Xamarin.Forms.Application.Current.SendResume());
+            Harness.Assert(() => Chats(main).Any(c => c.LastMessage == "bob: hello "), 5000, "the chat");
         }
 
         [Fact]

@@ -1,13 +1,11 @@
 using CommunicationLib.Model;
 using CommunicationLib.Parent;
 using CommunicationLib.TCP;
-using Dapper;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
 using LanriRa.Models.DBViewModel;
 using LanriRa.ViewModels;
 using System;
-using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using Xamarin.Forms;
@@ -95,16 +93,8 @@ namespace LanriRa.Tests
 
         static FileDetail Detail(Guid code) => new RecievedMessage().ReadCode(code) is RecievedMessage m ? new FileDetail().toModelI(m.Message) : null;
 
-        /// <summary>The file's row at a host, read from its database while the app here runs on its own folder; null while it is busy.</summary>
-        static FileDetail Detail(Host host, Guid code)
-        {
-            try
-            {
-                using var db = new SQLiteConnection("Data Source=" + Path.Combine(host.DataDir, "nhData.db"));
-                return db.Query<RecievedMessage>("select * from RecievedMessage where ID = @id", new { id = code.ToString() }).SingleOrDefault() is RecievedMessage m ? new FileDetail().toModelI(m.Message) : null;
-            }
-            catch (SQLiteException) { return null; }
-        }
+        /// <summary>The file's row at a host; null while its database is busy.</summary>
+        static FileDetail Detail(Host host, Guid code) => host.Rows().SingleOrDefault(m => m.ID == code) is RecievedMessage m ? new FileDetail().toModelI(m.Message) : null;
 
         /// <summary>Taps the file buttons of the bubbles that show text, once count of them show.</summary>
         static void Tap(string text, int count = 1)

@@ -1,8 +1,11 @@
 using CommunicationLib.Log;
+using Dapper;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -165,6 +168,20 @@ namespace LanriRa.Tests
         public void WaitLine(string part, int ms = 40000)
         {
             Harness.Assert(() => Lines.Any(l => l.Contains(part)), ms, () => "'" + part + "' in\n" + string.Join("\n", Lines));
+        }
+
+        /// <summary>
+        /// The host's message rows, read from its database while the app here runs on its own
+        /// folder; none while the database is busy.
+        /// </summary>
+        public List<RecievedMessage> Rows()
+        {
+            try
+            {
+                using var db = new SQLiteConnection("Data Source=" + Path.Combine(DataDir, "nhData.db"));
+                return db.Query<RecievedMessage>("select * from RecievedMessage").ToList();
+            }
+            catch (SQLiteException) { return new List<RecievedMessage>(); }
         }
 
         public void Dispose()

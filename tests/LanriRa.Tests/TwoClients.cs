@@ -102,6 +102,8 @@ namespace LanriRa.Tests
 
         protected static ChatModel Model(ChatViewModel chat) => (ChatModel)chat.BindingContext;
 
+        protected static void Send(ChatViewModel chat, string text) => Ui(() => { Model(chat).Message = text; Model(chat).Send.Execute(null); });
+
         /// <summary>
         /// The newest row of the chat.
         /// </summary>

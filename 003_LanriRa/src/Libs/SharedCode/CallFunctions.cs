@@ -377,7 +377,7 @@ namespace LanriRa.Libs.SharedCode
                         ot = OrderType.CallRequest;
                     }
                     CallDetail.EndTime = DateTime.Now;
-                    // A call never answered is marked notDelivered; a caller then reports it to
+                    // A call never answered is marked MissedCall; a caller then reports it to
                     // the peer as a missed call update.
                     if (ot == OrderType.UpdateChatinBackRecieve)
                         CurrentCallMessage.deliveryType = DeliveryType.MissedCall;

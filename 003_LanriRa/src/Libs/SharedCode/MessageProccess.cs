@@ -1258,6 +1258,16 @@ namespace LanriRa.Libs.SharedCode
                 }
                 
                 MediaType mtype = GetRealMessage<MediaType>(data.Order[OrderType.mediaType]);
+                // A caller's update of a call that never began (CallFunctions.EndCall): a callee that
+                // holds the call keeps its own row; one that was not reached stores a missed call.
+                bool missedCall = mtype == MediaType.Text && data.Order[OrderType.textMessage] == OrderType.UpdateChatinBackRecieve.ToString();
+                if (missedCall)
+                {
+                    if (new RecievedMessage().ReadCode(code) != null)
+                        return;
+                    mtype = MediaType.AudioCall;
+                    data.Order[OrderType.textMessage] = CallModel.toJason(new CallModel() { answerType = AnswerType.IncomingCalling, StartTime = DateTime.Now, EndTime = DateTime.Now });
+                }
                 if (mtype.ToString().Contains("File"))
                 {
                     string name = data.Order[OrderType.textMessage];
@@ -1300,7 +1310,7 @@ namespace LanriRa.Libs.SharedCode
                     RecieveTime = DateTime.ParseExact(data.Order[OrderType.Time], "yyyy-MM-dd HH:mm:ss.ff", CultureInfo.InvariantCulture),
                     fk_userReciever_rm_id = person.ID,
                     ID = code,
-                    deliveryType = DeliveryType.Recieved,
+                    deliveryType = missedCall ? DeliveryType.MissedCall : DeliveryType.Recieved,
                     MessageType = GetRealMessage<ConnectionType>(data.Order[OrderType.ConnectionType]),
                     mediaType = mtype,
                     sendType = SendType.Recieved
@@ -1656,7 +1666,7 @@ namespace LanriRa.Libs.SharedCode
 
 
 
-        private static Task<bool> frontUpdate(IOrderModelReturn data)
+        internal static Task<bool> frontUpdate(IOrderModelReturn data)
         {
 			lock (ServerClientLock)
 			{
