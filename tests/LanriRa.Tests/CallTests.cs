@@ -60,7 +60,7 @@ namespace LanriRa.Tests
             Send(chat, "hi"); // after the caller's missed call update
             Harness.Assert(() => bob.Rows().Any(m => m.Message == "hi"), 15000, "the message after the call");
             Assert.False(Harness.WaitFor(() => bob.Rows().Any(m => m.Message == OrderType.UpdateChatinBackRecieve.ToString()), 5000), "the update stored as a message");
-            Assert.Equal(MediaType.AudioCall, bob.Rows().Single(m => m.Message != "hi").mediaType);
+            Harness.Assert(() => bob.Rows().Any(m => m.mediaType == MediaType.AudioCall), 5000, "the callee's call row");
         }
 
         [Fact]

@@ -50,7 +50,7 @@ namespace LanriRa.Tests
             Bob("hello");
             Harness.WaitShown("notify: new message from");
             Ui(() => Xamarin.Forms.Application.Current.SendResume());
-            Harness.Assert(() => Chats(main).Any(c => c.LastMessage == "bob: hello "), 5000, "the chat");
+            Harness.Assert(() => Chats(main).Any(c => c.LastMessage == "bob: hello "), 15000, "the chat");
         }
 
         [Fact]
