@@ -1,4 +1,5 @@
 using CommunicationLib.Model;
+using CommunicationLib.Parent;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
 using LanriRa.Models.DBViewModel;
@@ -6,6 +7,7 @@ using LanriRa.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Xunit;
 using XFHeadless;
 
@@ -45,10 +47,18 @@ namespace LanriRa.Tests
         public void The_main_page_that_comes_back_from_the_background_shows_the_message_that_came_meanwhile()
         {
             Server();
-            var main = Start(annDir, "@ann");
+            var chat = OpenChat(Start(annDir, "@ann"), 3);
+            Ui(() => Model(chat).Back.Execute(null));
+            var main = Harness.WaitPage<MainPageViewModel>();
+            bool state = false; // bob's typing, after his message: dropped too while asleep
+            Action<IClientEvent, IdataModelCore> line = (e, data) => state |= data?.ConvertToIdataModel().dataReader.getModel().OrderType == OrderType.UserState;
+            ConnectionResaults.getClass().NewMessageResault += line;
             Ui(() => Xamarin.Forms.Application.Current.SendSleep());
-            Bob("hello");
+            Bob("hello", ("LANRIRA_TAP", "Open"), ("LANRIRA_TYPE", "hey"));
             Harness.WaitShown("notify: new message from");
+            Harness.Assert(() => state, 15000, "bob's state");
+            ConnectionResaults.getClass().NewMessageResault -= line;
+            Thread.Sleep(500); // the order is handled on a task of its own, after the line's event
             Ui(() => Xamarin.Forms.Application.Current.SendResume());
             Harness.Assert(() => Chats(main).Any(c => c.LastMessage == "bob: hello "), 15000, "the chat");
         }

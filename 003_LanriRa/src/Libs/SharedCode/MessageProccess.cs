@@ -1674,7 +1674,6 @@ namespace LanriRa.Libs.SharedCode
                 {
 					if (StateApp.OnSleep)
 					{
-						StateApp.newMessage = false;
 						
 
 						return Task.Run(() => { return false; });
