@@ -64,7 +64,7 @@ namespace LanriRa.WPF.Libs
                         processStartInfo.CreateNoWindow = true;
                         #endregion
 
-                        Process process = new Process();
+                        using Process process = new Process();
                         process.StartInfo = processStartInfo;
                         process.EnableRaisingEvents = true;
                         try

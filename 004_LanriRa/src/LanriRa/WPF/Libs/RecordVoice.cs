@@ -15,6 +15,7 @@ namespace LanriRa.WPF.Libs
         private LameMP3FileWriter mw;
         private MemoryStream memoryStream;
         private DateTime recStart;
+        private readonly object writing = new object();
 
         /// <summary>
         /// start=true begins a new recording and discards any unfinished one; start=false stops it,
@@ -84,16 +85,11 @@ namespace LanriRa.WPF.Libs
                     Stoped = false;
                     mplayer.Open(new Uri(Path, UriKind.Absolute));
                     mplayer.Play();
-                    // These handlers are added again on every play, so earlier handlers also fire
-                    // and call the stop path each time.
-                    mplayer.MediaEnded += new EventHandler((obj, e) =>
-                    {
-                        PlayVoice("", true, null);
-                    });
-                    mplayer.MediaFailed += new EventHandler<System.Windows.Media.ExceptionEventArgs>((obj, e) =>
-                    {
-                        PlayVoice("", true, null);
-                    });
+                    // The static player keeps one handler of each: the stop path runs once an end.
+                    mplayer.MediaEnded -= VoiceEnded;
+                    mplayer.MediaEnded += VoiceEnded;
+                    mplayer.MediaFailed -= VoiceEnded;
+                    mplayer.MediaFailed += VoiceEnded;
                     LastMessageAppModel.fileColor = Color.FromHex("#81c286");
                     LastMessageAppModel.FileState = "Stop";
                     // The label shows elapsed/total, for example "00:00/01:23", refreshed every
@@ -143,11 +139,22 @@ namespace LanriRa.WPF.Libs
             }
         }
 
+        private void VoiceEnded(object obj, EventArgs e)
+        {
+            PlayVoice("", true, null);
+        }
+
         private bool stopRec()
         {
             try
             {
                 mic.StopRecording();
+                // The encoder writes its last frames now, before the recording's bytes are read.
+                lock (writing)
+                {
+                    mw?.Dispose();
+                    mw = null;
+                }
                 return true;
             }
             catch { }
@@ -175,11 +182,16 @@ namespace LanriRa.WPF.Libs
         }
 
         /// <summary>
-        /// The microphone and encoder are disposed only after recording has actually stopped, so
-        /// the final buffers are written first.
+        /// The microphone is disposed only after recording has actually stopped; a late stop of an
+        /// earlier recording disposes only its own microphone, not the one of a recording started since.
         /// </summary>
         private void Mic_RecordingStopped(object sender, StoppedEventArgs e)
         {
+            if (sender != mic)
+            {
+                ((IDisposable)sender).Dispose();
+                return;
+            }
             if (mic != null)
             {
                 mic.Dispose();
@@ -195,8 +207,9 @@ namespace LanriRa.WPF.Libs
 
         private void Mic_DataAvailable(object sender, WaveInEventArgs e)
         {
-            if (mw != null)
-                mw.Write(e.Buffer, 0, e.BytesRecorded);
+            lock (writing)
+                if (mw != null)
+                    mw.Write(e.Buffer, 0, e.BytesRecorded);
         }
     }
 }

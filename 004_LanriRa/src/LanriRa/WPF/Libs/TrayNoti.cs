@@ -47,6 +47,7 @@ namespace LanriRa.WPF.Libs
                 // The flag is set before Close so the main window closes instead of only hiding.
                 MainWindow.close = true;
                 form.Close();
+                ni.Dispose();
             }));
         }
     }
