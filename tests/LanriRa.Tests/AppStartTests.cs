@@ -1,6 +1,7 @@
 using LanriRa.Models.DB;
 using LanriRa.ViewModels;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using Xamarin.Forms;
@@ -28,6 +29,17 @@ namespace LanriRa.Tests
                 Assert.Empty(new LastPage().ReadList(0, 1));
                 Assert.True(File.Exists(Path.Combine(dir, "nhData.db")));
                 Assert.Equal("Server", new Person().Read(1).UserName);
+            });
+        }
+
+        [Fact]
+        public void A_list_of_rows_is_stored_by_one_insert_and_read_back()
+        {
+            Harness.InData(Harness.NewDataDir(), () =>
+            {
+                var rows = new List<RecievedMessage> { new RecievedMessage { ID = Guid.NewGuid(), Message = "one" }, new RecievedMessage { ID = Guid.NewGuid(), Message = "two" } };
+                Assert.True(new RecievedMessage().AddRenge(rows).Result);
+                Assert.All(rows, r => Assert.Equal(r.Message, new RecievedMessage().ReadCode(r.ID)?.Message));
             });
         }
 

@@ -38,6 +38,7 @@ namespace LanriRa.Models.DBFunc
             stream.Position = 0;
             MemoryStream memoryStream = new MemoryStream();
             stream.CopyTo(memoryStream);
+            stream.Dispose();
             memoryStream.Position = 0;
             return memoryStream;
         }
@@ -112,9 +113,13 @@ namespace LanriRa.Models.DBFunc
         {
             int count = obj.Count;
             string vals = "";
+            // Row i's values are bound under its suffixed names, e.g. @ID_0.
+            var param = new DynamicParameters();
             for (int i = 0; i < count; i++)
             {
                 vals += ",(" + IEStringJoint(props, ",", "@", $"_{i}") + ") ";
+                foreach (var prop in typeof(T).GetProperties())
+                    param.Add(prop.Name + $"_{i}", prop.GetValue(obj[i]));
             }
             // An empty list has nothing to insert and counts as success.
             if (vals.Length == 0)
@@ -126,7 +131,7 @@ namespace LanriRa.Models.DBFunc
                 try
                 {
                     var mydb = getDB();
-                    mydb.Execute($"insert into {NameOBJ} " + PropJoin + " values " + vals, obj);
+                    mydb.Execute($"insert into {NameOBJ} ({PropJoin}) values " + vals, param);
                     return true;
                 }
                 catch
