@@ -33,7 +33,8 @@ namespace LanriRa.Models.DB
             if (persons!=null)
                 if (persons.Count > 0)
                 { 
-                    var current = new Person().Read(UserId);
+                    // A user with no row blocks nobody, but others may still block its ID.
+                    var current = new Person().Read(UserId) ?? new Person() { ID = UserId };
                     for (int i = 0; i < persons.Count; i++)
                     {
                        
@@ -214,6 +215,8 @@ namespace LanriRa.Models.DB
         public Person ReadForSend(int uid)
         {
             Person p = Read(uid);
+            if (p == null)
+                return null;
             p.Password = "";
             p.Number = "";
             p.LastOnline = DateTime.MinValue;
