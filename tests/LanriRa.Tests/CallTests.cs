@@ -1,9 +1,12 @@
 using CommunicationLib.Model;
+using CommunicationLib.TCP;
+using LanriRa.Libs.CallLog;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
 using LanriRa.ViewModels;
 using System;
 using System.Linq;
+using System.Net;
 using Xamarin.Forms;
 using Xunit;
 using XFHeadless;
@@ -61,6 +64,29 @@ namespace LanriRa.Tests
             Harness.Assert(() => bob.Rows().Any(m => m.Message == "hi"), 15000, "the message after the call");
             Assert.False(Harness.WaitFor(() => bob.Rows().Any(m => m.Message == OrderType.UpdateChatinBackRecieve.ToString()), 5000), "the update stored as a message");
             Harness.Assert(() => bob.Rows().Any(m => m.mediaType == MediaType.AudioCall), 5000, "the callee's call row");
+        }
+
+        /// <summary>
+        /// The server's router for two clients on other machines, each seen on another port than
+        /// its own (as behind a router): the audio goes both ways, and a declined call takes the
+        /// route away. Each packet is taken as the server takes it (ConnectionSetup).
+        /// </summary>
+        [Fact]
+        public void A_declined_call_takes_away_the_route_of_ports_learned_from_the_audio()
+        {
+            var router = CallRouting.getClass();
+            var caller = new tcpClientModel { config = ConfigTCP.setConfig(new IPEndPoint(IPAddress.Parse("10.0.0.2"), 41000)), Memory = 5000 };
+            var callee = new tcpClientModel { config = ConfigTCP.setConfig(new IPEndPoint(IPAddress.Parse("10.0.0.3"), 42000)), Memory = 6000 };
+            IPEndPoint Packet(string ip, int port, int localPort) =>
+                router.findRoutDic(new IPEndPoint(IPAddress.Parse(ip), port)) ?? router.findRoutDicWithLocalPort(new IPEndPoint(IPAddress.Parse(ip), port), localPort);
+            router.SetRoutDic(caller, callee);
+            Packet("10.0.0.2", 40000, 5000);
+            Packet("10.0.0.3", 50000, 6000);
+            Assert.Equal(new IPEndPoint(IPAddress.Parse("10.0.0.3"), 50000), Packet("10.0.0.2", 40000, 5000));
+            Assert.Equal(new IPEndPoint(IPAddress.Parse("10.0.0.2"), 40000), Packet("10.0.0.3", 50000, 6000));
+            router.RemoveRoutDic(caller, callee);
+            Assert.Null(Packet("10.0.0.2", 40000, 5000));
+            Assert.Null(Packet("10.0.0.3", 50000, 6000));
         }
 
         [Fact]

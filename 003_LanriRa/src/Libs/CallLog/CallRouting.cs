@@ -17,6 +17,7 @@ namespace LanriRa.Libs.CallLog
         private CallRouting()
         {
             dicSource = new Dictionary<IPEndPoint, CallRoutingModelOn>();
+            removeLog();
             removeLogDic();
         }
         public static CallRouting getClass()
@@ -42,13 +43,16 @@ namespace LanriRa.Libs.CallLog
                     try
                     {
                         await Task.Delay(13100);
-                        var logs = source.Where(m => (DateTime.Now.Subtract(m.lastSave).TotalSeconds > 13)).ToList();
-                        logs.ForEach(log =>
+                        lock (source)
                         {
-                            source.Remove(log);
+                            var logs = source.Where(m => (DateTime.Now.Subtract(m.lastSave).TotalSeconds > 13)).ToList();
+                            logs.ForEach(log =>
+                            {
+                                source.Remove(log);
 
 
-                        });
+                            });
+                        }
                     }
                     catch
                     {
@@ -83,32 +87,35 @@ namespace LanriRa.Libs.CallLog
         /// </summary>
         public IPEndPoint findRout(string ip, int port, int lport)
         {
-            var rout = findModel(ip, port);
-            if (rout.model == null)
-                rout = findModel(ip, lport);
-            IPEndPoint result = null;
-            if (rout.model != null)
+            lock (source)
             {
-                if (!rout.state)
+                var rout = findModel(ip, port);
+                if (rout.model == null)
+                    rout = findModel(ip, lport);
+                IPEndPoint result = null;
+                if (rout.model != null)
                 {
-                    rout.model.OtherSidePort = port;
-                    result = new IPEndPoint(IPAddress.Parse(rout.model.OneSideIP), rout.model.OneSidePort);
+                    if (!rout.state)
+                    {
+                        rout.model.OtherSidePort = port;
+                        result = new IPEndPoint(IPAddress.Parse(rout.model.OneSideIP), rout.model.OneSidePort);
+
+                    }
+                    else
+                    {
+                        rout.model.OneSidePort = port;
+                        result = new IPEndPoint(IPAddress.Parse(rout.model.OtherSideIP), rout.model.OtherSidePort);
+
+                    }
+                    rout.model.lastSave = DateTime.Now;
 
                 }
                 else
                 {
-                    rout.model.OneSidePort = port;
-                    result = new IPEndPoint(IPAddress.Parse(rout.model.OtherSideIP), rout.model.OtherSidePort);
 
                 }
-                rout.model.lastSave = DateTime.Now;
-
+                return result;
             }
-            else
-            {
-
-            }
-            return result;
         }
         public IPEndPoint SetRout(IPEndPoint side)
         {
@@ -120,36 +127,42 @@ namespace LanriRa.Libs.CallLog
         /// </summary>
         public void SetRout(CommunicationLib.Parent.ITCPClientModel cl1, CommunicationLib.Parent.ITCPClientModel cl2)
         {
-            if (findModel(cl1.config.ip, (int)cl1.Memory).model != null) return;
-            if (findModel(cl2.config.ip, (int)cl2.Memory).model != null) return;
-            var model = new CallRoutingModel()
+            lock (source)
             {
-                OneSideIP = cl1.config.ip,
-                OneSidePort = (int)cl1.Memory,
-                OtherSideIP = cl2.config.ip,
-                OtherSidePort = (int)cl2.Memory,
-                lastSave = DateTime.Now,
+                if (findModel(cl1.config.ip, (int)cl1.Memory).model != null) return;
+                if (findModel(cl2.config.ip, (int)cl2.Memory).model != null) return;
+                var model = new CallRoutingModel()
+                {
+                    OneSideIP = cl1.config.ip,
+                    OneSidePort = (int)cl1.Memory,
+                    OtherSideIP = cl2.config.ip,
+                    OtherSidePort = (int)cl2.Memory,
+                    lastSave = DateTime.Now,
 
-            };
-            source.Add(model);
+                };
+                source.Add(model);
+            }
         }
         public void RemoveRout(CommunicationLib.Parent.ITCPClientModel cl1, CommunicationLib.Parent.ITCPClientModel cl2)
         {
-            var rout = findModel(cl1.config.ip, (int)cl1.Memory);
-
-            if (rout.model != null)
+            lock (source)
             {
-                source.Remove(rout.model);
+                var rout = findModel(cl1.config.ip, (int)cl1.Memory);
+
+                if (rout.model != null)
+                {
+                    source.Remove(rout.model);
+
+                }
+                rout = findModel(cl2.config.ip, (int)cl2.Memory);
+
+                if (rout.model != null)
+                {
+                    source.Remove(rout.model);
+
+                }
 
             }
-            rout = findModel(cl2.config.ip, (int)cl2.Memory);
-
-            if (rout.model != null)
-            {
-                source.Remove(rout.model);
-
-            }
-
         }
         //********dicionary
         private Dictionary<IPEndPoint, CallRoutingModelOn> dicSource;
@@ -163,19 +176,22 @@ namespace LanriRa.Libs.CallLog
                     try
                     {
                         await Task.Delay(13100);
-                        // 360 * 10 gives a 3600 second idle limit.
-                        var logs = dicSource.Where(m => (DateTime.Now.Subtract(m.Value.lastSave).TotalSeconds > 360 * 10)).ToList();
-                        foreach (var x in logs)
+                        lock (dicSource)
                         {
-                            try
+                            // 360 * 10 gives a 3600 second idle limit.
+                            var logs = dicSource.Where(m => (DateTime.Now.Subtract(m.Value.lastSave).TotalSeconds > 360 * 10)).ToList();
+                            foreach (var x in logs)
                             {
-                                dicSource.Remove(x.Key);
-                            }
-                            catch
-                            {
+                                try
+                                {
+                                    dicSource.Remove(x.Key);
+                                }
+                                catch
+                                {
+
+                                }
 
                             }
-
                         }
                     }
                     catch
@@ -191,69 +207,76 @@ namespace LanriRa.Libs.CallLog
 
         /// <summary>
         /// Returns null when there is no entry, no local port is known yet, or the public port for
-        /// this peer has not been learned. Once learned, the port is rewritten in place and the
-        /// lookup is not repeated.
+        /// this peer has not been learned. Once learned, the entry gets a new endpoint with that
+        /// port and the lookup is not repeated.
         /// </summary>
         public IPEndPoint findRoutDic(IPEndPoint side)
         {
-            CallRoutingModelOn rout = null;
-            try
+            lock (dicSource)
             {
-                rout = dicSource[side];
-            }
-            catch
-            {
-
-            }
-
-            if (rout == null) return null;
-            if (rout.myLocalPort == -1) return null;
-            if (!rout.isPublicPort)
-            {
-                var publicRout = dicSource.Values.FirstOrDefault(m => (m.endPoint.Address.ToString() == side.Address.ToString() && m.myLocalPort == rout.endPoint.Port));
-                if (publicRout != null && publicRout.myPublicPort != -1)
+                CallRoutingModelOn rout = null;
+                try
                 {
-                    rout.endPoint.Port = publicRout.myPublicPort;
-                    rout.isPublicPort = true;
+                    rout = dicSource[side];
                 }
-                else return null;
+                catch
+                {
+
+                }
+
+                if (rout == null) return null;
+                if (rout.myLocalPort == -1) return null;
+                if (!rout.isPublicPort)
+                {
+                    var publicRout = dicSource.Values.FirstOrDefault(m => (m.endPoint.Address.ToString() == side.Address.ToString() && m.myLocalPort == rout.endPoint.Port));
+                    if (publicRout != null && publicRout.myPublicPort != -1)
+                    {
+                        rout.endPoint = new IPEndPoint(rout.endPoint.Address, publicRout.myPublicPort);
+                        rout.isPublicPort = true;
+                    }
+                    else return null;
+                }
+                rout.lastSave = DateTime.Now;
+                return rout.endPoint;
             }
-            rout.lastSave = DateTime.Now;
-            return rout.endPoint;
         }
         /// <summary>
         /// Moves the entry stored under the local port to the sender's current port and records
-        /// both ports. The caller's endpoint is changed in place and the method always returns
-        /// null.
+        /// both ports. The caller's endpoint becomes the new key and keeps its own port; the method
+        /// always returns null.
         /// </summary>
         public IPEndPoint findRoutDicWithLocalPort(IPEndPoint side, int lport)
         {
-            CallRoutingModelOn rout = null;
-            var tmpPPort=side.Port;
-            side.Port = lport;
-            try
+            lock (dicSource)
             {
-                rout = dicSource[side];
-            }
-            catch
-            {
-               return null;
-            }
-            try
-            {
-                dicSource.Remove(side);
-                side.Port = tmpPPort;
-                rout.myLocalPort = lport;
-                rout.myPublicPort = tmpPPort;
-                dicSource.Add(side, rout);
-            }
-            catch
-            {
+                CallRoutingModelOn rout = null;
+                var tmpPPort=side.Port;
+                side.Port = lport;
+                try
+                {
+                    rout = dicSource[side];
+                }
+                catch
+                {
+                   side.Port = tmpPPort;
+                   return null;
+                }
+                try
+                {
+                    dicSource.Remove(side);
+                    side.Port = tmpPPort;
+                    rout.myLocalPort = lport;
+                    rout.myPublicPort = tmpPPort;
+                    dicSource[side] = rout;
+                }
+                catch
+                {
 
-            }
-            rout.lastSave = DateTime.Now;
+                }
+                rout.lastSave = DateTime.Now;
 
-            return null;
+                return null;
+            }
         }
         /// <summary>
         /// Each side's entry points to the other side, so a lookup by either endpoint yields its
@@ -261,101 +284,107 @@ namespace LanriRa.Libs.CallLog
         /// </summary>
         public void SetRoutDic(CommunicationLib.Parent.ITCPClientModel cl1, CommunicationLib.Parent.ITCPClientModel cl2)
         {
-
-            RemoveRoutDic(cl1, cl2);
-            IPEndPoint one = new IPEndPoint(cl1.config.EndPoint.Address, (int)cl1.Memory);
-            IPEndPoint other = new IPEndPoint(cl2.config.EndPoint.Address, (int)cl2.Memory);
-            var modelOne = new CallRoutingModelOn() { endPoint = other, lastSave = DateTime.Now };
-            var modelOther = new CallRoutingModelOn() { endPoint = one, lastSave = DateTime.Now };
-            try
-            {
-                if (dicSource.ContainsKey(one))
-                    dicSource.Remove(one);
-            }
-            catch
+            lock (dicSource)
             {
 
-            }
-            try
-            {
-                if (dicSource.ContainsKey(other))
-                    dicSource.Remove(other);
-            }
-            catch
-            {
+                RemoveRoutDic(cl1, cl2);
+                IPEndPoint one = new IPEndPoint(cl1.config.EndPoint.Address, (int)cl1.Memory);
+                IPEndPoint other = new IPEndPoint(cl2.config.EndPoint.Address, (int)cl2.Memory);
+                var modelOne = new CallRoutingModelOn() { endPoint = other, lastSave = DateTime.Now };
+                var modelOther = new CallRoutingModelOn() { endPoint = one, lastSave = DateTime.Now };
+                try
+                {
+                    if (dicSource.ContainsKey(one))
+                        dicSource.Remove(one);
+                }
+                catch
+                {
+
+                }
+                try
+                {
+                    if (dicSource.ContainsKey(other))
+                        dicSource.Remove(other);
+                }
+                catch
+                {
+
+                }
+
+                dicSource.Add(one, modelOne);
+                dicSource.Add(other, modelOther);
 
             }
-
-            dicSource.Add(one, modelOne);
-            dicSource.Add(other, modelOther);
-
         }
         public void RemoveRoutDic(CommunicationLib.Parent.ITCPClientModel cl1, CommunicationLib.Parent.ITCPClientModel cl2)
         {
-            try
+            lock (dicSource)
             {
-                var one = new IPEndPoint(cl1.config.EndPoint.Address, (int)cl1.Memory);
-                if (dicSource.ContainsKey(one))
+                try
                 {
-                    try
+                    var one = new IPEndPoint(cl1.config.EndPoint.Address, (int)cl1.Memory);
+                    if (dicSource.ContainsKey(one))
                     {
-                        dicSource.Remove(one);
-                    }
-                    catch
-                    {
-                        ;
+                        try
+                        {
+                            dicSource.Remove(one);
+                        }
+                        catch
+                        {
+                            ;
+                        }
+
                     }
 
                 }
-
-            }
-            catch
-            {
-
-            }
-            try
-            {
-
-                var other = new IPEndPoint(cl2.config.EndPoint.Address, (int)cl2.Memory);
-                if (dicSource.ContainsKey( other))
+                catch
                 {
-                    try
+
+                }
+                try
+                {
+
+                    var other = new IPEndPoint(cl2.config.EndPoint.Address, (int)cl2.Memory);
+                    if (dicSource.ContainsKey( other))
                     {
-                        dicSource.Remove(other);
-                    }
-                    catch
-                    {
-                        ;
+                        try
+                        {
+                            dicSource.Remove(other);
+                        }
+                        catch
+                        {
+                            ;
+                        }
+
                     }
 
                 }
-
-            }
-            catch
-            {
-
-            }
-
-           try
-            {
-                // Also removes entries re-keyed by findRoutDicWithLocalPort, whose keys no longer
-                // hold the original ports.
-                var rout = dicSource.Where(m => (m.Key.Address.ToString() == cl2.config.EndPoint.Address.ToString() && m.Value.myLocalPort == (int)cl1.Memory) || (m.Key.Address.ToString() == cl1.config.EndPoint.Address.ToString() && m.Value.myLocalPort == (int)cl2.Memory)).ToList();
-                foreach (var x in rout)
+                catch
                 {
-                    try
-                    {
-                        dicSource.Remove(x.Key);
-                    }
-                    catch
-                    {
 
+                }
+
+               try
+                {
+                    // Also removes entries re-keyed by findRoutDicWithLocalPort, whose keys no longer
+                    // hold the original ports.
+                    var rout = dicSource.Where(m => (m.Key.Address.ToString() == cl1.config.EndPoint.Address.ToString() && m.Value.myLocalPort == (int)cl1.Memory) || (m.Key.Address.ToString() == cl2.config.EndPoint.Address.ToString() && m.Value.myLocalPort == (int)cl2.Memory)).ToList();
+                    foreach (var x in rout)
+                    {
+                        try
+                        {
+                            dicSource.Remove(x.Key);
+                        }
+                        catch
+                        {
+
+                        }
                     }
                 }
-            }
-            catch
-            {
+                catch
+                {
 
+                }
             }
         }
     }
