@@ -33,10 +33,8 @@ namespace LanriRa.Libs
         {
             if (wait)
                 await Task.Delay(_wait);
-            var newPage = new T();
-            // The bar text color is taken from the BarBackColor argument, and BarTextColor and
-            // title are not used.
-            var nav = new Xamarin.Forms.NavigationPage(newPage) { BarTextColor = Xamarin.Forms.Color.FromHex(BarBackColor) };
+            var newPage = new T { Title = title };
+            var nav = new Xamarin.Forms.NavigationPage(newPage) { BarBackgroundColor = Xamarin.Forms.Color.FromHex(BarBackColor), BarTextColor = Xamarin.Forms.Color.FromHex(BarTextColor) };
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
             {
                 Current.MainPage = nav;

@@ -21,17 +21,18 @@ namespace LanriRa.Libs.AccessAssembly
             return myStream;
         }
         /// <summary>
-        /// The image is copied into memory so the factory can return the same stream each time it
-        /// is called.
+        /// The image is copied into memory so the factory can return a new stream of it each time
+        /// it is called.
         /// </summary>
         public ImageSource GetImageSource(string name)
         {
             var fileStream = getByName(name);
             var ms = new System.IO.MemoryStream();
             fileStream.CopyTo(ms);
+            fileStream.Dispose();
             ms.Position = 0;
 
-            return ImageSource.FromStream(()=>ms);
+            return ImageSource.FromStream(()=>new System.IO.MemoryStream(ms.ToArray()));
         }
         public string[] getAllAssemblys<T>(T _class)
         {
