@@ -36,6 +36,10 @@ namespace Android.Media
         {
             return null;
         }
+
+        public void Release()
+        {
+        }
     }
 
     /// <summary>Same numbers as the Android constants MediaMetadataRetriever.METADATA_KEY_*.</summary>

@@ -33,6 +33,10 @@ namespace Java.Lang
     {
         public Stream OutputStream => null;
 
+        public Stream InputStream => null;
+
+        public Stream ErrorStream => null;
+
         public int WaitFor()
         {
             return 0;

@@ -66,18 +66,17 @@ namespace LanriRa.Libs.CompressMedia
             Stream input = null;
             var ffmpeg_path = isArm() ? "ffmpeg-arm" : "ffmpeg-86";
             input = asset.Open(ffmpeg_path);
+            using (input)
             using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite))
             {
                 input.CopyTo(fs);
                 fs.Close();
                 fs.Dispose();
             }
-            input.Close();
-            input.Dispose();
         }
         /// <summary>
         /// Copies the bundled encoder only on first use and marks it executable; any failure in
-        /// copy or chmod reports not ready so Convert returns null.
+        /// copy or chmod removes the copy and reports not ready so Convert returns null.
         /// </summary>
         private bool isFFMPEGready(Android.Content.Res.AssetManager asset, string path)
         {
@@ -87,12 +86,21 @@ namespace LanriRa.Libs.CompressMedia
                 {
                     CopyFFMPEG(asset, path);
                     // Without execute permission the later Exec of the binary would fail.
-                    Java.Lang.Runtime.GetRuntime().Exec("chmod 755 " + path).WaitFor();
+                    if (Java.Lang.Runtime.GetRuntime().Exec("chmod 755 " + path).WaitFor() != 0)
+                        throw new IOException("chmod 755 " + path);
                 }
                 return true;
             }
             catch
             {
+                // A partial or non-executable copy would be taken as ready by the next call.
+                try
+                {
+                    File.Delete(path);
+                }
+                catch
+                {
+                }
                 return false;
             }
         }
@@ -111,6 +119,7 @@ namespace LanriRa.Libs.CompressMedia
                 var width = mmr.ExtractMetadata(Android.Media.MetadataKey.VideoWidth);
                 var height = mmr.ExtractMetadata(Android.Media.MetadataKey.VideoHeight);
                 var rotation = mmr.ExtractMetadata(Android.Media.MetadataKey.VideoRotation);
+                mmr.Release();
                 if (rotation == "90" || rotation == "270")
                 {
                     var x = height;
@@ -198,11 +207,11 @@ namespace LanriRa.Libs.CompressMedia
 
             if (isFFMPEGready(AndroidStateApp.LastActivity.Assets, path))
             {
+                conPath = Path.ChangeExtension(conPath, ".mp4");
                 // Removes an earlier output so ffmpeg does not stop to ask about overwriting.
                 if (File.Exists(conPath)) File.Delete(conPath);
 
                 fs = new FileStream(sourceFilePath, FileMode.Open, FileAccess.Read);
-                conPath = Path.ChangeExtension(conPath, ".mp4");
 
                 var conSizeH = isHeightWidther(sourceFilePath);
                 string extension = Path.GetExtension(sourceFilePath);
@@ -217,6 +226,9 @@ namespace LanriRa.Libs.CompressMedia
 
 
                 ffmpeg = Java.Lang.Runtime.GetRuntime().Exec(cmd.ToArray());
+                // The encoder's output and progress are read away, so a full pipe never stops it.
+                ffmpeg.InputStream.CopyToAsync(Stream.Null);
+                ffmpeg.ErrorStream.CopyToAsync(Stream.Null);
                 ConvertData(fs);
                 ffmpeg.WaitFor();
                 return conPath;
@@ -228,8 +240,8 @@ namespace LanriRa.Libs.CompressMedia
       
 
         /// <summary>
-        /// Closes stdin first and waits about a second so ffmpeg can finish writing, then kills the
-        /// process. Every step swallows errors, so this never throws.
+        /// Closes stdin first and waits until ffmpeg has finished writing and exited, then kills the
+        /// process if it is still there. Every step swallows errors, so this never throws.
         /// </summary>
         public async Task stopFFmpeg()
         {
@@ -244,7 +256,7 @@ namespace LanriRa.Libs.CompressMedia
                         {
                             ffmpeg.OutputStream.Close();
                             ffmpeg.OutputStream.Dispose();
-                            await Task.Delay(1010);
+                            await Task.Run(() => ffmpeg.WaitFor());
                         }
                     }
                     catch
