@@ -67,7 +67,7 @@ namespace LanriRa.Tests
         }
 
         /// <summary>
-        /// The server's router for two clients on other machines, each seen on another port than
+        /// The server's router for two clients on other addresses, each seen on another port than
         /// its own (as behind a router): the audio goes both ways, and a declined call takes the
         /// route away. Each packet is taken as the server takes it (ConnectionSetup).
         /// </summary>
@@ -75,18 +75,18 @@ namespace LanriRa.Tests
         public void A_declined_call_takes_away_the_route_of_ports_learned_from_the_audio()
         {
             var router = CallRouting.getClass();
-            var caller = new tcpClientModel { config = ConfigTCP.setConfig(new IPEndPoint(IPAddress.Parse("10.0.0.2"), 41000)), Memory = 5000 };
-            var callee = new tcpClientModel { config = ConfigTCP.setConfig(new IPEndPoint(IPAddress.Parse("10.0.0.3"), 42000)), Memory = 6000 };
+            var caller = new tcpClientModel { config = ConfigTCP.setConfig(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 41000)), Memory = 5000 };
+            var callee = new tcpClientModel { config = ConfigTCP.setConfig(new IPEndPoint(IPAddress.Parse("127.0.0.3"), 42000)), Memory = 6000 };
             IPEndPoint Packet(string ip, int port, int localPort) =>
                 router.findRoutDic(new IPEndPoint(IPAddress.Parse(ip), port)) ?? router.findRoutDicWithLocalPort(new IPEndPoint(IPAddress.Parse(ip), port), localPort);
             router.SetRoutDic(caller, callee);
-            Packet("10.0.0.2", 40000, 5000);
-            Packet("10.0.0.3", 50000, 6000);
-            Assert.Equal(new IPEndPoint(IPAddress.Parse("10.0.0.3"), 50000), Packet("10.0.0.2", 40000, 5000));
-            Assert.Equal(new IPEndPoint(IPAddress.Parse("10.0.0.2"), 40000), Packet("10.0.0.3", 50000, 6000));
+            Packet("127.0.0.2", 40000, 5000);
+            Packet("127.0.0.3", 50000, 6000);
+            Assert.Equal(new IPEndPoint(IPAddress.Parse("127.0.0.3"), 50000), Packet("127.0.0.2", 40000, 5000));
+            Assert.Equal(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 40000), Packet("127.0.0.3", 50000, 6000));
             router.RemoveRoutDic(caller, callee);
-            Assert.Null(Packet("10.0.0.2", 40000, 5000));
-            Assert.Null(Packet("10.0.0.3", 50000, 6000));
+            Assert.Null(Packet("127.0.0.2", 40000, 5000));
+            Assert.Null(Packet("127.0.0.3", 50000, 6000));
         }
 
         [Fact]
