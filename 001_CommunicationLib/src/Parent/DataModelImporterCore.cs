@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using System.Text;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
 using Newtonsoft.Json;
@@ -9,6 +13,36 @@ namespace CommunicationLib.Parent
     [Serializable]
     public abstract class DataModelImporterCore<T> where T : class
     {
+        /// <summary>
+        /// Admits only what the protocol carries: this library's types and the plain system types
+        /// and collections inside them; any other type is refused, and its assembly is not loaded.
+        /// </summary>
+        private sealed class ProtocolBinder : SerializationBinder
+        {
+            static readonly Assembly own = typeof(ProtocolBinder).Assembly, core = typeof(object).Assembly;
+            static readonly HashSet<string> system = new HashSet<string> { "System.String", "System.Guid", "System.DateTime",
+                "System.Collections.Generic.Dictionary`2", "System.Collections.Generic.KeyValuePair`2", "System.Collections.Generic.GenericEqualityComparer`1",
+                "System.Collections.Generic.EnumEqualityComparer`1", "System.Collections.Generic.ObjectEqualityComparer`1" };
+
+            static bool admitted(Type type)
+            {
+                if (type.IsArray)
+                    return admitted(type.GetElementType());
+                if (type.IsGenericType && !type.IsGenericTypeDefinition)
+                    return admitted(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(admitted);
+                return type.Assembly == own || (type.Assembly == core && (type.IsPrimitive || system.Contains(type.FullName)));
+            }
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName, name => name.Name == own.GetName().Name ? own
+                    : name.Name == "mscorlib" || name.Name == core.GetName().Name ? core : null, null, false);
+                if (type == null || !admitted(type))
+                    throw new SerializationException("Unexpected type: " + typeName);
+                return type;
+            }
+        }
+
         public static byte[] setCorrectArray(byte[] _data, int len)
         {
             if (len == 0)
@@ -69,7 +103,7 @@ namespace CommunicationLib.Parent
                     byte[] data = CryptingData.bytedeCryption(setCorrectArray(_data, len), decryption);
                     using (MemoryStream mStream = new MemoryStream())
                     {
-                        BinaryFormatter bformat = new BinaryFormatter();
+                        BinaryFormatter bformat = new BinaryFormatter() { Binder = new ProtocolBinder() };
                         mStream.Write(data, 0, data.Length);
                         mStream.Seek(0, SeekOrigin.Begin);
                         T result = (T)bformat.Deserialize(mStream);
