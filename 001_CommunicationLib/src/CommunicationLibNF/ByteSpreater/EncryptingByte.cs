@@ -391,7 +391,7 @@ namespace CommunicationLibNF.ByteSpreater
                     }
                     catch { break; }
                 }
-                fs.SetLength(fs.Length - enc.Length);
+                fs.SetLength(fs.Length - Encoding.UTF8.GetByteCount(enc));
 
                 fs.Close();
             });
@@ -402,8 +402,9 @@ namespace CommunicationLibNF.ByteSpreater
         {
             try
             {
-                fs.Position = fs.Length - passCode.Length;
-                byte[] data = new byte[passCode.Length];
+                // The passcode is stored at the end as its UTF-8 bytes.
+                byte[] data = new byte[Encoding.UTF8.GetByteCount(passCode)];
+                fs.Position = fs.Length - data.Length;
 
                 int encSum = encCal(passCode);
 
