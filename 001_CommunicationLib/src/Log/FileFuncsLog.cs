@@ -291,7 +291,8 @@ namespace CommunicationLib.Log
                         catch
                         { }
 
-                    if (fileInfo.FileData.Length >= size)
+                    // A stream closed by cancellation cannot be measured: the transfer is canceled.
+                    if (fileInfo.FileData.CanWrite && fileInfo.FileData.Length >= size)
                     {
                         fileInfo.FileData.Flush();
                         sig = true;
@@ -408,14 +409,14 @@ namespace CommunicationLib.Log
                         }
 
 
-                    if (fileInfo.FileData.Position >= fileInfo.FileData.Length)
+                    if (fileInfo.FileData.CanRead && fileInfo.FileData.Position >= fileInfo.FileData.Length)
                     {
                         sig = true;
 
                     }
 
-                    // The offset written back is the starting position, not the final one.
-                    temp.Order[OrderType.Offset] = lastPostion.ToString();
+                    // A finished file is written back whole; a stopped one keeps its last reported offset.
+                    if (sig) temp.Order[OrderType.Offset] = fileInfo.FileData.Length.ToString();
 
 
                     if (sig) calculating.updateDetail(ref fileInfo, temp, LogState.Done);
