@@ -76,7 +76,7 @@ namespace CommunicationLib.Model
         public int lastBufferTransfer { get; set; } = 0;
         private bool _isConnected()
         {
-            if (tcpClient.Client == null) return false;
+            if (tcpClient?.Client == null) return false;
             return tcpClient.Connected;
         }
         public void invoke_clientMessage(IdataModelCore _data, ClientEvent clientEvent)

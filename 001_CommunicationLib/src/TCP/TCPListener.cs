@@ -108,7 +108,8 @@ namespace CommunicationLib.TCP
         }
         public List<bool> stopListenAll()
         {
-            for (int i = 0; i < tCPListeners.Count; i++)
+            // Backwards, because stopListen removes each listener from the list.
+            for (int i = tCPListeners.Count - 1; i >= 0; i--)
             {
                 stopListen(tCPListeners[i]);
             }

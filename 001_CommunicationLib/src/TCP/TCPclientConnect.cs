@@ -152,9 +152,11 @@ namespace CommunicationLib.TCP
         }
         public List<bool> ConnectAll(newMessageFunc messageFunc)
         {
-            for (int i = 0; i < clients.Count; i++)
+            // Each connect is waited for (off this thread's context), backwards because a failed
+            // one removes its client from the list.
+            for (int i = clients.Count - 1; i >= 0; i--)
             {
-                Task<bool> b = Connect(clients[i], messageFunc);
+                bool b = Task.Run(() => Connect(clients[i], messageFunc)).Result;
             }
             return clients.Select(m => m.isConnected).ToList();
         }
