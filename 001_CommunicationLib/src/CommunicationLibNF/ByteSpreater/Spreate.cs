@@ -62,16 +62,14 @@ namespace CommunicationLibNF.ByteSpreater
                             // and 300 after endb = 100, the tail begins at 200.
                             if (nex.Count > 1) endb = nex[nex.Count - 2];
 
-                            // The tail is kept only when the buffer exceeds 151000 bytes. For
-                            // smaller buffers, any bytes after the last end are discarded along
-                            // with the consumed packets.
-                            if (buffer.Length > 151000)
-                                if (endb < buffer.Length - 1)
-                                {
-                                    byte[] nextB = new byte[buffer.Length - endb];
-                                    Array.Copy(buffer, endb, nextB, 0, nextB.Length);
-                                    Source.Add(nextB);
-                                }
+                            // The bytes after the last end are kept: the beginning of a packet
+                            // whose rest comes with the next call.
+                            if (endb < buffer.Length - 1)
+                            {
+                                byte[] nextB = new byte[buffer.Length - endb];
+                                Array.Copy(buffer, endb, nextB, 0, nextB.Length);
+                                Source.Add(nextB);
+                            }
                         }
 
                     }
@@ -204,9 +202,8 @@ namespace CommunicationLibNF.ByteSpreater
             if (inByte)
                 if (len > 50)
                     start = len - 50;
-            // In the forward case, i stops at 50 even when len or self is shorter; IsMatch returns
-            // false when the candidate would run past the array.
-            int end = inByte ? len : 50;
+            // In the forward case, i stops at 50, or earlier where the candidate would run past len.
+            int end = inByte ? len : Math.Min(50, len - candidate.Length + 1);
             for (int i = start; i < end; i++)
             {
                 if (!IsMatch(self, i, candidate))
