@@ -3,9 +3,11 @@ using CommunicationLib.Model;
 using CommunicationLib.Parent;
 using CommunicationLib.TCP;
 using CommunicationLib.UDP;
+using CommunicationLibNF.ByteSpreater;
 using CommunicationLibNF.UDP;
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -172,6 +174,119 @@ namespace LanriRa.Tests
                 log.Event.LogUpdate -= onAnnounce;
                 log.Event.LogFileUpdate -= onFile;
             }
+        }
+
+        [Fact]
+        public async Task A_file_locked_with_a_passcode_of_any_letters_arrives_and_unlocks_with_it()
+        {
+            await connect();
+            string dir = Directory.CreateTempSubdirectory().FullName, passCode = "Åsa-ключ";
+            byte[] body = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7 % 251)).ToArray();
+            File.WriteAllBytes(Path.Combine(dir, "source.bin"), body);
+            Guid code = Guid.NewGuid();
+            var received = new ManualResetEventSlim();
+            Action<object, ILogModel<OrderDataModel>> onAnnounce = (s, l) =>
+            {
+                if (s == serverSide && l.State == LogState.FilePrepairing && l.Data.Code == code)
+                    Log.Getlogclass().SaveFile(Path.Combine(dir, "copy.bin"), code, serverSide);
+            };
+            Action<object, IlogFileModel<OrderDataModel>> onFile = (s, l) =>
+            {
+                if (s == serverSide && l.State == LogState.Done) received.Set();
+            };
+            ILog log = Log.Getlogclass();
+            log.Event.LogUpdate += onAnnounce;
+            log.Event.LogFileUpdate += onFile;
+            try
+            {
+                log.preparingFile(client, FileType.File, Path.Combine(dir, "source.bin"), "", body.Length, code, passCode);
+                Assert.True(received.Wait(30000));
+                string locked = Path.Combine(dir, "copy.bin" + StaticValues.lockformat);
+                Task unlocking = EncryptingByte.WriteUnEcrly(1 << 16, passCode, new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
+                Assert.NotNull(unlocking);
+                await unlocking;
+                Assert.Equal(body, File.ReadAllBytes(locked));
+            }
+            finally
+            {
+                log.Event.LogUpdate -= onAnnounce;
+                log.Event.LogFileUpdate -= onFile;
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task A_transfer_canceled_on_either_side_is_logged_canceled_there(bool atSender)
+        {
+            await connect();
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllBytes(Path.Combine(dir, "source.bin"), new byte[40000000]);
+            Guid code = Guid.NewGuid();
+            ITCPClientModel side = atSender ? client : serverSide;
+            var canceled = new ManualResetEventSlim();
+            Action<object, ILogModel<OrderDataModel>> onAnnounce = (s, l) =>
+            {
+                if (s == serverSide && l.State == LogState.FilePrepairing && l.Data.Code == code)
+                    Log.Getlogclass().SaveFile(Path.Combine(dir, "copy.bin"), code, serverSide);
+            };
+            Action<object, IlogFileModel<OrderDataModel>> onFile = (s, l) =>
+            {
+                if (s != side) return;
+                if (l.State == LogState.Canceled) canceled.Set();
+                else if (side.Memory == 100) side.cancellation.Cancel(); // the body is under way
+            };
+            ILog log = Log.Getlogclass();
+            log.Event.LogUpdate += onAnnounce;
+            log.Event.LogFileUpdate += onFile;
+            try
+            {
+                log.preparingFile(client, FileType.File, Path.Combine(dir, "source.bin"), "", 40000000, code);
+                Assert.True(canceled.Wait(30000));
+            }
+            finally
+            {
+                log.Event.LogUpdate -= onAnnounce;
+                log.Event.LogFileUpdate -= onFile;
+            }
+        }
+
+        [Fact]
+        public async Task Connecting_all_clients_waits_for_them_and_stopping_all_listeners_stops_each()
+        {
+            var listeners = new[] { FreePort(), FreePort() }.Select(p => TCPListener.getListenerClass().setNewListener(ConfigTCP.setConfig("127.0.0.1", p))).ToList();
+            var clients = listeners.Select(l => tcp.setClientwithConfig(ConfigTCP.setConfig("127.0.0.1", l.config.port, eventType.Client, ConnectionType.File))).ToList();
+            try
+            {
+                listeners.ForEach(l => Assert.True(TCPListener.getListenerClass().startListen(l, (s, e) => { })));
+                Assert.All(tcp.ConnectAll((d, e) => { }), Assert.True);
+                Assert.All(clients, c => Assert.True(c.isConnected));
+                TCPListener.getListenerClass().stopListenAll();
+                Assert.All(listeners, l => Assert.False(l.isListen));
+            }
+            finally { clients.ForEach(c => tcp.Disconnect(c)); listeners.ForEach(l => TCPListener.getListenerClass().stopListen(l)); }
+        }
+
+        [Fact]
+        public void Framing_keeps_a_packet_split_across_reads_and_seeks_the_start_only_within_the_length()
+        {
+            byte[] start = { 1 }, end = { 2 };
+            var source = new List<byte[]> { new byte[] { 1, 10, 11, 2, 1, 20 } };
+            Assert.Equal(new[] { new byte[] { 1, 10, 11 } }, Spreate.getPacks(ref source, start, end, true));
+            source.Add(new byte[] { 21, 2 });
+            Assert.Equal(new[] { new byte[] { 1, 20, 21 } }, Spreate.getPacks(ref source, start, end, true));
+            // A reused buffer: only its first two bytes are this read's, and they hold no start.
+            Assert.Null(Spreate.LocateByte(new byte[] { 5, 6, 1, 8 }, 2, start, false));
+        }
+
+        [Serializable]
+        public class Note { public string Text = "hi"; }
+
+        [Fact]
+        public void A_payload_of_a_type_outside_the_protocol_is_refused()
+        {
+            byte[] bytes = new ClassExporterCore<Note>(new Note()).getByte();
+            Assert.Null(DataModelImporterCore<object>.setWithByte(bytes, bytes.Length));
         }
 
         [Fact]
