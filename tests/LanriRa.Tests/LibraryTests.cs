@@ -248,6 +248,7 @@ namespace LanriRa.Tests
             {
                 log.Event.LogUpdate -= onAnnounce;
                 log.Event.LogFileUpdate -= onFile;
+                Directory.Delete(dir, true);
             }
         }
 
