@@ -166,6 +166,18 @@ namespace LanriRa.Tests
         }
 
         [Fact]
+        public void A_state_that_names_another_user_as_its_sender_is_not_relayed()
+        {
+            var chat = Chat(false);
+            var order = new OrderDataModel(OrderType.UserState); // on ann's link, bob named as the one typing to her
+            order.setData(OrderType.ByU, "3");
+            order.setData(OrderType.ToU, "2");
+            order.setData(OrderType.UserState, ((int)UserState.isTyping).ToString());
+            ClientConnect.getClass().SendOrder(order);
+            Assert.False(Harness.WaitFor(() => Model(chat).State == "typing...", 5000), "a typing that bob did not send");
+        }
+
+        [Fact]
         public void The_chat_header_shows_online_or_when_the_user_was_last_online()
         {
             var chat = Chat(true);
@@ -185,6 +197,24 @@ namespace LanriRa.Tests
             Bob("hello");
             Harness.Assert(() => Chats(main).Any(c => c.person.UserName == "bob"), 20000, "the name");
             Assert.Equal("bob", new Person().readByserverid(3).UserName);
+        }
+
+        [Fact]
+        public void The_server_answers_on_after_a_question_on_a_user_it_does_not_hold()
+        {
+            Server();
+            Start(annDir, "@ann");
+            bool named = false;
+            MessageProccess.FrontUpdate += o => named |= o.OrderType == OrderType.User;
+            foreach (string id in new[] { "9", "3" }) // as a contact's name is asked for
+            {
+                var order = new OrderDataModel(OrderType.User);
+                order.setData(OrderType.otherId, "2");
+                order.setData(OrderType.userId, id);
+                ClientConnect.getClass().SendOrder(order);
+                Thread.Sleep(1000);
+            }
+            Harness.Assert(() => named, 15000, "bob's name");
         }
 
         [Fact]

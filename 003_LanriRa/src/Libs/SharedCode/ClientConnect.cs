@@ -258,7 +258,10 @@ namespace LanriRa.Libs.SharedCode
                     {
                         reConnect = new Thread(() =>
                         {
-                            Connect(config.ip, config.port, null, config.ConnectionType);
+                            // Read once: a disconnect may clear the field before this runs.
+                            IConfigConnection Cconfig = config;
+                            if (Cconfig != null)
+                                Connect(Cconfig.ip, Cconfig.port, null, Cconfig.ConnectionType);
                         });
                         reConnect.Start();
                     }

@@ -68,7 +68,7 @@ namespace LanriRa.Libs.SharedCode
             ClientResault = null;
             NewClientResault = null;
             NewMessageResault = null;
-          
+            LogFileUpdateResault = null;
         }
         /// <summary>
         /// The message text picks the service action: listener or client, run or stop.

@@ -714,6 +714,8 @@ namespace LanriRa.Libs.SharedCode
                 {
                     int uid = int.Parse(data.Order[OrderType.userId]);
                     person.isServer = true;
+                    if (person.Read(uid) == null)
+                        return;
                     Person user = person.ReadForSend(uid);
 
                     PerosnShort shp = new PerosnShort()
@@ -1033,6 +1035,9 @@ namespace LanriRa.Libs.SharedCode
                         if(n != null)
                         {
                             var ot = SendTo == OrderType.ByU ? OrderType.ToU : OrderType.ByU;
+                            // Relayed only from the user signed in on this link (the order's sender).
+                            if (new Person().Read(int.Parse(data.Order[ot]))?.ConnectionCode != client.ConnectionCode)
+                                return;
                             if(CallType == OrderType.BeginCall)
                             {
                                 CallRouting.getClass().SetRoutDic(client, n);
@@ -1366,7 +1371,7 @@ namespace LanriRa.Libs.SharedCode
 
                 p.isServer = false;
 
-                Task<bool> delRes = p.deleteSameContantByServerID(p.ID);
+                bool delRes = await p.deleteSameContantByServerID(p.ID);
 
                 Person LastPerson = p.readByserverid(p.ID);
                 

@@ -29,6 +29,7 @@ namespace LanriRa.Models.DBViewModel
         public static DateTime lastGetseen { get; set; } = new DateTime();
 
         static bool isFileSending { set; get; } = false;
+        static object fileSendingLock = new object();
         static bool isSending { set; get; } = false;
         static int tries { set; get; } = 0;
 
@@ -526,9 +527,12 @@ namespace LanriRa.Models.DBViewModel
         /// </summary>
         public static void sendUnsendFiles(LastPage lp, bool auto = false)
         {
-            if (!isFileSending)
+            bool free = false;
+            lock (fileSendingLock)
+                if (!isFileSending)
+                    isFileSending = free = true;
+            if (free)
             {
-                isFileSending = true;
                 var pri = canTransfering();
                 ILog log = Log.Getlogclass();
                 if (pri != TCPConnectionType.None)
@@ -720,6 +724,8 @@ namespace LanriRa.Models.DBViewModel
                 isDownloadingLocal = false;
                 tries++;
             }
+            else
+                isDownloadingLocal = false;
         }
 
         /// <summary>
