@@ -714,9 +714,9 @@ namespace LanriRa.Libs.SharedCode
                 {
                     int uid = int.Parse(data.Order[OrderType.userId]);
                     person.isServer = true;
-                    if (person.Read(uid) == null)
-                        return;
                     Person user = person.ReadForSend(uid);
+                    if (user == null)
+                        return;
 
                     PerosnShort shp = new PerosnShort()
                     {
