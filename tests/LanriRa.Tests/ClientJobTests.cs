@@ -1,3 +1,4 @@
+using CommunicationLib.Model;
 using LanriRa.Libs.SharedCode;
 using LanriRa.Models.DB;
 using LanriRa.ViewModels;
@@ -88,15 +89,15 @@ namespace LanriRa.Tests
         }
 
         /// <summary>
-        /// From the sign-in page: opens sign-up, fills it and runs SignUp.
+        /// From the sign-in page: opens sign-up, fills it and runs SignUp (then what follows it at once).
         /// </summary>
-        static SignUpModel SignUp(string name)
+        static SignUpModel SignUp(string name, Action then = null)
         {
             var signIn = Harness.WaitPage<SignInViewModel>();
             Ui(() => { ((SignInModel)signIn.BindingContext).SignUp.Execute(null); });
             var model = (SignUpModel)Harness.WaitPage<SignUpViewModel>().BindingContext;
             Harness.Assert(() => !model.Connection, 15000, "connected");
-            Ui(() => { model.UserName = name; model.Number = "09120000000"; model.Password = model.REPassword = "secret"; model.SignUp.Execute(null); });
+            Ui(() => { model.UserName = name; model.Number = "09120000000"; model.Password = model.REPassword = "secret"; model.SignUp.Execute(null); then?.Invoke(); });
             return model;
         }
 
@@ -116,6 +117,19 @@ namespace LanriRa.Tests
                 Assert.Equal("09120000000", bob.Number);
                 Assert.NotEqual("secret", new Person().Read(bob.ID).Password);
             });
+        }
+
+        [Fact]
+        public void Sign_up_waits_for_its_reply_past_the_reply_to_another_order()
+        {
+            int port = LibraryTests.FreePort();
+            using var server = new Host(Harness.ServerPage(port));
+            server.WaitLine("page: ServerViewModel");
+            Connect(port);
+            // a connect order, as a reconnect sends: its reply comes before the sign-up's
+            var model = SignUp("bob2", () => ClientConnect.getClass().SendOrder(new OrderDataModel(OrderType.Order)));
+            Harness.WaitPage<SignInViewModel>();
+            Assert.Equal("Done!", model.Message);
         }
 
         [Fact]

@@ -274,12 +274,12 @@ namespace LanriRa.ViewModels
                     var data = order.ClassExporter.getDataModelByte(dataType.Order); 
 
                     client.sendMessage(server, data);
-
-                    // If nothing arrives within 7000 ms, Remeind detaches the handler, so a late
-                    // reply is ignored.
-                    remeinder.remeind += Remeind;
-                    remeinder.setRemeinder(7000, true);
                 }
+
+            // If nothing arrives within 7000 ms, Remeind detaches the handler, so a late reply is
+            // ignored. It runs when nothing could be sent too, so the form comes back.
+            remeinder.remeind += Remeind;
+            remeinder.setRemeinder(7000, true);
         }
 
         async void Remeind()
@@ -296,8 +296,8 @@ namespace LanriRa.ViewModels
 
         void setUpAnswer()
         {
-            // Any incoming message, including null or a non-order one, cancels the timeout and
-            // detaches this handler, so only the first message after sending is inspected.
+            // Only the sign-up reply cancels the timeout and detaches this handler; other messages
+            // are passed over, and a lost link drops every handler (ClientConnect's Stop).
             NewMessageResault = async (sender, data) =>
             {
                 if (data != null)
@@ -334,10 +334,10 @@ namespace LanriRa.ViewModels
                                 else
                                 ChangePage<SignInViewModel>.ChangePageTo(false, 2000, "", "#888", "#222");
                             }
+                            remeinder.Cancellation();
+                            Cres.NewMessageResault -= NewMessageResault;
                     }
                 }
-                remeinder.Cancellation();
-                Cres.NewMessageResault -= NewMessageResault;
             };
             Cres.NewMessageResault += NewMessageResault;
         }
