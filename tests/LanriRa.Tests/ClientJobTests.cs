@@ -120,16 +120,18 @@ namespace LanriRa.Tests
         }
 
         [Fact]
-        public void Sign_up_waits_for_its_reply_past_the_reply_to_another_order()
+        public void Sign_up_and_sign_in_wait_for_their_reply_past_the_reply_to_another_order()
         {
             int port = LibraryTests.FreePort();
-            using var server = new Host(Harness.ServerPage(port));
-            server.WaitLine("page: ServerViewModel");
+            using var server = ServerWithCat(port);
             Connect(port);
-            // a connect order, as a reconnect sends: its reply comes before the sign-up's
-            var model = SignUp("bob2", () => ClientConnect.getClass().SendOrder(new OrderDataModel(OrderType.Order)));
+            // a connect order, as a reconnect sends: its reply comes before the sign-up's or sign-in's
+            Action connectOrder = () => ClientConnect.getClass().SendOrder(new OrderDataModel(OrderType.Order));
+            var model = SignUp("bob2", connectOrder);
             Harness.WaitPage<SignInViewModel>();
             Assert.Equal("Done!", model.Message);
+            SignIn("secret", connectOrder);
+            Harness.WaitPage<MainPageViewModel>();
         }
 
         [Fact]
@@ -158,11 +160,11 @@ namespace LanriRa.Tests
             return server;
         }
 
-        internal static SignInModel SignIn(string password)
+        internal static SignInModel SignIn(string password, Action then = null)
         {
             var model = (SignInModel)Harness.WaitPage<SignInViewModel>().BindingContext;
             Harness.Assert(() => !model.Connection, 15000, "connected");
-            Ui(() => { model.UserName = "cat1"; model.Password = password; model.SignIn.Execute(null); });
+            Ui(() => { model.UserName = "cat1"; model.Password = password; model.SignIn.Execute(null); then?.Invoke(); });
             return model;
         }
 

@@ -69,7 +69,6 @@ namespace LanriRa.ViewModels
         {
             clientConnect.connectionCheck(checkConnection);
             signInReminder = new Remeinder();
-            signInReminder.remeind += SgnRemeinder;
         }
 
         #region sign In
@@ -78,16 +77,21 @@ namespace LanriRa.ViewModels
         public string userName { get; set; }
 
         private Remeinder signInReminder = null;
+        // The reply handler of the attempt in progress: it detaches itself on the reply, and
+        // SgnRemeinder detaches it when no reply comes.
+        private Action<IClientEvent, IdataModelCore> NewMessageResault = null;
         private void signIn()
         {
-            // If no answer comes within 5100 ms, SgnRemeinder re-enables the form.
+            // If no answer comes within 5100 ms, SgnRemeinder detaches the handler and re-enables
+            // the form. Added on each attempt, since the reminder drops its handlers when a wait ends.
+            signInReminder.remeind += SgnRemeinder;
             signInReminder.setRemeinder(5100, true);
             SetupAnswer();
 
             ITCPclient client = TCPclientConnect.getClientClass();
             ITCPClientModel Mainclient = client.getClients().FirstOrDefault(m => m.config.ConnectionType == ConnectionType.Text);
-            // With no connected main client nothing is sent. The reminder still re-enables the
-            // form, and the handler stays subscribed until a message arrives.
+            // With no connected main client nothing is sent. The reminder still detaches the
+            // handler and re-enables the form.
             if (Mainclient != null)
                 if (Mainclient.isConnected)
                 {
@@ -109,15 +113,14 @@ namespace LanriRa.ViewModels
 
         private void SgnRemeinder()
         {
+            Cres.NewMessageResault -= NewMessageResault;
             setProp(true);
         }
 
         private void SetupAnswer()
         {
-            // Assigned null first so the lambda can refer to itself and unsubscribe after it runs.
-            Action<IClientEvent, IdataModelCore> NewMessageResault = null;
-            // The first message of any type ends the wait: the handler detaches and cancels the
-            // reminder even when the message is not an answer.
+            // Only the sign-in reply ends the wait: the handler then detaches and cancels the
+            // reminder. Other messages are passed over, and a lost link drops every handler.
             NewMessageResault = async (sender, data) =>
             {
 
@@ -176,12 +179,11 @@ namespace LanriRa.ViewModels
                                 clientConnect.Restart(true);
                                 ChangePage<MainPageViewModel>.ChangePageTo(true, 800, "", "#888", "#222");
                             }
+                            Cres.NewMessageResault -= NewMessageResault;
+                            signInReminder.Cancellation();
                         }
                     }
                 #endregion
-
-                Cres.NewMessageResault -= NewMessageResault;
-                signInReminder.Cancellation();
 
             };
 
