@@ -266,6 +266,8 @@ namespace LanriRa.ViewModels
 								}
 								catch
 								{
+										// An unreadable result ends the wait as a failed one.
+										this.UserResault(null);
 								}
 						}
 				}

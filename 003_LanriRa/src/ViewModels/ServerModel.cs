@@ -212,7 +212,7 @@ namespace LanriRa.ViewModels
                             else
                                 System.IO.File.Copy(file, path, true);
                         }
-                        catch { }
+                        catch { Device.BeginInvokeOnMainThread(async () => { await Application.Current.MainPage.DisplayAlert("Error!", "Could not add " + System.IO.Path.GetFileName(file) + "!", "OK"); }); }
                     }
                     // This is raised once per batch, from the worker thread.
                     OnPropertyChanged("FCount");

@@ -121,13 +121,14 @@ namespace LanriRa.ViewModels {
 
 		async void setMessage(string mes, bool hide, int wait = 50) {
 			// Showing a message disables the controls at once; hiding re-enables them only after
-			// the delay, so the message stays visible for at least that long.
+			// the delay, so the message stays visible for at least that long, and only if no other
+			// message (a start begun meanwhile) replaced it.
 			if(!hide) Enable = hide;
 
 			message = mes;
 			await Task.Delay(wait);
 
-			if(hide) Enable = hide;
+			if(hide && message == mes) Enable = hide;
 		}
 
 		async void ChangePage() {

@@ -74,7 +74,7 @@ namespace LanriRa.Models.DBViewModel
             {
                 DateTime dt = RecievedMessage.RecieveTime;
                 dt = dt.ToLocalTime();
-                return dt.ToString("HH:mm tt");
+                return dt.ToString("hh:mm tt");
             }
         }
         public string State
