@@ -149,6 +149,16 @@ namespace LanriRa.Tests
             File.WriteAllBytes(Path.Combine(dir, "source.bin"), body);
             string target = Path.Combine(dir, "copy.bin");
             if (partial) File.WriteAllBytes(target, body.Take(120000).ToArray());
+            SendFile(dir, target, body.Length);
+            Assert.Equal(body, File.ReadAllBytes(target));
+        }
+
+        /// <summary>
+        /// Announces source.bin of dir from the client; the server side saves it as target, and
+        /// the call returns once it has arrived.
+        /// </summary>
+        void SendFile(string dir, string target, long length, string passCode = "")
+        {
             Guid code = Guid.NewGuid();
             var received = new ManualResetEventSlim();
             Action<object, ILogModel<OrderDataModel>> onAnnounce = (s, l) =>
@@ -165,9 +175,8 @@ namespace LanriRa.Tests
             log.Event.LogFileUpdate += onFile;
             try
             {
-                log.preparingFile(client, FileType.File, Path.Combine(dir, "source.bin"), "", body.Length, code);
+                log.preparingFile(client, FileType.File, Path.Combine(dir, "source.bin"), "", length, code, passCode);
                 Assert.True(received.Wait(30000));
-                Assert.Equal(body, File.ReadAllBytes(target));
             }
             finally
             {
@@ -183,35 +192,12 @@ namespace LanriRa.Tests
             string dir = Directory.CreateTempSubdirectory().FullName, passCode = "Åsa-ключ";
             byte[] body = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7 % 251)).ToArray();
             File.WriteAllBytes(Path.Combine(dir, "source.bin"), body);
-            Guid code = Guid.NewGuid();
-            var received = new ManualResetEventSlim();
-            Action<object, ILogModel<OrderDataModel>> onAnnounce = (s, l) =>
-            {
-                if (s == serverSide && l.State == LogState.FilePrepairing && l.Data.Code == code)
-                    Log.Getlogclass().SaveFile(Path.Combine(dir, "copy.bin"), code, serverSide);
-            };
-            Action<object, IlogFileModel<OrderDataModel>> onFile = (s, l) =>
-            {
-                if (s == serverSide && l.State == LogState.Done) received.Set();
-            };
-            ILog log = Log.Getlogclass();
-            log.Event.LogUpdate += onAnnounce;
-            log.Event.LogFileUpdate += onFile;
-            try
-            {
-                log.preparingFile(client, FileType.File, Path.Combine(dir, "source.bin"), "", body.Length, code, passCode);
-                Assert.True(received.Wait(30000));
-                string locked = Path.Combine(dir, "copy.bin" + StaticValues.lockformat);
-                Task unlocking = EncryptingByte.WriteUnEcrly(1 << 16, passCode, new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
-                Assert.NotNull(unlocking);
-                await unlocking;
-                Assert.Equal(body, File.ReadAllBytes(locked));
-            }
-            finally
-            {
-                log.Event.LogUpdate -= onAnnounce;
-                log.Event.LogFileUpdate -= onFile;
-            }
+            SendFile(dir, Path.Combine(dir, "copy.bin"), body.Length, passCode);
+            string locked = Path.Combine(dir, "copy.bin" + StaticValues.lockformat);
+            Task unlocking = EncryptingByte.WriteUnEcrly(1 << 16, passCode, new FileStream(locked, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite));
+            Assert.NotNull(unlocking);
+            await unlocking;
+            Assert.Equal(body, File.ReadAllBytes(locked));
         }
 
         [Theory]
