@@ -212,7 +212,11 @@ namespace LanriRa.ViewModels
                             else
                                 System.IO.File.Copy(file, path, true);
                         }
-                        catch { Device.BeginInvokeOnMainThread(async () => { await Application.Current.MainPage.DisplayAlert("Error!", "Could not add " + System.IO.Path.GetFileName(file) + "!", "OK"); }); }
+                        catch
+                        {
+                            // A file that could not be copied or compressed is told to the user.
+                            Device.BeginInvokeOnMainThread(async () => { await Application.Current.MainPage.DisplayAlert("Error!", "Could not add " + System.IO.Path.GetFileName(file) + "!", "OK"); });
+                        }
                     }
                     // This is raised once per batch, from the worker thread.
                     OnPropertyChanged("FCount");
