@@ -60,7 +60,7 @@ namespace CommunicationLib.TCP
         public List<ITCPClientModel> getClients()
         {
             List<ITCPClientModel> cls = new List<ITCPClientModel>();
-            cls.AddRange(this.clients);
+            lock (clients) cls.AddRange(this.clients);
             return cls;
         }
         public ITCPClientModel getClient(IConfigConnection config)
@@ -70,15 +70,15 @@ namespace CommunicationLib.TCP
         }
         public List<ITCPClientModel> getClient(Guid code)
         {
-            return clients.Where(m => m.ConnectionCode == code).ToList();
+            lock (clients) return clients.Where(m => m.ConnectionCode == code).ToList();
         }
         public ITCPClientModel getConnectClient(Guid code, ConnectionType connectionType)
         {
-            return clients.Where(m => m.config.ConnectionType == connectionType && m.ConnectionCode == code && m.isConnected).FirstOrDefault();
+            lock (clients) return clients.Where(m => m.config.ConnectionType == connectionType && m.ConnectionCode == code && m.isConnected).FirstOrDefault();
         }
         public ITCPClientModel getConnectClient(string ip,int port, ConnectionType connectionType)
         {
-            return clients.Where(m => m.config.ConnectionType == connectionType && m.config.ip == ip && m.config.port == port && m.isConnected).FirstOrDefault();
+            lock (clients) return clients.Where(m => m.config.ConnectionType == connectionType && m.config.ip == ip && m.config.port == port && m.isConnected).FirstOrDefault();
         }
 
         public delegate void newMessageFunc(object sender, IClientEvent e);
@@ -224,7 +224,7 @@ namespace CommunicationLib.TCP
             {
                 try
                 {
-                    clients.Remove(client);
+                    lock (clients) clients.Remove(client);
                     break;
                 }
                 catch
@@ -244,7 +244,7 @@ namespace CommunicationLib.TCP
                 Memory = 0,
                 tcpClient = client == null ? new TcpClient(): client
             };
-            this.clients.Add(_tcpClient);
+            lock (clients) this.clients.Add(_tcpClient);
             return _tcpClient;
         }
 
@@ -264,11 +264,11 @@ namespace CommunicationLib.TCP
 
         public List<ITCPClientModel> getConnectionWithType(TCPConnectionType connectType)
         {
-            return clients.Where(m => m.ConnectionType == connectType).ToList();
+            lock (clients) return clients.Where(m => m.ConnectionType == connectType).ToList();
         }
         public int countConnectionWithType(TCPConnectionType connectType)
         {
-            return clients.Where(m => m.ConnectionType == connectType).Count();
+            lock (clients) return clients.Where(m => m.ConnectionType == connectType).Count();
         }
     }
 }
