@@ -1,6 +1,6 @@
 -- Schema of nhData.db, the app's SQLite database (embedded in the LanriRa assembly as "nhData.db").
 -- Made with: sqlite3 LanriRa/src/nhData.db < LanriRa/src/nhData.sql
--- One table per class in 002_LanriRa/src/LanriRa/Models/DB, named after the class; one column per
+-- One table per class in LanriRa/src/Models/DB, named after the class; one column per
 -- public property, same name, same order. CRUDdb<T> builds its INSERT and UPDATE from all public
 -- properties of T, so a column missing here makes every Add/Edit of that class fail.
 -- Types: Guid TEXT, DateTime DATETIME, enum INTEGER, string TEXT, bool INTEGER, int INTEGER,
