@@ -56,7 +56,7 @@ namespace CommunicationLib.Log
                 Archive.Files.Add(log);
                 // Memory is set to 1 on the client when a new transfer is registered; sendingData
                 // sets the same value.
-                client.Memory = 1;
+                client.Memory = TransferMemory.Registered;
             }
             else
             {
@@ -118,7 +118,7 @@ namespace CommunicationLib.Log
 
                        archive.FileData.Close();
                        client.HaveTransfer = TransferType.Sending;
-                       client.Memory = 1;
+                       client.Memory = TransferMemory.Registered;
                        client.TransferCode = code;
 
                        sendOK(code,LogState.SendingFile,client);
@@ -216,7 +216,7 @@ namespace CommunicationLib.Log
                     bool sig = false;
                     int cc = 20;
                     int ec = 0;  //error count
-                    client.Memory = 100;
+                    client.Memory = TransferMemory.Transfering;
 
                     // If the file is already complete nothing is read and the method goes straight
                     // to the Done path.
@@ -316,7 +316,7 @@ namespace CommunicationLib.Log
 
 
                     fileInfo.FileData.Close();
-                    client.Memory = 200;
+                    client.Memory = TransferMemory.Full;
                     TCPclientConnect.getClientClass().Disconnect(client);
                 }
         }
@@ -344,7 +344,7 @@ namespace CommunicationLib.Log
                     // Seeking to the stored offset lets a resumed request skip bytes the receiver
                     // already holds.
                     fileInfo.FileData.Position = lastPostion;
-                    client.Memory = 100;
+                    client.Memory = TransferMemory.Transfering;
 
                     if (fileInfo.FileData.Position < fileInfo.FileData.Length)
                         try
@@ -432,7 +432,7 @@ namespace CommunicationLib.Log
                     Thread MM = new Thread(() => log.Event.FileLogEvent(client, fileInfo));
                     MM.Start();
                     fileInfo.FileData.Close();
-                    client.Memory = 200;
+                    client.Memory = TransferMemory.Full;
                    TCPclientConnect.getClientClass().Disconnect(client);
                 }
         }

@@ -241,7 +241,7 @@ namespace CommunicationLib.TCP
                 cancellation =  new CancellationTokenSource(),
                 config = _config,
                 isRuning = false,
-                Memory = 0,
+                Memory = TransferMemory.Empty,
                 tcpClient = client == null ? new TcpClient(): client
             };
             lock (clients) this.clients.Add(_tcpClient);
