@@ -26,7 +26,7 @@ namespace CommunicationLib.Log
                 log = new LogFileModel();
                 log.ConnectionCode = client.ConnectionCode;
                 log.FileInfo = dataModel<OrderDataModel>.ConvertToIdataModel(data).dataReader;
-                IOrderModelReturn temp = log.FileInfo.getModel();
+                IOrderModelReturn info = log.FileInfo.getModel();
 
                 // Progress fields start at zero with a 1024 byte buffer and unlocked, not-done
                 // flags, so the receiver begins from an empty file until a save path is chosen.
@@ -44,10 +44,10 @@ namespace CommunicationLib.Log
                 // A non-empty EncryptedData value marks the file as encrypted; the lock suffix is
                 // appended to the stored format so the encrypted bytes are kept apart from a plain
                 // copy.
-                if (temp.Order[OrderType.EncryptedData] != "")
+                if (info.Order[OrderType.EncryptedData] != "")
                 {
-                    string filename = temp.Order[OrderType.FileFormat] + StaticValues.lockformat;
-                    log.FileInfo.setData(OrderType.FileFormat, filename);
+                    string format = info.Order[OrderType.FileFormat] + StaticValues.lockformat;
+                    log.FileInfo.setData(OrderType.FileFormat, format);
                 }
                 log.Data = data;
 
@@ -133,17 +133,17 @@ namespace CommunicationLib.Log
                 {
                     // An unknown code is answered with a cancel message so the peer does not wait
                     // forever.
-                    ILogModel<OrderDataModel> GO2 = CancelFileSending(code, client, ErrorMessage.Error_while_writing_file, true);
-                    if (GO2 != null)
-                        return calculating.readILogFileModel(GO2);
+                    ILogModel<OrderDataModel> canceled = CancelFileSending(code, client, ErrorMessage.Error_while_writing_file, true);
+                    if (canceled != null)
+                        return calculating.readILogFileModel(canceled);
                 }
 
             }
             catch
             {
-                ILogModel<OrderDataModel> GO = CancelFileSending(code, client, ErrorMessage.Error_while_writing_file, true);
-                if (GO != null)
-                    return calculating.readILogFileModel(GO);
+                ILogModel<OrderDataModel> canceled = CancelFileSending(code, client, ErrorMessage.Error_while_writing_file, true);
+                if (canceled != null)
+                    return calculating.readILogFileModel(canceled);
             }
             return null;
         }
@@ -154,28 +154,26 @@ namespace CommunicationLib.Log
         /// </summary>
         public ILogModel<OrderDataModel> CancelFileSending(Guid code, ITCPClientModel client, ErrorMessage errorMessage, bool sendRes = true)
         {
-            ILogModel<OrderDataModel> Archive = CancelSendingFile(code, client);
-            IdataModelCore fd = null;
-            if (Archive != null)
+            ILogModel<OrderDataModel> log = CancelSendingFile(code, client);
+            IdataModelCore answer = null;
+            if (log != null)
             {
-                OrderDataModel order = Archive.readData(false);
+                OrderDataModel order = log.readData(false);
                 order.editType(OrderType.CancelFile);
                 order.setData(OrderType.ErrorMessage, ((int)errorMessage).ToString());
-                fd = order.ClassExporter.getDataModelByte(dataType.Log);
+                answer = order.ClassExporter.getDataModelByte(dataType.Log);
                 // The reply reuses the archived data code so the peer can match it to its own log.
-                fd.Code = Archive.Data.Code;
+                answer.Code = log.Data.Code;
             }
-            if (fd == null)
+            if (answer == null)
             {
                 OrderDataModel order = new OrderDataModel(OrderType.CancelFile);
-                fd = order.ClassExporter.getDataModelByte(dataType.Log);
-                fd.Code = code;
+                answer = order.ClassExporter.getDataModelByte(dataType.Log);
+                answer.Code = code;
             }
-            Dictionary<OrderType, DateTime> dict = new Dictionary<OrderType, DateTime>();
-            dict[OrderType.Canceled] = DateTime.Now;
             if(sendRes)
-                sendMessage(client, fd);
-            return Archive;
+                sendMessage(client, answer);
+            return log;
         }
         public ILogModel<OrderDataModel> CancelSendingFile(Guid code, ITCPClientModel client)
         {
@@ -202,18 +200,17 @@ namespace CommunicationLib.Log
                 if (fileInfo.State != LogState.Canceled)
                 {
 
-                    IOrderModelReturn temp = fileInfo.FileInfo.getModel();
-                    temp.OrderType = OrderType.RecievingFile;
+                    IOrderModelReturn info = fileInfo.FileInfo.getModel();
+                    info.OrderType = OrderType.RecievingFile;
 
-                    long size = long.Parse(temp.Order[OrderType.Size]);
+                    long size = long.Parse(info.Order[OrderType.Size]);
                     fileInfo.FileData = calculating.MakeStream(fileInfo, FileMode.Append, FileAccess.Write);
-                    Thread M;
                     // Five zero bytes are sent before receiving begins; the receive loop does not
                     // start until after this send.
                     client.tcpClient.Client.Send(new byte[5]);
                     ILog log = Log.Getlogclass();
 
-                    bool sig = false;
+                    bool done = false;
                     int cc = 20;
                     int ec = 0;  //error count
                     client.Memory = TransferMemory.Transfering;
@@ -226,13 +223,13 @@ namespace CommunicationLib.Log
 
                             long lastpos = fileInfo.FileData.Position;
                             long lastposComp = 0;
-                            Task recivinfTask = EncryptingByte.RecieveUnEcrly(maxbuf, size, client.tcpClient, fileInfo.FileData);
+                            Task receivingTask = EncryptingByte.RecieveUnEcrly(maxbuf, size, client.tcpClient, fileInfo.FileData);
 
 
                             // The loop polls every 100 ms while the receive task runs; cc starts
                             // at 20, so the first progress report comes after 8 ticks and then
                             // every 28 ticks, about 2.8 seconds.
-                            while (!recivinfTask.IsCompleted && client.isConnected)
+                            while (!receivingTask.IsCompleted && client.isConnected)
                             {
                                 client.lastBufferTransfer += (int)(fileInfo.FileData.Position - lastpos);
                                 lastpos = fileInfo.FileData.Position;
@@ -276,12 +273,11 @@ namespace CommunicationLib.Log
                                     cc = 0;
 
 
-                                    temp.Order[OrderType.Offset] = fileInfo.FileData.Length.ToString();
-                                    calculating.updateDetail(ref fileInfo, temp, LogState.RecievingFile);
+                                    info.Order[OrderType.Offset] = fileInfo.FileData.Length.ToString();
+                                    calculating.updateDetail(ref fileInfo, info, LogState.RecievingFile);
                                     // Events fire on a new thread so a slow handler cannot hold up
                                     // the polling loop.
-                                    M = new Thread(() => log.Event.FileLogEvent(client, fileInfo));
-                                    M.Start();
+                                    new Thread(() => log.Event.FileLogEvent(client, fileInfo)).Start();
                                 }
                                 Thread.Sleep(100);
                             }
@@ -295,24 +291,23 @@ namespace CommunicationLib.Log
                     if (fileInfo.FileData.CanWrite && fileInfo.FileData.Length >= size)
                     {
                         fileInfo.FileData.Flush();
-                        sig = true;
+                        done = true;
 
                     }
 
                     // The logged offset is set to the full size on both outcomes; only the state
                     // tells Done from Canceled.
-                    temp.Order[OrderType.Offset] = size.ToString();
-                    if (sig)
+                    info.Order[OrderType.Offset] = size.ToString();
+                    if (done)
                     {
-                        calculating.updateDetail(ref fileInfo, temp, LogState.Done);
+                        calculating.updateDetail(ref fileInfo, info, LogState.Done);
                     }
                     else
                     {
-                        calculating.updateDetail(ref fileInfo, temp, LogState.Canceled);
+                        calculating.updateDetail(ref fileInfo, info, LogState.Canceled);
                     }
                     Thread.Sleep(300);
-                    M = new Thread(() => log.Event.FileLogEvent(client, fileInfo));
-                    M.Start();
+                    new Thread(() => log.Event.FileLogEvent(client, fileInfo)).Start();
 
 
                     fileInfo.FileData.Close();
@@ -335,12 +330,12 @@ namespace CommunicationLib.Log
 
                     fileInfo.FileData = calculating.MakeStream(fileInfo, FileMode.Open, FileAccess.Read);
                     ILog log = Log.Getlogclass();
-                    IOrderModelReturn temp = fileInfo.FileInfo.getModel();
-                    string Encrypted = temp.Order[OrderType.EncryptedData];
+                    IOrderModelReturn info = fileInfo.FileInfo.getModel();
+                    string Encrypted = info.Order[OrderType.EncryptedData];
                     int cc = 20;
                     int ec = 0; //failed count
-                    bool sig = false;
-                    long lastPostion = long.Parse(temp.Order[OrderType.Offset]);
+                    bool done = false;
+                    long lastPostion = long.Parse(info.Order[OrderType.Offset]);
                     // Seeking to the stored offset lets a resumed request skip bytes the receiver
                     // already holds.
                     fileInfo.FileData.Position = lastPostion;
@@ -350,14 +345,14 @@ namespace CommunicationLib.Log
                         try
                     {
 
-                        Task sendingInfo;
+                        Task sendingTask;
                         long lastpos = fileInfo.FileData.Position;
                         long lastposComp = 0;
                         if (Encrypted == "")
-                            sendingInfo = EncryptingByte.WriteUnEcrly(maxbuf, client.tcpClient, fileInfo.FileData);
+                            sendingTask = EncryptingByte.WriteUnEcrly(maxbuf, client.tcpClient, fileInfo.FileData);
                         else
-                            sendingInfo = EncryptingByte.WriteEcrly(maxbuf, Encrypted, client.tcpClient, fileInfo.FileData);
-                        while (!sendingInfo.IsCompleted && client.isConnected)
+                            sendingTask = EncryptingByte.WriteEcrly(maxbuf, Encrypted, client.tcpClient, fileInfo.FileData);
+                        while (!sendingTask.IsCompleted && client.isConnected)
                         {
                             client.lastBufferTransfer += (int)(fileInfo.FileData.Position - lastpos);
                             lastpos = fileInfo.FileData.Position;
@@ -394,11 +389,10 @@ namespace CommunicationLib.Log
 
                                 cc = 0;
 
-                                temp.Order[OrderType.Offset] = fileInfo.FileData.Position.ToString();
-                                calculating.updateDetail(ref fileInfo, temp, LogState.SendingFile);
+                                info.Order[OrderType.Offset] = fileInfo.FileData.Position.ToString();
+                                calculating.updateDetail(ref fileInfo, info, LogState.SendingFile);
 
-                                Thread M = new Thread(() => log.Event.FileLogEvent(client, fileInfo));
-                                M.Start();
+                                new Thread(() => log.Event.FileLogEvent(client, fileInfo)).Start();
                             }
                             Thread.Sleep(100);
                         }
@@ -411,26 +405,25 @@ namespace CommunicationLib.Log
 
                     if (fileInfo.FileData.CanRead && fileInfo.FileData.Position >= fileInfo.FileData.Length)
                     {
-                        sig = true;
+                        done = true;
 
                     }
 
                     // A finished file is written back whole; a stopped one keeps its last reported offset.
-                    if (sig) temp.Order[OrderType.Offset] = fileInfo.FileData.Length.ToString();
+                    if (done) info.Order[OrderType.Offset] = fileInfo.FileData.Length.ToString();
 
 
-                    if (sig) calculating.updateDetail(ref fileInfo, temp, LogState.Done);
+                    if (done) calculating.updateDetail(ref fileInfo, info, LogState.Done);
                     else
                     {
-                        calculating.updateDetail(ref fileInfo, temp, LogState.Canceled);
+                        calculating.updateDetail(ref fileInfo, info, LogState.Canceled);
                         // On failure the socket is closed so the receiver's loop also ends and
                         // records cancellation.
                         client.tcpClient.Close();
                     }
 
 
-                    Thread MM = new Thread(() => log.Event.FileLogEvent(client, fileInfo));
-                    MM.Start();
+                    new Thread(() => log.Event.FileLogEvent(client, fileInfo)).Start();
                     fileInfo.FileData.Close();
                     client.Memory = TransferMemory.Full;
                    TCPclientConnect.getClientClass().Disconnect(client);
