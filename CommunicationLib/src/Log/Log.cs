@@ -51,14 +51,12 @@ namespace CommunicationLib.Log
                 IlogFileModel<OrderDataModel> myFile = null;
                 if (input.type == dataType.Log)
                 {
-                    IdataModel<OrderDataModel> temp = dataModel<OrderDataModel>.ConvertToIdataModel(input);
 
-                    IOrderDataModel<OrderDataModel> newData = temp.dataReader;
+                    IOrderDataModel<OrderDataModel> newData = dataModel<OrderDataModel>.ConvertToIdataModel(input).dataReader;
                     IOrderModelReturn Ret = newData.getModel();
                     if (Ret.OrderType == OrderType.ConnectionCheck)
                         return;
-                    bool sig = (Ret.OrderType == OrderType.GetMessageOK);
-                    if (sig)
+                    if (Ret.OrderType == OrderType.GetMessageOK)
                         myorder = setDelivery(input.Code, LogState.GetMessageOK, input);
                     else
                     {
@@ -114,17 +112,17 @@ namespace CommunicationLib.Log
         {
             try
             {
-                string fn = System.IO.Path.GetFileName(path);
-                string fn2 = System.IO.Path.GetFileNameWithoutExtension(fn);
+                string fileName = System.IO.Path.GetFileName(path);
+                string saveName = System.IO.Path.GetFileNameWithoutExtension(fileName);
                 // A forward slash is appended to the directory so SaveFolder can be joined
                 // directly with SaveName.
-                string fn3 = System.IO.Path.GetDirectoryName(path) + "/";
+                string saveFolder = System.IO.Path.GetDirectoryName(path) + "/";
                 if (FakeName == "")
                 {
-                    FakeName = fn;
+                    FakeName = fileName;
                 }
                 IlogFileModel<OrderDataModel> addToFile = new LogFileModel();
-                Guid code2 = (code == Guid.Empty) ? GUIDMaker.make() : code;
+                Guid fileCode = (code == Guid.Empty) ? GUIDMaker.make() : code;
                 addToFile.State = LogState.FilePrepairingSended;
                 addToFile.config = client.config;
                 addToFile.FileData = null;
@@ -132,15 +130,15 @@ namespace CommunicationLib.Log
                 // (findArchiveFileCONFIG), so the request cannot come before it is stored.
                 lock (Archive.Files)
                 {
-                    addToFile.Data = PreparingSendingFile(client, _fileType, fn, Information, fileSize, code2, encrypted, FakeName);
+                    addToFile.Data = PreparingSendingFile(client, _fileType, fileName, Information, fileSize, fileCode, encrypted, FakeName);
                     addToFile.time = DateTime.Now;
                     addToFile.FileInfo = dataModel<OrderDataModel>.ConvertToIdataModel(addToFile.Data).dataReader;
                     addToFile.FileInfo.setData(OrderType.Offset, "0");
 
                     addToFile.FileInfo.setData(OrderType.EncryptedData, encrypted);
                     addToFile.FileInfo.setData(OrderType.Percent, "0");
-                    addToFile.FileInfo.setData(OrderType.SaveFolder, fn3);
-                    addToFile.FileInfo.setData(OrderType.SaveName, fn2);
+                    addToFile.FileInfo.setData(OrderType.SaveFolder, saveFolder);
+                    addToFile.FileInfo.setData(OrderType.SaveName, saveName);
 
                     // The log is stored and announced only when the preparing message was built.
                     if (addToFile.Data != null)
@@ -162,17 +160,17 @@ namespace CommunicationLib.Log
         {
             try
             {
-                string fn = System.IO.Path.GetFileName(path);
-                string fn2 = System.IO.Path.GetFileNameWithoutExtension(fn);
-                string fn3 = System.IO.Path.GetDirectoryName(path) + "/";
+                string fileName = System.IO.Path.GetFileName(path);
+                string saveName = System.IO.Path.GetFileNameWithoutExtension(fileName);
+                string saveFolder = System.IO.Path.GetDirectoryName(path) + "/";
 
 
                 IlogFileModel<OrderDataModel> log = findArchiveFileCONFIG(code, client.config);
                 if (log.State == LogState.RecievingFile)
                     return null;
 
-                log.FileInfo.setData(OrderType.SaveFolder, fn3);
-                log.FileInfo.setData(OrderType.SaveName, fn2);
+                log.FileInfo.setData(OrderType.SaveFolder, saveFolder);
+                log.FileInfo.setData(OrderType.SaveName, saveName);
                 // Creating the stream here makes sure the destination is writable before the
                 // transfer starts; a failure falls to the catch and cancels.
                 Stream FileDataTest = new Calculating().MakeStream(log, FileMode.OpenOrCreate, FileAccess.ReadWrite);
