@@ -28,9 +28,9 @@ namespace CommunicationLib.TCP
         public List<ITCPListenerModel> tCPListeners { get; set; } = new List<ITCPListenerModel>();
         public List<ITCPListenerModel> getAllListener()
         {
-            List<ITCPListenerModel> cls = new List<ITCPListenerModel>();
-            cls.AddRange(this.tCPListeners);
-            return cls;
+            List<ITCPListenerModel> copy = new List<ITCPListenerModel>();
+            copy.AddRange(this.tCPListeners);
+            return copy;
         }
         public int getCountListeners()
         {
@@ -50,12 +50,12 @@ namespace CommunicationLib.TCP
         }
         public List<ITCPListenerModel> setNewListener(List<IConfigConnection> _config)
         {
-            List<ITCPListenerModel> inds = new List<ITCPListenerModel>();
+            List<ITCPListenerModel> listeners = new List<ITCPListenerModel>();
             _config.ForEach(m =>
             {
-                inds.Add(setNewListener(m));
+                listeners.Add(setNewListener(m));
             });
-            return inds;
+            return listeners;
         }
         public delegate void newClientFunc(object sender, IEvent e);
 

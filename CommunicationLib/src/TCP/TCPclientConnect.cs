@@ -41,12 +41,12 @@ namespace CommunicationLib.TCP
         }
         public List<ITCPClientModel> setClientwithConfig(List<IConfigConnection> _config)
         {
-            List<ITCPClientModel> inds = new List<ITCPClientModel>();
+            List<ITCPClientModel> models = new List<ITCPClientModel>();
             _config.ForEach(m =>
             {
-                inds.Add(setNewClient(m, null));
+                models.Add(setNewClient(m, null));
             });
-            return inds;
+            return models;
         }
         public ITCPClientModel setClientwithClient(TcpClient client, newMessageFunc messageFunc)
         {
@@ -59,14 +59,13 @@ namespace CommunicationLib.TCP
         }
         public List<ITCPClientModel> getClients()
         {
-            List<ITCPClientModel> cls = new List<ITCPClientModel>();
-            lock (clients) cls.AddRange(this.clients);
-            return cls;
+            List<ITCPClientModel> copy = new List<ITCPClientModel>();
+            lock (clients) copy.AddRange(this.clients);
+            return copy;
         }
         public ITCPClientModel getClient(IConfigConnection config)
         {
-            List<ITCPClientModel> cls = getClients();
-            return cls.FirstOrDefault(m => m.config.ConnectionType == config.ConnectionType && m.config.ip == config.ip && m.config.port == config.port);
+            return getClients().FirstOrDefault(m => m.config.ConnectionType == config.ConnectionType && m.config.ip == config.ip && m.config.port == config.port);
         }
         public List<ITCPClientModel> getClient(Guid code)
         {
@@ -83,7 +82,7 @@ namespace CommunicationLib.TCP
 
         public delegate void newMessageFunc(object sender, IClientEvent e);
 
-        private void isClientConnected(ITCPClientModel client, newMessageFunc messageFunc)
+        private void onClientConnected(ITCPClientModel client, newMessageFunc messageFunc)
         {
             client.cancellation = new CancellationTokenSource();
             client.clientMessage += new Action<object, IClientEvent>(messageFunc);
@@ -103,7 +102,7 @@ namespace CommunicationLib.TCP
                     {
                         if (result.IsCompleted && client.isConnected)
                         {
-                            isClientConnected(client, messageFunc);
+                            onClientConnected(client, messageFunc);
                         }
                     });
                     IAsyncResult asyncResult = client.tcpClient.BeginConnect(client.config.ip, client.config.port, callback, null);
@@ -164,7 +163,7 @@ namespace CommunicationLib.TCP
         {
             for (int i = 0; i < clients.Count; i++)
             {
-                bool b = Disconnect(clients[i]);
+                Disconnect(clients[i]);
             }
             clients = new List<ITCPClientModel>();
             return clients.Select(m => m.isConnected).ToList();
@@ -172,10 +171,10 @@ namespace CommunicationLib.TCP
 
         public void DisconnectAll(ConnectionType connectionType, TCPConnectionType connectType)
         {
-            List<ITCPClientModel> cls = getClients().Where(m => m.config.ConnectionType == connectionType && m.ConnectionType == connectType).ToList();
-            for (int i = 0; i < cls.Count; i++)
+            List<ITCPClientModel> matching = getClients().Where(m => m.config.ConnectionType == connectionType && m.ConnectionType == connectType).ToList();
+            for (int i = 0; i < matching.Count; i++)
             {
-                bool b = Disconnect(cls[i]);
+                Disconnect(matching[i]);
             }
         }
         public void ResetCons()
@@ -205,8 +204,8 @@ namespace CommunicationLib.TCP
                         {
                             if (tCPClient.sendState % 2 == 1)
                             {
-                                var dataModel = new OrderDataModel(OrderType.ConnectionCheck);
-                                IdataModelCore core = dataModel.ClassExporter.getDataModelByte(dataType.Log);
+                                var order = new OrderDataModel(OrderType.ConnectionCheck);
+                                IdataModelCore core = order.ClassExporter.getDataModelByte(dataType.Log);
                                 sendMessage(tCPClient, core);
                             }
                         }
@@ -252,10 +251,10 @@ namespace CommunicationLib.TCP
         {
             try
             {
-                OrderDataModel odm = new OrderDataModel(OrderType.ConnectionInfo);
-                odm.setData(OrderType.ConnectionType, ((int)client.config.ConnectionType).ToString());
-                odm.setData(OrderType.Port, ((IPEndPoint)client.tcpClient.Client.LocalEndPoint).Port.ToString());
-                IdataModelCore dataModel = odm.ClassExporter.getDataModelByte(dataType.Code);
+                OrderDataModel order = new OrderDataModel(OrderType.ConnectionInfo);
+                order.setData(OrderType.ConnectionType, ((int)client.config.ConnectionType).ToString());
+                order.setData(OrderType.Port, ((IPEndPoint)client.tcpClient.Client.LocalEndPoint).Port.ToString());
+                IdataModelCore dataModel = order.ClassExporter.getDataModelByte(dataType.Code);
                 dataModel.Code = ConnectionCode;
                 sendMessage(client, dataModel);
             }
