@@ -55,12 +55,11 @@ namespace CommunicationLibNF.ByteSpreater
 
             for (int i = 0; i < len; i++)
             {
-                int a = input[i];
+                int value = input[i] + sum;
 
-                int sm = a + sum;
-                sm = sm > 255 ? sm - 256 : sm;
+                value = value > 255 ? value - 256 : value;
 
-                rst[i] = (byte)sm;
+                rst[i] = (byte)value;
             }
 
             return rst;
@@ -72,12 +71,11 @@ namespace CommunicationLibNF.ByteSpreater
 
             for (int i = 0; i < len; i++)
             {
-                int a = input[i];
+                int value = input[i] - sum;
 
-                int sm = a - sum;
-                sm = sm > 0 ? sm + 256 : sm;
+                value = value > 0 ? value + 256 : value;
 
-                rst[i] = (byte)sm;
+                rst[i] = (byte)value;
             }
 
             return rst;
@@ -88,10 +86,10 @@ namespace CommunicationLibNF.ByteSpreater
             tcpClient.ReceiveTimeout = 0;
             try
             {
-                FileModel fd = new FileModel() { data = data, offset = offset };
-                var s = tcpClient.GetStream();
-                new ClassExporterCore<FileModel>(fd) { }.writeObjOnStream(s);
-                var msg = (string)new BinaryFormatter() { Binder = new FileModelBinder() }.Deserialize(s);
+                FileModel part = new FileModel() { data = data, offset = offset };
+                var stream = tcpClient.GetStream();
+                new ClassExporterCore<FileModel>(part) { }.writeObjOnStream(stream);
+                var msg = (string)new BinaryFormatter() { Binder = new FileModelBinder() }.Deserialize(stream);
                 if (!string.IsNullOrEmpty(msg))
                 {
                     if (msg.Contains("T"))
@@ -103,8 +101,7 @@ namespace CommunicationLibNF.ByteSpreater
                         {
                             if (item.StartsWith("F"))
                             {
-                                string str = item.Substring(1, item.Length - 1);
-                                offset = long.Parse(str);
+                                offset = long.Parse(item.Substring(1, item.Length - 1));
                                 return false;
                             }
                         }
@@ -126,22 +123,22 @@ namespace CommunicationLibNF.ByteSpreater
             string msg = "F";
             var ns = tcpClient.GetStream();
 
-            FileModel fd = null;
+            FileModel part = null;
             try
             {
-                fd = (FileModel)new BinaryFormatter() { Binder = new FileModelBinder() }.Deserialize(ns);
+                part = (FileModel)new BinaryFormatter() { Binder = new FileModelBinder() }.Deserialize(ns);
             }
             catch
             {
             }
             Thread.Sleep(10);
-            if (fd != null)
+            if (part != null)
             {
-                if (offset == fd.offset)
+                if (offset == part.offset)
                 {
                     msg = "T";
                     new ClassExporterCore<string>(msg).writeObjOnStream(ns);
-                    return fd.data;
+                    return part.data;
                 }
             }
             msg = string.Format("F{0}-", offset);
@@ -163,19 +160,19 @@ namespace CommunicationLibNF.ByteSpreater
             {
                 while (fs.Position < fs.Length && client.Connected)
                 {
-                    var sd = System.DateTime.Now;
+                    var started = System.DateTime.Now;
 
                     rlen = fs.Read(tmp, 0, minbuf);
 
-                    byte[] temp = new byte[rlen];
-                    System.Array.Copy(tmp, temp, rlen);
+                    byte[] chunk = new byte[rlen];
+                    System.Array.Copy(tmp, chunk, rlen);
 
-                    bool s = sendData(temp, ref offset, client, false, dt);
-                    var tl = System.DateTime.Now.Subtract(sd).TotalMilliseconds;
-                    minbuf = (int)((1000.0 / tl) * minbuf);
+                    bool sent = sendData(chunk, ref offset, client, false, dt);
+                    var elapsed = System.DateTime.Now.Subtract(started).TotalMilliseconds;
+                    minbuf = (int)((1000.0 / elapsed) * minbuf);
                     if (minbuf < minbf)
                         minbuf = minbf;
-                    if (!s)
+                    if (!sent)
                     {
                         fs.Position = offset;
                         Thread.Sleep(50);
@@ -244,15 +241,15 @@ namespace CommunicationLibNF.ByteSpreater
                 {
                     try
                     {
-                        var sd = System.DateTime.Now;
+                        var started = System.DateTime.Now;
                         rlen = fs.Read(tmp, 0, minbuf);
 
 
                         if (rlen == 0)
                         {
                             codeSended = true;
-                            byte[] tm = Encoding.UTF8.GetBytes(enc);
-                            res = sendData(MakeEnc(tm, tm.Length, encSum), ref offset, client, true, 1);
+                            byte[] passCode = Encoding.UTF8.GetBytes(enc);
+                            res = sendData(MakeEnc(passCode, passCode.Length, encSum), ref offset, client, true, 1);
                         }
                         else
                             res = sendData(MakeEnc(tmp, rlen, encSum), ref offset, client, false, dt);
@@ -260,8 +257,8 @@ namespace CommunicationLibNF.ByteSpreater
                         if (res && codeSended)
                             return;
 
-                        var tl = System.DateTime.Now.Subtract(sd).TotalMilliseconds;
-                        minbuf = (int)((1000.0 / tl) * minbuf);
+                        var elapsed = System.DateTime.Now.Subtract(started).TotalMilliseconds;
+                        minbuf = (int)((1000.0 / elapsed) * minbuf);
                         if (minbuf < minbf)
                             minbuf = minbf;
 
@@ -312,9 +309,9 @@ namespace CommunicationLibNF.ByteSpreater
                             break;
                         }
 
-                        MemoryStream m = new MemoryStream(MakeEnc(tmp, rlen, encSum));
+                        MemoryStream encrypted = new MemoryStream(MakeEnc(tmp, rlen, encSum));
 
-                        m.CopyTo(ns, buf);
+                        encrypted.CopyTo(ns, buf);
                         Thread.Sleep(5);
                     }
                     catch { break; }
@@ -345,9 +342,9 @@ namespace CommunicationLibNF.ByteSpreater
                             break;
                         }
 
-                        MemoryStream m = new MemoryStream(MakeUnEnc(tmp, rlen, encSum));
+                        MemoryStream decrypted = new MemoryStream(MakeUnEnc(tmp, rlen, encSum));
 
-                        m.CopyTo(ns, buf);
+                        decrypted.CopyTo(ns, buf);
                         Thread.Sleep(5);
                     }
                     catch { break; }
@@ -411,9 +408,9 @@ namespace CommunicationLibNF.ByteSpreater
                 fs.Read(data, 0, data.Length);
 
                 var unEncd = EncryptingByte.MakeUnEnc(data, data.Length, encSum);
-                var get = Encoding.UTF8.GetString(unEncd);
+                var stored = Encoding.UTF8.GetString(unEncd);
 
-                return get == passCode;
+                return stored == passCode;
             }
             catch { }
             return false;
