@@ -211,8 +211,8 @@ namespace CommunicationLib.Log
                     ILog log = Log.Getlogclass();
 
                     bool done = false;
-                    int cc = 20;
-                    int ec = 0;  //error count
+                    int ticks = 20;
+                    int stalls = 0;  //error count
                     client.Memory = TransferMemory.Transfering;
 
                     // If the file is already complete nothing is read and the method goes straight
@@ -226,14 +226,14 @@ namespace CommunicationLib.Log
                             Task receivingTask = EncryptingByte.RecieveUnEcrly(maxbuf, size, client.tcpClient, fileInfo.FileData);
 
 
-                            // The loop polls every 100 ms while the receive task runs; cc starts
+                            // The loop polls every 100 ms while the receive task runs; ticks starts
                             // at 20, so the first progress report comes after 8 ticks and then
                             // every 28 ticks, about 2.8 seconds.
                             while (!receivingTask.IsCompleted && client.isConnected)
                             {
                                 client.lastBufferTransfer += (int)(fileInfo.FileData.Position - lastpos);
                                 lastpos = fileInfo.FileData.Position;
-                                if (cc % 9 == 0)
+                                if (ticks % 9 == 0)
                                 {
                                     // Transfer count is capped at 10000 every ninth tick, and
                                     // cancellation closes the stream, which makes the receive task
@@ -244,20 +244,20 @@ namespace CommunicationLib.Log
                                     if (client.cancellation.IsCancellationRequested)
                                         fileInfo.FileData.Close();
                                 }
-                                cc++;
+                                ticks++;
 
-                                if (cc > 27)
+                                if (ticks > 27)
                                 {
                                     // Stall detection: two report intervals in a row without the
                                     // position moving, about 5.6 seconds, close the socket so the
                                     // task ends.
                                     if (lastpos == lastposComp)
                                     {
-                                        ec++;
+                                        stalls++;
                                     }
                                     else
-                                        ec = 0;
-                                    if (ec >= 2)
+                                        stalls = 0;
+                                    if (stalls >= 2)
                                     {
                                         try
                                         {
@@ -270,7 +270,7 @@ namespace CommunicationLib.Log
                                     }
                                     lastposComp = lastpos;
 
-                                    cc = 0;
+                                    ticks = 0;
 
 
                                     info.Order[OrderType.Offset] = fileInfo.FileData.Length.ToString();
@@ -332,8 +332,8 @@ namespace CommunicationLib.Log
                     ILog log = Log.Getlogclass();
                     IOrderModelReturn info = fileInfo.FileInfo.getModel();
                     string Encrypted = info.Order[OrderType.EncryptedData];
-                    int cc = 20;
-                    int ec = 0; //failed count
+                    int ticks = 20;
+                    int stalls = 0; //failed count
                     bool done = false;
                     long lastPostion = long.Parse(info.Order[OrderType.Offset]);
                     // Seeking to the stored offset lets a resumed request skip bytes the receiver
@@ -356,7 +356,7 @@ namespace CommunicationLib.Log
                         {
                             client.lastBufferTransfer += (int)(fileInfo.FileData.Position - lastpos);
                             lastpos = fileInfo.FileData.Position;
-                            if (cc % 9 == 0)
+                            if (ticks % 9 == 0)
                             {
                                 if (client.lastBufferTransfer > 10000) client.lastBufferTransfer = 10000;
                                 client.sendState = 0;
@@ -364,17 +364,17 @@ namespace CommunicationLib.Log
                                 if (client.cancellation.IsCancellationRequested)
                                     fileInfo.FileData.Close();
                             }
-                            cc++;
+                            ticks++;
 
-                            if (cc > 27)
+                            if (ticks > 27)
                             {
                                 if (lastpos == lastposComp)
                                 {
-                                    ec++;
+                                    stalls++;
                                 }
                                 else
-                                    ec = 0;
-                                if (ec >= 2)
+                                    stalls = 0;
+                                if (stalls >= 2)
                                 {
                                     try
                                     {
@@ -387,7 +387,7 @@ namespace CommunicationLib.Log
                                 }
                                 lastposComp = lastpos;
 
-                                cc = 0;
+                                ticks = 0;
 
                                 info.Order[OrderType.Offset] = fileInfo.FileData.Position.ToString();
                                 calculating.updateDetail(ref fileInfo, info, LogState.SendingFile);
