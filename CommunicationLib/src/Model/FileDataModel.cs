@@ -69,12 +69,12 @@ namespace CommunicationLib.Model
 
         public virtual IOrderDataModel<OrderDataModel> getOrderModel()
         {
-            IOrderDataModel<OrderDataModel> tempOrder = new OrderDataModel(this.OrderType);
+            IOrderDataModel<OrderDataModel> order = new OrderDataModel(this.OrderType);
             foreach (var item in Order)
             {
-                tempOrder.setData(item.Key, item.Value);
+                order.setData(item.Key, item.Value);
             }
-            return tempOrder;
+            return order;
         }
 
         public virtual IOrderModelReturn getModel()

@@ -64,14 +64,12 @@ namespace CommunicationLib.Model
 
         private IOrderDataModel<OrderDataModel> convertOrder()
         {
-            var temp = DataModelImporterCore<IOrderDataModel<OrderDataModel>>.setWithByte(Data, Data.Length);
-            return temp;
+            return DataModelImporterCore<IOrderDataModel<OrderDataModel>>.setWithByte(Data, Data.Length);
         }
 
         private IOrderDataModel<FileDataModel> convertFile()
         {
-            var temp = DataModelImporterCore<IOrderDataModel<FileDataModel>>.setWithByte(Data, Data.Length);
-            return temp;
+            return DataModelImporterCore<IOrderDataModel<FileDataModel>>.setWithByte(Data, Data.Length);
         }
 
         public static IdataModel<T> ConvertToIdataModel(IdataModelCore modelCore)

@@ -48,9 +48,9 @@ namespace CommunicationLib.Parent
             if (len == 0)
                 return new byte[0];
 
-            byte[] temp = new byte[len];
-            Array.Copy(_data, temp, len);
-            return temp;
+            byte[] copy = new byte[len];
+            Array.Copy(_data, copy, len);
+            return copy;
         }
         /// <summary>
         /// decryption is an option for encode or decode data or deactive. 
@@ -60,10 +60,9 @@ namespace CommunicationLib.Parent
         {
             try
             {
-                var temptxt = System.Text.Encoding.UTF8.GetString(setCorrectArray(_data, len));
-                temptxt = CryptingData.stringdeCryption(temptxt, decryption);
-                T result = JsonConvert.DeserializeObject<T>(temptxt);
-                return result;
+                var json = System.Text.Encoding.UTF8.GetString(setCorrectArray(_data, len));
+                json = CryptingData.stringdeCryption(json, decryption);
+                return JsonConvert.DeserializeObject<T>(json);
             }
             catch (Exception)
             {
@@ -79,9 +78,8 @@ namespace CommunicationLib.Parent
         {
             try
             {
-                var temptxt = CryptingData.stringdeCryption(txt, decryption);
-                T result = JsonConvert.DeserializeObject<T>(temptxt);
-                return result;
+                var json = CryptingData.stringdeCryption(txt, decryption);
+                return JsonConvert.DeserializeObject<T>(json);
             }
             catch
             {
@@ -106,8 +104,7 @@ namespace CommunicationLib.Parent
                         BinaryFormatter bformat = new BinaryFormatter() { Binder = new ProtocolBinder() };
                         mStream.Write(data, 0, data.Length);
                         mStream.Seek(0, SeekOrigin.Begin);
-                        T result = (T)bformat.Deserialize(mStream);
-                        return result;
+                        return (T)bformat.Deserialize(mStream);
                     }
                 }
             }
