@@ -36,8 +36,7 @@ namespace CommunicationLibNF.ByteSpreater
                         // Ends are always located at the marker's first byte, which is where each
                         // packet stops copying.
                         int[] ends = Locate(buffer, end, true);
-                        List<StartEndPack> packindex = new List<StartEndPack>();
-                        packindex = getPackindex(starts, ends);
+                        List<StartEndPack> packindex = getPackindex(starts, ends);
                         foreach (StartEndPack i in packindex)
                         {
 
@@ -56,19 +55,19 @@ namespace CommunicationLibNF.ByteSpreater
                             // endb skips past the last end marker only in with mode, so it
                             // compares against start positions recorded the same way.
                             if (with) endb += end.Length;
-                            List<int> nex = starts.Where(m => m > endb).ToList();
+                            List<int> startsAfter = starts.Where(m => m > endb).ToList();
                             // If two or more starts follow the last end, the remainder is taken
                             // from the second-to-last of them. For example, with starts 120, 200
                             // and 300 after endb = 100, the tail begins at 200.
-                            if (nex.Count > 1) endb = nex[nex.Count - 2];
+                            if (startsAfter.Count > 1) endb = startsAfter[startsAfter.Count - 2];
 
                             // The bytes after the last end are kept: the beginning of a packet
                             // whose rest comes with the next call.
                             if (endb < buffer.Length - 1)
                             {
-                                byte[] nextB = new byte[buffer.Length - endb];
-                                Array.Copy(buffer, endb, nextB, 0, nextB.Length);
-                                Source.Add(nextB);
+                                byte[] tail = new byte[buffer.Length - endb];
+                                Array.Copy(buffer, endb, tail, 0, tail.Length);
+                                Source.Add(tail);
                             }
                         }
 
