@@ -14,11 +14,11 @@ namespace LanriRa.Libs
             try
             {
                 var model = new CommunicationLib.Model.OrderDataModel(OrderType.BlockAUser);
-                // The target user's id travels in the GroupType field, not a field of its own, so
-                // the server side must read it from there.
+                // The target user's id travels in the userTo field, so the server side must read
+                // it from there.
                 model.setData(OrderType.userId, myServerId.ToString());
                 model.setData(OrderType.userTo, UserServerID.ToString());
-                // The same BlockAdds order serves both block and unblock; only this "T"/"F" flag
+                // The same BlockAUser order serves both block and unblock; only this "T"/"F" flag
                 // tells them apart.
                 model.setData(OrderType.blockState, "T");
                 return clientConnect.SendOrder(model);

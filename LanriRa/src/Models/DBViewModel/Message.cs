@@ -20,7 +20,7 @@ namespace LanriRa.Models.DBViewModel {
         public DeliveryType LastDeli { get; set; }
         public CommunicationLib.Model.LogState state { get; set; } = CommunicationLib.Model.LogState.Start;
         /// <summary>
-        /// Requestedstate starts at Not, while state starts at Start.
+        /// Requestedstate starts at None, while state starts at Start.
         /// </summary>
         public CommunicationLib.Model.LogState Requestedstate { get; set; } = CommunicationLib.Model.LogState.None;
         public lockStatus lockS { get; set; }

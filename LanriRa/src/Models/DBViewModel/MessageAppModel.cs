@@ -105,7 +105,7 @@ namespace LanriRa.Models.DBViewModel
         {
             get
             {
-                // Sending, Recieved and Downloading show Other, the "percent%-state" text built
+                // NotRecieved, Recieved and Downloading show Other, the "percent%-state" text built
                 // for file transfers. Cases that break out of the switch show "".
                 switch (deliveryType)
                 {
@@ -169,7 +169,7 @@ namespace LanriRa.Models.DBViewModel
             get
             {
                 // This must stay consistent with GridNum. Received and ForwardR go to the start
-                // (column 0), Sent and ForwardS go to the end (column 1). Other types are centered
+                // (column 0), Sended and ForwardS go to the end (column 1). Other types are centered
                 // but still use column 1.
                 switch (sendType)
                 {

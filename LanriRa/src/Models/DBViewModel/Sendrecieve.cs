@@ -132,7 +132,7 @@ namespace LanriRa.Models.DBViewModel
             var fd = new FileDetail().toModelI(Rmes.Message);
 
             // For outgoing files the current delivery state is kept in LastDeli. Incoming files
-            // record Court.
+            // record Recieved.
             if (Rmes.sendType == SendType.Sended) fd.LastDeli = Rmes.deliveryType;
             else fd.LastDeli = DeliveryType.Recieved;
 
@@ -252,7 +252,7 @@ namespace LanriRa.Models.DBViewModel
             if (clientConnect.IsConnected)
             {
                 await Task.Run(async () => {
-                    // Seen notices go only for received messages whose delivery state is Send. The
+                    // Seen notices go only for received messages whose delivery state is Recieved. The
                     // loop stops if the connection drops partway through.
                     var unSenns = recievedMessages.Where(m => m.sendType == SendType.Recieved && m.deliveryType == DeliveryType.Recieved).ToList();
                     await Task.Delay(100);
@@ -325,7 +325,7 @@ namespace LanriRa.Models.DBViewModel
                     order.setData(OrderType.fileSize, fd.Size.ToString());
                     if (!string.IsNullOrEmpty(fd.Reply))
                         order.setData(OrderType.replayCode, fd.Reply);
-                    // Only voice and music orders carry a display length in FileTimeShow.
+                    // Only voice and music orders carry a display length in ShowFile.
                     if (mtype == MediaType.VoiceFile || mtype == MediaType.AudioFile)
                         order.setData(OrderType.ShowFile, fd.ShowName);
 
@@ -492,7 +492,7 @@ namespace LanriRa.Models.DBViewModel
             }
         }
         /// <summary>
-        /// Decides which transfer directions may start now: Upload, Download, all (both) or No. A
+        /// Decides which transfer directions may start now: Send, Download, all (both) or None. A
         /// direction is free when it isn't already claimed by its local flag and it has either no
         /// connection or no working one.
         /// </summary>
