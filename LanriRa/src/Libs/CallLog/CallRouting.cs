@@ -37,8 +37,8 @@ namespace LanriRa.Libs.CallLog
         {
             await Task.Run(async () =>
             {
-                var Islistener = SharedCode.ConnectionSetup.getClass();
-                while (Islistener.isListener)
+                var connectionSetup = SharedCode.ConnectionSetup.getClass();
+                while (connectionSetup.isListener)
                 {
                     try
                     {
@@ -65,20 +65,20 @@ namespace LanriRa.Libs.CallLog
 
         }
         /// <summary>
-        /// state is true when the match is the OneSide endpoint and false when it is the OtherSide,
+        /// isOneSide is true when the match is the OneSide endpoint and false when it is the OtherSide,
         /// which tells the caller which side to answer with.
         /// </summary>
-        private (CallRoutingModel model, bool state) findModel(string ip, int port)
+        private (CallRoutingModel model, bool isOneSide) findModel(string ip, int port)
         {
-            var state = true;
+            var isOneSide = true;
             var rout = source.FirstOrDefault(m => ((m.OneSideIP == ip && m.OneSidePort == port) || (m.OtherSideIP == ip && m.OtherSidePort == port)));
             if (rout != null)
                 if (rout.OtherSideIP == ip && rout.OtherSidePort == port)
                 {
-                    state = false;
+                    isOneSide = false;
 
                 }
-            return (rout, state);
+            return (rout, isOneSide);
         }
         /// <summary>
         /// Returns the opposite side of the pair. When the sender's port is not found the local
@@ -95,7 +95,7 @@ namespace LanriRa.Libs.CallLog
                 IPEndPoint result = null;
                 if (rout.model != null)
                 {
-                    if (!rout.state)
+                    if (!rout.isOneSide)
                     {
                         rout.model.OtherSidePort = port;
                         result = new IPEndPoint(IPAddress.Parse(rout.model.OneSideIP), rout.model.OneSidePort);
@@ -170,8 +170,8 @@ namespace LanriRa.Libs.CallLog
         {
             Task.Run(async () =>
             {
-                var Islistener = SharedCode.ConnectionSetup.getClass();
-                while (Islistener.isListener)
+                var connectionSetup = SharedCode.ConnectionSetup.getClass();
+                while (connectionSetup.isListener)
                 {
                     try
                     {
@@ -250,7 +250,7 @@ namespace LanriRa.Libs.CallLog
             lock (dicSource)
             {
                 CallRoutingModelOn rout = null;
-                var tmpPPort=side.Port;
+                var publicPort=side.Port;
                 side.Port = lport;
                 try
                 {
@@ -258,15 +258,15 @@ namespace LanriRa.Libs.CallLog
                 }
                 catch
                 {
-                   side.Port = tmpPPort;
+                   side.Port = publicPort;
                    return null;
                 }
                 try
                 {
                     dicSource.Remove(side);
-                    side.Port = tmpPPort;
+                    side.Port = publicPort;
                     rout.myLocalPort = lport;
-                    rout.myPublicPort = tmpPPort;
+                    rout.myPublicPort = publicPort;
                     dicSource[side] = rout;
                 }
                 catch
