@@ -41,8 +41,7 @@ namespace LanriRa.Libs.CompressMedia
         private string getPath()
         {
             string path = "/data/data/com.MILARO.lanrira/files";
-            bool exists = Directory.Exists(path);
-            if (!exists) Directory.CreateDirectory(path);
+            if (!Directory.Exists(path)) Directory.CreateDirectory(path);
             return "/data/data/com.MILARO.lanrira/files/ffmpeg";
         }
         /// <summary>
@@ -53,8 +52,8 @@ namespace LanriRa.Libs.CompressMedia
         {
             try
             {
-                var a = Android.OS.Build.CpuAbi;
-                return a.ToLower().Contains("arm");
+                var abi = Android.OS.Build.CpuAbi;
+                return abi.ToLower().Contains("arm");
             }
             catch
             {
@@ -63,9 +62,8 @@ namespace LanriRa.Libs.CompressMedia
         }
         private void CopyFFMPEG(Android.Content.Res.AssetManager asset, string path)
         {
-            Stream input = null;
-            var ffmpeg_path = isArm() ? "ffmpeg-arm" : "ffmpeg-86";
-            input = asset.Open(ffmpeg_path);
+            var ffmpegAsset = isArm() ? "ffmpeg-arm" : "ffmpeg-86";
+            Stream input = asset.Open(ffmpegAsset);
             using (input)
             using (FileStream fs = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite))
             {
@@ -109,7 +107,7 @@ namespace LanriRa.Libs.CompressMedia
         /// the reported sizes, so a 1920x1080 clip rotated 90 is treated as portrait and gets
         /// scale=-1:640.
         /// </summary>
-        private string isHeightWidther(string path)
+        private string getScaleOption(string path)
         {
             string conSizeH = $"-vf scale={maxWidth}:-1";
             try
@@ -213,7 +211,7 @@ namespace LanriRa.Libs.CompressMedia
 
                 fs = new FileStream(sourceFilePath, FileMode.Open, FileAccess.Read);
 
-                var conSizeH = isHeightWidther(sourceFilePath);
+                var conSizeH = getScaleOption(sourceFilePath);
                 string extension = Path.GetExtension(sourceFilePath);
                 // The input comes through a pipe, so the source extension is passed as a format
                 // hint. Baseline profile, level 3.0 and yuv420p keep the output playable on older
