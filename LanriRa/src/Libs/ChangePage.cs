@@ -12,10 +12,10 @@ namespace LanriRa.Libs
         /// async void: callers cannot await the switch, and an exception here is not caught by
         /// them.
         /// </summary>
-        public static async void ChangePageTo(bool wait = false, int _wait = 2000,string title = "",string BarBackColor = "#888",string BarTextColor = "#222")
+        public static async void ChangePageTo(bool wait = false, int delay = 2000,string title = "",string BarBackColor = "#888",string BarTextColor = "#222")
         {
             if (wait)
-                await Task.Delay(_wait);
+                await Task.Delay(delay);
             // A fixed 100 ms pause always runs, even when wait is false, so the switch is never
             // immediate.
             await Task.Delay(100);
@@ -29,10 +29,10 @@ namespace LanriRa.Libs
             });
         }
 
-        public static async void ChangePageNavTo(bool wait = false, int _wait = 2000, string title = "",string BarBackColor = "#111", string BarTextColor = "#222")
+        public static async void ChangePageNavTo(bool wait = false, int delay = 2000, string title = "",string BarBackColor = "#111", string BarTextColor = "#222")
         {
             if (wait)
-                await Task.Delay(_wait);
+                await Task.Delay(delay);
             var newPage = new T { Title = title };
             var nav = new Xamarin.Forms.NavigationPage(newPage) { BarBackgroundColor = Xamarin.Forms.Color.FromHex(BarBackColor), BarTextColor = Xamarin.Forms.Color.FromHex(BarTextColor) };
             Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>

@@ -34,13 +34,9 @@ namespace LanriRa.Libs.AccessAssembly
 
             return ImageSource.FromStream(()=>new System.IO.MemoryStream(ms.ToArray()));
         }
-        public string[] getAllAssemblys<T>(T _class)
+        public string[] getAllResourceNames<T>(T _class)
         {
-            var type = typeof(T);
-            var _assembly = type.Assembly;
-            var result = _assembly.GetManifestResourceNames();
-
-            return result;
+            return typeof(T).Assembly.GetManifestResourceNames();
 
         }
 
