@@ -124,15 +124,15 @@ namespace LanriRa.Models.DBViewModel
         {
             try
             {
-                var callModel = new CallingAppModel();
-                callModel.person = new Person().Read(callModel.recievedMessage.fk_userReciever_rm_id);
-                callModel.source = PersonAppModel.getImageSource(callModel.person);
-                if (callModel.callModel.answerType == AnswerType.IncomingCalling)
+                var model = new CallingAppModel();
+                model.person = new Person().Read(model.recievedMessage.fk_userReciever_rm_id);
+                model.source = PersonAppModel.getImageSource(model.person);
+                if (model.callModel.answerType == AnswerType.IncomingCalling)
                 {
                     // This is set only for IncomingCalling, which then makes Calling false.
-                    callModel.Incomeing = true;
+                    model.Incomeing = true;
                 }
-                return callModel;
+                return model;
             }
             catch
             {

@@ -35,26 +35,24 @@ namespace LanriRa.Models.DBViewModel {
         [System.ComponentModel.DisplayName("User's Sex")]
         public Sex sex { get; set; }
         public List<PerosnShort> readLikeUsers(string name, int userid) {
-            Person temp = new Person();
+            Person person = new Person();
             // isServer is set before ReadAllUsers so the read runs in server mode.
-            temp.isServer = true;
-            var us = temp.ReadAllUsers(name, userid);
-            if (us.Count > 0) {
+            person.isServer = true;
+            var users = person.ReadAllUsers(name, userid);
+            if (users.Count > 0) {
                 // Blocked users are removed only after the name search, and the filter is skipped
                 // when the search finds nobody.
-                us = temp.removeBlocked(us, userid);
-                List<PerosnShort> ur = PersonToShort(us);
-                return ur;
+                users = person.removeBlocked(users, userid);
+                return PersonToShort(users);
             }
             else {
                 return new List<PerosnShort>();
             }
         }
-        public List<PerosnShort> PersonToShort(List<Person> x) {
+        public List<PerosnShort> PersonToShort(List<Person> people) {
             // The list is sorted by UserName, so callers get names in alphabetical order, not ID
             // order.
-            var temp = x.Select(users => new PerosnShort { UserName = users.UserName, ID = users.ID, sex = users.Sex }).OrderBy(m => m.UserName).ToList();
-            return temp;
+            return people.Select(person => new PerosnShort { UserName = person.UserName, ID = person.ID, sex = person.Sex }).OrderBy(m => m.UserName).ToList();
         }
     }
     public class ReplyModel : JasonModels<ReplyModel> {
@@ -62,17 +60,17 @@ namespace LanriRa.Models.DBViewModel {
         public string RepMessage { get; set; }
         public string MainMessage { get; set; }
         public ReplyModel MakeOne(string Reply, string Mes, Guid code) {
-            ReplyModel temp = new ReplyModel();
-            temp.MainMessage = Mes;
-            temp.Code = code;
+            ReplyModel reply = new ReplyModel();
+            reply.MainMessage = Mes;
+            reply.Code = code;
             // Only Environment.NewLine is replaced, so a lone "\n" or "\r" that differs from it
             // stays in the preview; this throws if Reply is null.
-            temp.RepMessage = Reply.Replace(Environment.NewLine, " ");
+            reply.RepMessage = Reply.Replace(Environment.NewLine, " ");
             // Cuts to 45 characters and appends "...", so a 50-character reply becomes 45
             // characters plus "..." (48 in all); 45 or fewer stay whole.
-            if (temp.RepMessage.Length > 45)
-                temp.RepMessage = temp.RepMessage.Substring(0, 45) + "...";
-            return temp;
+            if (reply.RepMessage.Length > 45)
+                reply.RepMessage = reply.RepMessage.Substring(0, 45) + "...";
+            return reply;
         }
     }
 }

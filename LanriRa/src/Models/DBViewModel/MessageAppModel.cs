@@ -318,7 +318,7 @@ namespace LanriRa.Models.DBViewModel
             if (TopMessage == "")
                 TopMessage = res.mediaType.ToString().StartsWith("Forwarded") ? res.mediaType.ToString() : null;
 
-            var messs = new MessageAppModel
+            return new MessageAppModel
             {
                 userid = res.fk_userReciever_rm_id,
                 Message = text,
@@ -337,7 +337,6 @@ namespace LanriRa.Models.DBViewModel
                 FileState = FileState,
                 RepCode = code
             };
-            return messs;
         }
         #endregion
     }

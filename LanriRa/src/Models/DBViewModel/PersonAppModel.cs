@@ -48,8 +48,8 @@ namespace LanriRa.Models.DBViewModel
                 int maxlen = 12;
                 if (RecievedMessage.mediaType == MediaType.Reply)
                 {
-                    ReplyModel r = ReplyModel.toModel(text);
-                    return me + setStringLength(r.MainMessage, maxlen);
+                    ReplyModel reply = ReplyModel.toModel(text);
+                    return me + setStringLength(reply.MainMessage, maxlen);
                 }
                 else if (RecievedMessage.mediaType.ToString().Contains("File"))
                 {
@@ -114,21 +114,21 @@ namespace LanriRa.Models.DBViewModel
         public List<PersonAppModel> ReadAllUsersApp()
         {
             List<PersonAppModel> people = new List<PersonAppModel>();
-            var rseend = new RecievedMessage();
+            var messageTable = new RecievedMessage();
             var all = new Person().ReadAllUsersApp();
             // Contacts with no last message, or whose last message text is null, are left out of
             // the list.
-            all.ForEach(Persons =>
+            all.ForEach(contact =>
             {
-                var Lastmess = rseend.ReadLastMessage(Persons.ID);
+                var Lastmess = messageTable.ReadLastMessage(contact.ID);
                 if (Lastmess != null)
                     if (Lastmess.Message != null)
                     {
                         var model = new PersonAppModel()
                         {
-                            person = Persons,
-                            source = getImageSource(Persons),
-                            Unseen = rseend.CountUnseens(Persons.ID),
+                            person = contact,
+                            source = getImageSource(contact),
+                            Unseen = messageTable.CountUnseens(contact.ID),
                             RecievedMessage = Lastmess
                         };
                         people.Add(model);
@@ -157,8 +157,7 @@ namespace LanriRa.Models.DBViewModel
                     img = "Unknowen.png";
                     break;
             }
-            ImageSource source = ImageSource.FromResource(img);
-            return source;
+            return ImageSource.FromResource(img);
         }
         static string setStringLength(string txt, int len)
         {
