@@ -165,9 +165,9 @@ namespace LanriRa.Models.DBViewModel
             // Create/Edit OrderModel
             await Task.Run(() =>
             {
-                var Message = new RecievedMessage().ReadCode(messageId);
-                var us = new Person().Read(Message.fk_userReciever_rm_id);
-                SendMessageOrder(clientConnect, Message.Message, us.serverID, Suserid, Message.ID, Message.MessageType,Message.mediaType);
+                var message = new RecievedMessage().ReadCode(messageId);
+                var reciever = new Person().Read(message.fk_userReciever_rm_id);
+                SendMessageOrder(clientConnect, message.Message, reciever.serverID, Suserid, message.ID, message.MessageType,message.mediaType);
             });
         }
 
