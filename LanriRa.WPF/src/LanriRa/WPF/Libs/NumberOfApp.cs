@@ -12,12 +12,12 @@ namespace LanriRa.WPF.Libs
         public static bool isOne()
         {
             Process current = Process.GetCurrentProcess();
-            Process[] processName = Process.GetProcessesByName(current.ProcessName);
-            if (processName.Length == 1)
+            Process[] processes = Process.GetProcessesByName(current.ProcessName);
+            if (processes.Length == 1)
                 return true;
 
             BringToFront bringToFront = new BringToFront();
-            foreach (Process process in processName)
+            foreach (Process process in processes)
             {
                 bringToFront.show(process);
             }
