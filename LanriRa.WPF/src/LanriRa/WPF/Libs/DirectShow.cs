@@ -15,8 +15,8 @@ namespace LanriRa.WPF.Libs
     /// </summary>
     public class DirectShow
     {
-        private VideoCaptureDevice vs;
-        FilterInfoCollection fic;
+        private VideoCaptureDevice videoSource;
+        FilterInfoCollection cameras;
 
         public async Task<List<string>> takePhoto(int index = -1)
         {
@@ -25,20 +25,20 @@ namespace LanriRa.WPF.Libs
                 getDevices();
                 // With more than one camera and no index given, the caller gets the device names
                 // back so the user can pick one.
-                if (fic.Count > 1 && index == -1)
+                if (cameras.Count > 1 && index == -1)
                 {
-                    List<string> str = new List<string>();
-                    for (int i = 0; i < fic.Count; i++)
+                    List<string> names = new List<string>();
+                    for (int i = 0; i < cameras.Count; i++)
                     {
-                        str.Add(fic[i].Name);
+                        names.Add(cameras[i].Name);
                     }
-                    return str;
+                    return names;
                 }
                 else
                 {
 
                     // With zero cameras and no index, neither branch runs and the result is null.
-                    if (fic.Count == 1 || index != -1)
+                    if (cameras.Count == 1 || index != -1)
                     {
                         // The tool's device number appears to be 1-based, so a 0-based index from
                         // the list is shifted up by one, and a lone camera becomes 1.
@@ -50,13 +50,13 @@ namespace LanriRa.WPF.Libs
 
                         // The file name is quoted so that a save path containing spaces stays a
                         // single argument.
-                        string script = String.Format("/filename \"{0}\" /devnum {1}", fileName, index);
+                        string arguments = String.Format("/filename \"{0}\" /devnum {1}", fileName, index);
 
                         ProcessStartInfo processStartInfo = new ProcessStartInfo();
 
                         #region config
                         processStartInfo.FileName = Path.Combine(Environment.CurrentDirectory, "CamInterFace.exe");
-                        processStartInfo.Arguments = script;
+                        processStartInfo.Arguments = arguments;
                         processStartInfo.RedirectStandardOutput = true;
                         processStartInfo.RedirectStandardError = true;
                         // Redirecting output requires UseShellExecute to be false.
@@ -96,7 +96,7 @@ namespace LanriRa.WPF.Libs
         }
         void getDevices()
         {
-            fic = new FilterInfoCollection(FilterCategory.VideoInputDevice);
+            cameras = new FilterInfoCollection(FilterCategory.VideoInputDevice);
         }
 
     }
