@@ -10,17 +10,17 @@ namespace LanriRa.WPF.Libs
     /// </summary>
     public class TrayNoti
     {
-        NotifyIcon ni = new NotifyIcon();
+        NotifyIcon notifyIcon = new NotifyIcon();
         private MainWindow form;
 
         public void start(MainWindow _form)
         {
             form = _form;
-            ni.Visible = true;
-            ni.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
-            createMenu(ni);
-            ni.Text = StateApp.AppJob;
-            ni.DoubleClick +=
+            notifyIcon.Visible = true;
+            notifyIcon.Icon = System.Drawing.Icon.ExtractAssociatedIcon(Assembly.GetExecutingAssembly().Location);
+            createMenu(notifyIcon);
+            notifyIcon.Text = StateApp.AppJob;
+            notifyIcon.DoubleClick +=
                 delegate (object sender, EventArgs args)
                 {
                     form.Show();
@@ -31,23 +31,23 @@ namespace LanriRa.WPF.Libs
         }
         public void Setjob(string job)
         {
-            ni.Text = job;
+            notifyIcon.Text = job;
         }
-        void createMenu(NotifyIcon ni)
+        void createMenu(NotifyIcon notifyIcon)
         {
-            ni.ContextMenu = new ContextMenu();
-            ni.ContextMenu.MenuItems.Add("Open", new EventHandler(delegate (object sender, EventArgs args)
+            notifyIcon.ContextMenu = new ContextMenu();
+            notifyIcon.ContextMenu.MenuItems.Add("Open", new EventHandler(delegate (object sender, EventArgs args)
             {
                 form.Show();
                 form.WindowState = System.Windows.WindowState.Normal;
             }));
-            ni.ContextMenu.MenuItems.Add("Exit", new EventHandler(delegate (object sender, EventArgs args)
+            notifyIcon.ContextMenu.MenuItems.Add("Exit", new EventHandler(delegate (object sender, EventArgs args)
             {
                 form.Hide();
                 // The flag is set before Close so the main window closes instead of only hiding.
                 MainWindow.close = true;
                 form.Close();
-                ni.Dispose();
+                notifyIcon.Dispose();
             }));
         }
     }
