@@ -12,7 +12,7 @@ namespace LanriRa.WPF.Libs
     public class RecordVoice
     {
         private WaveInEvent mic;
-        private LameMP3FileWriter mw;
+        private LameMP3FileWriter mp3Writer;
         private MemoryStream memoryStream;
         private DateTime recStart;
         private readonly object writing = new object();
@@ -152,8 +152,8 @@ namespace LanriRa.WPF.Libs
                 // The encoder writes its last frames now, before the recording's bytes are read.
                 lock (writing)
                 {
-                    mw?.Dispose();
-                    mw = null;
+                    mp3Writer?.Dispose();
+                    mp3Writer = null;
                 }
                 return true;
             }
@@ -169,7 +169,7 @@ namespace LanriRa.WPF.Libs
                 memoryStream = new MemoryStream();
                 // The encoder's input format must match the microphone format set below: 16 kHz
                 // mono.
-                mw = new LameMP3FileWriter(memoryStream, new WaveFormat(16000, 1), 16);
+                mp3Writer = new LameMP3FileWriter(memoryStream, new WaveFormat(16000, 1), 16);
                 mic.DeviceNumber = 0;
                 mic.WaveFormat = new WaveFormat(16000, 1);
                 mic.DataAvailable += Mic_DataAvailable;
@@ -198,18 +198,18 @@ namespace LanriRa.WPF.Libs
                 mic = null;
             }
 
-            if (mw != null)
+            if (mp3Writer != null)
             {
-                mw.Dispose();
-                mw = null;
+                mp3Writer.Dispose();
+                mp3Writer = null;
             }
         }
 
         private void Mic_DataAvailable(object sender, WaveInEventArgs e)
         {
             lock (writing)
-                if (mw != null)
-                    mw.Write(e.Buffer, 0, e.BytesRecorded);
+                if (mp3Writer != null)
+                    mp3Writer.Write(e.Buffer, 0, e.BytesRecorded);
         }
     }
 }
