@@ -15,7 +15,7 @@ namespace LanriRa.WPF.Libs
         /// While muted, this 1-byte packet replaces the audio data, keeping the stream going
         /// without sound.
         /// </summary>
-        private byte[] muteD = new byte[1] { 124 };
+        private byte[] mutePacket = new byte[1] { 124 };
         private bool sendLocalPort;
         private AudioClass audioClass { get; set; } = AudioClass.getClass();
         public bool isRecording { get => audioClass.isRecording; }
@@ -65,7 +65,7 @@ namespace LanriRa.WPF.Libs
                 if (udpservice.isRunning)
                 {
                     if (StateApp.Mute)
-                        udpservice.sendData(muteD, sendLocalPort);
+                        udpservice.sendData(mutePacket, sendLocalPort);
                     else
                         udpservice.sendData(data, sendLocalPort);
                 }
