@@ -14,26 +14,26 @@ namespace LanriRa.WPF.Libs
         private MainWindow window;
         private bool isShowing = false;
 
-        private int x = (int)SystemParameters.WorkArea.Width;
-        private int y = (int)SystemParameters.WorkArea.Height;
+        private int areaWidth = (int)SystemParameters.WorkArea.Width;
+        private int areaHeight = (int)SystemParameters.WorkArea.Height;
         Remeinder remeinder = new Remeinder();
         /// <summary>
-        /// f is the on-screen (final) position and s is the off-screen start, just right of the
-        /// work area.
+        /// shownLeft/shownTop is the on-screen (final) position and hiddenLeft/hiddenTop the
+        /// off-screen start, just right of the work area.
         /// </summary>
-        int fx, fy, sx, sy;
+        int shownLeft, shownTop, hiddenLeft, hiddenTop;
 
         public ShowNotif(MainWindow mainWindow)
         {
             InitializeComponent();
             WindowStartupLocation = WindowStartupLocation.Manual;
-            fx = x - (int)Width;
+            shownLeft = areaWidth - (int)Width;
             // Places the window 15 px above the bottom edge of the work area.
-            fy = y - (int)Height - 15;
-            sx = x;
-            sy = fy;
-            this.Left = sx;
-            this.Top = sy;
+            shownTop = areaHeight - (int)Height - 15;
+            hiddenLeft = areaWidth;
+            hiddenTop = shownTop;
+            this.Left = hiddenLeft;
+            this.Top = hiddenTop;
             this.ShowInTaskbar = false;
             window = mainWindow;
             this.Cursor = Cursors.Hand;
@@ -52,13 +52,13 @@ namespace LanriRa.WPF.Libs
                 {
                     // Slides in over 15 steps about 8 ms apart; integer division can fall short,
                     // so Left is then set exactly.
-                    var sub = (sx - fx) / 15;
+                    var sub = (hiddenLeft - shownLeft) / 15;
                     for (int i = 0; i < 15; i++)
                     {
                         this.Left -= sub;
                         await Task.Delay(8);
                     }
-                    this.Left = fx;
+                    this.Left = shownLeft;
                     // A handler is added on every show, so endAlert can run more than once per
                     // timeout.
                     remeinder.remeind += endAlert;
@@ -76,13 +76,13 @@ namespace LanriRa.WPF.Libs
                 isShowing = false;
                 this.Dispatcher.Invoke(async () =>
                 {
-                    var sub = (sx - fx) / 15;
+                    var sub = (hiddenLeft - shownLeft) / 15;
                     for (int i = 0; i < 15; i++)
                     {
                         this.Left += sub;
                         await Task.Delay(8);
                     }
-                    this.Left = sx;
+                    this.Left = hiddenLeft;
                 });
             }
         }
