@@ -30,8 +30,8 @@ namespace NHRD_Client.Lib
         /// </summary>
         public void StartRecord(int deviceNumber)
         {
-            var m = new WaveInEvent { DeviceNumber = deviceNumber, WaveFormat = format, BufferMilliseconds = 50 };
-            m.DataAvailable += (s, e) =>
+            var microphone = new WaveInEvent { DeviceNumber = deviceNumber, WaveFormat = format, BufferMilliseconds = 50 };
+            microphone.DataAvailable += (sender, e) =>
             {
                 byte[] data = new byte[e.BytesRecorded];
                 Array.Copy(e.Buffer, data, e.BytesRecorded);
@@ -39,19 +39,19 @@ namespace NHRD_Client.Lib
             };
             try
             {
-                m.StartRecording();
-                mic = m;
+                microphone.StartRecording();
+                mic = microphone;
             }
-            catch { m.Dispose(); }
+            catch { microphone.Dispose(); }
         }
 
         public void SetupPlayer()
         {
             buffer = new BufferedWaveProvider(format) { DiscardOnBufferOverflow = true };
-            var s = new WaveOutEvent();
-            s.Init(buffer);
-            s.Play();
-            speaker = s;
+            var player = new WaveOutEvent();
+            player.Init(buffer);
+            player.Play();
+            speaker = player;
         }
 
         public void StopRecording()
