@@ -139,7 +139,7 @@ namespace LanriRa.WPF.Libs
             }
         }
 
-        private void VoiceEnded(object obj, EventArgs e)
+        private void VoiceEnded(object sender, EventArgs e)
         {
             PlayVoice("", true, null);
         }
