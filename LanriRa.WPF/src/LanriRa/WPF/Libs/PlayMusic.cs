@@ -112,9 +112,7 @@ namespace LanriRa.WPF.Libs
         }
         public string[] getAllAssemblys<T>(T _class)
         {
-            Assembly assembly = typeof(T).Assembly;
-            string[] assemblyNames = assembly.GetManifestResourceNames();
-            return assemblyNames;
+            return typeof(T).Assembly.GetManifestResourceNames();
         }
     }
 }
