@@ -110,7 +110,7 @@ namespace LanriRa.WPF.Libs
             myStream.Position = 0;
             return myStream;
         }
-        public string[] getAllAssemblys<T>(T _class)
+        public string[] getAllResourceNames<T>(T _class)
         {
             return typeof(T).Assembly.GetManifestResourceNames();
         }
