@@ -129,14 +129,14 @@ namespace LanriRa.Libs.CallLog
         {
             lock (source)
             {
-                if (findModel(cl1.config.ip, (int)cl1.Memory).model != null) return;
-                if (findModel(cl2.config.ip, (int)cl2.Memory).model != null) return;
+                if (findModel(cl1.config.ip, cl1.Memory).model != null) return;
+                if (findModel(cl2.config.ip, cl2.Memory).model != null) return;
                 var model = new CallRoutingModel()
                 {
                     OneSideIP = cl1.config.ip,
-                    OneSidePort = (int)cl1.Memory,
+                    OneSidePort = cl1.Memory,
                     OtherSideIP = cl2.config.ip,
-                    OtherSidePort = (int)cl2.Memory,
+                    OtherSidePort = cl2.Memory,
                     lastSave = DateTime.Now,
 
                 };
@@ -147,14 +147,14 @@ namespace LanriRa.Libs.CallLog
         {
             lock (source)
             {
-                var rout = findModel(cl1.config.ip, (int)cl1.Memory);
+                var rout = findModel(cl1.config.ip, cl1.Memory);
 
                 if (rout.model != null)
                 {
                     source.Remove(rout.model);
 
                 }
-                rout = findModel(cl2.config.ip, (int)cl2.Memory);
+                rout = findModel(cl2.config.ip, cl2.Memory);
 
                 if (rout.model != null)
                 {
@@ -288,8 +288,8 @@ namespace LanriRa.Libs.CallLog
             {
 
                 RemoveRoutDic(cl1, cl2);
-                IPEndPoint one = new IPEndPoint(cl1.config.EndPoint.Address, (int)cl1.Memory);
-                IPEndPoint other = new IPEndPoint(cl2.config.EndPoint.Address, (int)cl2.Memory);
+                IPEndPoint one = new IPEndPoint(cl1.config.EndPoint.Address, cl1.Memory);
+                IPEndPoint other = new IPEndPoint(cl2.config.EndPoint.Address, cl2.Memory);
                 var modelOne = new CallRoutingModelOn() { endPoint = other, lastSave = DateTime.Now };
                 var modelOther = new CallRoutingModelOn() { endPoint = one, lastSave = DateTime.Now };
                 try
@@ -322,7 +322,7 @@ namespace LanriRa.Libs.CallLog
             {
                 try
                 {
-                    var one = new IPEndPoint(cl1.config.EndPoint.Address, (int)cl1.Memory);
+                    var one = new IPEndPoint(cl1.config.EndPoint.Address, cl1.Memory);
                     if (dicSource.ContainsKey(one))
                     {
                         try
@@ -344,7 +344,7 @@ namespace LanriRa.Libs.CallLog
                 try
                 {
 
-                    var other = new IPEndPoint(cl2.config.EndPoint.Address, (int)cl2.Memory);
+                    var other = new IPEndPoint(cl2.config.EndPoint.Address, cl2.Memory);
                     if (dicSource.ContainsKey( other))
                     {
                         try
@@ -368,7 +368,7 @@ namespace LanriRa.Libs.CallLog
                 {
                     // Also removes entries re-keyed by findRoutDicWithLocalPort, whose keys no longer
                     // hold the original ports.
-                    var rout = dicSource.Where(m => (m.Key.Address.ToString() == cl1.config.EndPoint.Address.ToString() && m.Value.myLocalPort == (int)cl1.Memory) || (m.Key.Address.ToString() == cl2.config.EndPoint.Address.ToString() && m.Value.myLocalPort == (int)cl2.Memory)).ToList();
+                    var rout = dicSource.Where(m => (m.Key.Address.ToString() == cl1.config.EndPoint.Address.ToString() && m.Value.myLocalPort == cl1.Memory) || (m.Key.Address.ToString() == cl2.config.EndPoint.Address.ToString() && m.Value.myLocalPort == cl2.Memory)).ToList();
                     foreach (var x in rout)
                     {
                         try
