@@ -220,7 +220,7 @@ namespace LanriRa.Tests
             {
                 if (s != side) return;
                 if (l.State == LogState.Canceled) canceled.Set();
-                else if (side.Memory == 100) side.cancellation.Cancel(); // the body is under way
+                else if (side.Memory == CommunicationLib.TransferMemory.Transfering) side.cancellation.Cancel(); // the body is under way
             };
             ILog log = Log.Getlogclass();
             log.Event.LogUpdate += onAnnounce;
