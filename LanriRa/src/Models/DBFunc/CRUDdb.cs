@@ -260,7 +260,7 @@ namespace LanriRa.Models.DBFunc
         /// </summary>
         private void AddParser()
         {
-            SqlMapper.AddTypeHandler<Guid>(new MySqlGuidTypeHandler());
+            SqlMapper.AddTypeHandler<Guid>(new SQLiteGuidTypeHandler());
             SqlMapper.RemoveTypeMap(typeof(Guid));
             SqlMapper.RemoveTypeMap(typeof(Guid?));
         }

@@ -8,7 +8,7 @@ namespace LanriRa.Models.DBFunc
     /// Writes a Guid as its string form, e.g. "0f8fad5b-d9cb-469f-a165-70867728950e", into a TEXT
     /// column. Reading accepts that text, or the 16 raw bytes SQLite hands back for a blob.
     /// </summary>
-    public class MySqlGuidTypeHandler : SqlMapper.TypeHandler<Guid>
+    public class SQLiteGuidTypeHandler : SqlMapper.TypeHandler<Guid>
     {
         public override void SetValue(IDbDataParameter parameter, Guid value)
         {
