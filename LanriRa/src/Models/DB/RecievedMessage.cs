@@ -139,12 +139,12 @@ namespace LanriRa.Models.DB
         }
         public RecievedMessage ReadUnsendFiles()
         {
-            var res = getDB().Query<RecievedMessage>($"select * from RecievedMessage where MessageType = {(int)ConnectionType.File} and  deliveryType = -1 ORDER BY [PriorityTransferring] desc LIMIT 1").FirstOrDefault();
+            var res = getDB().Query<RecievedMessage>($"select * from RecievedMessage where MessageType = {(int)ConnectionType.File} and  deliveryType = {(int)DeliveryType.None} ORDER BY [PriorityTransferring] desc LIMIT 1").FirstOrDefault();
             return res;
         }
         public RecievedMessage ReadUnDonwloadFiles()
         {
-            var res = getDB().Query<RecievedMessage>($"select * from RecievedMessage where MessageType = {(int)ConnectionType.File} and  deliveryType = -2 ORDER BY [PriorityTransferring] desc LIMIT 1").FirstOrDefault();
+            var res = getDB().Query<RecievedMessage>($"select * from RecievedMessage where MessageType = {(int)ConnectionType.File} and  deliveryType = {(int)DeliveryType.DownloadNone} ORDER BY [PriorityTransferring] desc LIMIT 1").FirstOrDefault();
             return res;
         }
         public async Task<bool> DeleteByUserId(int uid)
