@@ -61,13 +61,13 @@ namespace LanriRa.Models.DB
         }
         public bool isBlockUserContain(Person person, string userId)
         {
-            string[] sp = person.getBlockArray();
-            return Array.IndexOf(sp, userId) != -1;
+            string[] blockedIds = person.getBlockArray();
+            return Array.IndexOf(blockedIds, userId) != -1;
         }
         public bool isBlockUserContain(string userId)
         {
-            string[] bllst = getBlockArray();
-            return Array.IndexOf(bllst, userId) != -1;
+            string[] blockedIds = getBlockArray();
+            return Array.IndexOf(blockedIds, userId) != -1;
         }
         private List<string> getBlockList()
         {
@@ -90,10 +90,10 @@ namespace LanriRa.Models.DB
                 return personList;
             return await Task.Run(() =>
             {
-                var meses = getBlockList();
-                foreach (var meid in meses)
+                var blockedIds = getBlockList();
+                foreach (var blockedId in blockedIds)
                 {
-                    var person = Read(int.Parse(meid));
+                    var person = Read(int.Parse(blockedId));
                     if (person != null)
                         personList.Add(person);
                 }
@@ -129,8 +129,8 @@ namespace LanriRa.Models.DB
         {
             try
             {
-                var sdb = readByserverid(p.ID);
-                if (sdb == null)
+                var stored = readByserverid(p.ID);
+                if (stored == null)
                 {
                     p.Password = "";
                     p.Number = "";
@@ -149,9 +149,9 @@ namespace LanriRa.Models.DB
                 }
                 else
                 {
-                    sdb.Sex = p.Sex;
-                    sdb.UserName = p.UserName;
-                    return await sdb.Edit();
+                    stored.Sex = p.Sex;
+                    stored.UserName = p.UserName;
+                    return await stored.Edit();
                 }
             }
             catch
@@ -243,22 +243,22 @@ namespace LanriRa.Models.DB
         }
         public bool duplicateUser()
         {
-            var oj = get_OBJ();
-            var k = getDB().Query<Person>("select * from Person where UserName = @UserName and isServer = @isServer", oj).Count();
-            if (k == 0)
+            var person = get_OBJ();
+            var count = getDB().Query<Person>("select * from Person where UserName = @UserName and isServer = @isServer", person).Count();
+            if (count == 0)
                 return false;
             else
                 return true;
         }
         public Person exitsUser()
         {
-            var oj = get_OBJ();
-            oj.Password = PassHash.EncryptString(oj.Password);
-            var k = getDB().Query<Person>("select * from Person where UserName = @UserName and Password = @Password and isServer = @isServer", oj).FirstOrDefault();
-            if (k != null)
+            var person = get_OBJ();
+            person.Password = PassHash.EncryptString(person.Password);
+            var user = getDB().Query<Person>("select * from Person where UserName = @UserName and Password = @Password and isServer = @isServer", person).FirstOrDefault();
+            if (user != null)
             {
-                k.Number = PassHash.DecryptString(k.Number);
-                return k;
+                user.Number = PassHash.DecryptString(user.Number);
+                return user;
             }
             else
                 return null;
