@@ -34,8 +34,8 @@ namespace DBModels
             inputByteArray = Convert.FromBase64String(inputString);
             DESCryptoServiceProvider dESCrypto = new DESCryptoServiceProvider();
             memoryStream = new MemoryStream();
-            ICryptoTransform encryptor = dESCrypto.CreateDecryptor(bytekey, InitialVectorBytes);
-            CryptoStream cryptoStream = new CryptoStream(memoryStream, encryptor, CryptoStreamMode.Write);
+            ICryptoTransform decryptor = dESCrypto.CreateDecryptor(bytekey, InitialVectorBytes);
+            CryptoStream cryptoStream = new CryptoStream(memoryStream, decryptor, CryptoStreamMode.Write);
             cryptoStream.Write(inputByteArray, 0, inputByteArray.Length);
             cryptoStream.FlushFinalBlock();
             System.Text.Encoding encoding = System.Text.Encoding.UTF8;

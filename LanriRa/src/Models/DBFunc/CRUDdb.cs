@@ -231,8 +231,7 @@ namespace LanriRa.Models.DBFunc
         private List<string> readProperties()
         {
             var obj = new T();
-            var lst = obj.GetType().GetProperties().Select(m => m.Name).ToList();
-            return lst;
+            return obj.GetType().GetProperties().Select(m => m.Name).ToList();
         }
         private string IEStringJoint(List<string> input, string join, string pre = "", string end = "", bool isEdit = false)
         {
@@ -242,12 +241,12 @@ namespace LanriRa.Models.DBFunc
                 if (!isEdit) input = input.Select(m => pre + m + end).ToList();
                 else
                 {
-                    string az = "";
+                    string assignments = "";
                     for (int i = 0; i < input.Count; i++)
                     {
-                        az += "," + input[i] + " = " + pre + input[i];
+                        assignments += "," + input[i] + " = " + pre + input[i];
                     }
-                    return (string)az.Substring(1, az.Length - 1);
+                    return assignments.Substring(1, assignments.Length - 1);
                 }
             }
 
