@@ -10,30 +10,22 @@ namespace LanriRa.Models.DBFunc
     {
         public static string toJason(T obj)
         {
-            string mySt = "";
-            mySt = JsonConvert.SerializeObject(obj);
-            return mySt;
+            return JsonConvert.SerializeObject(obj);
         }
         /// <summary>
         /// Returns null when the text is the JSON literal null.
         /// </summary>
-        public static T toModel(string obj)
+        public static T toModel(string json)
         {
-            T mySt = default(T);
-            mySt = JsonConvert.DeserializeObject<T>(obj);
-            return mySt;
+            return JsonConvert.DeserializeObject<T>(json);
         }
         public string toJasonI(T obj)
         {
-            string mySt = "";
-            mySt = JsonConvert.SerializeObject(obj);
-            return mySt;
+            return JsonConvert.SerializeObject(obj);
         }
-        public T toModelI(string obj)
+        public T toModelI(string json)
         {
-            T mySt = default(T);
-            mySt = JsonConvert.DeserializeObject<T>(obj);
-            return mySt;
+            return JsonConvert.DeserializeObject<T>(json);
         }
     }
 }
