@@ -32,9 +32,7 @@ namespace LanriRa.Models.DB
         {
             try
             {
-                var d = getDB();
-                var res = d.Query<RecievedMessage>("select * from RecievedMessage where ID=@id", new { id = id }).FirstOrDefault<RecievedMessage>();
-                return res;
+                return getDB().Query<RecievedMessage>("select * from RecievedMessage where ID=@id", new { id = id }).FirstOrDefault<RecievedMessage>();
             }
             catch (Exception)
             {
@@ -48,8 +46,6 @@ namespace LanriRa.Models.DB
         {
             try
             {
-                var d = getDB();
-
                 var res = getDB().Query<RecievedMessage>("select * from RecievedMessage where fk_userReciever_rm_id = @userid ORDER BY [RecieveTime] desc ", new { userid = userid }).Select((item, index) => new { Item = item, Index = index })
         .SingleOrDefault(m => m.Item.ID == id);
                 if (res == null)
@@ -67,25 +63,21 @@ namespace LanriRa.Models.DB
         }
         public override List<RecievedMessage> ReadList(int skip, int take)
         {
-            var d = getDB();
-            return d.Query<RecievedMessage>("select * from RecievedMessage ORDER BY [RecieveTime] desc LIMIT @take OFFSET @skip", new { take = take, skip = skip }).ToList<RecievedMessage>();
+            return getDB().Query<RecievedMessage>("select * from RecievedMessage ORDER BY [RecieveTime] desc LIMIT @take OFFSET @skip", new { take = take, skip = skip }).ToList<RecievedMessage>();
         }
         public int CountUnseens(int userid)
         {
-            int res = getDB().Query<int>("select COUNT(*) from RecievedMessage where fk_userReciever_rm_id = @userid and Seen = @seen", new { userid = userid, seen = false }).Single();
-            return res;
+            return getDB().Query<int>("select COUNT(*) from RecievedMessage where fk_userReciever_rm_id = @userid and Seen = @seen", new { userid = userid, seen = false }).Single();
 
         }
         public int SetAllSeen(int userid)
         {
-            int res = getDB().Execute("update RecievedMessage set Seen = @seen where fk_userReciever_rm_id = @userid", new { userid = userid, seen = true });
-            return res;
+            return getDB().Execute("update RecievedMessage set Seen = @seen where fk_userReciever_rm_id = @userid", new { userid = userid, seen = true });
 
         }
         public RecievedMessage ReadLastMessage(int userid) 
         {
-            var res = getDB().Query<RecievedMessage>("select * from RecievedMessage where fk_userReciever_rm_id = @userid ORDER BY [RecieveTime] desc LIMIT @take", new { userid = userid, take = 1 }).SingleOrDefault();
-            return res;
+            return getDB().Query<RecievedMessage>("select * from RecievedMessage where fk_userReciever_rm_id = @userid ORDER BY [RecieveTime] desc LIMIT @take", new { userid = userid, take = 1 }).SingleOrDefault();
 
         }
         public List<RecievedMessage> ReadLastMessages(int userid, ref int skipUp ,ref int skipDown,int take = 20, bool readNew = true,bool readLast=true, bool readDown=false)
@@ -134,18 +126,15 @@ namespace LanriRa.Models.DB
         }
         public List<RecievedMessage> ReadUnsendMessages()
         {
-            var res = getDB().Query<RecievedMessage>($"select * from RecievedMessage where deliveryType = {(int)DeliveryType.NotRecieved}").ToList();
-            return res;
+            return getDB().Query<RecievedMessage>($"select * from RecievedMessage where deliveryType = {(int)DeliveryType.NotRecieved}").ToList();
         }
         public RecievedMessage ReadUnsendFiles()
         {
-            var res = getDB().Query<RecievedMessage>($"select * from RecievedMessage where MessageType = {(int)ConnectionType.File} and  deliveryType = {(int)DeliveryType.None} ORDER BY [PriorityTransferring] desc LIMIT 1").FirstOrDefault();
-            return res;
+            return getDB().Query<RecievedMessage>($"select * from RecievedMessage where MessageType = {(int)ConnectionType.File} and  deliveryType = {(int)DeliveryType.None} ORDER BY [PriorityTransferring] desc LIMIT 1").FirstOrDefault();
         }
         public RecievedMessage ReadUnDonwloadFiles()
         {
-            var res = getDB().Query<RecievedMessage>($"select * from RecievedMessage where MessageType = {(int)ConnectionType.File} and  deliveryType = {(int)DeliveryType.DownloadNone} ORDER BY [PriorityTransferring] desc LIMIT 1").FirstOrDefault();
-            return res;
+            return getDB().Query<RecievedMessage>($"select * from RecievedMessage where MessageType = {(int)ConnectionType.File} and  deliveryType = {(int)DeliveryType.DownloadNone} ORDER BY [PriorityTransferring] desc LIMIT 1").FirstOrDefault();
         }
         public async Task<bool> DeleteByUserId(int uid)
         {
