@@ -172,8 +172,7 @@ namespace LanriRa.Models.DB
         {
             try
             {
-                var p=  getDB().Query<Person>("select * from Person where serverID=@id", new { id = id }).FirstOrDefault<Person>();
-                return p;
+                return getDB().Query<Person>("select * from Person where serverID=@id", new { id = id }).FirstOrDefault<Person>();
             }catch
             {
 
@@ -197,19 +196,17 @@ namespace LanriRa.Models.DB
         {
             return await Task.Run(() =>
             {
-                var p = getDB().Query<Person>("select * from Person where ConnectionCode=@Code", new
+                return getDB().Query<Person>("select * from Person where ConnectionCode=@Code", new
                 {
                     Code = Code
                 }).FirstOrDefault<Person>();
-                return p;
             });
         }
         public async Task<List<Person>> ReadUnknowen()
         {
             return await Task.Run(() =>
             {
-                var p = getDB().Query<Person>($"select * from Person where Sex={(int)Sex.Unknowen}").ToList<Person>();
-                return p;
+                return getDB().Query<Person>($"select * from Person where Sex={(int)Sex.Unknowen}").ToList<Person>();
             });
         }
         public Person ReadForSend(int uid)
