@@ -5,8 +5,8 @@ using Xamarin.Forms;
 namespace LanriRa.ViewModels
 {
     /// <summary>
-    /// The chat page. Its view is built in code (ChatViewModel.xaml.cs, bubbles in
-    /// ChatViewModel.xaml.sg.cs); the ChatModel created there is its BindingContext.
+    /// The chat page. Its view is built in code (ChatViewModel.InitializeComponent.cs, bubbles in
+    /// ChatViewModel.MessageTemplate.cs); the ChatModel created there is its BindingContext.
     /// </summary>
     public partial class ChatViewModel : ContentPage
     {
@@ -102,7 +102,7 @@ namespace LanriRa.ViewModels
             return true;
         }
 
-        private sealed partial class s
+        private sealed partial class MessageTemplateLoader
         {
             /// <summary>
             /// The template's parents, innermost first: the template, the list, the scroll view,

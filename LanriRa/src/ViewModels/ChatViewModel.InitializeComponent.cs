@@ -138,7 +138,7 @@ namespace LanriRa.ViewModels {
             messagesView.Margin = new Thickness(0, -11, 0, -10);
             messagesList.SetBinding(BindableLayout.ItemsSourceProperty, new Binding("Omessages"));
             messagesList.SetBinding(VisualElement.IsEnabledProperty, new Binding("dshow"));
-            s templateLoader = new s();
+            MessageTemplateLoader templateLoader = new MessageTemplateLoader();
             templateLoader.parentValues = new object[] { messageTemplate, messagesList, messagesView, pageGrid, this };
             templateLoader.root = this;
             ((IDataTemplate)messageTemplate).LoadTemplate = new Func<object>(templateLoader.LoadDataTemplate);

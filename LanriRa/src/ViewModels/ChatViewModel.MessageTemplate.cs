@@ -5,7 +5,7 @@ namespace LanriRa.ViewModels {
 
     public partial class ChatViewModel : ContentPage {
 
-        private sealed partial class s {
+        private sealed partial class MessageTemplateLoader {
 
             /// <summary>
             /// Builds one message bubble per call and returns a new Grid each time. Nothing is
