@@ -29,7 +29,7 @@ namespace LanriRa.ViewModels
         {
             // The toggle callback is static and points at the most recently built instance. A true
             // value means Female.
-            SignUpViewModel.taggld = (value) =>
+            SignUpViewModel.sexToggled = (value) =>
             {
                 if (value)
                     gesch = "Female";

@@ -12,13 +12,13 @@ namespace LanriRa.ViewModels
         /// Static, so one listener is shared by every instance of this page; whoever sets it
         /// receives each gender switch change as the new toggled value.
         /// </summary>
-        public static Action<bool> taggld = null;
+        public static Action<bool> sexToggled = null;
 
         public SignUpViewModel()
         {
             // Cleared on each construction so a listener set for an earlier page instance never
             // receives this page's switch changes.
-            taggld = null;
+            sexToggled = null;
             InitializeComponent();
             NavigationPage.SetHasNavigationBar(this, false);
         }
@@ -26,9 +26,9 @@ namespace LanriRa.ViewModels
         {
             // No listener is required; with none set, toggles are ignored here and only the bound
             // sex value changes.
-            if (taggld != null)
+            if (sexToggled != null)
             {
-                taggld(e.Value);
+                sexToggled(e.Value);
             }
         }
     }
