@@ -149,8 +149,8 @@ namespace LanriRa.ViewModels
 										IOrderDataModel<OrderDataModel> order = new OrderDataModel(OrderType.Allusers);
 										order.setData(OrderType.userId, this.lastPage.userID.ToString());
 										order.setData(OrderType.keyword, this.Username);
-										bool b = clientConnect.SendOrder(order);
-										if (!b)
+										bool sent = clientConnect.SendOrder(order);
+										if (!sent)
 												showErr();
 										else
 										{
@@ -261,8 +261,8 @@ namespace LanriRa.ViewModels
 						{
 								try
 								{
-										List<LanriRa.Models.DB.Person> us = JasonModels<List<LanriRa.Models.DB.Person>>.toModel(order.Order[OrderType.User]);
-										this.UserResault(us);
+										List<LanriRa.Models.DB.Person> users = JasonModels<List<LanriRa.Models.DB.Person>>.toModel(order.Order[OrderType.User]);
+										this.UserResault(users);
 								}
 								catch
 								{

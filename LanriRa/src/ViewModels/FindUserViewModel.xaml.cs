@@ -19,14 +19,14 @@ namespace LanriRa.ViewModels {
             InitializeComponent();
             //Remove default nav page from view
             NavigationPage.SetHasNavigationBar(this, false); // Hide the TopNavigation
-            fc();
+            FocusSearchBox();
         }
 
         /// <summary>
         /// The short delay lets the previous page release focus first, otherwise the keyboard may
         /// not open on the search box.
         /// </summary>
-        async void fc()
+        async void FocusSearchBox()
         {
             //this await allows us to drop the focus of the previous window
             await System.Threading.Tasks.Task.Delay(100);
