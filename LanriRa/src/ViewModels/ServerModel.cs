@@ -148,9 +148,9 @@ namespace LanriRa.ViewModels
                 {
                     // State, Color and AcceptClient all read this same flag on the first listener,
                     // so all three are raised after it is toggled.
-                    CommunicationLib.Parent.ITCPListenerModel d = TCPListener.getListenerClass().getAllListener()[0];
+                    CommunicationLib.Parent.ITCPListenerModel listener = TCPListener.getListenerClass().getAllListener()[0];
 
-                    d.StopAcceptingClients(!d.StopAcceptingClient);
+                    listener.StopAcceptingClients(!listener.StopAcceptingClient);
                     OnPropertyChanged("AcceptClient");
                     OnPropertyChanged("State");
                     OnPropertyChanged("Color");
@@ -178,8 +178,8 @@ namespace LanriRa.ViewModels
         {
             get
             {
-                var wer = TCPListener.getListenerClass().getAllListener()[0].config;
-                return $"{wer.ip}:{wer.port}";
+                var config = TCPListener.getListenerClass().getAllListener()[0].config;
+                return $"{config.ip}:{config.port}";
             }
             
         }
@@ -203,7 +203,7 @@ namespace LanriRa.ViewModels
                             string path = System.IO.Path.Combine(SavePath.Serverpath, filename);
                             if (fileQuality == FileQuality.CompressedImage)
                             {
-                                var resault = CompressingMedia.CompressMedia(file, path, (RecievedMessage)null, FileQuality.CompressedImage);
+                                var resault = CompressingMedia.CompressMedia(file, path, null, FileQuality.CompressedImage);
                                 // A null result from compression falls back to copying the
                                 // original unchanged.
                                 if (resault == null)
@@ -238,7 +238,7 @@ namespace LanriRa.ViewModels
                     OnPropertyChanged("Count");
             }
         }
-        private void Cr_NewClientResault(CommunicationLib.Parent.ITCPClientModel obj)
+        private void Cr_NewClientResault(CommunicationLib.Parent.ITCPClientModel client)
         {
             OnPropertyChanged("Count");
         }

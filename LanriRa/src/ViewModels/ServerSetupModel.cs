@@ -21,10 +21,10 @@ namespace LanriRa.ViewModels {
 		public Command Refresh => new Command(() => refresh());
 		public Command Start => new Command(() => start());
 		public Command showIPs => new Command(async () => {
-			string Sip = await Application.Current.MainPage.DisplayActionSheet("Select an IP :", "Cancel", null, IPs.Select(m => m.ToString()).ToArray());
+			string chosenIp = await Application.Current.MainPage.DisplayActionSheet("Select an IP :", "Cancel", null, IPs.Select(m => m.ToString()).ToArray());
 			// The sheet returns null when dismissed without a choice.
-			if(Sip != null && Sip != "Cancel") {
-				IPselected = IPs.FirstOrDefault(m => m.ToString() == Sip);
+			if(chosenIp != null && chosenIp != "Cancel") {
+				IPselected = IPs.FirstOrDefault(m => m.ToString() == chosenIp);
 				OnPropertyChanged("IPselected");
 			}
 		});
@@ -70,11 +70,11 @@ namespace LanriRa.ViewModels {
 				// A stopped listener is removed and restarted on its saved IP and port, which
 				// replace the defaults set by refresh().
 				if(!listeners[0].isListen) {
-					ITCPListenerModel l = listeners[0];
-					IPselected = IPAddress.Parse(l.config.ip);
-					Port = l.config.port;
+					ITCPListenerModel listener = listeners[0];
+					IPselected = IPAddress.Parse(listener.config.ip);
+					Port = listener.config.port;
 
-					TCPListener.getListenerClass().removeListener(l);
+					TCPListener.getListenerClass().removeListener(listener);
 					start();
 				} else
 					ChangePage<ServerViewModel>.ChangePageTo(true, 300, "", "#888", "#222");
@@ -142,8 +142,7 @@ namespace LanriRa.ViewModels {
 		}
 
 		async void Stop() {
-			LastPage l = new LastPage();
-			await l.DeleteAllTable();
+			await new LastPage().DeleteAllTable();
 
 			cr.StopWorking(true, false);
 
