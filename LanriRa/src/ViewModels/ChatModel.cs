@@ -879,10 +879,10 @@ namespace LanriRa.ViewModels
             if (order.Order.ContainsKey(OrderType.goodOrBad) && order.Order.ContainsKey(OrderType.Error))
                 if (order.Order[OrderType.goodOrBad] == "F")
                 {
-                    ErrorMessage er = (ErrorMessage)int.Parse(order.Order[OrderType.Error]);
+                    ErrorMessage error = (ErrorMessage)int.Parse(order.Order[OrderType.Error]);
                     // Underscores in the enum name become spaces, so a member A_B shows as
                     // "Error: A B!".
-                    showErr("Error: " + er.ToString().Replace("_", " ") + "!");
+                    showErr("Error: " + error.ToString().Replace("_", " ") + "!");
                 }
         }
 

@@ -133,10 +133,10 @@ namespace LanriRa.ViewModels
                         {
                             if (order.Order[OrderType.goodOrBad] == "F")
                             {
-                                ErrorMessage er = (ErrorMessage)int.Parse(order.Order[OrderType.Error]);
+                                ErrorMessage error = (ErrorMessage)int.Parse(order.Order[OrderType.Error]);
                                 // An incomplete sign-in opens the phone number entry and leaves
                                 // the form disabled until Cancel or a new sign-in.
-                                if (er == ErrorMessage.User_is_already_in)
+                                if (error == ErrorMessage.User_is_already_in)
                                 {
                                     GetNumber = true;
                                     OnPropertyChanged("GetNumber");
@@ -147,7 +147,7 @@ namespace LanriRa.ViewModels
                                     number = null;
                                     // Underscores in the enum name become spaces, so a member A_B
                                     // shows as "Error: A B!".
-                                    serMessage("Error: " + er.ToString().Replace("_", " ") + "!", 100);
+                                    serMessage("Error: " + error.ToString().Replace("_", " ") + "!", 100);
                                     await Task.Delay(1500);
                                     setProp(true);
                                 }

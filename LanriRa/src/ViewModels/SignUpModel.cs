@@ -49,8 +49,8 @@ namespace LanriRa.ViewModels
             // a Sex name.
             if (Rorder !=null)
             {
-                Sex s = (Sex)Enum.Parse(typeof(Sex), Rorder.Order[OrderType.Person_Sex]);
-                if (s == Sex.Female)
+                Sex userSex = (Sex)Enum.Parse(typeof(Sex), Rorder.Order[OrderType.Person_Sex]);
+                if (userSex == Sex.Female)
                 {
                     this.gesch = "Female";
                     this.sex = true;
@@ -254,8 +254,8 @@ namespace LanriRa.ViewModels
                 if (server.isConnected)
                 {
                     // true maps to Female, matching the toggle and the constructor.
-                    Sex s = sex ? Sex.Female : Sex.Male;
-                    var person = new Person() { Number = number, Password = password, Sex = s, UserName = userName ,ConnectionCode=client.ConnectionCode};
+                    Sex userSex = sex ? Sex.Female : Sex.Male;
+                    var person = new Person() { Number = number, Password = password, Sex = userSex, UserName = userName ,ConnectionCode=client.ConnectionCode};
 
                     var order = new OrderDataModel(OrderType.SignUp);
 
@@ -268,7 +268,7 @@ namespace LanriRa.ViewModels
                         order.setData(OrderType.PassworSend, Rorder.Order[OrderType.FriendState]);
                     }
 
-                    string jsonData = ((JasonModels<Person>)person).toJasonI(person);
+                    string jsonData = person.toJasonI(person);
                     order.setData(OrderType.User, jsonData);
 
                     var data = order.ClassExporter.getDataModelByte(dataType.Order); 
@@ -303,9 +303,9 @@ namespace LanriRa.ViewModels
                 if (data != null)
                     if (data.type == dataType.Order)
                     {
-                        var korder = dataModel<OrderDataModel>.ConvertToIdataModel(data);
+                        var orderData = dataModel<OrderDataModel>.ConvertToIdataModel(data);
 
-                        var order = korder.dataReader.getModel();
+                        var order = orderData.dataReader.getModel();
 
                         if (order.OrderType == OrderType.SignUp)
                         {
@@ -314,8 +314,8 @@ namespace LanriRa.ViewModels
                             // B!".
                             if (order.Order[OrderType.goodOrBad] == "F")
                             {
-                                ErrorMessage Errors = (ErrorMessage)int.Parse(order.Order[OrderType.Error]);
-                                this.serMessage("Error: " + Errors.ToString().Replace("_", " ") + "!", 100);
+                                ErrorMessage error = (ErrorMessage)int.Parse(order.Order[OrderType.Error]);
+                                this.serMessage("Error: " + error.ToString().Replace("_", " ") + "!", 100);
                                 await Task.Delay(2500);
                                 setProp(true);
 
