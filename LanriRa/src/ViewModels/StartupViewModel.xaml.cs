@@ -24,10 +24,10 @@ namespace LanriRa.ViewModels
         {
             InitializeComponent();
             NavigationPage.SetHasNavigationBar(this, false);
-            LastPage();
+            RestoreLastPage();
         }
 
-        private async void LastPage()
+        private async void RestoreLastPage()
         {
             // The body runs on a worker thread, so page changes and connection calls below start
             // off the UI thread; the constructor returns before any of it finishes.
@@ -65,8 +65,8 @@ namespace LanriRa.ViewModels
         {
             var server = TCPListener.getListenerClass();
 
-            var lstnrs = server.getAllListener();
-            if (lstnrs.Count == 0)
+            var listeners = server.getAllListener();
+            if (listeners.Count == 0)
             {
                 //NewServer
                 var conf = ConfigTCP.setConfig(lastPage.IPServer, lastPage.PortServer, CommunicationLib.Model.eventType.Listener, CommunicationLib.Model.ConnectionType.Text);
@@ -77,7 +77,7 @@ namespace LanriRa.ViewModels
             {
                 // Only the first listener is checked; a listening one goes straight to the server
                 // page, otherwise to setup.
-                if (lstnrs[0].isListen)
+                if (listeners[0].isListen)
                 {
                     ConnectionResaults.getClass().SetupSubs(null);
                     ChangePage<ServerViewModel>.ChangePageTo(false);
@@ -90,11 +90,11 @@ namespace LanriRa.ViewModels
         }
         private void SetupSignIn(LastPage lp)
         {
-            var cc = TCPclientConnect.getClientClass();
+            var tcpClient = TCPclientConnect.getClientClass();
 
             // A new connection is started only when no client exists, avoiding a second
             // connection.
-            if (cc.getCountClients() == 0)
+            if (tcpClient.getCountClients() == 0)
             {
                 var client = ClientConnect.getClass();
                 ConnectToServer(lp, client);
@@ -102,26 +102,26 @@ namespace LanriRa.ViewModels
             ChangePage<SignInViewModel>.ChangePageTo();
         }
 
-        private void ConnectToServer(LastPage lp, ClientConnect cls)
+        private void ConnectToServer(LastPage lp, ClientConnect clientConnect)
         {
-            var d = new Action(() => cls.Connect(lp.IPServer, lp.PortServer, null, ConnectionType.Text, true));
+            var connect = new Action(() => clientConnect.Connect(lp.IPServer, lp.PortServer, null, ConnectionType.Text, true));
             // The connect call is deferred by 610 ms, so the next page is already opened before
             // the connection starts.
-            RunFuncOnDelay.run(d, false, 610);
+            RunFuncOnDelay.run(connect, false, 610);
         }
 
         private void SetupClient(LastPage lp)
         {
 
             var client = TCPclientConnect.getClientClass();
-            var c = ClientConnect.getClass();
+            var clientConnect = ClientConnect.getClass();
             // A running client is left as is; otherwise old connections are dropped and the saved
             // code set before reconnecting.
-            if (!c.isRunning)
+            if (!clientConnect.isRunning)
             {
                 client.DisconnectAll();
                 client.setConnectionCode(lp.ConnectCode);
-                ConnectToServer(lp, c);
+                ConnectToServer(lp, clientConnect);
 
 
             }
