@@ -4,7 +4,7 @@ namespace LanriRa.ViewModels{
 /// <summary>
 ///   That view model allow to user to choose which type of connection he want to have: client or server method.
 /// </summary>
-    public class COSModel{
+    public class ClientOrServerModel{
 
         /// <summary>
         /// A new Command is built on every read, so bindings that fetch it twice get different
