@@ -318,7 +318,7 @@ namespace LanriRa.Libs.SharedCode
             return d;
         }
         /// <summary>
-        /// A server answer of "T" completes the handshake; an AsDisconnect value of "3" makes the
+        /// A server answer of "T" completes the handshake; an Error of Unauthorized ("3") makes the
         /// client drop fully, as in a logout.
         /// </summary>
         public void ConnectionResault(IOrderModelReturn order)
@@ -356,7 +356,7 @@ namespace LanriRa.Libs.SharedCode
                 }
                 else
                 {
-                    if (order.Order[OrderType.Error] == 3.ToString())
+                    if (order.Order[OrderType.Error] == ((int)ErrorMessage.Unauthorized).ToString())
                     {
                         Disconnect(true, true, true);
                     }

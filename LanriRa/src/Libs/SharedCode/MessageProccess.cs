@@ -1197,7 +1197,7 @@ namespace LanriRa.Libs.SharedCode
             clientConnect.ConnectionResault(data);
             if (data.Order[OrderType.goodOrBad] == "F")
             {
-              if(data.Order[OrderType.Error] == 3.ToString())
+              if(data.Order[OrderType.Error] == ((int)ErrorMessage.Unauthorized).ToString())
                 {
                     await new Person().DelAllPersonsAndMessages();
                     await new LastPage().DeleteAllTable();
