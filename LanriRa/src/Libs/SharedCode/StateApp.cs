@@ -148,9 +148,9 @@ namespace LanriRa.Libs.SharedCode
             int nameLen = fename.Length > 25 ? 25 : fename.Length;
             string filesubname = fename.Substring(0, nameLen);
             if (fename.Length > 25)
-                return filesubname + "." + Path.GetExtension(name) + "-" + Calculating.changeSize((double)size);
+                return filesubname + "." + Path.GetExtension(name) + "-" + Calculating.changeSize(size);
             else
-                return filesubname + Path.GetExtension(name) + "-" + Calculating.changeSize((double)size);
+                return filesubname + Path.GetExtension(name) + "-" + Calculating.changeSize(size);
         }
 
         public static string getUnLockPath(string path)
