@@ -126,13 +126,11 @@ namespace LanriRa.Libs.SharedCode
         {
             try
             {
-                bool isInBackground;
                 ActivityManager.RunningAppProcessInfo myProcess = new ActivityManager.RunningAppProcessInfo();
                 ActivityManager.GetMyMemoryState(myProcess);
                 // Any importance other than Foreground counts as background, and a failure also
                 // reports background.
-                isInBackground = (myProcess.Importance != Importance.Foreground);
-                return isInBackground;
+                return myProcess.Importance != Importance.Foreground;
             }
             catch { return true; }
         }

@@ -314,8 +314,7 @@ namespace LanriRa.Libs.SharedCode
         }
         public ITCPClientModel getConnection()
         {
-            var d = TCPclientConnect.getClientClass().getClients().FirstOrDefault(m => m.config.ConnectionType == ConnectionType.Text);
-            return d;
+            return TCPclientConnect.getClientClass().getClients().FirstOrDefault(m => m.config.ConnectionType == ConnectionType.Text);
         }
         /// <summary>
         /// A server answer of "T" completes the handshake; an Error of Unauthorized ("3") makes the

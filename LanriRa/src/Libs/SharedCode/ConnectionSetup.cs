@@ -68,11 +68,9 @@ namespace LanriRa.Libs.SharedCode
             if (d.isRunning)
                 d.StopClient();
 
-            var u = d.newClient(ip, port, type, LocalPort);
-            if (u != null)
+            if (d.newClient(ip, port, type, LocalPort) != null)
             {
-                var f = d.startClient(numberOfErrs, timeoutRecieve);
-                if (f)
+                if (d.startClient(numberOfErrs, timeoutRecieve))
                 {
                        d.newMessage = udpNewMessage;
                            

@@ -83,8 +83,7 @@ namespace LanriRa.Libs.SharedCode
                 // The date-based part comes from the current chat's userID, so a new recording
                 // gets a distinct name per user and time.
                 string dateMaker = CommunicationLib.Log.GUIDMaker.DateMaker(ClientConnect.getClass().lastPage.userID.ToString());
-                string VcPath = Path.Combine(Voicepath, "vc-" + dateMaker + ".mp3");
-                return VcPath;
+                return Path.Combine(Voicepath, "vc-" + dateMaker + ".mp3");
             }
             catch { }
             return "";
@@ -95,8 +94,7 @@ namespace LanriRa.Libs.SharedCode
             try
             {
                 System.IO.Directory.CreateDirectory(Voicepath);
-                string VcPath = Path.Combine(Voicepath, fileName);
-                return VcPath;
+                return Path.Combine(Voicepath, fileName);
             }
             catch { }
             return "";
@@ -104,8 +102,7 @@ namespace LanriRa.Libs.SharedCode
         public static string getPathTosave(string code, string filename, string fileFormat)
         {
             System.IO.Directory.CreateDirectory(_path);
-            string FileFullName = filename + fileFormat;
-            return Path.Combine(_path, FileFullName);
+            return Path.Combine(_path, filename + fileFormat);
         }
         public static string getPath(string filename)
         {
@@ -180,11 +177,9 @@ namespace LanriRa.Libs.SharedCode
 
         public static string getConvertPath(string inp)
         {
-            string fn = "";
             string filename = Path.GetFileName(inp);
             System.IO.Directory.CreateDirectory(Convertpath);
-            fn = Path.Combine(Convertpath, filename);
-            return fn;
+            return Path.Combine(Convertpath, filename);
         }
         /// <summary>
         /// A file counts as present only when its length is at least the expected size, so a
