@@ -225,7 +225,6 @@ namespace LanriRa.Libs.SharedCode
 						OrderDataModel outer = new OrderDataModel(order.OrderType);
                         outer.setData(OrderType.MessageId, Rmess.ID.ToString());
                         FileDetail DtailOfFile = JasonModels<FileDetail>.toModel(Rmess.Message);
-                        ClientConnect c = MessageProccess.clientConnect;
                         if (DtailOfFile.Requestedstate != LogState.Error)
                         {
                             DtailOfFile.Requestedstate = LogState.FilePrepairing;
@@ -261,7 +260,7 @@ namespace LanriRa.Libs.SharedCode
 									else
 									{
 										Rmess.deliveryType = DeliveryType.NotRecieved;
-										Models.DBViewModel.SendRecieveMessage.sendMessageWithCode(c, Rmess.ID, c.lastPage.userID);
+										Models.DBViewModel.SendRecieveMessage.sendMessageWithCode(clientConnect, Rmess.ID, clientConnect.lastPage.userID);
 
 									}
 								}
@@ -272,7 +271,7 @@ namespace LanriRa.Libs.SharedCode
                                 await Rmess.Edit();
 
 							    StateApp.updateGallery?.Invoke(DtailOfFile.LoaclName);
-                                SendRecieveMessage.sendUnsendFiles(c.lastPage,false);
+                                SendRecieveMessage.sendUnsendFiles(clientConnect.lastPage,false);
 							}
                             else
                             {
@@ -296,7 +295,7 @@ namespace LanriRa.Libs.SharedCode
                                 LanriRa.Models.DBViewModel.SendRecieveMessage.isDownloading = false;
                             if (!Log.Getlogclass().HaveFileTransfering())
                                 MessagingCenter.Send<string>("", "CancelProgressService"); 
-                            RunFuncOnDelay.run(() => SendRecieveMessage.sendUnsendFiles(c.lastPage, false),false,1000);
+                            RunFuncOnDelay.run(() => SendRecieveMessage.sendUnsendFiles(clientConnect.lastPage, false),false,1000);
 						}
 
 					}
@@ -441,10 +440,6 @@ namespace LanriRa.Libs.SharedCode
                 Rmess.Message = fd.toJasonI(fd);
 
                 await Rmess.Edit();
-                Dictionary<OrderType, string> data = new Dictionary<OrderType, string>();
-                data.Add(OrderType.goodOrBad, "T");
-                data.Add(OrderType.MessageId, code.ToString());
-                IOrderModelReturn frontOrder = new OrderModelReturn(OrderType.FileProgress, data);
 
              
                 logC.SaveFile(fd.LoaclName,log.Data.Code, client);
@@ -801,7 +796,6 @@ namespace LanriRa.Libs.SharedCode
                 Person person = await isAuthorized(client.ConnectionCode, OrderType.RequestFile, client, userid);
                 if (person != null)
                 {
-                    ITCPclient sender = TCPclientConnect.getClientClass();
 
 
 
@@ -1240,7 +1234,6 @@ namespace LanriRa.Libs.SharedCode
             FileDetail fd = null;
             int serverid = int.Parse(data.Order[OrderType.userFrom]);
 
-            int getUser = -1;
             try
             {
                 if (serverid == lpage.userID)
@@ -1259,7 +1252,6 @@ namespace LanriRa.Libs.SharedCode
                 if (person == null)
                 {
                     person = await MakeFakeUser(serverid);
-                    getUser = serverid;
                 }
                 
                 MediaType mtype = GetRealMessage<MediaType>(data.Order[OrderType.mediaType]);
@@ -1371,7 +1363,7 @@ namespace LanriRa.Libs.SharedCode
 
                 p.isServer = false;
 
-                bool delRes = await p.deleteSameContantByServerID(p.ID);
+                await p.deleteSameContantByServerID(p.ID);
 
                 Person LastPerson = p.readByserverid(p.ID);
                 
