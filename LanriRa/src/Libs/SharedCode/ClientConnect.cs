@@ -27,11 +27,11 @@ namespace LanriRa.Libs.SharedCode
         private Thread reConnect = null;
 
         public bool IsConnected { get { return isConnected(); } }
-        private Remeinder remeinder = new Remeinder();
-        private Remeinder remeinderC = new Remeinder();
-        private Remeinder Aremeinder = new Remeinder();
+        private Remeinder answerRemeinder = new Remeinder();
+        private Remeinder connectRemeinder = new Remeinder();
+        private Remeinder checkRemeinder = new Remeinder();
         private bool looping = true;
-        public bool isRunning { get { return Aremeinder.isWaiting; } }
+        public bool isRunning { get { return checkRemeinder.isWaiting; } }
         private int tries = 0;
         public LastPage lastPage = null;
 
@@ -43,10 +43,10 @@ namespace LanriRa.Libs.SharedCode
         {
             // Only arms the periodic check when it is not already running, so repeated Connect
             // calls do not stack handlers on the same reminder.
-            if (Aremeinder.isCanceled)
+            if (checkRemeinder.isCanceled)
             {
-                Aremeinder.remeind += checkClientsandConnections;
-                Aremeinder.setRemeinder(3700, false);
+                checkRemeinder.remeind += checkClientsandConnections;
+                checkRemeinder.setRemeinder(3700, false);
             }
         }
         // singelton
@@ -88,11 +88,11 @@ namespace LanriRa.Libs.SharedCode
                 if (callLClient.OnCall)
                     callLClient.EndCall(clientConnect, callLClient.CallingCode, callLClient.CalledUserId, callLClient.CallerUserId);
 
-                Aremeinder.Cancellation();
+                checkRemeinder.Cancellation();
                 lastPage = null;
                 }
-                remeinderC.Cancellation();
-                remeinder.Cancellation();
+                connectRemeinder.Cancellation();
+                answerRemeinder.Cancellation();
                 config = null;
                 CallBack = null;
                 if (chCon)
@@ -143,7 +143,7 @@ namespace LanriRa.Libs.SharedCode
             {
                 // Waits out a previous connect timeout still running, so two attempts do not
                 // overlap.
-                while (remeinderC.isWaiting)
+                while (connectRemeinder.isWaiting)
                 {
                     await Task.Delay(100);
                 }
@@ -152,10 +152,10 @@ namespace LanriRa.Libs.SharedCode
                     SetupAnswer();
                     if (looping)
                     {
-                        remeinderC.remeind += ResaltRemeinder;
+                        connectRemeinder.remeind += ResaltRemeinder;
                         // Gives the socket connect 6300 ms; if it is cancelled in that time
                         // ResaltRemeinder stops the client.
-                        remeinderC.setRemeinder(6300);
+                        connectRemeinder.setRemeinder(6300);
                     }
                     ConnectionSetup.getClass().ClientFunction(config, true);
                 }
@@ -169,7 +169,7 @@ namespace LanriRa.Libs.SharedCode
             // exactly one answer.
             resault = async (Client, res) =>
             {
-                remeinderC.Cancellation();
+                connectRemeinder.Cancellation();
                 cr.ClientResault -= resault;
                 if (res)
                 {
@@ -186,16 +186,16 @@ namespace LanriRa.Libs.SharedCode
                     if (userid != -1)
                         order.setData(OrderType.userId, userid.ToString());
                     SendOrder(order);
-                    remeinder.remeind += ResaltRemeinder;
+                    answerRemeinder.remeind += ResaltRemeinder;
                     // The server has 4050 ms to answer the order; ConnectionResault cancels this
                     // on success.
-                    remeinder.setRemeinder(4050);
+                    answerRemeinder.setRemeinder(4050);
                 }
                 else if (looping)
                 {
                     // Retries only when no answer wait is pending, so a late failure does not tear
                     // down a link that is still being set up.
-                    if (!remeinder.isWaiting)
+                    if (!answerRemeinder.isWaiting)
                     {
                         ThreadRelease(0);
                         Stop();
@@ -219,7 +219,7 @@ namespace LanriRa.Libs.SharedCode
         }
         private void Stop()
         {
-            remeinder.Cancellation();
+            answerRemeinder.Cancellation();
             cr.StopWorking(true);
             // A pending caller gets null as the failure result once; with no caller, Connected
             // schedules an automatic reconnect.
@@ -326,7 +326,7 @@ namespace LanriRa.Libs.SharedCode
             {
                 if (order.Order[OrderType.goodOrBad] == "T")
                 {
-                    remeinder.Cancellation();
+                    answerRemeinder.Cancellation();
                     ThreadRelease(0);
                     if (CallBack != null)
                     {
@@ -364,7 +364,7 @@ namespace LanriRa.Libs.SharedCode
         }
         private void ResaltRemeinder()
         {
-            if (remeinder.isCanceled)
+            if (answerRemeinder.isCanceled)
             {
                 ThreadRelease(0);
 
@@ -396,10 +396,10 @@ namespace LanriRa.Libs.SharedCode
 
                 if (!IsConnected && config != null)
                 {
-                    if (!remeinder.isWaiting && !remeinderC.isWaiting)
+                    if (!answerRemeinder.isWaiting && !connectRemeinder.isWaiting)
                     {
                         await Task.Delay(1000);
-                        if (!IsConnected && !remeinder.isWaiting && !remeinderC.isWaiting && config != null)
+                        if (!IsConnected && !answerRemeinder.isWaiting && !connectRemeinder.isWaiting && config != null)
                         {
                             Restart();
                             return;
