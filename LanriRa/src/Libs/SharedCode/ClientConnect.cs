@@ -84,9 +84,9 @@ namespace LanriRa.Libs.SharedCode
                 // the last page; a plain disconnect keeps them for a later reconnect.
                 if (remLastPage)
                 {
-                    var  callLClient = CallFunctions.GetClass();
-                if (callLClient.OnCall)
-                    callLClient.EndCall(clientConnect, callLClient.CallingCode, callLClient.CalledUserId, callLClient.CallerUserId);
+                    var  callFunctions = CallFunctions.GetClass();
+                if (callFunctions.OnCall)
+                    callFunctions.EndCall(clientConnect, callFunctions.CallingCode, callFunctions.CalledUserId, callFunctions.CallerUserId);
 
                 checkRemeinder.Cancellation();
                 lastPage = null;

@@ -45,9 +45,9 @@ namespace LanriRa.Libs.SharedCode
             TCPclientConnect.getClientClass().DisconnectAll();
             TCPListener.getListenerClass().stopListenAll();
             UDPServise.getClass().StopClient();
-            CallFunctions callLClient = CallFunctions.GetClass();
-            if (callLClient.OnCall)
-                callLClient.EndCall(ClientConnect.getClass(), callLClient.CallingCode, callLClient.CalledUserId, callLClient.CallerUserId);
+            CallFunctions callFunctions = CallFunctions.GetClass();
+            if (callFunctions.OnCall)
+                callFunctions.EndCall(ClientConnect.getClass(), callFunctions.CallingCode, callFunctions.CalledUserId, callFunctions.CallerUserId);
 
             ILog log = CommunicationLib.Log.Log.Getlogclass();
             log.setDBArchive(null);
@@ -222,12 +222,12 @@ namespace LanriRa.Libs.SharedCode
                 {
                     if (data == null)
                     {
-                        CallFunctions callLClient = CallFunctions.GetClass();
+                        CallFunctions callFunctions = CallFunctions.GetClass();
                         errNum = 0;
-                        if (callLClient.OnCall)
+                        if (callFunctions.OnCall)
                         {
                             answerType = AnswerType.NoAnswer;
-                        CallFunctions.GetClass().EndCall(ClientConnect.getClass(),callLClient.CallingCode, callLClient.CalledUserId, callLClient.CallerUserId,false);
+                        CallFunctions.GetClass().EndCall(ClientConnect.getClass(),callFunctions.CallingCode, callFunctions.CalledUserId, callFunctions.CallerUserId,false);
                         }
 
                      }
