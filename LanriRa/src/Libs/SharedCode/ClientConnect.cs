@@ -233,17 +233,17 @@ namespace LanriRa.Libs.SharedCode
         }
         private bool isConnected()
         {
-            var d = TCPclientConnect.getClientClass().getConnectionWithType(TCPConnectionType.Unknowen).FirstOrDefault();
-            if (d == null)
+            var connection = TCPclientConnect.getClientClass().getConnectionWithType(TCPConnectionType.Unknowen).FirstOrDefault();
+            if (connection == null)
                 return false;
-            else return d.isConnected;
+            else return connection.isConnected;
         }
         public void sendPassword(string pass)
         {
-            var d = new OrderDataModel(OrderType.PassworSend);
-            d.setData(OrderType.userId, lastPage.userID.ToString());
-            d.setData(OrderType.Password, pass);
-            SendOrder(d);
+            var order = new OrderDataModel(OrderType.PassworSend);
+            order.setData(OrderType.userId, lastPage.userID.ToString());
+            order.setData(OrderType.Password, pass);
+            SendOrder(order);
         }
         private async void Connected(ITCPclient client)
         {
