@@ -64,15 +64,15 @@ namespace LanriRa.Libs.SharedCode
         }
         public bool SetupUDP(string ip, int port, eventType type, int LocalPort, int numberOfErrs, int timeoutRecieve)
         {
-            var d = UDPServise.getClass();
-            if (d.isRunning)
-                d.StopClient();
+            var udpServise = UDPServise.getClass();
+            if (udpServise.isRunning)
+                udpServise.StopClient();
 
-            if (d.newClient(ip, port, type, LocalPort) != null)
+            if (udpServise.newClient(ip, port, type, LocalPort) != null)
             {
-                if (d.startClient(numberOfErrs, timeoutRecieve))
+                if (udpServise.startClient(numberOfErrs, timeoutRecieve))
                 {
-                       d.newMessage = udpNewMessage;
+                       udpServise.newMessage = udpNewMessage;
                            
                     return true;
                 }
@@ -171,8 +171,8 @@ namespace LanriRa.Libs.SharedCode
         {
             if (sender != null)
             {
-                ITCPclient cliss = TCPclientConnect.getClientClass();
-                ITCPClientModel netClient = cliss.setClientwithClient((System.Net.Sockets.TcpClient)sender, NewMessageServer);
+                ITCPclient tcpClients = TCPclientConnect.getClientClass();
+                ITCPClientModel netClient = tcpClients.setClientwithClient((System.Net.Sockets.TcpClient)sender, NewMessageServer);
                 MessagingCenter.Send(netClient, "NewClient");
             }
         }
@@ -210,13 +210,13 @@ namespace LanriRa.Libs.SharedCode
         {
             try
             {
-                var server = UDPServise.getClass();
+                var udpServise = UDPServise.getClass();
             
                 if (isListener)
                 {
                     if (data != null)
                         if (data.Length != 0)
-                        RoutingAndSendServerToClient(server, e, data);
+                        RoutingAndSendServerToClient(udpServise, e, data);
                 }
                 else
                 {
@@ -242,8 +242,8 @@ namespace LanriRa.Libs.SharedCode
                     {
                         if (!CallFunctions.GetClass().OnCall)
                         {
-                            if (server.isRunning)
-                                server.StopClient();
+                            if (udpServise.isRunning)
+                                udpServise.StopClient();
                         }
                         else
                         {
@@ -273,7 +273,7 @@ namespace LanriRa.Libs.SharedCode
         }
         private void RoutingAndSendServerToClient(UDPServise con,IUDPClientEvent e, byte[] data)
         {
-            bool indexReplace=false;
+            bool hasPortPrefix=false;
             var router = CallRouting.getClass();
             // An unknown sender's first 5 bytes are read as ASCII digits giving a local port, e.g.
             // "40123" then audio; the prefix is stripped before forwarding.
@@ -281,22 +281,22 @@ namespace LanriRa.Libs.SharedCode
             if (client == null)
             {
                 var userPortIn = new char[] { (char)data[0], (char)data[1], (char)data[2], (char)data[3], (char)data[4] };
-                int i = -1;
-                indexReplace = int.TryParse(new string(userPortIn), out i);
+                int localPort = -1;
+                hasPortPrefix = int.TryParse(new string(userPortIn), out localPort);
                 // Packets from an unknown sender without a numeric prefix are dropped.
-                if (!indexReplace)
+                if (!hasPortPrefix)
                     return;
-                client = router.findRoutDicWithLocalPort(e.From.EndPoint, i);
+                client = router.findRoutDicWithLocalPort(e.From.EndPoint, localPort);
                 
             }
 
             if (client != null)
             {
-                if (indexReplace)
+                if (hasPortPrefix)
                 {                 
-                    var m = new byte[data.Length-5];
-                    Array.Copy(data, 5, m, 0, m.Length);
-                    data = m;
+                    var audio = new byte[data.Length-5];
+                    Array.Copy(data, 5, audio, 0, audio.Length);
+                    data = audio;
                 }
 
                 con.sendData(data, client, false);
