@@ -524,9 +524,9 @@ namespace LanriRa.Libs.SharedCode
 				exits.Sex = person.Sex;
 				exits.Password = DBModels.PassHash.EncryptString(person.Password); 
 
-				Person E = await exits.Edit();
+				Person edited = await exits.Edit();
 
-				if(E != null)
+				if(edited != null)
 				{
 
 					string PersonDB = person.toJasonI(exits);
@@ -610,8 +610,8 @@ namespace LanriRa.Libs.SharedCode
             }
             {
 
-                Person r = await exits.Login(true);
-                if (r == null)
+                Person loggedIn = await exits.Login(true);
+                if (loggedIn == null)
                 {
                     sendError(OrderType.SignIn, ErrorMessage.Error_while_LogingIn, client);
                     return;
@@ -621,8 +621,8 @@ namespace LanriRa.Libs.SharedCode
 
 
                     Dictionary<OrderType, string> otherData = new Dictionary<OrderType, string>();
-                    otherData.Add(OrderType.Token, r.ConnectionCode.ToString());
-                    otherData.Add(OrderType.userId, r.ID.ToString());
+                    otherData.Add(OrderType.Token, loggedIn.ConnectionCode.ToString());
+                    otherData.Add(OrderType.userId, loggedIn.ID.ToString());
 
                     sendDone(OrderType.SignIn, client, default(Guid), otherData);
                 }
@@ -713,13 +713,13 @@ namespace LanriRa.Libs.SharedCode
                     if (user == null)
                         return;
 
-                    PerosnShort shp = new PerosnShort()
+                    PerosnShort shortPerson = new PerosnShort()
                     {
                         ID = user.ID,
                         sex = user.Sex,
                         UserName = user.UserName
                     };
-                    string personString = JasonModels<PerosnShort>.toJason(shp);
+                    string personString = JasonModels<PerosnShort>.toJason(shortPerson);
                     Dictionary<OrderType, string> otherData = new Dictionary<OrderType, string>();
                     otherData.Add(OrderType.User, personString);
                     sendDone(OrderType.User, client, default(Guid), otherData);
@@ -767,15 +767,15 @@ namespace LanriRa.Libs.SharedCode
                                 }
 
 
-                                Person p = new Person().Read(uid);
-                                Person sp = new Person().Read(sid);
+                                Person receiver = new Person().Read(uid);
+                                Person sender = new Person().Read(sid);
 
-                                if (p != null)
-                                    if (sp != null)
-                                        if (!p.isBlockBetween(p, sp))
-                                            if (p.isServer)
-                                                if (sp.isServer)
-                                                    sendMessagetoUser(data, p,sp.ID, connectionType);
+                                if (receiver != null)
+                                    if (sender != null)
+                                        if (!receiver.isBlockBetween(receiver, sender))
+                                            if (receiver.isServer)
+                                                if (sender.isServer)
+                                                    sendMessagetoUser(data, receiver,sender.ID, connectionType);
 
                             }
 
@@ -806,8 +806,8 @@ namespace LanriRa.Libs.SharedCode
                     if (File.Exists(path))
                     {
 
-                        FileInfo fni = new FileInfo(path);
-                        Log.Getlogclass().preparingFile(client, FileType.File, path, "", fni.Length, Code, "", "");
+                        FileInfo fileInfo = new FileInfo(path);
+                        Log.Getlogclass().preparingFile(client, FileType.File, path, "", fileInfo.Length, Code, "", "");
                         return;
                     }
 
@@ -885,17 +885,17 @@ namespace LanriRa.Libs.SharedCode
                                 if (lsperson != null)
                                     if (!lsperson.isBlockBetween(lsperson, person))
                                     {
-                                        int Uclient = 0;
+                                        int connectedCount = 0;
                                         if(lsperson.ID != 1)
-                                            Uclient = TCPclientConnect.getClientClass().getClient(lsperson.ConnectionCode).Where(m => m.isConnected).Count();
+                                            connectedCount = TCPclientConnect.getClientClass().getClient(lsperson.ConnectionCode).Where(m => m.isConnected).Count();
                                         else
-                                            Uclient = 1;
+                                            connectedCount = 1;
                                         Dictionary<OrderType, string> res = new () {
                                             { OrderType.userId, LastSeenUser.ToString() },
                                             { OrderType.Sex, ((int)lsperson.Sex).ToString() },
                                             { OrderType.Time, lsperson.LastOnline.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss.ff") }
                                         };
-                                        if (Uclient == 0)
+                                        if (connectedCount == 0)
                                         {
                                             res.Add(OrderType.UserState, ((int)UserState.Offline).ToString());
                                         }
@@ -928,7 +928,7 @@ namespace LanriRa.Libs.SharedCode
 
 
                 string[] files = Directory.GetFiles(SavePath.Serverpath);
-                ITCPclient clientC = TCPclientConnect.getClientClass();
+                ITCPclient tcpClients = TCPclientConnect.getClientClass();
                 if (files.Length > 0)
                 {
                     foreach (var f in files)
@@ -950,7 +950,7 @@ namespace LanriRa.Libs.SharedCode
                         {
                             break;
                         }
-                        clientC.sendMessage(client, data);
+                        tcpClients.sendMessage(client, data);
 
                     }
 
@@ -999,8 +999,8 @@ namespace LanriRa.Libs.SharedCode
                         var Serverperson = p.exitsUser();
                         if (Serverperson != null)
                         {
-                            Dictionary<OrderType, string> x = new() { { OrderType.Sex, ((int)Serverperson.Sex).ToString() }, { OrderType.Number, Serverperson.Number } };
-                            sendDone(OrderType.PassworSend, client, Guid.Empty, x);
+                            Dictionary<OrderType, string> answer = new() { { OrderType.Sex, ((int)Serverperson.Sex).ToString() }, { OrderType.Number, Serverperson.Number } };
+                            sendDone(OrderType.PassworSend, client, Guid.Empty, answer);
 
                             return;
                         }
@@ -1025,25 +1025,25 @@ namespace LanriRa.Libs.SharedCode
                 {
                     if (p.ID != 1)
                     {
-						var n = TCPclientConnect.getClientClass().getConnectClient( p.ConnectionCode, ConnectionType.Text);
-                        if(n != null)
+						var receiverConnection = TCPclientConnect.getClientClass().getConnectClient( p.ConnectionCode, ConnectionType.Text);
+                        if(receiverConnection != null)
                         {
-                            var ot = SendTo == OrderType.ByU ? OrderType.ToU : OrderType.ByU;
+                            var senderKey = SendTo == OrderType.ByU ? OrderType.ToU : OrderType.ByU;
                             // Relayed only from the user signed in on this link (the order's sender).
-                            if (new Person().Read(int.Parse(data.Order[ot]))?.ConnectionCode != client.ConnectionCode)
+                            if (new Person().Read(int.Parse(data.Order[senderKey]))?.ConnectionCode != client.ConnectionCode)
                                 return;
                             if(CallType == OrderType.BeginCall)
                             {
-                                CallRouting.getClass().SetRoutDic(client, n);
+                                CallRouting.getClass().SetRoutDic(client, receiverConnection);
                             }else
                             if(CallType == OrderType.CallDecline)
                             {
-								CallRouting.getClass().RemoveRoutDic(client, n);
+								CallRouting.getClass().RemoveRoutDic(client, receiverConnection);
 							}
-							Dictionary<OrderType, string> d = new () { { OrderType.ByU, uid.ToString() }, { OrderType.ToU, data.Order[ot] } };
+							Dictionary<OrderType, string> d = new () { { OrderType.ByU, uid.ToString() }, { OrderType.ToU, data.Order[senderKey] } };
 							if (data.Order.ContainsKey(OrderType.UserState))
 								d.Add(OrderType.UserState, data.Order[OrderType.UserState]);
-                            sendDone(CallType, n, code, d);
+                            sendDone(CallType, receiverConnection, code, d);
                         }
                     }
 
@@ -1081,11 +1081,11 @@ namespace LanriRa.Libs.SharedCode
 									{
 										if(!person.isBlockBetween(p, person))
 										{
-                                            var n = TCPclientConnect.getClientClass().getConnectClient(p.ConnectionCode, ConnectionType.Text);
-                                            if (n != null)
+                                            var receiverConnection = TCPclientConnect.getClientClass().getConnectClient(p.ConnectionCode, ConnectionType.Text);
+                                            if (receiverConnection != null)
                                             {
                                                 Dictionary<OrderType, string> d = new Dictionary<OrderType, string>() { { OrderType.ByU, userid.ToString() }, { OrderType.ToU, uid.ToString() } };
-                                                sendDone(OrderType.CallRequest, n, code, d, true);
+                                                sendDone(OrderType.CallRequest, receiverConnection, code, d, true);
                                             }
 
                                         }
@@ -1563,11 +1563,11 @@ namespace LanriRa.Libs.SharedCode
         {
             if (person.ID == 1)
                 return;
-            OrderDataModel Ndcore = data.ConvertToIdataModel().dataReader;
-            Ndcore.setData(OrderType.Time, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.ff"));
-            IdataModelCore ND = Ndcore.ClassExporter.getDataModelByte(data.type);
-            ND.Code = data.Code;
-            data = ND;
+            OrderDataModel timedOrder = data.ConvertToIdataModel().dataReader;
+            timedOrder.setData(OrderType.Time, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.ff"));
+            IdataModelCore timedData = timedOrder.ClassExporter.getDataModelByte(data.type);
+            timedData.Code = data.Code;
+            data = timedData;
            
 
 
@@ -1593,14 +1593,14 @@ namespace LanriRa.Libs.SharedCode
         }
         public static void SendMessagePerson( IdataModelCore  data, Person person, ConnectionType connectionType)
         {
-            ITCPclient SC = TCPclientConnect.getClientClass();
-            ITCPClientModel client = SC.getClient(person.ConnectionCode).SingleOrDefault(m => m.config.ConnectionType == connectionType);
+            ITCPclient tcpClients = TCPclientConnect.getClientClass();
+            ITCPClientModel client = tcpClients.getClient(person.ConnectionCode).SingleOrDefault(m => m.config.ConnectionType == connectionType);
             if (client != null)
             {
                 if (client.isConnected)
                 {
                     data.ForceLog = true;
-                    SC.sendMessage(client, data);
+                    tcpClients.sendMessage(client, data);
                 }
             }
         }
