@@ -222,8 +222,8 @@ namespace LanriRa.Libs.SharedCode
                     {
 						LanriRa.Models.DBViewModel.SendRecieveMessage.isDownloading = false;
 
-						OrderDataModel outer = new OrderDataModel(order.OrderType);
-                        outer.setData(OrderType.MessageId, Rmess.ID.ToString());
+						OrderDataModel frontOrder = new OrderDataModel(order.OrderType);
+                        frontOrder.setData(OrderType.MessageId, Rmess.ID.ToString());
                         FileDetail DtailOfFile = JasonModels<FileDetail>.toModel(Rmess.Message);
                         if (DtailOfFile.Requestedstate != LogState.Error)
                         {
@@ -231,10 +231,10 @@ namespace LanriRa.Libs.SharedCode
                             DtailOfFile.state = flog.State;
                             if (order.Order.ContainsKey(OrderType.Percent))
                             {
-                                int avp = -1;
-                                int.TryParse(order.Order[OrderType.Percent], out avp);
-                                if (avp != -1)
-                                    DtailOfFile.Percent = avp;
+                                int percent = -1;
+                                int.TryParse(order.Order[OrderType.Percent], out percent);
+                                if (percent != -1)
+                                    DtailOfFile.Percent = percent;
                             }
 
 							if (order.Order.ContainsKey(OrderType.TransferSpeed))
@@ -247,7 +247,7 @@ namespace LanriRa.Libs.SharedCode
 								DtailOfFile.Requestedstate = LogState.Downloaded;
 								if (Rmess.deliveryType < DeliveryType.NotRecieved)
 								{
-									outer.editType(OrderType.FileDownloaded);
+									frontOrder.editType(OrderType.FileDownloaded);
 									DtailOfFile.Percent = 100;
 									if (Rmess.deliveryType == DeliveryType.Downloading)
 									{
@@ -281,11 +281,11 @@ namespace LanriRa.Libs.SharedCode
                                     Rmess.deliveryType = DeliveryType.DownloadNone; // cut off: the queue resumes it from what arrived
                                 Rmess.Message = DtailOfFile.toJasonI(DtailOfFile);
                                 await Rmess.Edit();
-                                outer.editType(OrderType.FileProgress);
+                                frontOrder.editType(OrderType.FileProgress);
                             }
 
                             if (flog.State != LogState.WaitingForAnAnswer)
-                                MessageProccess.frontUpdate(outer.getModel());
+                                MessageProccess.frontUpdate(frontOrder.getModel());
 
                         }
                         else
@@ -1452,7 +1452,7 @@ namespace LanriRa.Libs.SharedCode
 
 
 
-		private static void DeliveryCallClient(IOrderModelReturn data, Guid code, AnswerType DeliveryType, ITCPClientModel client)
+		private static void DeliveryCallClient(IOrderModelReturn data, Guid code, AnswerType answerType, ITCPClientModel client)
 		{
 			CallFunctions CallService = CallFunctions.GetClass();
 			if (CallService.OnCall)
@@ -1465,7 +1465,7 @@ namespace LanriRa.Libs.SharedCode
 					{
 						if (user == CallService.CalledUserId)
 						{
-							CallService.SetDeliveryCall(DeliveryType,null);
+							CallService.SetDeliveryCall(answerType,null);
 							return;
 						}
 
@@ -1474,7 +1474,7 @@ namespace LanriRa.Libs.SharedCode
 			}
             // A report of a call that is not (or no longer) on here is declined, so its sender ends
             // it too; a decline or an end is not answered, else two idle sides decline forever.
-            if (DeliveryType != AnswerType.Declined)
+            if (answerType != AnswerType.Declined)
                 sendDone(OrderType.CallDecline, client,code,data.Order,true);
 
 		}
