@@ -353,7 +353,7 @@ namespace LanriRa.Libs.SharedCode
                         clientConnect.SendOrder(data);
                        await Task.Delay(250);
                     }
-                    OrderType ot = OrderType.UpdateChatinBackRecieve;
+                    OrderType updateType = OrderType.UpdateChatinBackRecieve;
                     if (CallDetail.answerType != AnswerType.Busy)
                     {
                         MessagingCenter.Send<string,bool>("end.mp3", "PlayCall",false);
@@ -374,17 +374,17 @@ namespace LanriRa.Libs.SharedCode
                     if (Ongoing)
                     {
                         CallDetail.answerType = AnswerType.Ongoing;
-                        ot = OrderType.CallRequest;
+                        updateType = OrderType.CallRequest;
                     }
                     CallDetail.EndTime = DateTime.Now;
                     // A call never answered is marked MissedCall; a caller then reports it to
                     // the peer as a missed call update.
-                    if (ot == OrderType.UpdateChatinBackRecieve)
+                    if (updateType == OrderType.UpdateChatinBackRecieve)
                         CurrentCallMessage.deliveryType = DeliveryType.MissedCall;
                     CurrentCallMessage.Message = CallDetail.toJasonI(CallDetail);
                    await CurrentCallMessage.Edit();
-                    if (CurrentCallMessage.sendType == SendType.Sended && ot == OrderType.UpdateChatinBackRecieve)
-                        SendRecieveMessage.SendMessageOrder(clientConnect, ot.ToString(), Userid, SuserId, CurrentCallMessage.ID, ConnectionType.tcp, MediaType.Text);
+                    if (CurrentCallMessage.sendType == SendType.Sended && updateType == OrderType.UpdateChatinBackRecieve)
+                        SendRecieveMessage.SendMessageOrder(clientConnect, updateType.ToString(), Userid, SuserId, CurrentCallMessage.ID, ConnectionType.tcp, MediaType.Text);
                     EndCallEvent?.Invoke();
                 }
                 // End listeners are dropped after each call, so screens must subscribe again for

@@ -162,17 +162,17 @@ namespace LanriRa.Libs.SharedCode
         {
 
             string path = localName;
-            string sp = "";
+            string lockSuffix = "";
             // Any lockStatus whose name contains "Lock" strips the outer extension first and
             // re-appends StaticValues.lockformat after the code, so the lock suffix stays last.
-            if (lockStatus.ToString().Contains("Lock")) { path = getUnLockPath(path); sp = StaticValues.lockformat; }
+            if (lockStatus.ToString().Contains("Lock")) { path = getUnLockPath(path); lockSuffix = StaticValues.lockformat; }
             string extentione = Path.GetExtension(path);
             string name = Path.GetFileNameWithoutExtension(path);
             // The base name is capped at 50 characters before the "-Code" suffix and extension are
             // added.
             if (name.Length > 50)
                 name = name.Substring(0, 50);
-            return name + "-" + Code + extentione + sp;
+            return name + "-" + Code + extentione + lockSuffix;
         }
 
         public static string getConvertPath(string inp)

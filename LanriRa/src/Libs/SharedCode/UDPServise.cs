@@ -81,10 +81,10 @@ namespace LanriRa.Libs.SharedCode
             {
                 int port = ((IPEndPoint)c.udpClient.Client.LocalEndPoint).Port;
                 var prefix = Encoding.ASCII.GetBytes(port.ToString("D5"));
-                var m = new byte[prefix.Length + data.Length];
-                Array.Copy(prefix, 0, m, 0, prefix.Length);
-                Array.Copy(data, 0, m, prefix.Length, data.Length);
-                data = m;
+                var prefixed = new byte[prefix.Length + data.Length];
+                Array.Copy(prefix, 0, prefixed, 0, prefix.Length);
+                Array.Copy(data, 0, prefixed, prefix.Length, data.Length);
+                data = prefixed;
             }
             UDPConnection.getClientClass().sendMessage(c, data, endPoint);
         }
