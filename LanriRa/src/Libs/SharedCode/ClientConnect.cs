@@ -27,11 +27,11 @@ namespace LanriRa.Libs.SharedCode
         private Thread reConnect = null;
 
         public bool IsConnected { get { return isConnected(); } }
-        private Remeinder remeinder = new Remeinder();
-        private Remeinder remeinderC = new Remeinder();
-        private Remeinder Aremeinder = new Remeinder();
+        private Remeinder answerRemeinder = new Remeinder();
+        private Remeinder connectRemeinder = new Remeinder();
+        private Remeinder checkRemeinder = new Remeinder();
         private bool looping = true;
-        public bool isRunning { get { return Aremeinder.isWaiting; } }
+        public bool isRunning { get { return checkRemeinder.isWaiting; } }
         private int tries = 0;
         public LastPage lastPage = null;
 
@@ -43,10 +43,10 @@ namespace LanriRa.Libs.SharedCode
         {
             // Only arms the periodic check when it is not already running, so repeated Connect
             // calls do not stack handlers on the same reminder.
-            if (Aremeinder.isCanceled)
+            if (checkRemeinder.isCanceled)
             {
-                Aremeinder.remeind += checkClientsandConnections;
-                Aremeinder.setRemeinder(3700, false);
+                checkRemeinder.remeind += checkClientsandConnections;
+                checkRemeinder.setRemeinder(3700, false);
             }
         }
         // singelton
@@ -84,15 +84,15 @@ namespace LanriRa.Libs.SharedCode
                 // the last page; a plain disconnect keeps them for a later reconnect.
                 if (remLastPage)
                 {
-                    var  callLClient = CallFunctions.GetClass();
-                if (callLClient.OnCall)
-                    callLClient.EndCall(clientConnect, callLClient.CallingCode, callLClient.CalledUserId, callLClient.CallerUserId);
+                    var  callFunctions = CallFunctions.GetClass();
+                if (callFunctions.OnCall)
+                    callFunctions.EndCall(clientConnect, callFunctions.CallingCode, callFunctions.CalledUserId, callFunctions.CallerUserId);
 
-                Aremeinder.Cancellation();
+                checkRemeinder.Cancellation();
                 lastPage = null;
                 }
-                remeinderC.Cancellation();
-                remeinder.Cancellation();
+                connectRemeinder.Cancellation();
+                answerRemeinder.Cancellation();
                 config = null;
                 CallBack = null;
                 if (chCon)
@@ -143,7 +143,7 @@ namespace LanriRa.Libs.SharedCode
             {
                 // Waits out a previous connect timeout still running, so two attempts do not
                 // overlap.
-                while (remeinderC.isWaiting)
+                while (connectRemeinder.isWaiting)
                 {
                     await Task.Delay(100);
                 }
@@ -152,10 +152,10 @@ namespace LanriRa.Libs.SharedCode
                     SetupAnswer();
                     if (looping)
                     {
-                        remeinderC.remeind += ResaltRemeinder;
+                        connectRemeinder.remeind += ResaltRemeinder;
                         // Gives the socket connect 6300 ms; if it is cancelled in that time
                         // ResaltRemeinder stops the client.
-                        remeinderC.setRemeinder(6300);
+                        connectRemeinder.setRemeinder(6300);
                     }
                     ConnectionSetup.getClass().ClientFunction(config, true);
                 }
@@ -169,7 +169,7 @@ namespace LanriRa.Libs.SharedCode
             // exactly one answer.
             resault = async (Client, res) =>
             {
-                remeinderC.Cancellation();
+                connectRemeinder.Cancellation();
                 cr.ClientResault -= resault;
                 if (res)
                 {
@@ -186,16 +186,16 @@ namespace LanriRa.Libs.SharedCode
                     if (userid != -1)
                         order.setData(OrderType.userId, userid.ToString());
                     SendOrder(order);
-                    remeinder.remeind += ResaltRemeinder;
+                    answerRemeinder.remeind += ResaltRemeinder;
                     // The server has 4050 ms to answer the order; ConnectionResault cancels this
                     // on success.
-                    remeinder.setRemeinder(4050);
+                    answerRemeinder.setRemeinder(4050);
                 }
                 else if (looping)
                 {
                     // Retries only when no answer wait is pending, so a late failure does not tear
                     // down a link that is still being set up.
-                    if (!remeinder.isWaiting)
+                    if (!answerRemeinder.isWaiting)
                     {
                         ThreadRelease(0);
                         Stop();
@@ -219,7 +219,7 @@ namespace LanriRa.Libs.SharedCode
         }
         private void Stop()
         {
-            remeinder.Cancellation();
+            answerRemeinder.Cancellation();
             cr.StopWorking(true);
             // A pending caller gets null as the failure result once; with no caller, Connected
             // schedules an automatic reconnect.
@@ -233,17 +233,17 @@ namespace LanriRa.Libs.SharedCode
         }
         private bool isConnected()
         {
-            var d = TCPclientConnect.getClientClass().getConnectionWithType(TCPConnectionType.Unknowen).FirstOrDefault();
-            if (d == null)
+            var connection = TCPclientConnect.getClientClass().getConnectionWithType(TCPConnectionType.Unknowen).FirstOrDefault();
+            if (connection == null)
                 return false;
-            else return d.isConnected;
+            else return connection.isConnected;
         }
         public void sendPassword(string pass)
         {
-            var d = new OrderDataModel(OrderType.PassworSend);
-            d.setData(OrderType.userId, lastPage.userID.ToString());
-            d.setData(OrderType.Password, pass);
-            SendOrder(d);
+            var order = new OrderDataModel(OrderType.PassworSend);
+            order.setData(OrderType.userId, lastPage.userID.ToString());
+            order.setData(OrderType.Password, pass);
+            SendOrder(order);
         }
         private async void Connected(ITCPclient client)
         {
@@ -314,11 +314,10 @@ namespace LanriRa.Libs.SharedCode
         }
         public ITCPClientModel getConnection()
         {
-            var d = TCPclientConnect.getClientClass().getClients().FirstOrDefault(m => m.config.ConnectionType == ConnectionType.Text);
-            return d;
+            return TCPclientConnect.getClientClass().getClients().FirstOrDefault(m => m.config.ConnectionType == ConnectionType.Text);
         }
         /// <summary>
-        /// A server answer of "T" completes the handshake; an AsDisconnect value of "3" makes the
+        /// A server answer of "T" completes the handshake; an Error of Unauthorized ("3") makes the
         /// client drop fully, as in a logout.
         /// </summary>
         public void ConnectionResault(IOrderModelReturn order)
@@ -327,7 +326,7 @@ namespace LanriRa.Libs.SharedCode
             {
                 if (order.Order[OrderType.goodOrBad] == "T")
                 {
-                    remeinder.Cancellation();
+                    answerRemeinder.Cancellation();
                     ThreadRelease(0);
                     if (CallBack != null)
                     {
@@ -356,7 +355,7 @@ namespace LanriRa.Libs.SharedCode
                 }
                 else
                 {
-                    if (order.Order[OrderType.Error] == 3.ToString())
+                    if (order.Order[OrderType.Error] == ((int)ErrorMessage.Unauthorized).ToString())
                     {
                         Disconnect(true, true, true);
                     }
@@ -365,7 +364,7 @@ namespace LanriRa.Libs.SharedCode
         }
         private void ResaltRemeinder()
         {
-            if (remeinder.isCanceled)
+            if (answerRemeinder.isCanceled)
             {
                 ThreadRelease(0);
 
@@ -397,10 +396,10 @@ namespace LanriRa.Libs.SharedCode
 
                 if (!IsConnected && config != null)
                 {
-                    if (!remeinder.isWaiting && !remeinderC.isWaiting)
+                    if (!answerRemeinder.isWaiting && !connectRemeinder.isWaiting)
                     {
                         await Task.Delay(1000);
-                        if (!IsConnected && !remeinder.isWaiting && !remeinderC.isWaiting && config != null)
+                        if (!IsConnected && !answerRemeinder.isWaiting && !connectRemeinder.isWaiting && config != null)
                         {
                             Restart();
                             return;

@@ -45,9 +45,9 @@ namespace LanriRa.Libs.SharedCode
             TCPclientConnect.getClientClass().DisconnectAll();
             TCPListener.getListenerClass().stopListenAll();
             UDPServise.getClass().StopClient();
-            CallFunctions callLClient = CallFunctions.GetClass();
-            if (callLClient.OnCall)
-                callLClient.EndCall(ClientConnect.getClass(), callLClient.CallingCode, callLClient.CalledUserId, callLClient.CallerUserId);
+            CallFunctions callFunctions = CallFunctions.GetClass();
+            if (callFunctions.OnCall)
+                callFunctions.EndCall(ClientConnect.getClass(), callFunctions.CallingCode, callFunctions.CalledUserId, callFunctions.CallerUserId);
 
             ILog log = CommunicationLib.Log.Log.Getlogclass();
             log.setDBArchive(null);
@@ -64,17 +64,15 @@ namespace LanriRa.Libs.SharedCode
         }
         public bool SetupUDP(string ip, int port, eventType type, int LocalPort, int numberOfErrs, int timeoutRecieve)
         {
-            var d = UDPServise.getClass();
-            if (d.isRunning)
-                d.StopClient();
+            var udpServise = UDPServise.getClass();
+            if (udpServise.isRunning)
+                udpServise.StopClient();
 
-            var u = d.newClient(ip, port, type, LocalPort);
-            if (u != null)
+            if (udpServise.newClient(ip, port, type, LocalPort) != null)
             {
-                var f = d.startClient(numberOfErrs, timeoutRecieve);
-                if (f)
+                if (udpServise.startClient(numberOfErrs, timeoutRecieve))
                 {
-                       d.newMessage = udpNewMessage;
+                       udpServise.newMessage = udpNewMessage;
                            
                     return true;
                 }
@@ -173,8 +171,8 @@ namespace LanriRa.Libs.SharedCode
         {
             if (sender != null)
             {
-                ITCPclient cliss = TCPclientConnect.getClientClass();
-                ITCPClientModel netClient = cliss.setClientwithClient((System.Net.Sockets.TcpClient)sender, NewMessageServer);
+                ITCPclient tcpClients = TCPclientConnect.getClientClass();
+                ITCPClientModel netClient = tcpClients.setClientwithClient((System.Net.Sockets.TcpClient)sender, NewMessageServer);
                 MessagingCenter.Send(netClient, "NewClient");
             }
         }
@@ -212,24 +210,24 @@ namespace LanriRa.Libs.SharedCode
         {
             try
             {
-                var server = UDPServise.getClass();
+                var udpServise = UDPServise.getClass();
             
                 if (isListener)
                 {
                     if (data != null)
                         if (data.Length != 0)
-                        RoutingAndSendServerToClient(server, e, data);
+                        RoutingAndSendServerToClient(udpServise, e, data);
                 }
                 else
                 {
                     if (data == null)
                     {
-                        CallFunctions callLClient = CallFunctions.GetClass();
+                        CallFunctions callFunctions = CallFunctions.GetClass();
                         errNum = 0;
-                        if (callLClient.OnCall)
+                        if (callFunctions.OnCall)
                         {
                             answerType = AnswerType.NoAnswer;
-                        CallFunctions.GetClass().EndCall(ClientConnect.getClass(),callLClient.CallingCode, callLClient.CalledUserId, callLClient.CallerUserId,false);
+                        CallFunctions.GetClass().EndCall(ClientConnect.getClass(),callFunctions.CallingCode, callFunctions.CalledUserId, callFunctions.CallerUserId,false);
                         }
 
                      }
@@ -244,8 +242,8 @@ namespace LanriRa.Libs.SharedCode
                     {
                         if (!CallFunctions.GetClass().OnCall)
                         {
-                            if (server.isRunning)
-                                server.StopClient();
+                            if (udpServise.isRunning)
+                                udpServise.StopClient();
                         }
                         else
                         {
@@ -275,7 +273,7 @@ namespace LanriRa.Libs.SharedCode
         }
         private void RoutingAndSendServerToClient(UDPServise con,IUDPClientEvent e, byte[] data)
         {
-            bool indexReplace=false;
+            bool hasPortPrefix=false;
             var router = CallRouting.getClass();
             // An unknown sender's first 5 bytes are read as ASCII digits giving a local port, e.g.
             // "40123" then audio; the prefix is stripped before forwarding.
@@ -283,22 +281,22 @@ namespace LanriRa.Libs.SharedCode
             if (client == null)
             {
                 var userPortIn = new char[] { (char)data[0], (char)data[1], (char)data[2], (char)data[3], (char)data[4] };
-                int i = -1;
-                indexReplace = int.TryParse(new string(userPortIn), out i);
+                int localPort = -1;
+                hasPortPrefix = int.TryParse(new string(userPortIn), out localPort);
                 // Packets from an unknown sender without a numeric prefix are dropped.
-                if (!indexReplace)
+                if (!hasPortPrefix)
                     return;
-                client = router.findRoutDicWithLocalPort(e.From.EndPoint, i);
+                client = router.findRoutDicWithLocalPort(e.From.EndPoint, localPort);
                 
             }
 
             if (client != null)
             {
-                if (indexReplace)
+                if (hasPortPrefix)
                 {                 
-                    var m = new byte[data.Length-5];
-                    Array.Copy(data, 5, m, 0, m.Length);
-                    data = m;
+                    var audio = new byte[data.Length-5];
+                    Array.Copy(data, 5, audio, 0, audio.Length);
+                    data = audio;
                 }
 
                 con.sendData(data, client, false);

@@ -222,20 +222,19 @@ namespace LanriRa.Libs.SharedCode
                     {
 						LanriRa.Models.DBViewModel.SendRecieveMessage.isDownloading = false;
 
-						OrderDataModel outer = new OrderDataModel(order.OrderType);
-                        outer.setData(OrderType.MessageId, Rmess.ID.ToString());
+						OrderDataModel frontOrder = new OrderDataModel(order.OrderType);
+                        frontOrder.setData(OrderType.MessageId, Rmess.ID.ToString());
                         FileDetail DtailOfFile = JasonModels<FileDetail>.toModel(Rmess.Message);
-                        ClientConnect c = MessageProccess.clientConnect;
                         if (DtailOfFile.Requestedstate != LogState.Error)
                         {
                             DtailOfFile.Requestedstate = LogState.FilePrepairing;
                             DtailOfFile.state = flog.State;
                             if (order.Order.ContainsKey(OrderType.Percent))
                             {
-                                int avp = -1;
-                                int.TryParse(order.Order[OrderType.Percent], out avp);
-                                if (avp != -1)
-                                    DtailOfFile.Percent = avp;
+                                int percent = -1;
+                                int.TryParse(order.Order[OrderType.Percent], out percent);
+                                if (percent != -1)
+                                    DtailOfFile.Percent = percent;
                             }
 
 							if (order.Order.ContainsKey(OrderType.TransferSpeed))
@@ -248,7 +247,7 @@ namespace LanriRa.Libs.SharedCode
 								DtailOfFile.Requestedstate = LogState.Downloaded;
 								if (Rmess.deliveryType < DeliveryType.NotRecieved)
 								{
-									outer.editType(OrderType.FileDownloaded);
+									frontOrder.editType(OrderType.FileDownloaded);
 									DtailOfFile.Percent = 100;
 									if (Rmess.deliveryType == DeliveryType.Downloading)
 									{
@@ -261,7 +260,7 @@ namespace LanriRa.Libs.SharedCode
 									else
 									{
 										Rmess.deliveryType = DeliveryType.NotRecieved;
-										Models.DBViewModel.SendRecieveMessage.sendMessageWithCode(c, Rmess.ID, c.lastPage.userID);
+										Models.DBViewModel.SendRecieveMessage.sendMessageWithCode(clientConnect, Rmess.ID, clientConnect.lastPage.userID);
 
 									}
 								}
@@ -272,7 +271,7 @@ namespace LanriRa.Libs.SharedCode
                                 await Rmess.Edit();
 
 							    StateApp.updateGallery?.Invoke(DtailOfFile.LoaclName);
-                                SendRecieveMessage.sendUnsendFiles(c.lastPage,false);
+                                SendRecieveMessage.sendUnsendFiles(clientConnect.lastPage,false);
 							}
                             else
                             {
@@ -282,11 +281,11 @@ namespace LanriRa.Libs.SharedCode
                                     Rmess.deliveryType = DeliveryType.DownloadNone; // cut off: the queue resumes it from what arrived
                                 Rmess.Message = DtailOfFile.toJasonI(DtailOfFile);
                                 await Rmess.Edit();
-                                outer.editType(OrderType.FileProgress);
+                                frontOrder.editType(OrderType.FileProgress);
                             }
 
                             if (flog.State != LogState.WaitingForAnAnswer)
-                                MessageProccess.frontUpdate(outer.getModel());
+                                MessageProccess.frontUpdate(frontOrder.getModel());
 
                         }
                         else
@@ -296,7 +295,7 @@ namespace LanriRa.Libs.SharedCode
                                 LanriRa.Models.DBViewModel.SendRecieveMessage.isDownloading = false;
                             if (!Log.Getlogclass().HaveFileTransfering())
                                 MessagingCenter.Send<string>("", "CancelProgressService"); 
-                            RunFuncOnDelay.run(() => SendRecieveMessage.sendUnsendFiles(c.lastPage, false),false,1000);
+                            RunFuncOnDelay.run(() => SendRecieveMessage.sendUnsendFiles(clientConnect.lastPage, false),false,1000);
 						}
 
 					}
@@ -441,10 +440,6 @@ namespace LanriRa.Libs.SharedCode
                 Rmess.Message = fd.toJasonI(fd);
 
                 await Rmess.Edit();
-                Dictionary<OrderType, string> data = new Dictionary<OrderType, string>();
-                data.Add(OrderType.goodOrBad, "T");
-                data.Add(OrderType.MessageId, code.ToString());
-                IOrderModelReturn frontOrder = new OrderModelReturn(OrderType.FileProgress, data);
 
              
                 logC.SaveFile(fd.LoaclName,log.Data.Code, client);
@@ -529,9 +524,9 @@ namespace LanriRa.Libs.SharedCode
 				exits.Sex = person.Sex;
 				exits.Password = DBModels.PassHash.EncryptString(person.Password); 
 
-				Person E = await exits.Edit();
+				Person edited = await exits.Edit();
 
-				if(E != null)
+				if(edited != null)
 				{
 
 					string PersonDB = person.toJasonI(exits);
@@ -615,8 +610,8 @@ namespace LanriRa.Libs.SharedCode
             }
             {
 
-                Person r = await exits.Login(true);
-                if (r == null)
+                Person loggedIn = await exits.Login(true);
+                if (loggedIn == null)
                 {
                     sendError(OrderType.SignIn, ErrorMessage.Error_while_LogingIn, client);
                     return;
@@ -626,8 +621,8 @@ namespace LanriRa.Libs.SharedCode
 
 
                     Dictionary<OrderType, string> otherData = new Dictionary<OrderType, string>();
-                    otherData.Add(OrderType.Token, r.ConnectionCode.ToString());
-                    otherData.Add(OrderType.userId, r.ID.ToString());
+                    otherData.Add(OrderType.Token, loggedIn.ConnectionCode.ToString());
+                    otherData.Add(OrderType.userId, loggedIn.ID.ToString());
 
                     sendDone(OrderType.SignIn, client, default(Guid), otherData);
                 }
@@ -718,13 +713,13 @@ namespace LanriRa.Libs.SharedCode
                     if (user == null)
                         return;
 
-                    PerosnShort shp = new PerosnShort()
+                    PerosnShort shortPerson = new PerosnShort()
                     {
                         ID = user.ID,
                         sex = user.Sex,
                         UserName = user.UserName
                     };
-                    string personString = JasonModels<PerosnShort>.toJason(shp);
+                    string personString = JasonModels<PerosnShort>.toJason(shortPerson);
                     Dictionary<OrderType, string> otherData = new Dictionary<OrderType, string>();
                     otherData.Add(OrderType.User, personString);
                     sendDone(OrderType.User, client, default(Guid), otherData);
@@ -772,15 +767,15 @@ namespace LanriRa.Libs.SharedCode
                                 }
 
 
-                                Person p = new Person().Read(uid);
-                                Person sp = new Person().Read(sid);
+                                Person receiver = new Person().Read(uid);
+                                Person sender = new Person().Read(sid);
 
-                                if (p != null)
-                                    if (sp != null)
-                                        if (!p.isBlockBetween(p, sp))
-                                            if (p.isServer)
-                                                if (sp.isServer)
-                                                    sendMessagetoUser(data, p,sp.ID, connectionType);
+                                if (receiver != null)
+                                    if (sender != null)
+                                        if (!receiver.isBlockBetween(receiver, sender))
+                                            if (receiver.isServer)
+                                                if (sender.isServer)
+                                                    sendMessagetoUser(data, receiver,sender.ID, connectionType);
 
                             }
 
@@ -801,7 +796,6 @@ namespace LanriRa.Libs.SharedCode
                 Person person = await isAuthorized(client.ConnectionCode, OrderType.RequestFile, client, userid);
                 if (person != null)
                 {
-                    ITCPclient sender = TCPclientConnect.getClientClass();
 
 
 
@@ -812,8 +806,8 @@ namespace LanriRa.Libs.SharedCode
                     if (File.Exists(path))
                     {
 
-                        FileInfo fni = new FileInfo(path);
-                        Log.Getlogclass().preparingFile(client, FileType.File, path, "", fni.Length, Code, "", "");
+                        FileInfo fileInfo = new FileInfo(path);
+                        Log.Getlogclass().preparingFile(client, FileType.File, path, "", fileInfo.Length, Code, "", "");
                         return;
                     }
 
@@ -891,17 +885,17 @@ namespace LanriRa.Libs.SharedCode
                                 if (lsperson != null)
                                     if (!lsperson.isBlockBetween(lsperson, person))
                                     {
-                                        int Uclient = 0;
+                                        int connectedCount = 0;
                                         if(lsperson.ID != 1)
-                                            Uclient = TCPclientConnect.getClientClass().getClient(lsperson.ConnectionCode).Where(m => m.isConnected).Count();
+                                            connectedCount = TCPclientConnect.getClientClass().getClient(lsperson.ConnectionCode).Where(m => m.isConnected).Count();
                                         else
-                                            Uclient = 1;
+                                            connectedCount = 1;
                                         Dictionary<OrderType, string> res = new () {
                                             { OrderType.userId, LastSeenUser.ToString() },
                                             { OrderType.Sex, ((int)lsperson.Sex).ToString() },
                                             { OrderType.Time, lsperson.LastOnline.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ss.ff") }
                                         };
-                                        if (Uclient == 0)
+                                        if (connectedCount == 0)
                                         {
                                             res.Add(OrderType.UserState, ((int)UserState.Offline).ToString());
                                         }
@@ -934,7 +928,7 @@ namespace LanriRa.Libs.SharedCode
 
 
                 string[] files = Directory.GetFiles(SavePath.Serverpath);
-                ITCPclient clientC = TCPclientConnect.getClientClass();
+                ITCPclient tcpClients = TCPclientConnect.getClientClass();
                 if (files.Length > 0)
                 {
                     foreach (var f in files)
@@ -956,7 +950,7 @@ namespace LanriRa.Libs.SharedCode
                         {
                             break;
                         }
-                        clientC.sendMessage(client, data);
+                        tcpClients.sendMessage(client, data);
 
                     }
 
@@ -1005,8 +999,8 @@ namespace LanriRa.Libs.SharedCode
                         var Serverperson = p.exitsUser();
                         if (Serverperson != null)
                         {
-                            Dictionary<OrderType, string> x = new() { { OrderType.Sex, ((int)Serverperson.Sex).ToString() }, { OrderType.Number, Serverperson.Number } };
-                            sendDone(OrderType.PassworSend, client, Guid.Empty, x);
+                            Dictionary<OrderType, string> answer = new() { { OrderType.Sex, ((int)Serverperson.Sex).ToString() }, { OrderType.Number, Serverperson.Number } };
+                            sendDone(OrderType.PassworSend, client, Guid.Empty, answer);
 
                             return;
                         }
@@ -1031,25 +1025,25 @@ namespace LanriRa.Libs.SharedCode
                 {
                     if (p.ID != 1)
                     {
-						var n = TCPclientConnect.getClientClass().getConnectClient( p.ConnectionCode, ConnectionType.Text);
-                        if(n != null)
+						var receiverConnection = TCPclientConnect.getClientClass().getConnectClient( p.ConnectionCode, ConnectionType.Text);
+                        if(receiverConnection != null)
                         {
-                            var ot = SendTo == OrderType.ByU ? OrderType.ToU : OrderType.ByU;
+                            var senderKey = SendTo == OrderType.ByU ? OrderType.ToU : OrderType.ByU;
                             // Relayed only from the user signed in on this link (the order's sender).
-                            if (new Person().Read(int.Parse(data.Order[ot]))?.ConnectionCode != client.ConnectionCode)
+                            if (new Person().Read(int.Parse(data.Order[senderKey]))?.ConnectionCode != client.ConnectionCode)
                                 return;
                             if(CallType == OrderType.BeginCall)
                             {
-                                CallRouting.getClass().SetRoutDic(client, n);
+                                CallRouting.getClass().SetRoutDic(client, receiverConnection);
                             }else
                             if(CallType == OrderType.CallDecline)
                             {
-								CallRouting.getClass().RemoveRoutDic(client, n);
+								CallRouting.getClass().RemoveRoutDic(client, receiverConnection);
 							}
-							Dictionary<OrderType, string> d = new () { { OrderType.ByU, uid.ToString() }, { OrderType.ToU, data.Order[ot] } };
+							Dictionary<OrderType, string> d = new () { { OrderType.ByU, uid.ToString() }, { OrderType.ToU, data.Order[senderKey] } };
 							if (data.Order.ContainsKey(OrderType.UserState))
 								d.Add(OrderType.UserState, data.Order[OrderType.UserState]);
-                            sendDone(CallType, n, code, d);
+                            sendDone(CallType, receiverConnection, code, d);
                         }
                     }
 
@@ -1087,11 +1081,11 @@ namespace LanriRa.Libs.SharedCode
 									{
 										if(!person.isBlockBetween(p, person))
 										{
-                                            var n = TCPclientConnect.getClientClass().getConnectClient(p.ConnectionCode, ConnectionType.Text);
-                                            if (n != null)
+                                            var receiverConnection = TCPclientConnect.getClientClass().getConnectClient(p.ConnectionCode, ConnectionType.Text);
+                                            if (receiverConnection != null)
                                             {
                                                 Dictionary<OrderType, string> d = new Dictionary<OrderType, string>() { { OrderType.ByU, userid.ToString() }, { OrderType.ToU, uid.ToString() } };
-                                                sendDone(OrderType.CallRequest, n, code, d, true);
+                                                sendDone(OrderType.CallRequest, receiverConnection, code, d, true);
                                             }
 
                                         }
@@ -1197,7 +1191,7 @@ namespace LanriRa.Libs.SharedCode
             clientConnect.ConnectionResault(data);
             if (data.Order[OrderType.goodOrBad] == "F")
             {
-              if(data.Order[OrderType.Error] == 3.ToString())
+              if(data.Order[OrderType.Error] == ((int)ErrorMessage.Unauthorized).ToString())
                 {
                     await new Person().DelAllPersonsAndMessages();
                     await new LastPage().DeleteAllTable();
@@ -1240,7 +1234,6 @@ namespace LanriRa.Libs.SharedCode
             FileDetail fd = null;
             int serverid = int.Parse(data.Order[OrderType.userFrom]);
 
-            int getUser = -1;
             try
             {
                 if (serverid == lpage.userID)
@@ -1259,7 +1252,6 @@ namespace LanriRa.Libs.SharedCode
                 if (person == null)
                 {
                     person = await MakeFakeUser(serverid);
-                    getUser = serverid;
                 }
                 
                 MediaType mtype = GetRealMessage<MediaType>(data.Order[OrderType.mediaType]);
@@ -1371,7 +1363,7 @@ namespace LanriRa.Libs.SharedCode
 
                 p.isServer = false;
 
-                bool delRes = await p.deleteSameContantByServerID(p.ID);
+                await p.deleteSameContantByServerID(p.ID);
 
                 Person LastPerson = p.readByserverid(p.ID);
                 
@@ -1460,7 +1452,7 @@ namespace LanriRa.Libs.SharedCode
 
 
 
-		private static void DeliveryCallClient(IOrderModelReturn data, Guid code, AnswerType DeliveryType, ITCPClientModel client)
+		private static void DeliveryCallClient(IOrderModelReturn data, Guid code, AnswerType answerType, ITCPClientModel client)
 		{
 			CallFunctions CallService = CallFunctions.GetClass();
 			if (CallService.OnCall)
@@ -1473,7 +1465,7 @@ namespace LanriRa.Libs.SharedCode
 					{
 						if (user == CallService.CalledUserId)
 						{
-							CallService.SetDeliveryCall(DeliveryType,null);
+							CallService.SetDeliveryCall(answerType,null);
 							return;
 						}
 
@@ -1482,7 +1474,7 @@ namespace LanriRa.Libs.SharedCode
 			}
             // A report of a call that is not (or no longer) on here is declined, so its sender ends
             // it too; a decline or an end is not answered, else two idle sides decline forever.
-            if (DeliveryType != AnswerType.Declined)
+            if (answerType != AnswerType.Declined)
                 sendDone(OrderType.CallDecline, client,code,data.Order,true);
 
 		}
@@ -1571,11 +1563,11 @@ namespace LanriRa.Libs.SharedCode
         {
             if (person.ID == 1)
                 return;
-            OrderDataModel Ndcore = data.ConvertToIdataModel().dataReader;
-            Ndcore.setData(OrderType.Time, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.ff"));
-            IdataModelCore ND = Ndcore.ClassExporter.getDataModelByte(data.type);
-            ND.Code = data.Code;
-            data = ND;
+            OrderDataModel timedOrder = data.ConvertToIdataModel().dataReader;
+            timedOrder.setData(OrderType.Time, DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.ff"));
+            IdataModelCore timedData = timedOrder.ClassExporter.getDataModelByte(data.type);
+            timedData.Code = data.Code;
+            data = timedData;
            
 
 
@@ -1601,14 +1593,14 @@ namespace LanriRa.Libs.SharedCode
         }
         public static void SendMessagePerson( IdataModelCore  data, Person person, ConnectionType connectionType)
         {
-            ITCPclient SC = TCPclientConnect.getClientClass();
-            ITCPClientModel client = SC.getClient(person.ConnectionCode).SingleOrDefault(m => m.config.ConnectionType == connectionType);
+            ITCPclient tcpClients = TCPclientConnect.getClientClass();
+            ITCPClientModel client = tcpClients.getClient(person.ConnectionCode).SingleOrDefault(m => m.config.ConnectionType == connectionType);
             if (client != null)
             {
                 if (client.isConnected)
                 {
                     data.ForceLog = true;
-                    SC.sendMessage(client, data);
+                    tcpClients.sendMessage(client, data);
                 }
             }
         }

@@ -83,8 +83,7 @@ namespace LanriRa.Libs.SharedCode
                 // The date-based part comes from the current chat's userID, so a new recording
                 // gets a distinct name per user and time.
                 string dateMaker = CommunicationLib.Log.GUIDMaker.DateMaker(ClientConnect.getClass().lastPage.userID.ToString());
-                string VcPath = Path.Combine(Voicepath, "vc-" + dateMaker + ".mp3");
-                return VcPath;
+                return Path.Combine(Voicepath, "vc-" + dateMaker + ".mp3");
             }
             catch { }
             return "";
@@ -95,8 +94,7 @@ namespace LanriRa.Libs.SharedCode
             try
             {
                 System.IO.Directory.CreateDirectory(Voicepath);
-                string VcPath = Path.Combine(Voicepath, fileName);
-                return VcPath;
+                return Path.Combine(Voicepath, fileName);
             }
             catch { }
             return "";
@@ -104,8 +102,7 @@ namespace LanriRa.Libs.SharedCode
         public static string getPathTosave(string code, string filename, string fileFormat)
         {
             System.IO.Directory.CreateDirectory(_path);
-            string FileFullName = filename + fileFormat;
-            return Path.Combine(_path, FileFullName);
+            return Path.Combine(_path, filename + fileFormat);
         }
         public static string getPath(string filename)
         {
@@ -148,9 +145,9 @@ namespace LanriRa.Libs.SharedCode
             int nameLen = fename.Length > 25 ? 25 : fename.Length;
             string filesubname = fename.Substring(0, nameLen);
             if (fename.Length > 25)
-                return filesubname + "." + Path.GetExtension(name) + "-" + Calculating.changeSize((double)size);
+                return filesubname + "." + Path.GetExtension(name) + "-" + Calculating.changeSize(size);
             else
-                return filesubname + Path.GetExtension(name) + "-" + Calculating.changeSize((double)size);
+                return filesubname + Path.GetExtension(name) + "-" + Calculating.changeSize(size);
         }
 
         public static string getUnLockPath(string path)
@@ -165,26 +162,24 @@ namespace LanriRa.Libs.SharedCode
         {
 
             string path = localName;
-            string sp = "";
+            string lockSuffix = "";
             // Any lockStatus whose name contains "Lock" strips the outer extension first and
             // re-appends StaticValues.lockformat after the code, so the lock suffix stays last.
-            if (lockStatus.ToString().Contains("Lock")) { path = getUnLockPath(path); sp = StaticValues.lockformat; }
+            if (lockStatus.ToString().Contains("Lock")) { path = getUnLockPath(path); lockSuffix = StaticValues.lockformat; }
             string extentione = Path.GetExtension(path);
             string name = Path.GetFileNameWithoutExtension(path);
             // The base name is capped at 50 characters before the "-Code" suffix and extension are
             // added.
             if (name.Length > 50)
                 name = name.Substring(0, 50);
-            return name + "-" + Code + extentione + sp;
+            return name + "-" + Code + extentione + lockSuffix;
         }
 
         public static string getConvertPath(string inp)
         {
-            string fn = "";
             string filename = Path.GetFileName(inp);
             System.IO.Directory.CreateDirectory(Convertpath);
-            fn = Path.Combine(Convertpath, filename);
-            return fn;
+            return Path.Combine(Convertpath, filename);
         }
         /// <summary>
         /// A file counts as present only when its length is at least the expected size, so a
