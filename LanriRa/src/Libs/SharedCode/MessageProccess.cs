@@ -32,78 +32,78 @@ namespace LanriRa.Libs.SharedCode
             {
                 try
                 {
-                    IOrderModelReturn o = data.ConvertToIdataModel().dataReader.getModel();
+                    IOrderModelReturn order = data.ConvertToIdataModel().dataReader.getModel();
 
-                    switch (o.OrderType)
+                    switch (order.OrderType)
                     {
                         case OrderType.Order:
-                            ConnectServer(o, client);
+                            ConnectServer(order, client);
                             break;
                         case OrderType.SignUp:
-                            SignUpServer(o, client);
+                            SignUpServer(order, client);
                             break;
                         case OrderType.SignIn:
-                            SignInServer(o, client);
+                            SignInServer(order, client);
                             break;
                         case OrderType.SignOut:
-                            SignOutServer(o, client);
+                            SignOutServer(order, client);
                             break;
                         case OrderType.Allusers:
-                            AllUserserver(o, client);
+                            AllUserserver(order, client);
                             break;
                         case OrderType.Message:
-                            Messageserver(data,  o, client, ConnectionType.Text);
+                            Messageserver(data,  order, client, ConnectionType.Text);
                             break;
                         case OrderType.HaveNew:
-                           haveNewServer(o, client);
+                           haveNewServer(order, client);
                             break;
                         case OrderType.MessageSeen:
                             MessageSeenServer(data);
                             break;
                         case OrderType.User:
-                            UserInfoserver(o, client);
+                            UserInfoserver(order, client);
                             break;
                         case OrderType.LastSeen:
-                            LastSeenServer(o, client);
+                            LastSeenServer(order, client);
                             break;
                         case OrderType.RequestFile:
-                            sendFileServer(o, client, data.Code);
+                            sendFileServer(order, client, data.Code);
                             break;
                         case OrderType.CallRequest:
-                            SendCallServer(o, client, data.Code);
+                            SendCallServer(order, client, data.Code);
                             break;
                         case OrderType.RingingCall:
-                            SendDeliveryCallServer(o, data.Code, OrderType.RingingCall, OrderType.ByU, client);
+                            SendDeliveryCallServer(order, data.Code, OrderType.RingingCall, OrderType.ByU, client);
                             break;
                         case OrderType.BusyCall:
-                            SendDeliveryCallServer(o, data.Code, OrderType.BusyCall, OrderType.ByU, client);
+                            SendDeliveryCallServer(order, data.Code, OrderType.BusyCall, OrderType.ByU, client);
                             break;
                         case OrderType.CallDecline:
-                            SendDeliveryCallServer(o, data.Code, OrderType.CallDecline, OrderType.ToU, client);
+                            SendDeliveryCallServer(order, data.Code, OrderType.CallDecline, OrderType.ToU, client);
                             break;
                         case OrderType.BeginCall:
-                            SendDeliveryCallServer(o, data.Code, OrderType.BeginCall, OrderType.ToU, client);
+                            SendDeliveryCallServer(order, data.Code, OrderType.BeginCall, OrderType.ToU, client);
                             break;
                         case OrderType.EndCall:
-                            SendDeliveryCallServer(o, data.Code, OrderType.EndCall, OrderType.ToU, client);
+                            SendDeliveryCallServer(order, data.Code, OrderType.EndCall, OrderType.ToU, client);
                             break;
                         case OrderType.UserState:
-                            SendMessageBetweenClients(o, data.Code, OrderType.UserState, OrderType.ToU, client);
+                            SendMessageBetweenClients(order, data.Code, OrderType.UserState, OrderType.ToU, client);
                             break;
                         case OrderType.userSex:
-                            SendMessageBetweenClients(o, data.Code, OrderType.userSex, OrderType.ToU, client);
+                            SendMessageBetweenClients(order, data.Code, OrderType.userSex, OrderType.ToU, client);
                             break;
                         case OrderType.PassworSend:
-                            PasswordCheckServer(o, client);
+                            PasswordCheckServer(order, client);
                             break;
                         case OrderType.EditProfile:
-                            EditProfileServer(o, client);
+                            EditProfileServer(order, client);
                             break;
                         case OrderType.BlockAUser:
-                            BlockUserServer(o, client);
+                            BlockUserServer(order, client);
                             break;
                         case OrderType.BlockList:
-                            BlockUserListServer(o, client);
+                            BlockUserListServer(order, client);
                             break;
 
 
@@ -127,69 +127,69 @@ namespace LanriRa.Libs.SharedCode
             {
                 try
                 {
-                    IOrderModelReturn o = data.ConvertToIdataModel().dataReader.getModel();
+                    IOrderModelReturn order = data.ConvertToIdataModel().dataReader.getModel();
 
-                    switch (o.OrderType)
+                    switch (order.OrderType)
                     {
                         case OrderType.Order:
-                            ConnectClient(o, client);
+                            ConnectClient(order, client);
                             break;
 
                         case OrderType.SignOut:
-                            SignOutClient(o, client);
+                            SignOutClient(order, client);
                             break;
                         case OrderType.Allusers:
-                            AllUserClient(o, client);
+                            AllUserClient(order, client);
                             break;
                         case OrderType.Message:
-                            NewMessageClient(o, client, data.Code);
+                            NewMessageClient(order, client, data.Code);
                             break;
                         case OrderType.MessageDelivery:
-                            MessageDelveryAnswerClient(o);
+                            MessageDelveryAnswerClient(order);
                             break;
                         case OrderType.User:
-                            UserInfoClient(o, client);
+                            UserInfoClient(order, client);
                             break;
                         case OrderType.LastSeen:
-                            LastSeenClient(o, client);
+                            LastSeenClient(order, client);
                             break;
                         case OrderType.RequestFile:
-                            RequestFileClient(o, client);
+                            RequestFileClient(order, client);
                             break;
                         case OrderType.CallRequest:
-                            RecievedCallClient(o, client,data.Code);
+                            RecievedCallClient(order, client,data.Code);
                             break;
                         case OrderType.RingingCall:
-                            DeliveryCallClient(o, data.Code, AnswerType.Ringing, client);
+                            DeliveryCallClient(order, data.Code, AnswerType.Ringing, client);
                             break;
                         case OrderType.CallDecline:
-                            DeliveryCallClient(o, data.Code, AnswerType.Declined, client);
+                            DeliveryCallClient(order, data.Code, AnswerType.Declined, client);
                             break;
                         case OrderType.BusyCall:
-                            DeliveryCallClient(o, data.Code, AnswerType.Busy, client);
+                            DeliveryCallClient(order, data.Code, AnswerType.Busy, client);
                             break;
                         case OrderType.BeginCall:
-                            DeliveryCallClient(o, data.Code, AnswerType.Ongoing, client);
+                            DeliveryCallClient(order, data.Code, AnswerType.Ongoing, client);
                             break;
                         // The other side ended the call: it ends here as a declined one does.
                         case OrderType.EndCall:
-                            DeliveryCallClient(o, data.Code, AnswerType.Declined, client);
+                            DeliveryCallClient(order, data.Code, AnswerType.Declined, client);
                             break;
                        
                         case OrderType.UserState:
-                            UserSituationClient(o, client);
+                            UserSituationClient(order, client);
                             break;
                         case OrderType.userSex:
-                            UserSituationClient(o, client);
+                            UserSituationClient(order, client);
                             break;
                         case OrderType.PassworSend:
-                            PasswordCheckClient(o);
+                            PasswordCheckClient(order);
                             break;
                         case OrderType.BlockAUser:
-                            BlockAUserClient(o);
+                            BlockAUserClient(order);
                             break;
                         case OrderType.BlockList:
-                            BlockListClient(o);
+                            BlockListClient(order);
                             break;
 
                     }
